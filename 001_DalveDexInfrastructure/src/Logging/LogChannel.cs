@@ -1,0 +1,18 @@
+namespace DalveDex.Infrastructure.Logging;
+
+/// <summary>
+/// Log channel (ADR 110 and ADR 315); each channel is one log file per day.
+/// Owned by this layer (ADR 200 forbids core -> logging): the channel is
+/// infrastructure, never business, and the core does not act as a sink either.
+/// </summary>
+public enum LogChannel {
+    /// <summary>
+    /// Application is the fallback for events with no channel, so it keeps its position and file
+    /// name.
+    /// </summary>
+    Application,
+    Survey,
+    ImportExport,
+    Cad,
+    Crs
+}

@@ -1,0 +1,5 @@
+namespace DalveDex.Recognition.Council;
+
+public sealed partial class PdfFootprintMiner
+{
+}

@@ -1,0 +1,10 @@
+namespace DalveDex.Layout;
+
+/// <summary>The kind of a plan schedule table.</summary>
+public enum PlanScheduleKind { Coordinates, Bearings, Control }
+
+/// How the page's survey plan is presented: a normal plan or a control diagram.
+public enum SurveyPlanMode { Normal, Control }
+
+/// <summary>The kind of a sheet in a plan set.</summary>
+public enum PlanSheetKind { Plan, ScheduleContinuation }
