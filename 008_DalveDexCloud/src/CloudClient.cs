@@ -160,7 +160,7 @@ public sealed class CloudClient
         // caller gets -1.
         if (response.StatusCode == HttpStatusCode.Conflict)
             return new CloudUpload(answer.TryGetProperty("headVersion", out var head) ? head.GetInt32() : -1,
-                Conflict: true);
+                Conflict: true, Unchanged: false);
         return new CloudUpload(answer.GetProperty("version").GetInt32(),
             Conflict: false,
             Unchanged: answer.TryGetProperty("unchanged", out var unchanged) && unchanged.GetBoolean());

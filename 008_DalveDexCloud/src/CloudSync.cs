@@ -66,7 +66,7 @@ public sealed class CloudSync
         CloudProject project = await client.CreateProjectAsync(name, metadata, ct).ConfigureAwait(false);
         // Base version 0 marks the very first upload into the new, empty project.
         CloudUpload upload = await client.UploadAsync(project.Id, 0, bytes, device, metadata, ct).ConfigureAwait(false);
-        var link = new CloudLink(localPath, project.Id, name, upload.Version, CloudClient.Sha256(bytes), DateTimeOffset.Now);
+        var link = new CloudLink(localPath, project.Id, name, upload.Version, CloudClient.Sha256(bytes), DateTimeOffset.Now, Pending: false);
         state.Save(link);
         return new SyncResult(SyncOutcome.Uploaded, $"\"{name}\" is in BRIDADEX Cloud (version {upload.Version}).", link);
     }
@@ -213,7 +213,7 @@ public sealed class CloudSync
         // to it would make the next sync see the cloud as ahead and pull it back.
         if (version is null || version == project.HeadVersion)
         {
-            state.Save(new CloudLink(destination, project.Id, project.Name, number, CloudClient.Sha256(bytes), DateTimeOffset.Now));
+            state.Save(new CloudLink(destination, project.Id, project.Name, number, CloudClient.Sha256(bytes), DateTimeOffset.Now, Pending: false));
         }
         return destination;
     }

@@ -208,20 +208,20 @@ internal static class AppCloud
             }
 
             var result = await Sync.SyncAsync(open, true).ConfigureAwait(true);
-            // A licence refusal on the sync itself shows as signed out, which differs from the
-            // NotLicensed status set when a CloudException carries LicenseRequired.
+            // A sync that finds no session shows as signed out; a licence refusal arrives as a
+            // CloudException carrying LicenseRequired and shows NotLicensed below.
             CloudStatus status = result.Outcome switch
             {
                 SyncOutcome.Offline => CloudStatus.Offline,
                 SyncOutcome.Conflict => CloudStatus.Conflict,
-                SyncOutcome.LicenseRequired => CloudStatus.SignedOut,
+                SyncOutcome.SignedOut => CloudStatus.SignedOut,
                 SyncOutcome.NotLinked => CloudStatus.Connected,
                 _ => CloudStatus.Synced,
             };
             Set(status, result.Message);
-            // A conflict hands the result to the shell as well, so the surveyor is asked for
-            // details both for a new submission and when resolving a clash.
-            if (result.Outcome is SyncOutcome.NeedsSubmission or SyncOutcome.Conflict)
+            // A newer cloud version and a conflict both go to the shell, so the surveyor decides
+            // whether to take the cloud's copy or how to settle the clash.
+            if (result.Outcome is SyncOutcome.CloudNewer or SyncOutcome.Conflict)
             {
                 NeedsSurveyor?.Invoke(result);
             }

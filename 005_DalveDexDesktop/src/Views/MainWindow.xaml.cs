@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
         resolvingCloud = true;
         try
         {
-            if (result.Outcome == SyncOutcome.RemoteNewer)
+            if (result.Outcome == SyncOutcome.CloudNewer)
             {
                 // No open copy to protect, so this does not need the three-way window.
                 if (viewModel.IsDirty)
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                 AppCloud.Set(CloudStatus.Synced, updated.Message);
                 return;
             }
-            // CloudHead is taken as present for every outcome other than RemoteNewer.
+            // CloudHead is taken as present for every outcome other than CloudNewer.
             var window = new CloudConflictWindow(file, result.CloudHead!) { Owner = this };
             window.ShowDialog();
             switch (window.Result)
