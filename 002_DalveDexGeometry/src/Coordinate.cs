@@ -40,7 +40,7 @@ public readonly record struct Coordinate(double Easting, double Northing, double
     /// <param name="other">The coordinate to compare.</param>
     /// <param name="tolerance">The inclusive planar tolerance in projected units.</param>
     /// <returns><see langword="true"/> if the coordinates are coincident; otherwise <see langword="false"/>.</returns>
-    public bool IsCoincidentWith(Coordinate other, double tolerance)
+    public bool IsCoincidentWith(Coordinate other, double tolerance = 0)
     {
         // The squared distance is compared with the squared tolerance, which avoids a square root.
         // For example, offsets of 3 and 4 against a tolerance of 5 give 25 <= 25, so they are

@@ -261,7 +261,7 @@ public static class ControlDatabaseImport
                     SourceLayer = point.Layer,
                     SourceEntityType = point.EntityType + "+" + label.EntityType,
                     Copies = copy.Count,
-                    Issue = copies.Count > 1 ? ControlIssue.Duplicated : ControlIssue.None,
+                    Issue = copies.Count > 1 ? ControlIssue.Conflict : ControlIssue.None,
                 });
             }
         }
@@ -287,7 +287,7 @@ public static class ControlDatabaseImport
             for (var index = 0; index < controls.Count; index++)
             {
                 var at = controls[index].Position;
-                // Duplicated controls keep that flag; a record is never both Duplicated and
+                // Conflicting controls keep that flag; a record is never both Conflict and
                 // Suspicious.
                 if (controls[index].Issue == ControlIssue.None &&
                     (at.Easting < minEast - slackE || at.Easting > maxEast + slackE ||
@@ -308,15 +308,14 @@ public static class ControlDatabaseImport
 
         return new ControlDatabaseImportResult
         {
-            Controls = new EstimatedValues<ImportedControl>(
-                controls.OrderBy(c => c.Class.Order)
+            Controls = controls.OrderBy(c => c.Class.Order)
                     .ThenBy(c => c.Class.Family, StringComparer.Ordinal)
                     .ThenBy(c => c.Class.NormalizedName, StringComparer.Ordinal)
-                    .ToList()),
-            Unclassified = new EstimatedValues<RejectedLabel>(rejected
+                    .ToList(),
+            Unclassified = rejected
                 .DistinctBy(u => (ControlClassification.Normalize(u.Text),
                     Math.Round(u.Position.Easting, 2), Math.Round(u.Position.Northing, 2)))
-                .ToList()),
+                .ToList(),
             Unmatched = unmatched,
             DuplicatesCollapsed = duplicatesCollapsed,
             SharedCoordinates = shared,

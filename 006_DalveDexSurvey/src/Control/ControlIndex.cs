@@ -173,7 +173,7 @@ public sealed class ControlIndex
         // Ties on distance fall back to the normalized name, so equal distances always come back
         // in the same order.
         return [.. found.OrderBy(f => f.Distance).ThenBy(f => f.Control.Class.NormalizedName, StringComparer.Ordinal).Take(count)
-            .Select(f => new NearbyControl(f.Control, Distance.FromMetres(f.Distance), SurveyMath.Inverse(from, f.Control.Position).ForwardAzimuth))];
+            .Select(f => new NearbyControl(f.Control, Distance.FromMetres(f.Distance), SurveyMath.Inverse(from, f.Control.Position).Bearing))];
     }
 
     /// <summary>Every control inside <paramref name="box"/>, optionally of one family (for the overlay).</summary>

@@ -30,7 +30,7 @@ public sealed record ControlRoute
     public RouteStation? ExitControl { get; init; }
 
     /// <summary>The state of the route; every edit marks it as manually edited.</summary>
-    public RouteState State { get; init; } = RouteState.Closed;
+    public RouteState State { get; init; } = RouteState.None;
 
     /// <summary>The prefix suggested for pegs that are still unnamed.</summary>
     public string PegPrefix { get; init; } = "NL";
@@ -502,8 +502,8 @@ public sealed record ControlRoute
                     b,
                     bearing,
                     distance,
-                    HandheldPassed: distance.Metres < limitMetres,
-                    CrossesCalLine: crosses));
+                    UnderLimit: distance.Metres < limitMetres,
+                    CrossesCal: crosses));
 
                 // Network order follows the legs added, with inbound before outbound, and skipped
                 // legs leave no gap.

@@ -32,7 +32,7 @@ public sealed record LegNote(LegDesignation Designation, string Label, string Ob
     {
         string dropped = label?.Trim() ?? string.Empty;
         return new LegNote(
-            Enum.TryParse(designation, out LegDesignation parsed) ? parsed : LegDesignation.Unspecified,
+            Enum.TryParse(designation, out LegDesignation parsed) ? parsed : LegDesignation.Calculated,
             string.Equals(dropped, "cal", StringComparison.OrdinalIgnoreCase) ? string.Empty : dropped,
             observation?.Trim() ?? string.Empty);
     }
