@@ -72,13 +72,13 @@ public static partial class AngleText
 
     public static string Dms(double degrees, bool isLatitude)
     {
-        double abs = Math.Abs(degrees);
-        int deg = (int)Math.Floor(abs);
+        double abs = System.Math.Abs(degrees);
+        int deg = (int)System.Math.Floor(abs);
         double minutesFull = (abs - deg) * 60;
-        int min = (int)Math.Floor(minutesFull);
+        int min = (int)System.Math.Floor(minutesFull);
         // Seconds are rounded to three places and can reach 60.000, so they carry into minutes and
         // then degrees; 29.9999999 becomes 30°00'00.000".
-        double sec = Math.Round((minutesFull - min) * 60, 3);
+        double sec = System.Math.Round((minutesFull - min) * 60, 3);
         if (sec >= 60) { sec = 0; min++; }
         if (min >= 60) { min = 0; deg++; }
 

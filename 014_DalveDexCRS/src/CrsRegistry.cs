@@ -114,7 +114,7 @@ public sealed class CrsRegistry
                     AccuracyMetres = t.TryGetProperty("accuracyMetres", out var acc) ? acc.GetDouble() : null,
                     AreaOfUse = Opt(t, "areaOfUse"),
                     Status = Str(t, "status").Equals("available", StringComparison.OrdinalIgnoreCase)
-                        ? TransformationStatus.Available : TransformationStatus.RegistrationRequired,
+                        ? TransformationStatus.Available : TransformationStatus.Unavailable,
                     Provenance = new TransformationProvenance(
                         Opt(provenance, "parameterSource"), Opt(provenance, "publication"),
                         Opt(provenance, "expectedAccuracy"), Opt(provenance, "notes"))
@@ -333,13 +333,13 @@ public sealed class CrsRegistry
         // Entries that need registration are never used, so such a pair plans as unavailable.
         var direct = transformations.FirstOrDefault(x =>
             x.Status == TransformationStatus.Available && x.SourceDatum.Id == a.Id && x.TargetDatum.Id == b.Id);
-        if (direct is not null) return new DatumShift(direct, inverted: false);
+        if (direct is not null) return new DatumShift(direct, inverse: false);
 
         // A reverse entry is flagged as inverted so that the step applies its parameters the other
         // way round.
         var reverse = transformations.FirstOrDefault(x =>
             x.Status == TransformationStatus.Available && x.SourceDatum.Id == b.Id && x.TargetDatum.Id == a.Id);
-        return reverse is not null ? new DatumShift(reverse, inverted: true) : null;
+        return reverse is not null ? new DatumShift(reverse, inverse: true) : null;
     }
 
     /// <summary>Finds a chain of available shifts between two datums, if any.</summary>

@@ -57,11 +57,11 @@ public static class NigeriaNationalOrigin
 
         // The bound is checked after conversion to metres, so feet input may be about 3.28 times
         // larger in number.
-        if (!double.IsFinite(nnoNorthing) || Math.Abs(nnoNorthing) > MaximumMagnitude)
+        if (!double.IsFinite(nnoNorthing) || System.Math.Abs(nnoNorthing) > MaximumMagnitude)
         {
             throw new ArgumentOutOfRangeException(nameof(northing), northing, "The northing is not a usable number.");
         }
-        if (!double.IsFinite(nnoEasting) || Math.Abs(nnoEasting) > MaximumMagnitude)
+        if (!double.IsFinite(nnoEasting) || System.Math.Abs(nnoEasting) > MaximumMagnitude)
         {
             throw new ArgumentOutOfRangeException(nameof(easting), easting, "The easting is not a usable number.");
         }
