@@ -13,4 +13,7 @@ public enum LineStyle
     Dotted,
 
     DashDot,
+
+    /// <summary>Longer dashes than <see cref="Dashed"/>, to tell a second dashed kind apart.</summary>
+    LongDashed,
 }

@@ -31,7 +31,7 @@ public sealed record ParcelCandidate(
         for (var i = 0; i < Vertices.Count; i++)
         {
             var id = $"{prefix}{startIndex + i}";
-            pts.Add(new SurveyPoint(id, Vertices[i], SurveyPointKind.IronPin, Name));
+            pts.Add(new SurveyPoint(id, Vertices[i], SurveyPointKind.Boundary, Name));
         }
         return this with { Points = pts };
     }

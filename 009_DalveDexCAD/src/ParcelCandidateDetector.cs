@@ -167,7 +167,7 @@ public static class ParcelCandidateDetector
         var points = new List<SurveyPoint>();
         for (var i = 0; i < normalized.Count; i++)
         {
-            points.Add(new SurveyPoint($"{pointPrefix}{i + 1}", normalized[i], SurveyPointKind.IronPin, finalName));
+            points.Add(new SurveyPoint($"{pointPrefix}{i + 1}", normalized[i], SurveyPointKind.Boundary, finalName));
         }
 
         // SuggestedLabel stays null when no enclosed text was found, even though Name then falls

@@ -49,18 +49,18 @@ public static class ControlDrawing
         // Links and ties first, so they draw underneath the stations.
         foreach (var link in network.LinkGeometry())
         {
-            // Station-to-station legs are flagged as network height and ties to survey points are
+            // Station-to-station legs are flagged as such and ties to survey points are
             // not. That flag is all that tells the two kinds apart on the shared layer.
             entities.Add(new CadControlConnection(
                 "CONTROL TIES", link.From, link.To, link.FromId, link.ToId,
-                isNetworkHeight: true));
+                isStationToStation: true));
         }
 
         foreach (var tie in network.TieGeometry(surveyPoints))
         {
             entities.Add(new CadControlConnection(
                 "CONTROL TIES", tie.From, tie.To, tie.FromId, tie.ToId,
-                isNetworkHeight: false));
+                isStationToStation: false));
         }
 
         foreach (var point in network.Points)

@@ -61,7 +61,7 @@ public static class EstateGenerator
                            (options.TargetArea > 0 && Math.Abs(options.TargetArea - expectedArea) > Math.Max(0.01, expectedArea * 1e-6));
         if (!double.IsFinite(options.TargetArea) || areaConflict)
             throw new ArgumentException("Requested area and width × depth disagree. Correct the dimensions or area before generating.", nameof(options));
-        if (options.StrictDimensions && options.Remainder != RemainderPolicy.UseExistingRoad)
+        if (options.StrictDimensions && options.Remainder != RemainderPolicy.OpenSpace)
             throw new ArgumentException("Distributing or optimizing remaining land changes exact dimensions. Turn off strict dimensions explicitly to allow this.", nameof(options));
         if (roadAlignments.Count == 0) throw new ArgumentException("Provide a road alignment or at least two points defining the access direction.", nameof(roadAlignments));
         options = options with { RoadCenterlines = roadAlignments.Select(r => (IReadOnlyList<double[]>)r.Select(p => new[] { p.Easting, p.Northing }).ToList()).ToList() };
@@ -309,12 +309,12 @@ public static class EstateGenerator
         Polygon boundary, IReadOnlyList<LineString> sourceLines, Geometry suppliedCorridors, EstateOptions options, double angle)
     {
         var suppliedClipped = GeometryFixer.Fix(suppliedCorridors.Intersection(boundary));
-        if (options.RoadMode != RoadCreationMode.Detect)
+        if (options.RoadMode != RoadLayoutMode.Automatic)
         {
-            var surfaced = options.RoadKind == RoadReservationKind.AccessOnly ? Factory.CreatePolygon() : suppliedClipped;
-            // For AccessOnly, no road area is deducted, and the unclipped corridors still define
+            var surfaced = options.RoadKind == EstateRoadKind.ExistingExternal ? Factory.CreatePolygon() : suppliedClipped;
+            // For an existing external road, no road area is deducted, and the unclipped corridors still define
             // frontage.
-            var accessed = options.RoadKind == RoadReservationKind.AccessOnly ? suppliedCorridors : suppliedClipped;
+            var accessed = options.RoadKind == EstateRoadKind.ExistingExternal ? suppliedCorridors : suppliedClipped;
             if (accessed.IsEmpty || accessed.Distance(boundary) > 1e-6) throw new ArgumentException("The road does not provide access to the parcel boundary.");
             return [(surfaced, accessed)];
         }

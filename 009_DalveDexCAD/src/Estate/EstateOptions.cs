@@ -67,7 +67,7 @@ namespace DalveDex.CAD.Estate
         /// How the optimizer treats leftover area.
         /// </summary>
         public RemainderPolicy Remainder { get; init; } =
-            RemainderPolicy.Allow;
+            RemainderPolicy.OpenSpace;
 
         /// <summary>
         /// Value reported for the area reserved for remainder.
