@@ -19,17 +19,17 @@ public interface IDrawingSurface
     /// <summary>Draws a straight line between two device-pixel points.</summary>
     void DrawLine(ScreenPoint startPoint, ScreenPoint endPoint, StrokeStyle stroke);
 
-    /// <summary>Strokes a polyline, or its closed outline when <paramref name="close"/> is set.</summary>
-    void DrawPolyline(ReadOnlySpan<ScreenPoint> points, StrokeStyle stroke, bool close = false);
+    /// <summary>Strokes a polyline, or its closed outline when <paramref name="closed"/> is set.</summary>
+    void DrawPolyline(ReadOnlySpan<ScreenPoint> points, StrokeStyle stroke, bool closed = false);
 
     /// <summary>Fills a polygon.</summary>
     void FillPolygon(ReadOnlySpan<ScreenPoint> points, RgbaColor fill);
 
     /// <summary>Draws a circle — how a control point is presented (ADR 0015).</summary>
-    void DrawCircle(ScreenPoint centre, double radius, StrokeStyle? stroke, RgbaColor? fill);
+    void DrawCircle(ScreenPoint centre, double radius, StrokeStyle? stroke = null, RgbaColor? fill = null);
 
     /// <summary>Draws a rectangle from its top-left corner.</summary>
-    void DrawRectangle(ScreenPoint topLeft, ScreenSize size, StrokeStyle? stroke, RgbaColor? fill);
+    void DrawRectangle(ScreenPoint topLeft, ScreenSize size, StrokeStyle? stroke = null, RgbaColor? fill = null);
 
     /// <summary>Draws text, anchored horizontally as <paramref name="style"/> says; <paramref name="origin"/> is the baseline start, pre-rotation.</summary>
     void DrawText(ScreenPoint origin, string text, TextStyle style);

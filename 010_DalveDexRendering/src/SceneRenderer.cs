@@ -294,15 +294,15 @@ public sealed class SceneRenderer
             labelColour,
             layer.TextSize,
             TextAnchor.Left,
-            bold: true,
-            haloColour: theme.LabelHalo);
+            Bold: true,
+            Halo: theme.LabelHalo);
         // The text starts to the right of and slightly above the symbol centre. With size 11, that
         // is +8.25 px in X and −3.85 px in Y.
         var origin = new ScreenPoint(center.X + ControlSymbolSize * 0.75d, center.Y - ControlSymbolSize * 0.35d);
 
         surface.DrawText(origin, control.ControlId, id);
 
-        if (control.LabelMode is ControlLabelMode.IdAndCoordinates or ControlLabelMode.IdCoordinatesRl)
+        if (control.LabelMode is ControlLabelMode.IdAndCoordinates or ControlLabelMode.IdCoordinatesAndElevation)
         {
             // Coordinate lines are regular weight at 88% of the ID size. They are spaced 1.05 text
             // sizes apart, below the ID line.
@@ -320,7 +320,7 @@ public sealed class SceneRenderer
 
             // The elevation line is drawn only when the position actually carries an elevation. A
             // missing value leaves just two coordinate lines.
-            if (control.LabelMode == ControlLabelMode.IdCoordinatesRl && control.Position.Elevation is { } rl)
+            if (control.LabelMode == ControlLabelMode.IdCoordinatesAndElevation && control.Position.Elevation is { } rl)
             {
                 surface.DrawText(
                     new ScreenPoint(origin.X, origin.Y + step * 3),
@@ -512,7 +512,7 @@ public sealed class SceneRenderer
                         theme.Snap,
                         labelSize,
                         TextAnchor.Left,
-                        haloColour: theme.LabelHalo));
+                        Halo: theme.LabelHalo));
             }
         }
     }
@@ -567,7 +567,7 @@ public sealed class SceneRenderer
         surface.DrawText(
             new ScreenPoint(x + barWidth / 2, y - 9),
             GridRuler.FormatInterval(interval),
-            new TextStyle(theme.ScaleBar, 10.5, TextAnchor.Centre, haloColour: theme.LabelHalo));
+            new TextStyle(theme.ScaleBar, 10.5, TextAnchor.Centre, Halo: theme.LabelHalo));
     }
 
     private static RgbaColor HighlightColour(

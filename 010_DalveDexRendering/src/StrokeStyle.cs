@@ -8,6 +8,6 @@ namespace DalveDex.Rendering;
 public readonly record struct StrokeStyle(
     RgbaColor Colour,
     double Width = 1d,
-    LineStyle Style = LineStyle.Continuous,
+    LineStyle Style = LineStyle.Solid,
     StrokeCap Cap = StrokeCap.Butt,
     IReadOnlyList<double>? DashPattern = null);

@@ -393,6 +393,7 @@ public sealed partial class SkiaDrawingSurface : IDrawingSurface, IDisposable
             LineStyle.Dashed => [w * 6, w * 4],
             LineStyle.Dotted => [w * 1, w * 3],
             LineStyle.DashDot => [w * 8, w * 3, w * 1, w * 3],
+            LineStyle.LongDashed => [w * 12, w * 4],
             _ => []
         };
         SKPathEffect? effect = intervals.Length == 0 ? null : SKPathEffect.CreateDash(intervals, 0);
