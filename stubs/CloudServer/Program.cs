@@ -1,0 +1,2 @@
+// Stand-in for BRIDADEX Cloud, started on its own: see CloudService.cs.
+DalveDex.CloudServer.CloudService.Build(args).Run();
