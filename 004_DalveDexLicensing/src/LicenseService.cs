@@ -111,7 +111,7 @@ public sealed class LicenseService : ILicenseService
         // invalid, unlicensed or does not belong to this machine.
         var parkable = !string.IsNullOrWhiteSpace(token)
             && result.Claims is not null
-            && result.Status is not (LicenseStatus.Unlicensed or LicenseStatus.MachineMismatch or LicenseStatus.Invalid);
+            && result.Status is not (LicenseStatus.Unlicensed or LicenseStatus.WrongMachine or LicenseStatus.InvalidSignature);
 
         if (!parkable) return result;
 
