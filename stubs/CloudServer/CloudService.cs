@@ -22,7 +22,7 @@ public static class CloudService
 
     private sealed record Account(string Email, string Name, byte[] Salt, byte[] Hash);
     private sealed record Stored(CloudVersion Version, byte[] Content);
-    private sealed record Registration(string? Email, string? Name, string? Password, string? Device);
+    private sealed record Credentials(string? Email, string? Name, string? Password, string? Device);
     private sealed record NewProject(string? Name, Dictionary<string, string>? Metadata);
     private sealed record Restore(int Version, string? Device);
 
@@ -95,7 +95,7 @@ public static class CloudService
             return null;
         }
 
-        app.MapPost("api/v1/account/register", (Registration r) =>
+        app.MapPost("api/v1/account/register", (Credentials r) =>
         {
             if (string.IsNullOrWhiteSpace(r.Email) || string.IsNullOrEmpty(r.Password))
                 return Refuse(HttpStatusCode.BadRequest, "An email address and a password are required.");
@@ -109,7 +109,7 @@ public static class CloudService
             }
         });
 
-        app.MapPost("api/v1/account/login", (Registration r) =>
+        app.MapPost("api/v1/account/login", (Credentials r) =>
         {
             lock (gate)
                 return r.Email is not null && accounts.TryGetValue(r.Email, out Account? account)
