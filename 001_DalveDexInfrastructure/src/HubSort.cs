@@ -12,5 +12,12 @@ public enum HubSort {
     /// <summary>By project name asc, culture invariant (C3).</summary>
     Name,
     /// <summary>By file modification date desc.</summary>
-    Modified
+    Modified,
+    /// <summary>
+    /// The hub's "Most used" choice. The catalogue keeps no use count, so this falls back to
+    /// <see cref="LastOpened"/> order.
+    /// </summary>
+    MostUsed,
+    /// <summary>The hub's "Last opened" choice, ordered as <see cref="LastOpened"/>.</summary>
+    Recent
 }
