@@ -8,7 +8,7 @@ using Math = System.Math;
 /// <summary>
 /// A station on a route: its name, where it stands, and whether it is a peg.
 /// </summary>
-public sealed record RouteStation(string Name, Coordinate Position, bool IsPeg);
+public sealed record RouteStation(string Name, Coordinate Position, bool IsPeg = false);
 
 /// <summary>The check a single leg of a declared route is required to pass.</summary>
 public sealed record RouteLegCheck(

@@ -10,12 +10,12 @@ public class TraverseRouteTests
 
     private static ControlRoute Loop(Coordinate outboundPeg) => new()
     {
-        EntryControl = new RouteStation("XT1", new Coordinate(0, 0), false),
+        EntryControl = new RouteStation("XT1", new Coordinate(0, 0)),
         Inbound = [new RoutePeg("NL1", new Coordinate(0, 300))],
-        EntryPoint = new RouteStation("P1", new Coordinate(0, 600), false),
-        ExitPoint = new RouteStation("P2", new Coordinate(100, 600), false),
+        EntryPoint = new RouteStation("P1", new Coordinate(0, 600)),
+        ExitPoint = new RouteStation("P2", new Coordinate(100, 600)),
         Outbound = [new RoutePeg("NL2", outboundPeg)],
-        ExitControl = new RouteStation("XT2", new Coordinate(100, 0), false),
+        ExitControl = new RouteStation("XT2", new Coordinate(100, 0)),
     };
 
     [Fact]
