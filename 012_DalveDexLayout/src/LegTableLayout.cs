@@ -67,7 +67,7 @@ public static class LegTableLayout
         var templatedBox = template?.PlaceholderOn(TemplateEntityKind.BearingDistanceTable, layout.Page);
         // A template placeholder forces the table even when the leg display setting would hide it.
         var legs = survey.Legs.Count > 0
-            && (templatedBox.HasValue || drafting.LegDisplay is PlanLegDisplay.Table or PlanLegDisplay.TableAndLines);
+            && (templatedBox.HasValue || drafting.LegDisplay is PlanLegDisplay.Table or PlanLegDisplay.Both);
         var reference = drafting.ShowReferenceCoordinate && survey.Coordinates.Count > 0;
         if (!legs && !reference)
         {

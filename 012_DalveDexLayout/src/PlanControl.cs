@@ -33,7 +33,7 @@ public enum ControlInsetSize { Fit, Small, Medium, Large, Custom }
 public enum ControlLeaderAlignment { Horizontal, FollowLeader, FollowSurveyLine, Manual }
 
 /// <summary>How coordinate ties are drawn.</summary>
-public enum CoordinateTieStyle { Angled, Horizontal, TwoSegment, Stacked, Traditional, Reference, TwoAxis }
+public enum CoordinateTieStyle { Angled, Horizontal, TwoSegment, Stacked, Traditional, Reference, TwoAxis, Margin }
 
 /// <summary>Frame shape drawn around a key plan.</summary>
 public enum KeyPlanFrameShape { Rectangle, RoundedRectangle, FittedPolygon, None }

@@ -74,7 +74,7 @@ public sealed record PlanDocument
     {
         // Dropping control here means no control schedule is built and Control ends up as
         // PlanControlContent.Empty.
-        if (layout.Drafting is { PlanMode: PlanDraftingMode.CheckedOut }
+        if (layout.Drafting is { PlanMode: SurveyPlanMode.CheckedOut }
             && layout.Template.Composition != PlanComposition.KeyPlanSheet)
         {
             // Only the full key-plan sheet composition uses control and key plan in checked-out mode.
@@ -107,7 +107,7 @@ public sealed record PlanDocument
         var rowHeight = layout.Template.TableRowHeightMillimetres;
         // Sheet 1 is always the plan sheet, carrying no schedule slice, so Layout and Sheets[0]
         // stay valid even with no schedules.
-        var sheets = new List<PlanSheet> { new(layout, PlanSheetKind.Plan, 1, 1, Schedule: null, GlobalRowOffset: 0, RowsOnSheet: 0) };
+        var sheets = new List<PlanSheet> { new(layout, PlanSheetKind.Plan, 1, 1, Schedule: null, FirstRow: 0, RowCount: 0) };
 
         PlanLayout? continuationLayout = null;
         var legsContinuationCapacity = 0;

@@ -85,9 +85,9 @@ public static partial class PlanLayoutEngine
         // and coordinate ties go when the draft hides coordinate callouts.
         SurveyPlanTemplate template = layout.Template;
 
-        // Leg notes stay on only when the draft's LegDisplay is Off or Both. Any other value
+        // Leg notes stay on only when the draft's LegDisplay is Labels or Both. Any other value
         // switches AnnotateLegs off.
-        if (drafting.LegDisplay is not (PlanLegDisplay.Off or PlanLegDisplay.Both) && template.AnnotateLegs)
+        if (drafting.LegDisplay is not (PlanLegDisplay.Labels or PlanLegDisplay.Both) && template.AnnotateLegs)
         {
             // The template is a record, so this produces a changed copy and the layout's original
             // template is left as it was.

@@ -139,7 +139,7 @@ public sealed record SurveyPlanTemplate
     public bool ShowScaleBar { get; init; } = true;
 
     /// <summary>How bearings are written in the plan's tables and schedules.</summary>
-    public BearingFormat BearingFormat { get; init; } = BearingFormat.Azimuth;
+    public BearingFormat BearingFormat { get; init; } = BearingFormat.DegreesMinutesSeconds;
 
     /// <summary>The unit areas are reported in.</summary>
     public AreaUnit AreaUnit { get; init; } = AreaUnit.SquareMetres;
@@ -174,7 +174,7 @@ public sealed record SurveyPlanTemplate
     public string ScaleBarStyle { get; init; } = "Plain";
 
     /// <summary>How the plan's parcel legs are annotated, where annotation is on at all.</summary>
-    public LegAnnotationStyle LegAnnotation { get; init; } = LegAnnotationStyle.Distance;
+    public LegAnnotationStyle LegAnnotation { get; init; } = LegAnnotationStyle.Inline;
 
     /// <summary>The precision bearings are written to.</summary>
     public BearingResolution BearingResolution { get; init; } = BearingResolution.Seconds;

@@ -31,6 +31,29 @@ public sealed class TitleBlockContent
     /// </summary>
     public string Get(string field) => values.TryGetValue(field, out var v) ? v : string.Empty;
 
+    // The named fields a template placeholder can stand for, each read by its own name.
+    public string Owner => Get(nameof(Owner));
+    public string Street => Get(nameof(Street));
+    public string Location => Get(nameof(Location));
+    public string LocalGovernment => Get(nameof(LocalGovernment));
+    public string State => Get(nameof(State));
+    public string Scale => Get(nameof(Scale));
+    public string Area => Get(nameof(Area));
+    public string Origin => Get(nameof(Origin));
+    public string Date => Get(nameof(Date));
+    public string Surveyor => Get(nameof(Surveyor));
+    public string SurveyFirm => Get(nameof(SurveyFirm));
+    public string Registration => Get(nameof(Registration));
+    public string PlanNumber => Get(nameof(PlanNumber));
+    public string ProjectName => Get(nameof(ProjectName));
+    public string Client => Get(nameof(Client));
+    public string Town => Get(nameof(Town));
+    public string Purpose => Get(nameof(Purpose));
+    public string DrawnBy => Get(nameof(DrawnBy));
+    public string SurveyedBy => Get(nameof(SurveyedBy));
+    public string FirmRegistration => Get(nameof(FirmRegistration));
+    public string ProjectNumber => Get(nameof(ProjectNumber));
+
     public static TitleBlockContent Create(
         string client,
         string location,

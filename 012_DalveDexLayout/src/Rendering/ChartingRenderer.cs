@@ -97,7 +97,7 @@ internal static class ChartingRenderer
                 // Owner lines are drawn 20% taller than the heading height.
                 double height = t.HeadingHeightMillimetres * (owner ? 1.2 : 1.0);
                 TextStyle style = layout.Styled(role, new TextStyle(
-                    ink, transform.ToPixels(height), TextAnchor.Middle,
+                    ink, transform.ToPixels(height), TextAnchor.Centre,
                     owner)) with { Underline = t.UnderlineHeader };
                 PagePoint origin2 = new(
                     region.Centre.X,
@@ -173,7 +173,7 @@ internal static class ChartingRenderer
                     new TextStyle(
                         ink,
                         transform.ToPixels(layout.ScaleTextHeight),
-                        TextAnchor.Middle)));
+                        TextAnchor.Centre)));
         }
 
         (ScreenPoint outlineStart, ScreenSize outlineSize) = transform.ToScreen(
@@ -242,7 +242,7 @@ internal static class ChartingRenderer
                 new TextStyle(
                     leaderColour,
                     textHeight,
-                    item.Centred ? TextAnchor.Middle : TextAnchor.Start,
+                    item.Centred ? TextAnchor.Centre : TextAnchor.Left,
                     RotationRadians: item.RotationRadians)));
         }
     }
@@ -371,7 +371,7 @@ internal static class ChartingRenderer
             new TextStyle(
                 base_,
                 transform.ToPixels(layout.AnnotationTextHeight),
-                TextAnchor.Middle));
+                TextAnchor.Centre));
         foreach ((PlanFeature feature, RoadLabel label)
             in RoadLayout.Labels(layout, survey, titleBlock.Get("Street")))
         {
@@ -546,14 +546,14 @@ internal static class ChartingRenderer
             new TextStyle(
                 ink,
                 transform.ToPixels(textHeight),
-                TextAnchor.Middle,
+                TextAnchor.Centre,
                 Bold: true));
         TextStyle rowStyle = layout.Styled(
             PlanFontRole.Coordinate,
             new TextStyle(
                 textInk,
                 transform.ToPixels(textHeight),
-                TextAnchor.Middle));
+                TextAnchor.Centre));
         string[] headers = ["STATION", "EASTING (m)", "NORTHING (m)"];
         for (int row = 0; row < rowCount; row++)
         {

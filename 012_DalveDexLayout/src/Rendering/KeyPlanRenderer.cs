@@ -183,7 +183,7 @@ public static class KeyPlanRenderer
                 NorthArrowStyles.Resolve(template.NorthArrowStyle).Draw(surface, transform, arrow, ink, rule * 1.2);
 
                 var labelStyle = new TextStyle(ink, transform.ToPixels(template.TextHeightMillimetres),
-                    TextAnchor.Bottom);
+                    TextAnchor.Centre);
                 if (template.NorthArrowLeftLabel.Length > 0)
                     surface.DrawText(transform.ToScreen(new PagePoint(arrow.X, arrow.Y + arrowHeight * 0.3)),
                         template.NorthArrowLeftLabel, labelStyle);
@@ -301,7 +301,7 @@ public static class KeyPlanRenderer
                 : text.Layer is "CONTROL-LABELS" or "CONTROL" ? ControlSymbols.Ink
                 : Colour(text.Ink);
             var style = layout.Styled(text.Role, new TextStyle(colour, transform.ToPixels(text.Height),
-                text.Anchor, Rotation: text.Rotation));
+                text.Anchor, RotationRadians: text.Rotation));
             surface.DrawText(transform.ToScreen(text.At), text.Text, style);
         }
     }

@@ -1,7 +1,6 @@
 using DalveDex.CAD;
 using DalveDex.Core.Styling;
 using DalveDex.Geometry;
-using DalveDex.Layout.Projection;
 using DalveDex.Layout.Templates;
 using DalveDex.Rendering;
 using DalveDex.Survey;
@@ -95,7 +94,7 @@ public static class PlanRenderer
             var keyPlan = document.KeyPlan;
             if (keyPlan is not null)
             {
-                using (surface.BeginLayer("CONTROL")) KeyPlanRenderer.Draw(surface, transform, layout, layout.KeyPlan, keyPlan, ownHeading: false);
+                using (surface.BeginLayer("CONTROL")) KeyPlanRenderer.Draw(surface, transform, layout, layout.KeyPlan, keyPlan, drawFrame: false);
             }
             DrawTemplateOverlay(surface, layout, transform, titleBlock);
             return;
@@ -152,7 +151,7 @@ public static class PlanRenderer
         if (layout.KeyPlan.IsUsable)
         {
             var keyPlan = document.KeyPlan;
-            if (keyPlan is not null) { using var _k = surface.BeginLayer("CONTROL"); KeyPlanRenderer.Draw(surface, transform, layout, layout.KeyPlan, keyPlan, ownHeading: true); }
+            if (keyPlan is not null) { using var _k = surface.BeginLayer("CONTROL"); KeyPlanRenderer.Draw(surface, transform, layout, layout.KeyPlan, keyPlan, drawFrame: true); }
         }
         // In ChartingHeader mode there's no separate control diagram panel.
         if (layout.ControlDiagram.IsUsable && control.HasControl && template.Composition != PlanComposition.ChartingHeader)
@@ -283,7 +282,7 @@ public static class PlanRenderer
         if (!inlineCharting && control.HasControl && template.ShowControlPoints)
         { using var _c = surface.BeginLayer("CONTROL"); DrawControlStations(surface, layout, control, transform, placer); }
         if (!template.ShowPointLabels) return;
-        var fontStyle = layout.Styled(PlanFontRole.PointLabel, new TextStyle(textInk, textHeight, bold: true));
+        var fontStyle = layout.Styled(PlanFontRole.PointLabel, new TextStyle(textInk, textHeight, Bold: true));
 
         using (surface.BeginLayer("LABELS"))
         {
@@ -314,7 +313,7 @@ public static class PlanRenderer
                 // width is divided back by the pixel density.
                 var width = surface.MeasureText(point.Id, fontStyle) / transform.PixelsPerMillimetre;
                 var height = layout.AnnotationTextHeight;
-                var placed = placer.Place(point.Id, page, width, height, layout.Drawing, leaderLength: 1.6);
+                var placed = placer.Place(point.Id, page, width, height, layout.Drawing, offset: 1.6);
                 surface.DrawText(transform.ToScreen(placed.Anchor), point.Id, fontStyle);
             }
         }
@@ -326,7 +325,7 @@ public static class PlanRenderer
         var template = layout.Template;
         var box = layout.NorthArrow;
         var textY = box.Y + box.Height * 0.3;
-        var style = new TextStyle(ink, transform.ToPixels(template.HeadingHeightMillimetres), TextAnchor.Center);
+        var style = new TextStyle(ink, transform.ToPixels(template.HeadingHeightMillimetres), TextAnchor.Centre);
         if (template.NorthArrowLeftLabel.Length > 0)
             surface.DrawText(transform.ToScreen(new PagePoint(box.X, textY)), template.NorthArrowLeftLabel, style);
         if (template.NorthArrowRightLabel.Length > 0)
@@ -381,7 +380,7 @@ public static class PlanRenderer
                 ? mid.Offset(-dy / length * offset, dx / length * offset)
                 : mid;
 
-            var style = new TextStyle(Ink, textPixels, TextAnchor.Center, false, angle);
+            var style = new TextStyle(Ink, textPixels, TextAnchor.Centre, false, angle);
             var width = surface.MeasureText(text, style) / transform.PixelsPerMillimetre;
             // Reserving the text box here is what keeps the point labels, placed later from
             // `placer.Obstacles`, off this leg's text. The box is axis-aligned around the anchor
@@ -403,7 +402,7 @@ public static class PlanRenderer
         var lineWidth = transform.ToPixels(template.RuleWidthMillimetres * 1.6);
 
         foreach (var link in control.Links)
-            DrawClipped(surface, layout.Drawing, transform, projection.ToPage(link.From), projection.ToPage(link.To), new StrokeStyle(Ink, lineWidth, LineStyle.ShortDashed));
+            DrawClipped(surface, layout.Drawing, transform, projection.ToPage(link.From), projection.ToPage(link.To), new StrokeStyle(Ink, lineWidth, LineStyle.Dashed));
         foreach (var tie in control.Ties)
             DrawClipped(surface, layout.Drawing, transform, projection.ToPage(tie.From), projection.ToPage(tie.To), new StrokeStyle(FaintRule, tieWidth, LineStyle.LongDashed));
     }
@@ -442,7 +441,7 @@ public static class PlanRenderer
             // cover its station.
             placer.Reserve(new PageRect(page.X - baseDiameterMillimetres / 2, page.Y - baseDiameterMillimetres / 2, baseDiameterMillimetres, baseDiameterMillimetres));
 
-            var textStyle = new TextStyle(ControlSymbols.Ink, textPixels, bold: true);
+            var textStyle = new TextStyle(ControlSymbols.Ink, textPixels, Bold: true);
             var lines = new List<string> { point.Id };
             if (template.ShowControlCoordinates)
             {
@@ -479,7 +478,7 @@ public static class PlanRenderer
         surface.DrawText(
             transform.ToScreen(new PagePoint(header.Centre.X, header.Bottom - layout.Template.TextHeightMillimetres * 0.5)),
             "CONTROL DIAGRAM  (not to scale)",
-            new TextStyle(Ink, textPixels, TextAnchor.Center, bold: true));
+            new TextStyle(Ink, textPixels, TextAnchor.Centre, Bold: true));
 
         // The diagram's extent covers both the control network and the survey, so ties to stations
         // outside the boundary still fit.
@@ -504,7 +503,7 @@ public static class PlanRenderer
         var boundary = survey.Points.Select(p => transform.ToScreen(To(p.Position))).ToArray();
         if (boundary.Length >= 3) surface.DrawPolyline(boundary, new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres * 1.6)), closed: true);
         foreach (var link in control.Links)
-            surface.DrawLine(transform.ToScreen(To(link.From)), transform.ToScreen(To(link.To)), new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres), LineStyle.ShortDashed));
+            surface.DrawLine(transform.ToScreen(To(link.From)), transform.ToScreen(To(link.To)), new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres), LineStyle.Dashed));
         foreach (var tie in control.Ties)
             surface.DrawLine(transform.ToScreen(To(tie.From)), transform.ToScreen(To(tie.To)), new StrokeStyle(FaintRule, transform.ToPixels(ruleMillimetres), LineStyle.LongDashed));
         var triangleRadius = transform.ToPixels(layout.Template.TextHeightMillimetres * 1.4);
@@ -515,7 +514,7 @@ public static class PlanRenderer
             symbolStyle.Draw(surface, transform.ToScreen(page), triangleRadius, ControlSymbols.Ink, Paper, transform.ToPixels(ruleMillimetres * 1.4));
             surface.DrawText(transform.ToScreen(page.Offset(layout.Template.TextHeightMillimetres * 0.9, -layout.Template.TextHeightMillimetres * 0.5)),
                 point.Id,
-                new TextStyle(ControlSymbols.Ink, textPixels * 0.9, bold: true));
+                new TextStyle(ControlSymbols.Ink, textPixels * 0.9, Bold: true));
         }
     }
 
@@ -551,13 +550,13 @@ public static class PlanRenderer
         // The bar is labelled 0 at its start and the rounded ground length at its end,
         // with the plan's scale written beside it.
         var textPixels = transform.ToPixels(layout.ScaleTextHeight);
-        var fontStyle = layout.Styled(PlanFontRole.Scale, new TextStyle(ink, textPixels, TextAnchor.Center));
+        var fontStyle = layout.Styled(PlanFontRole.Scale, new TextStyle(ink, textPixels, TextAnchor.Centre));
         surface.DrawText(transform.ToScreen(new PagePoint(left, y - 2.2)), layout.Cased("0"), fontStyle);
         surface.DrawText(transform.ToScreen(new PagePoint(left + barLength, y - 2.2)), layout.Cased(FormatGround(groundLength)), fontStyle);
         surface.DrawText(
             transform.ToScreen(new PagePoint(left + barLength + 6, y + 1)),
             layout.Cased($"SCALE {scale}"),
-            layout.Styled(PlanFontRole.Scale, new TextStyle(ink, textPixels, TextAnchor.Left, bold: true)));
+            layout.Styled(PlanFontRole.Scale, new TextStyle(ink, textPixels, TextAnchor.Left, Bold: true)));
     }
 
     /// <summary>
@@ -579,7 +578,7 @@ public static class PlanRenderer
         surface.DrawText(
             transform.ToScreen(new PagePoint(layout.FrameInner.X + 2, layout.FrameInner.Bottom - 2)),
             $"SHEET {sheet.Number} OF {sheet.SheetCount}",
-            new TextStyle(Ink, transform.ToPixels(template.TextHeightMillimetres), bold: true));
+            new TextStyle(Ink, transform.ToPixels(template.TextHeightMillimetres), Bold: true));
     }
 
     /// <summary>One schedule-driven table — caption, optional "(CONTINUED)" mark, header and body
@@ -604,7 +603,7 @@ public static class PlanRenderer
         var continued = firstRow + Capacity(bounds, rowHeight) < schedule.Rows.Count;
         // When the table runs on, the caption is left-aligned and the note is right-aligned on the
         // same line, so the two don't collide.
-        surface.DrawText(transform.ToScreen(new PagePoint(continued ? bounds.X + 2 : head.Centre.X, baseline)), caption, new TextStyle(Ink, textPixels, continued ? TextAnchor.Left : TextAnchor.Center, bold: true));
+        surface.DrawText(transform.ToScreen(new PagePoint(continued ? bounds.X + 2 : head.Centre.X, baseline)), caption, new TextStyle(Ink, textPixels, continued ? TextAnchor.Left : TextAnchor.Centre, Bold: true));
         surface.DrawLine(transform.ToScreen(new PagePoint(bounds.X, head.Bottom)), transform.ToScreen(new PagePoint(bounds.Right, head.Bottom)), new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres)));
 
         // Column edges proportional to the schedule's own fractions, over the working width.
@@ -668,7 +667,7 @@ public static class PlanRenderer
                     surface.DrawLine(transform.ToScreen(new PagePoint(frame.X, ruleY)), transform.ToScreen(new PagePoint(frame.Right, ruleY)), row == 1 ? heavyRule : lightRule);
                 }
 
-                var headingStyle = layout.Styled(PlanFontRole.Bearing, new TextStyle(Ink, textPixels, TextAnchor.Center, bold: true));
+                var headingStyle = layout.Styled(PlanFontRole.Bearing, new TextStyle(Ink, textPixels, TextAnchor.Centre, Bold: true));
                 for (var column = 0; column < table.ColumnWidths.Count; column++)
                     surface.DrawText(transform.ToScreen(new PagePoint((columnX[column] + columnX[column + 1]) / 2, frame.Y + table.RowHeight * 0.7)), layout.Cased(table.Headings[column]), headingStyle);
 
@@ -685,7 +684,7 @@ public static class PlanRenderer
                         surface.DrawText(
                             transform.ToScreen(new PagePoint((columnX[column] + columnX[column + 1]) / 2, baseline)),
                             column < 2 ? layout.Cased(cells[column]) : cells[column],
-                            layout.Styled(role, new TextStyle(Ink, textPixels, TextAnchor.Center)));
+                            layout.Styled(role, new TextStyle(Ink, textPixels, TextAnchor.Centre)));
                     }
                 }
             }
@@ -701,7 +700,7 @@ public static class PlanRenderer
             surface.DrawText(
                 transform.ToScreen(new PagePoint(table.Reference.X, table.Reference.Y + table.Reference.Height * 0.72)),
                 reference,
-                layout.Styled(PlanFontRole.Coordinate, new TextStyle(Ink, textPixels, TextAnchor.Left, bold: true)));
+                layout.Styled(PlanFontRole.Coordinate, new TextStyle(Ink, textPixels, TextAnchor.Left, Bold: true)));
         }
     }
 
@@ -748,7 +747,7 @@ public static class PlanRenderer
         surface.DrawText(
             transform.ToScreen(new PagePoint(name.Centre.X, name.Bottom - template.HeadingHeightMillimetres * 0.5)),
             "SURVEY PLAN",
-            new TextStyle(Ink, headingPixels, TextAnchor.Center, bold: true));
+            new TextStyle(Ink, headingPixels, TextAnchor.Centre, Bold: true));
 
         surface.DrawLine(transform.ToScreen(new PagePoint(rect.X, name.Bottom)), transform.ToScreen(new PagePoint(rect.Right, name.Bottom)), new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres)));
 
@@ -773,7 +772,7 @@ public static class PlanRenderer
             // The area field takes its value from the survey, not the title block content, and its
             // label and value use the area colour.
             var value = isArea ? survey.AreaText : content.Get(field.Field);
-            var valueStyle = new TextStyle(isArea ? AreaInk : Ink, textPixels, bold: true);
+            var valueStyle = new TextStyle(isArea ? AreaInk : Ink, textPixels, Bold: true);
             surface.DrawText(transform.ToScreen(new PagePoint(body.X + 1.5, y + rowMillimetres * 0.88)), value, valueStyle);
             y += rowMillimetres;
             surface.DrawLine(transform.ToScreen(new PagePoint(rect.X, y)), transform.ToScreen(new PagePoint(rect.Right, y)), new StrokeStyle(FaintRule, transform.ToPixels(ruleMillimetres * 0.7)));

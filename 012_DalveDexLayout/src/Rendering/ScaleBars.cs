@@ -109,7 +109,7 @@ public static class ScaleBars
                                                (minimal ? MinimalRuleFactor : AuthoredRuleFactor));
         var outline = new StrokeStyle(drawn, outlineWeight);
         var label = layout.Styled(PlanFontRole.Scale,
-            new TextStyle(drawn, transform.ToPixels(layout.ScaleTextHeight), TextAnchor.Middle));
+            new TextStyle(drawn, transform.ToPixels(layout.ScaleTextHeight), TextAnchor.Centre));
 
         // Labels always use the invariant culture, so the decimal point does not change with the
         // user's locale.

@@ -150,9 +150,9 @@ public static class SheetTemplateRenderer
                         if (value.Length == 0) break;
                         var anchor = entity.Alignment switch
                         {
-                            "Centre" => TextAnchor.Middle,
-                            "Right" => TextAnchor.End,
-                            _ => TextAnchor.Start,
+                            "Centre" => TextAnchor.Centre,
+                            "Right" => TextAnchor.Right,
+                            _ => TextAnchor.Left,
                         };
                         // Text height scales with the template on this page; an empty font name
                         // leaves the face to the surface.
@@ -160,10 +160,10 @@ public static class SheetTemplateRenderer
                             drawn,
                             transform.ToPixels(Math.Max(0.5, entity.TextHeightMillimetres) * fixedScale),
                             anchor, entity.Bold,
-                            radians: entity.Rotation * Math.PI / 180,
-                            face: string.IsNullOrWhiteSpace(entity.Font) ? null : entity.Font,
-                            italic: entity.Italic,
-                            underline: entity.Underline && entity.Rotation == 0 && value.Length > 0);
+                            RotationRadians: entity.Rotation * Math.PI / 180,
+                            FontFamily: string.IsNullOrWhiteSpace(entity.Font) ? null : entity.Font,
+                            Italic: entity.Italic,
+                            Underline: entity.Underline && entity.Rotation == 0 && value.Length > 0);
                         var point = transform.ToScreen(template.ToPage(entity.Points[0], page));
                         surface.DrawText(point, value, style);
                         break;
@@ -183,7 +183,7 @@ public static class SheetTemplateRenderer
         surface.DrawText(
             new ScreenPoint(point.X + size.Width / 2, point.Y + size.Height / 2 + 4),
             label,
-            new TextStyle(ink, Math.Clamp(size.Height * 0.25, 7, 12), TextAnchor.Middle));
+            new TextStyle(ink, Math.Clamp(size.Height * 0.25, 7, 12), TextAnchor.Centre));
     }
 
     /// <summary>

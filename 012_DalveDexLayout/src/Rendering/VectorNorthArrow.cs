@@ -38,7 +38,7 @@ internal sealed class VectorNorthArrow : INorthArrowStyle
 
         // The letter is drawn first for every shape; each shape starts at 27% of the height, below
         // the letter.
-        surface.DrawText(Point(0, 0.18), "N", new TextStyle(ink, transform.ToPixels(bounds.Height * 0.19), TextAnchor.TopCenter, Bold: true));
+        surface.DrawText(Point(0, 0.18), "N", new TextStyle(ink, transform.ToPixels(bounds.Height * 0.19), TextAnchor.Centre, Bold: true));
         var head = Point(0, 0.27);
         var tail = Point(0, 0.96);
         var left = Point(-0.42, 0.58);
