@@ -98,7 +98,7 @@ public static class CoordinateImporter
         string path,
         ColumnMapping mapping,
         char delimiter,
-        SurveyPointKind kind = SurveyPointKind.Grid)
+        SurveyPointKind kind = SurveyPointKind.Boundary)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         ArgumentNullException.ThrowIfNull(mapping);
@@ -117,7 +117,7 @@ public static class CoordinateImporter
     public static ImportResult ImportRows(
         IReadOnlyList<TextRow> rows,
         ColumnMapping mapping,
-        SurveyPointKind kind = SurveyPointKind.Grid)
+        SurveyPointKind kind = SurveyPointKind.Boundary)
     {
         ArgumentNullException.ThrowIfNull(rows);
         ArgumentNullException.ThrowIfNull(mapping);

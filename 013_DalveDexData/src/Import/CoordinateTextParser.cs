@@ -167,7 +167,7 @@ public static partial class CoordinateTextParser
             result.Add(new SurveyPoint(
                 id,
                 new Coordinate(record.X!.Value, record.Y!.Value, record.Z),
-                SurveyPointKind.Measured,
+                SurveyPointKind.Boundary,
                 null));
         }
 

@@ -4,17 +4,6 @@ using DalveDex.Data.Validation;
 
 namespace DalveDex.Data.Import;
 
-/// <summary>How a line of a text export was read.</summary>
-public enum TextRecordStatus
-{
-    /// <summary>An id, an easting and a northing were all read.</summary>
-    Parsed,
-    /// <summary>Something looked like coordinates but a field was missing or unfinished.</summary>
-    Uncertain,
-    /// <summary>The line was not a coordinate record at all and is skipped.</summary>
-    Skipped
-}
-
 /// <summary>One line from a text export, whether or not it could be read as a point.</summary>
 /// <param name="LineNumber">The 1-based line in the file, for pointing back at what it came from.</param>
 /// <param name="RawLine">The line exactly as it appeared, so nothing is lost silently.</param>

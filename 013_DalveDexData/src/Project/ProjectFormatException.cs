@@ -1,0 +1,10 @@
+namespace DalveDex.Data.Project;
+
+/// <summary>A file that is not a project this version can read, or a project whose content is damaged.</summary>
+public sealed class ProjectFormatException : Exception
+{
+    public ProjectFormatException(string message, Exception? innerException = null)
+        : base(message, innerException)
+    {
+    }
+}
