@@ -1,3 +1,4 @@
+using System.IO;
 using DalveDex.Data.Project;
 using DalveDex.Export.Reports;
 using DalveDex.Survey;
