@@ -1,15 +1,17 @@
-// Stand-in for BRIDADEX Cloud, the sync service that 008_DalveDexCloud's CloudClient talks to and
+// Stand-in for the cloud sync service that 008_DalveDexCloud's CloudClient talks to and
 // that can't be had here. It serves exactly the endpoints CloudClient calls, keeps accounts,
 // sessions, projects and every kept version in memory (gone when it stops), and answers refusals
 // with the body CloudClient reads: { "error", "licenseRequired" }. It listens on 127.0.0.1 only:
 //   dotnet run --project stubs/CloudServer -- --port 5080      (--port 0 takes a free port)
 // and the program is pointed at it with BRIDADEX_CLOUD_SERVER=http://127.0.0.1:5080/ .
-// Project calls need a session and a licence token in the CloudLicense.HeaderName header; without
-// the token they are refused. It holds no licence key, so it checks only that a token is presented.
+// Project calls need a session and a licence token in the CloudLicense.HeaderName header that 004's
+// LicenseValidator accepts against the program's public keys (LicensingConfiguration.PublicKeys(),
+// none in this build), so every token is refused unless a test hands Build keys of its own.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DalveDex.Cloud;
+using DalveDex.Licensing;
 
 namespace DalveDex.CloudServer;
 
@@ -43,8 +45,9 @@ public static class CloudService
     }
 
     /// <summary>The service, bound to 127.0.0.1 on --port (5080 unless given; 0 takes a free port).</summary>
-    public static WebApplication Build(string[] args)
+    public static WebApplication Build(string[] args, IReadOnlyDictionary<string, string>? licenceKeys = null)
     {
+        var validator = new LicenseValidator(licenceKeys ?? LicensingConfiguration.PublicKeys(), null);
         var builder = WebApplication.CreateSlimBuilder(args);
         int port = builder.Configuration.GetValue("port", 5080);
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
@@ -142,7 +145,7 @@ public static class CloudService
         });
 
         var licensed = signedIn.MapGroup("projects").AddEndpointFilter(async (context, next) =>
-            string.IsNullOrEmpty(context.HttpContext.Request.Headers[CloudLicense.HeaderName])
+            !Licensed(validator, context.HttpContext.Request.Headers[CloudLicense.HeaderName])
                 ? Refuse(HttpStatusCode.Forbidden, "BRIDADEX Cloud needs a licence that includes Cloud.", licenseRequired: true)
                 : await next(context));
 
@@ -244,5 +247,18 @@ public static class CloudService
         });
 
         return app;
+    }
+
+    /// <summary>
+    /// A token the licence validator accepts: signed by one of the keys, not revoked, not past its
+    /// expiry grace. The server checks it on the computer the licence names and for any version.
+    /// </summary>
+    private static bool Licensed(LicenseValidator validator, string? token)
+    {
+        LicenseState first = validator.Validate(token, string.Empty, DateTimeOffset.UtcNow, new Version(0, 0));
+        LicenseState state = first.Claims is { } claims
+            ? validator.Validate(token, claims.MachineId, DateTimeOffset.UtcNow, new Version(0, 0))
+            : first;
+        return state.Status is LicenseStatus.Valid or LicenseStatus.ExpiredGracePeriod;
     }
 }

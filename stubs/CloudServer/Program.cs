@@ -1,2 +1,2 @@
-// Stand-in for BRIDADEX Cloud, started on its own: see CloudService.cs.
+// Stand-in for the cloud sync service, started on its own: see CloudService.cs.
 DalveDex.CloudServer.CloudService.Build(args).Run();

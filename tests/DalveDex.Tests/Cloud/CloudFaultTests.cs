@@ -23,10 +23,12 @@ public sealed class CloudFaultTests : CloudTestBase
         await Assert.ThrowsAsync<CloudException>(() => a.Client.SignInAsync("nobody@example.test", "wrong", "A", Ct));
     }
 
-    [Fact]
-    public async Task Without_a_licence_token_project_calls_are_refused_and_the_session_is_kept()
+    [Theory]
+    [InlineData(null)]
+    [InlineData("not-signed-by-the-licence-server")]
+    public async Task Without_a_valid_licence_token_project_calls_are_refused_and_the_session_is_kept(string? licence)
     {
-        Device unlicensed = NewDevice("U", licence: null);
+        Device unlicensed = NewDevice("U", licence: licence);
         await unlicensed.Client.RegisterAsync($"{Guid.NewGuid():N}@example.test", "U", "pw", "U", Ct);
         CloudException refused = await Assert.ThrowsAsync<CloudException>(() => unlicensed.Client.CreateProjectAsync("P", null, Ct));
         Assert.True(refused.LicenseRequired);

@@ -1,5 +1,6 @@
 using DalveDex.Cloud;
 using DalveDex.CloudServer;
+using DalveDex.Tests.Licensing;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -7,14 +8,23 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DalveDex.Tests.Cloud;
 
-/// <summary>The cloud stand-in on a free loopback port, with BRIDADEX_CLOUD_SERVER pointing at it.</summary>
+/// <summary>
+/// The cloud stand-in on a free loopback port, with BRIDADEX_CLOUD_SERVER pointing at it, checking
+/// licences against a key this fixture makes; <see cref="Licence"/> is a token signed with it.
+/// </summary>
 public sealed class CloudServerFixture : IAsyncLifetime
 {
+    private static readonly TestLicence Key = new();
     private WebApplication? app;
+
+    public static string Licence { get; } = Key.Sign(TestLicence.Claims("cloud-test") with
+    {
+        IssuedAt = DateTimeOffset.UtcNow.AddDays(-1), ExpiresAt = DateTimeOffset.UtcNow.AddDays(365), RefreshAfter = DateTimeOffset.UtcNow.AddDays(30),
+    });
 
     public async Task InitializeAsync()
     {
-        app = CloudService.Build(["--port", "0"]);
+        app = CloudService.Build(["--port", "0"], Key.Keys);
         await app.StartAsync();
         string address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("BRIDADEX_CLOUD_SERVER", address);
@@ -33,10 +43,10 @@ public sealed class CloudCollection : ICollectionFixture<CloudServerFixture>;
 /// <summary>One computer as AppCloud sets it up: a client on CloudClient.Server(), its state folder and the sync.</summary>
 internal sealed class Device
 {
-    public Device(string folder, string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "installed-licence")
+    public Device(string folder, string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "")
     {
         Folder = folder;
-        Client = new CloudClient(server ?? CloudClient.Server(), handler) { LicenseToken = () => licence };
+        Client = new CloudClient(server ?? CloudClient.Server(), handler) { LicenseToken = () => licence == "" ? CloudServerFixture.Licence : licence };
         State = new CloudState(Path.Combine(folder, "state"), new PlainProtector());
         Sync = new CloudSync(Client, State, name, path => new Dictionary<string, string> { ["name"] = Path.GetFileNameWithoutExtension(path) });
     }
@@ -66,7 +76,7 @@ public abstract class CloudTestBase : IDisposable
     private readonly string root = Directory.CreateTempSubdirectory("dalvedex-cloud-").FullName;
     protected static readonly CancellationToken Ct = CancellationToken.None;
 
-    internal Device NewDevice(string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "installed-licence")
+    internal Device NewDevice(string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "")
         => new(Directory.CreateDirectory(Path.Combine(root, name)).FullName, name, handler, server, licence);
 
     /// <summary>A device signed in to a fresh account.</summary>

@@ -12,8 +12,9 @@ internal sealed class TestLicence : IDisposable
 
     private readonly ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    public LicenseValidator Validator() =>
-        new(new Dictionary<string, string> { ["test"] = key.ExportSubjectPublicKeyInfoPem() }, null);
+    public IReadOnlyDictionary<string, string> Keys => new Dictionary<string, string> { ["test"] = key.ExportSubjectPublicKeyInfoPem() };
+
+    public LicenseValidator Validator() => new(Keys, null);
 
     public static LicenseClaims Claims(string machineId, string? tier = "master", string maxVersion = "") =>
         new("L-1", "Surveyor", "desktop", "annual", Issued, Issued.AddDays(365), Issued.AddDays(30),
