@@ -158,8 +158,8 @@ public sealed record SurveyPlanTemplate
 
     // ---- The plan's own sheet -----------------------------------------------
 
-    /// <summary>How the plan's sheet is laid out — a charting header or a compact key plan.</summary>
-    public PlanComposition Composition { get; init; } = PlanComposition.ChartingHeader;
+    /// <summary>How the plan's sheet is laid out — a title block, a charting header or a compact key plan.</summary>
+    public PlanComposition Composition { get; init; } = PlanComposition.TitleBlock;
 
     /// <summary>The centred header block lines, in drawing order.</summary>
     public IReadOnlyList<string> HeaderLines { get; init; } = [];
