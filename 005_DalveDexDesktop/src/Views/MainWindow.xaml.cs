@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     private readonly RecentProjects recentProjects;
     private readonly PrecisionPolicy precision;
     private NormalSurveyPlanWindow? normalPlanWindow;
-    private ControlMappingWindow? controlMappingWindow;
+    private ControlSurveyWindow? controlMappingWindow;
     private SurveyPlanViewModel? normalPlanModel;
     private ControlSurveyViewModel? controlMappingModel;
     private readonly AppPaths paths;
@@ -1530,7 +1530,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
         }
         var model = new ControlSurveyViewModel(viewModel.Control, viewModel.SurveyPoints, viewModel.CoordinateSystem,
             precision, viewModel.ControlSurvey, viewModel.PlanSettings);
-        var window = new ControlMappingWindow(model,
+        var window = new ControlSurveyWindow(model,
             () => AddControlPoint(viewModel.Workspace.Camera.Centre),
             () => OnImportControlClicked(this, new RoutedEventArgs()),
             viewModel.ProjectName) { Owner = this };
