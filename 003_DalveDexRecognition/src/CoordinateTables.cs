@@ -4,6 +4,8 @@ using DalveDex.Survey;
 
 namespace DalveDex.Recognition;
 
+// Left out of the build: the record in CoordinateTableCandidate.cs is the copy the callers use (see README).
+#if TABLE_COORDINATE_READINGS
 /// <summary>A delimited coordinate listing and the original document rows that populate it.</summary>
 public sealed class CoordinateTableCandidate
 {
@@ -26,6 +28,7 @@ public sealed class CoordinateTableCandidate
     /// <summary>Optional ordered raster readings for baseline-aware OCR correction.</summary>
     public ITableCoordinateReadings? Readings { get; }
 }
+#endif
 
 /// <summary>Extracts separate documents or delimited blocks from a PDF page.</summary>
 public static partial class CoordinateTables

@@ -68,7 +68,7 @@ public sealed record PlanFileAnalysis(
     ImportSourceKind Kind,
     IReadOnlyList<ImportPage> Pages,
     IReadOnlyList<string> Warnings,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>True when analysis produced at least one reviewable page.</summary>
     public bool Succeeded => Error is null && Pages.Count > 0;

@@ -91,7 +91,7 @@ public static class ParcelReconstructor
         }
 
         return new ReconstructedParcel(corners, "Corner coordinates listed on the plan",
-            source, confidence, notes, computed: computed);
+            source, confidence, notes, ClosingErrorMetres: null, AreaSquareMetres: computed);
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public static class ParcelReconstructor
 
         return new ReconstructedParcel(points, "Computed from the start point, bearings and distances on the plan",
             ValueSource.Computed, confidence, notes,
-            closingError: closingError, computed: computed, closed: closed);
+            ClosingErrorMetres: closingError, AreaSquareMetres: computed, Closes: closed);
     }
 
     /// <summary>

@@ -210,10 +210,10 @@ public sealed class ImportItem(ImportItemKind kind, string key, string label, st
     public string Evidence { get; } = evidence;
     public bool Derived { get; init; }
     /// <summary>
-    /// Only Identity items can start accepted here, because Point always fails the inner test;
+    /// Only Field items can start accepted here, because Point always fails the inner test;
     /// Start and LEG items start accepted even though they still need verification.
     /// </summary>
-    public bool Accept { get; set; } = kind == ImportItemKind.Start || (kind == ImportItemKind.Annotation && key == "LEG") || ((kind is ImportItemKind.Identity or ImportItemKind.Point) && !(kind is ImportItemKind.Point or ImportItemKind.Start || (kind == ImportItemKind.Annotation && key == "LEG") || source == ValueSource.Ocr || confidence < 0.8));
+    public bool Accept { get; set; } = kind == ImportItemKind.Start || (kind == ImportItemKind.Annotation && key == "LEG") || ((kind is ImportItemKind.Field or ImportItemKind.Point) && !(kind is ImportItemKind.Point or ImportItemKind.Start || (kind == ImportItemKind.Annotation && key == "LEG") || source == ValueSource.Ocr || confidence < 0.8));
     public bool Verified { get; set; }
     /// <summary>
     /// Points, start coordinates, legs, OCR values and anything under 80% confidence stay flagged
@@ -230,7 +230,7 @@ public sealed class ImportItem(ImportItemKind kind, string key, string label, st
         ? "Type the point as easting,northing."
         : Kind == ImportItemKind.Start && !PlotSession.TryParsePoint(Value, out _) ? "Type the starting coordinate as easting,northing."
         : Kind == ImportItemKind.Annotation && Key == "LEG" && !PlanInterpreter.TryParseLeg(Value, out _) ? "Type the leg as a bearing and distance, such as 262° 53' 00\" 25.57 m."
-        : Kind == ImportItemKind.Identity && Key == "State" && !NigerianAdministrativeAreas.TryResolveState(Value, out _) ? "This is not one of Nigeria's States."
+        : Kind == ImportItemKind.Field && Key == "State" && !NigerianAdministrativeAreas.TryResolveState(Value, out _) ? "This is not one of Nigeria's States."
         : string.Empty;
 }
 public sealed record AcceptedImport(
