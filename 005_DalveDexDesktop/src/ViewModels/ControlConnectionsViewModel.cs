@@ -30,8 +30,8 @@ public sealed partial class ControlConnectionRow : ObservableObject
         IsExisting = isExisting;
         // Stated ties start ticked so that applying without changes adds and removes nothing.
         isAccepted = isExisting;
-        var rule = precision.For(PrecisionScope.SurveyGeometry);
-        // The number of decimal places comes from the survey-geometry precision rule and the
+        var rule = precision.For(PrecisionScope.Display);
+        // The number of decimal places comes from the display precision rule and the
         // separator from the current culture.
         DistanceText = distance.Metres.ToString($"F{rule.Distances}", CultureInfo.CurrentCulture) + " m";
         BearingText = BearingFormatter.ToDms(bearing, rule.BearingSeconds, CultureInfo.CurrentCulture);

@@ -39,7 +39,7 @@ public sealed class ControlDatabaseService
     public IReadOnlyList<ControlRecord> Records { get; private set; } = System.Array.Empty<ControlRecord>();
 
     public ControlIndex Index { get; private set; } =
-        new(System.Array.Empty<IndexedControl>(), heightToleranceMetres: 1000d);
+        new(System.Array.Empty<IndexedControl>(), cellMetres: 1000d);
 
     public ControlDatabaseInfo? Info { get; private set; }
 
@@ -120,7 +120,7 @@ public sealed class ControlDatabaseService
         Index = new ControlIndex(
             Records.Where(r => r.IsValid)
                 .Select(r => new IndexedControl(r.Id, r.Name, r.Position, r.Class)),
-            heightToleranceMetres: 1000d);
+            cellMetres: 1000d);
         // Raised after every reload, including the one in the constructor, before any handler can
         // be attached.
         Changed?.Invoke(this, System.EventArgs.Empty);

@@ -139,7 +139,7 @@ public sealed partial class ControlDatabaseViewModel : ObservableObject
     [ObservableProperty] string orderFilter = All;
     [ObservableProperty] string familyFilter = All;
     [ObservableProperty] string statusFilter = All;
-    [ObservableProperty] ControlOrder selectedOrder = ControlOrder.Order1;
+    [ObservableProperty] ControlOrder selectedOrder = ControlOrder.First;
     [ObservableProperty] string selectedFamily = "YTT";
 
     public ObservableCollection<ControlRow> Rows { get; } = new();
@@ -490,8 +490,8 @@ public sealed partial class ControlDatabaseViewModel : ObservableObject
 
     /// <summary>The points in the dataset that were found and left out.</summary>
     public IReadOnlyList<string> Rejected() =>
-        (service.Official?.Rejected() ?? Array.Empty<(string Reason, RejectedLabel Label)>()).Concat(service.Store.Rejected())
-        .Select(r => string.Create(CultureInfo.InvariantCulture, $"{r.Reason}: \"{r.Label.Text.Replace('\n', ' ')}\"  E {r.Label.Position.Easting:F3}  N {r.Label.Position.Northing:F3}  [{r.Label.Layer}]")).ToList();
+        (service.Official?.Rejected() ?? Array.Empty<(string Kind, RejectedLabel Label)>()).Concat(service.Store.Rejected())
+        .Select(r => string.Create(CultureInfo.InvariantCulture, $"{r.Kind}: \"{r.Label.Text.Replace('\n', ' ')}\"  E {r.Label.Position.Easting:F3}  N {r.Label.Position.Northing:F3}  [{r.Label.Layer}]")).ToList();
 
     /// <summary>A control's details, for the grid and for the computation record: class, CRS, and where the data came from.</summary>
     public string Describe(ControlRecord r) => Describe(r, parcelCentre(), projectCrs());

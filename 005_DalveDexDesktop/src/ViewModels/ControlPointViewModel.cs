@@ -130,12 +130,8 @@ public sealed partial class ControlPointViewModel : ObservableObject
             Monument = Monument.Trim(),
             Source = Source.Trim(),
             Notes = Notes.Trim(),
+            ObservationDate = ObservationDate is DateTime date ? new DateTimeOffset(date, TimeSpan.Zero) : null,
         };
-
-        if (ObservationDate is DateTime date)
-        {
-            station.ObservationDate = new DateTimeOffset(date, TimeSpan.Zero);
-        }
 
         return station;
     }

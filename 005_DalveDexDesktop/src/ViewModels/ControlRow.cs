@@ -43,7 +43,7 @@ public sealed record SuggestedControl(int Rank, ControlRecord Record, Distance D
     /// </summary>
     public string Text => string.Create(CultureInfo.CurrentCulture,
         $"{Rank}. {Record.Name}    {Distance.Metres:N2} m    " +
-        $"Bearing: {Bearing.ToDms(0, CultureInfo.InvariantCulture)}");
+        $"Bearing: {BearingFormatter.ToDms(Bearing, 0, CultureInfo.InvariantCulture)}");
 }
 
 /// <summary>

@@ -55,7 +55,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
     private bool suspendExitClear;
 
     /// <summary>The designation of the exit tie.</summary>
-    [ObservableProperty] private LegDesignation exitDesignation = LegDesignation.Unspecified;
+    [ObservableProperty] private LegDesignation exitDesignation = LegDesignation.Calculated;
 
     [ObservableProperty] private bool separateReturnPegNames;
 
@@ -150,7 +150,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
     public static IReadOnlyList<string> Symbols => ControlSymbols.Names;
 
     public static IReadOnlyList<LegDesignation> Designations { get; } =
-        [ LegDesignation.Unspecified, LegDesignation.Observed ];
+        [ LegDesignation.Calculated, LegDesignation.Observed ];
 
     public static IReadOnlyList<string> Observations => LegNote.Observations;
 
@@ -292,22 +292,22 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
 
     /// <summary>The designation of the tie line.</summary>
     [ObservableProperty]
-    private LegDesignation tieDesignation = LegDesignation.Unspecified;
+    private LegDesignation tieDesignation = LegDesignation.Calculated;
 
     /// <summary>Where the route is in its life ( nothing / generated / the user's edit ).</summary>
-    public RouteState RouteState => HasRoute ? routeState : RouteState.Nothing;
+    public RouteState RouteState => HasRoute ? routeState : RouteState.None;
 
     /// <summary>The route's state in words, for the Design pane.</summary>
     public string RouteStateText =>
-        RouteState == RouteState.Manual ? "Route status: Manually edited"
+        RouteState == RouteState.ManuallyEdited ? "Route status: Manually edited"
             : RouteState == RouteState.Generated ? "Route status: Generated"
             : string.Empty;
 
     /// <summary>Reset to the generated route swaps the whole route back in.</summary>
-    public bool CanResetRoute => routeState == RouteState.Manual && (originalRoute.Count > 0 || originalExitRoute.Count > 0);
+    public bool CanResetRoute => routeState == RouteState.ManuallyEdited && (originalRoute.Count > 0 || originalExitRoute.Count > 0);
 
     /// <summary>Whether the generated peg numbers may change.</summary>
-    public bool CanChangePegNumbering => RouteState != RouteState.Manual;
+    public bool CanChangePegNumbering => RouteState != RouteState.ManuallyEdited;
 
     public void ResetToGeneratedRoute()
     {
@@ -374,7 +374,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
     public ControlSurveyViewModel(ControlNetwork network, IReadOnlyList<SurveyPoint> parcel,
         string coordinateSystem, PrecisionPolicy precision, ControlSurveySettings? saved = null, PlanSettings? planSettings = null)
     {
-        LicenseGate.Demand(LicensedFeature.PlanComposition);
+        LicenseGate.Demand(LicensedFeature.ControlSurvey);
         ArgumentNullException.ThrowIfNull(network);
         ArgumentNullException.ThrowIfNull(parcel);
         ArgumentNullException.ThrowIfNull(precision);
@@ -576,8 +576,8 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
             exitRouteNames = [.. edited.GeneratedExitRouteNames];
             // Any status other than "ManuallyEdited" is treated as generated when pegs are
             // present, and as nothing otherwise.
-            routeState = edited.RouteStatus == "ManuallyEdited" ? RouteState.Manual
-                : (route.Count + exitRoute.Count) > 0 ? RouteState.Generated : RouteState.Nothing;
+            routeState = edited.RouteStatus == "ManuallyEdited" ? RouteState.ManuallyEdited
+                : (route.Count + exitRoute.Count) > 0 ? RouteState.Generated : RouteState.None;
             // A choice is assigned only when it differs from the current one, to avoid a needless
             // change notification and rebuild. While applyingEdit is set, ChangeEntry and
             // ChangeExit keep the restored routes.
@@ -663,7 +663,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         exitRoute = new();
         routeNames = new();
         exitRouteNames = new();
-        routeState = RouteState.Nothing;
+        routeState = RouteState.None;
         candidates = Array.Empty<ProposedRoute>();
         outboundCandidates = Array.Empty<ProposedRoute>();
         RouteText = string.Empty;
@@ -789,7 +789,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         var report = route.Validate(400d);
         // Only self-intersection and anticlockwise direction reject a combination. Other failures
         // in the validation report do not.
-        return report.SelfIntersects || route.Direction == TraverseDirection.AntiClockwise;
+        return report.SelfIntersects || route.Direction == TraverseDirection.Anticlockwise;
     }
 
     /// <summary>The first clean combination from `from`, wrapping the choices; -1 when none is clean.</summary>
@@ -1002,7 +1002,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         SeparateReturnPegNames = SeparateReturnPegNames,
         ShowCal = ShowCal,
         RouteIndex = routeIndex,
-        RouteStatus = !HasRoute ? string.Empty : routeState == RouteState.Manual ? "ManuallyEdited" : "Proposed",
+        RouteStatus = !HasRoute ? string.Empty : routeState == RouteState.ManuallyEdited ? "ManuallyEdited" : "Proposed",
         ObservationArcs = ObservationArcs,
         Scale = SelectedScale,
         Paper = SelectedPaper,
@@ -1179,7 +1179,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         return KeyPlanContent.Create(network, parcel, spec) with
         {
             Callouts = settings.Callouts,
-            CalloutStyle = Enum.TryParse<CoordinateTieStyle>(settings.CalloutStyle, out var style) ? style : CoordinateTieStyle.Solid,
+            CalloutStyle = Enum.TryParse<CoordinateTieStyle>(settings.CalloutStyle, out var style) ? style : CoordinateTieStyle.Angled,
             AnnotationOffsets = settings.AnnotationOffsets,
             StationDisplayOffsets = settings.StationDisplayOffsets,
             Scale = ParseScale(settings.Scale),
@@ -1235,13 +1235,13 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         SelectedEntryStation = s.EntryStation;
         // The saved reference, or the first parcel point, is the default.
         SelectedParcelReference = s.ParcelReference ?? (parcel.Count > 0 ? parcel[0].Id : null);
-        TieDesignation = Enum.TryParse(s.TieDesignation, out LegDesignation did) ? did : LegDesignation.Unspecified;
+        TieDesignation = Enum.TryParse(s.TieDesignation, out LegDesignation did) ? did : LegDesignation.Calculated;
         // The label goes through LegNote.FromStored, the same reading that BuildKeyPlan uses. This
         // keeps the shown label and the drawn label in step.
         TieLabel = LegNote.FromStored(s.TieDesignation, s.TieLabel, null).Label;
         SelectedExitPoint = s.ExitParcelPoint ?? None;
         SelectedExitStation = s.ExitStation ?? None;
-        ExitDesignation = Enum.TryParse(s.ExitDesignation, out LegDesignation xid) ? xid : LegDesignation.Unspecified;
+        ExitDesignation = Enum.TryParse(s.ExitDesignation, out LegDesignation xid) ? xid : LegDesignation.Calculated;
         ExitLabel = LegNote.FromStored(s.ExitDesignation, s.ExitLabel, null).Label;
         ObservationArcs = s.ObservationArcs;
         route = s.GeneratedRoute.Where(static p => p.Length >= 2).Select(static p => new Coordinate(p[0], p[1])).ToList();
@@ -1250,8 +1250,8 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         exitRouteNames = [.. s.GeneratedExitRouteNames];
         originalRoute = s.OriginalRoute.Where(static p => p.Length >= 2).Select(static p => new Coordinate(p[0], p[1])).ToList();
         originalExitRoute = s.OriginalExitRoute.Where(static p => p.Length >= 2).Select(static p => new Coordinate(p[0], p[1])).ToList();
-        routeState = s.RouteStatus == "ManuallyEdited" ? RouteState.Manual
-            : route.Count > 0 || exitRoute.Count > 0 ? RouteState.Generated : RouteState.Nothing;
+        routeState = s.RouteStatus == "ManuallyEdited" ? RouteState.ManuallyEdited
+            : route.Count > 0 || exitRoute.Count > 0 ? RouteState.Generated : RouteState.None;
         PegPrefix = s.PegPrefix;
         PegStart = s.PegStart.ToString(CultureInfo.InvariantCulture);
         SeparateReturnPegNames = s.SeparateReturnPegNames;
@@ -1270,7 +1270,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         ShowCoordinates = s.ShowCoordinates;
         ShowNorthArrow = s.ShowNorthArrow;
         ShowKeyPlanOnMainPlan = s.ShowKeyPlanOnMainPlan;
-        CalloutStyle = Enum.TryParse(s.CalloutStyle, out CoordinateTieStyle callouts) ? callouts : CoordinateTieStyle.Solid;
+        CalloutStyle = Enum.TryParse(s.CalloutStyle, out CoordinateTieStyle callouts) ? callouts : CoordinateTieStyle.Angled;
         annotationOffsets = s.AnnotationOffsets
             .Where(static kv => kv.Value.Length >= 2).ToDictionary(static kv => kv.Key, static kv => kv.Value);
         stationDisplayOffsets = s.StationDisplayOffsets
@@ -1337,10 +1337,10 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         // more, the whole traverse order otherwise.
         IReadOnlyList<string> compareIds = ticked >= 3 ? settings.KnownStations : [.. TraverseOrder];
         var closest = ControlTraverse.NearestToParcel(network, compareIds, parcel);
-        NearestStation = closest?.Id;
+        NearestStation = closest?.StationId;
         NearestText = closest is null
             ? "No station to compare with the parcel."
-            : $"Closest control: {closest.Value.Id}, {closest.Value.Distance.Metres:F3} m from the parcel boundary. Suggestion only; accept it or choose another.";
+            : $"Closest control: {closest.Value.StationId}, {closest.Value.Distance.Metres:F3} m from the parcel boundary. Suggestion only; accept it or choose another.";
         if (SelectedEntryStation is null)
         {
             reasons.Add("Choose the entry station (the station the tie into the parcel leaves from).");
@@ -1358,7 +1358,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
             var tie = plan.Legs.FirstOrDefault(static l => l.IsTie)?.Leg;
             TieText = tie is null ? string.Empty
                 : $"Tie {tie.FromId} → {tie.ToId}: {KeyPlanContent.Format(tie, true).BearingDegrees} {KeyPlanContent.Format(tie, true).BearingMinutes}, {KeyPlanContent.Format(tie, true).DistanceText}" +
-                (tie.Note.Designation == LegDesignation.Unspecified ? " (calculated from coordinates)" : " (marked observed by you)");
+                (tie.Note.Designation == LegDesignation.Calculated ? " (calculated from coordinates)" : " (marked observed by you)");
         }
         // While the user types in a leg row, replacing the rows would discard the row being edited
         // and its handler. Notes are saved, but the rows stay.
@@ -1436,8 +1436,8 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         composer.InsetScale = contentPlan.Scale is { } scale ? "1:" + scale.Denominator.ToString("0", CultureInfo.InvariantCulture) : "Automatic";
         // The key plan is always placed as an inset on this sheet, whatever ShowKeyPlanOnMainPlan
         // says. That flag is only saved.
-        composer.SetKeyPlan(contentPlan, showOnMainPlan: false);
-        composer.PlanMode = SurveyPlanMode.SchematicKeyPlan;
+        composer.SetKeyPlan(contentPlan, show: false);
+        composer.PlanMode = SurveyPlanMode.Control;
         var document = composer.Document;
         // The composer may settle on its own inset, such as a resolved automatic scale. The
         // summary uses that inset when there is one.

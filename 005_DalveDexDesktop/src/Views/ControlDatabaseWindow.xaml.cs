@@ -27,7 +27,7 @@ public partial class ControlDatabaseWindow : Window
     {
         // The licence check comes first so an unlicensed call throws before any UI is created or
         // the services are touched.
-        LicenseGate.Demand(LicensedFeature.FullModule);
+        LicenseGate.Demand(LicensedFeature.ControlDatabase);
         ArgumentNullException.ThrowIfNull(viewModel);
         InitializeComponent();
         WindowPlacement.Attach(this);

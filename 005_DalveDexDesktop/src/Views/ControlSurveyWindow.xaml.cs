@@ -54,7 +54,7 @@ public partial class ControlSurveyWindow : Window
     {
         // The license is checked before any UI is built, so an unlicensed call fails without
         // creating controls.
-        LicenseGate.Demand(LicensedFeature.LayoutAndPlot);
+        LicenseGate.Demand(LicensedFeature.ControlSurvey);
         ArgumentNullException.ThrowIfNull(viewModel);
 
         InitializeComponent();
@@ -176,6 +176,8 @@ public partial class ControlSurveyWindow : Window
     /// <summary>Composes the key-plan scene from the document's first sheet.</summary>
     private void RecomposeScene()
     {
+        // The sheet tab shows the same document the scene is composed from.
+        SheetPreview.Document = viewModel.Document;
         // Cleared first, so a failed compose or a document with no sheets leaves no scene from the
         // previous document.
         scene = null;
@@ -417,8 +419,8 @@ public partial class ControlSurveyWindow : Window
         }
         if (route.Cal is { } cal)
         {
-            var (bearing, distance) = SurveyMath.Inverse(cal.From.Position, cal.To.Position);
-            state.AppendLine($"{cal.From.Name} -> {cal.To.Name}  (CAL)");
+            var (bearing, distance) = SurveyMath.Inverse(cal.Entry.Position, cal.Exit.Position);
+            state.AppendLine($"{cal.Entry.Name} -> {cal.Exit.Name}  (CAL)");
             state.AppendLine($"   {BearingText.Format(bearing)}  {distance.Metres:F2} m (cal)");
         }
         state.AppendLine();
@@ -440,7 +442,7 @@ public partial class ControlSurveyWindow : Window
     private void Regenerate()
     {
         // Only a hand-edited route has received work; an untouched one is safe to replace.
-        if (viewModel.RouteState == RouteState.Edited)
+        if (viewModel.RouteState == RouteState.ManuallyEdited)
         {
             if (MessageBox.Show(this, "The route has been edited by hand. Replace it with a newly "
                 + "generated route? (Undo can bring it back.)", "Regenerate route",
@@ -537,7 +539,7 @@ public partial class ControlSurveyWindow : Window
         if (scene?.Annotations.FirstOrDefault(a => a.Key == key) is not { } annotation) return;
         var before = viewModel.AnnotationOffset(key);
         var dialog = new ControlLeaderWindow(
-            ControlLeaderEdit.Read(before) ?? new ControlLeaderEdit(ControlLeaderAlignment.Top,
+            ControlLeaderEdit.Read(before) ?? new ControlLeaderEdit(ControlLeaderAlignment.Horizontal,
                 0, 0.5, 0, 0)) { Owner = this };
         if (dialog.ShowDialog() == true && dialog.Edit is { } edited)
         {
@@ -596,6 +598,14 @@ public partial class ControlSurveyWindow : Window
     /// <summary>One sheet-preview annotation drag: one undoable change per drop.</summary>
     private void OnAnnotationDragStarted(object? sender, PagePoint at)
     {
+        // Annotations on the sheet move only while "Move annotations" is pressed; otherwise the
+        // drag that follows is ignored.
+        if (MoveAnnotations.IsChecked != true)
+        {
+            draggedAnnotation = null;
+            dragStartAnnotation = null;
+            return;
+        }
         // What is being dragged is captured at press time, so the move does not rely on ViewModel
         // reads during the drag.
         var hit = viewModel.Placements.At(at);
@@ -713,6 +723,21 @@ public partial class ControlSurveyWindow : Window
         viewModel.SetObservationRoles(bearing, originId);
     }
     private void OnRegenerateClicked(object sender, RoutedEventArgs e) => Regenerate();
+
+    /// <summary>Swaps the generated route back in for the hand-edited one, as one undoable step like Regenerate.</summary>
+    private void OnResetRouteClicked(object sender, RoutedEventArgs e)
+    {
+        if (!viewModel.CanResetRoute) return;
+        var before = viewModel.ToSettings();
+        viewModel.ResetToGeneratedRoute();
+        overlay!.Load(before);
+        overlay.Replace(editor!.History, "reset route", viewModel.ToSettings());
+    }
+
+    private void OnAddToTraverseClicked(object sender, RoutedEventArgs e)
+    {
+        if (StationList.SelectedItem is ControlStationRow row) viewModel.AddToTraverse(row.Id);
+    }
     private void OnClearRouteClicked(object sender, RoutedEventArgs e) => viewModel.ClearRoute();
     private void OnUseNearestClicked(object sender, RoutedEventArgs e) => viewModel.UseNearest();
 

@@ -42,8 +42,12 @@ public partial class CrsPickerWindow : Window
             // the one in the list.
             Results.SelectedItem = Results.Items.Cast<CoordinateReferenceSystem>()
                 .FirstOrDefault(s => s.Code == crs.Code);
-            // Runs only when a match exists; with none, SelectedItem is null.
-            Results.ScrollIntoView(Results.SelectedItem!);
+            // The current CRS may be missing from the list (a geographic one when only projected
+            // systems are listed); then nothing is selected and there is nothing to scroll to.
+            if (Results.SelectedItem is { } selected)
+            {
+                Results.ScrollIntoView(selected);
+            }
         }
 
         Loaded += (_, _) => SearchBox.Focus();
