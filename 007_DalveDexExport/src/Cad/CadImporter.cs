@@ -40,7 +40,7 @@ public static class CadImporter
             CadEntity? entity = e.Kind switch
             {
                 ImportedCadKind.Point                    => new CadPoint(layer, pts[0]),
-                ImportedCadKind.Text                     => new CadText(layer, pts[0], e.Text ?? string.Empty, RotationRadians: e.RotationRadians),
+                ImportedCadKind.Text                     => new CadText(layer, pts[0], e.Text ?? string.Empty, rotationRadians: e.RotationRadians),
                 ImportedCadKind.Polygon when pts.Count >= 3 => new CadPolygon(layer, pts),
                 _                                        => pts.Count >= 2 ? new CadPolyline(layer, pts) : null,
             };

@@ -23,7 +23,7 @@ namespace DalveDex.Export.Dxf;
 /// cref="unitsPerMillimetre"/> and <see cref="topLeft"/> translate between the two; the default
 /// places the top-left at the page height, so y is mirrored.
 /// </remarks>
-public sealed class DxfDrawingSurface : IDrawingSurface
+public sealed class DxfDrawingSurface : IDrawingSurface, IDisposable
 {
     private readonly Dictionary<string, Layer> layers;
     private readonly double pageHeightMillimetres;
@@ -339,8 +339,8 @@ public sealed class DxfDrawingSurface : IDrawingSurface
                 // horizontal alignment along it.
                 Alignment = style.Anchor switch
                 {
-                    TextAnchor.Middle => TextAlignment.BaselineCenter,
-                    TextAnchor.End => TextAlignment.BaselineRight,
+                    TextAnchor.Centre => TextAlignment.BaselineCenter,
+                    TextAnchor.Right => TextAlignment.BaselineRight,
                     _ => TextAlignment.BaselineLeft,
                 }
             };

@@ -207,7 +207,7 @@ public static class DxfPlanWriter
 
             using DxfDrawingSurface frame = new(surface, layers, scale, new Vector2(originEasting, originNorthing), options.UseNominalTextHeight);
             // The transform is the identity within the frame — the scaling to ground happens in the surface.
-            PlanRenderer.RenderSheet(frame, document, sheet, new PageTransform(1, 0, 0), forExport: false);
+            PlanRenderer.RenderSheet(frame, document, sheet, new PageTransform(1, 0, 0), drawPageEdge: false);
 
             // The frame's entities and images are added before the using scope disposes the
             // surface.
@@ -264,7 +264,7 @@ public static class DxfPlanWriter
             else
             {
                 using DxfDrawingSurface frame = new(new ScreenSize(page.Width, page.Height), layers, options.UseNominalTextHeight);
-                PlanRenderer.RenderSheet(frame, document, sheet, new PageTransform(1, 0, 0), forExport: false);
+                PlanRenderer.RenderSheet(frame, document, sheet, new PageTransform(1, 0, 0), drawPageEdge: false);
                 drawing.Entities.Add(frame.Entities);
                 AddImages(drawing, frame);
             }

@@ -81,7 +81,7 @@ public static class PngPlanWriter
                 document,
                 sheet,
                 PageTransform.AtResolution(dotsPerInch),
-                renderScreenDetail: false);
+                drawPageEdge: false);
         }
 
         // Pending drawing commands are flushed so the snapshot contains the whole sheet.

@@ -76,8 +76,8 @@ public sealed class CompositeReportDocument
             // builder resets y to 36 after each new page.
             Ops(s =>
             {
-                s.Text(15, 19, "BRIDADEX", 9, green, TextAnchor.Start, true);
-                s.Text(195, 19, "COMPOSITE PLAN REPORT", 3.4, Muted, TextAnchor.End);
+                s.Text(15, 19, "BRIDADEX", 9, green, TextAnchor.Left, true);
+                s.Text(195, 19, "COMPOSITE PLAN REPORT", 3.4, Muted, TextAnchor.Right);
                 s.Rect(15, 23, 180, 1.2, null, 0, lime);
                 s.Line(15, 24.8, 195, 24.8, 0.2, Rule);
             });
@@ -102,7 +102,7 @@ public sealed class CompositeReportDocument
             // this row's values. It does not read the builder's y, which has moved on by the time
             // pages are replayed.
             var at = y;
-            Ops(s => s.Text(15, at, t, 4.4, green, TextAnchor.Start, true));
+            Ops(s => s.Text(15, at, t, 4.4, green, TextAnchor.Left, true));
             y += 7;
         }
 
@@ -142,7 +142,7 @@ public sealed class CompositeReportDocument
             Reserve(26);
             var title = t.Title;
             var ty = y;
-            Ops(s => s.Text(15, ty, title, 3.8, green, TextAnchor.Start, true));
+            Ops(s => s.Text(15, ty, title, 3.8, green, TextAnchor.Left, true));
             y += 6.5;
 
             void DrawHeader(double rowY) => Ops(s => ParcelReportDocument.DrawRow(s, rowY, t.Widths, t.Header, t.RightAligned, true, false));
@@ -235,10 +235,10 @@ public sealed class CompositeReportDocument
             draw(sheet);
         }
 
-        sheet.Text(15.0, 288.0, "BRIDADEX Composite Plan Report  ·  " + Or(details.Project), 2.8, Muted, TextAnchor.Start);
+        sheet.Text(15.0, 288.0, "BRIDADEX Composite Plan Report  ·  " + Or(details.Project), 2.8, Muted, TextAnchor.Left);
         // The footer is drawn at render time because the total page count is only known after
         // layout has finished.
-        sheet.Text(195.0, 288.0, $"Page {index + 1} of {PageCount}", 2.8, Muted, TextAnchor.End);
+        sheet.Text(195.0, 288.0, $"Page {index + 1} of {PageCount}", 2.8, Muted, TextAnchor.Right);
     }
 
     /// <summary>Writes every page as one bordered multi-page PDF.</summary>
@@ -324,9 +324,9 @@ public sealed class CompositeReportDocument
         b.NewPage();
         b.Ops(s =>
         {
-            s.Text(15.0, 38.0, "Composite plan report", 7.0, b.green, TextAnchor.Start, true);
+            s.Text(15.0, 38.0, "Composite plan report", 7.0, b.green, TextAnchor.Left, true);
             s.Text(15.0, 45.0, "Generated " + details.When.ToString("d MMMM yyyy, HH:mm", CultureInfo.InvariantCulture)
-                + "  ·  BRIDADEX " + details.Version, 3.2, Muted, TextAnchor.Start);
+                + "  ·  BRIDADEX " + details.Version, 3.2, Muted, TextAnchor.Left);
         });
 
         b.y = 56;

@@ -247,7 +247,7 @@ public sealed class CompositeSheet
                        3.0, muted, TextAnchor.Right);
 
             if (Footer.Length > 0)
-                sheet.Text(Width / 2, Height - OuterMargin - 4, Footer, 2.6, muted, TextAnchor.Center);
+                sheet.Text(Width / 2, Height - OuterMargin - 4, Footer, 2.6, muted, TextAnchor.Centre);
         }
 
         foreach (var placement in placements)
@@ -305,7 +305,7 @@ public sealed class CompositeSheet
 
                 s.Text(px + dx / length * 2.6, py + dy / length * 2.6 + 0.8,
                        parcel.Content.Points[index].Id, 2.4, ink,
-                       dx < -0.5 ? TextAnchor.Right : dx > 0.5 ? TextAnchor.Left : TextAnchor.Center, true);
+                       dx < -0.5 ? TextAnchor.Right : dx > 0.5 ? TextAnchor.Left : TextAnchor.Centre, true);
             }
 
         using (s.Layer("DIMENSIONS"))
@@ -329,7 +329,7 @@ public sealed class CompositeSheet
                            ux > 0 ? TextAnchor.Left : TextAnchor.Right);
                 else
                     s.Text(mx, my + uy * 2.4 + 0.7, parcel.Content.Legs[index].Distance, 2.0, muted,
-                           TextAnchor.Center);
+                           TextAnchor.Centre);
             }
 
         using (s.Layer("NORTH_ARROW"))
@@ -339,7 +339,7 @@ public sealed class CompositeSheet
             s.Line(x, y + 7, x, y, 0.3, ink);
             s.Poly(new[] { (x, y - 0.5), (x - 1.1, y + 2), (x + 1.1, y + 2) },
                 ink, 0.1, ink, closed: true);
-            s.Text(x, y - 1.7, "N", 2.6, ink, TextAnchor.Center, true);
+            s.Text(x, y - 1.7, "N", 2.6, ink, TextAnchor.Centre, true);
         }
 
         using (s.Layer("TITLE_BLOCK"))
@@ -351,12 +351,12 @@ public sealed class CompositeSheet
                    info.Label + (string.IsNullOrWhiteSpace(info.Name) || info.Label == info.Name.Trim()
                         ? string.Empty
                         : "  ·  " + info.Name.Trim()),
-                   3.4, ink, TextAnchor.Center, true);
+                   3.4, ink, TextAnchor.Centre, true);
 
             s.Text(p.X + p.Width / 2, captionY + 4.6,
                    "Area " + parcel.AreaTexts().Item1 + "  ·  Scale 1 : "
                    + p.Denominator.ToString(CultureInfo.InvariantCulture),
-                   2.8, ink, TextAnchor.Center);
+                   2.8, ink, TextAnchor.Centre);
 
             // The parcel's own record, so the sheet is one that can stand on its own.
             var line = string.Join(", ", new[] { info.Address, info.LocalGovernment, info.State }
@@ -364,7 +364,7 @@ public sealed class CompositeSheet
                 .Select(t => t.Trim()));
 
             if (line.Length > 0)
-                s.Text(p.X + p.Width / 2, captionY + 8.6, line, 2.4, muted, TextAnchor.Center);
+                s.Text(p.X + p.Width / 2, captionY + 8.6, line, 2.4, muted, TextAnchor.Centre);
         }
     }
 
@@ -463,7 +463,7 @@ public sealed class CompositeSheet
         }
 
         using var surface = new DxfDrawingSurface(new ScreenSize(Width, Height), layers,
-                                                  flipVertical: false);
+                                                  useNominalTextHeight: false);
         // A factor of 1 makes one drawing unit equal one sheet millimetre, matching InsUnits.
         Render(surface, 1);
 

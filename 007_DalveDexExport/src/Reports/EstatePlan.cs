@@ -10,6 +10,7 @@ using netDxf.Units;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 using SkiaSharp;
+using TextStyle = DalveDex.Rendering.TextStyle;
 
 namespace DalveDex.Export.Reports;
 /// <summary>Print plan of an estate layout. A title block, scale, roads and every numbered plot are drawn at a rounded scale that fits the page.</summary>
@@ -97,16 +98,16 @@ public sealed class EstatePlan
                 // Plots too small for 0.65 mm text get no label at all.
                 if (size >= .65)
                 {
-                    surface.DrawText(P(centre.Coordinate), label, new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, size * k, TextAnchor.Center, bold: true));
+                    surface.DrawText(P(centre.Coordinate), label, new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, size * k, TextAnchor.Centre, Bold: true));
                     // The area line sits 3 mm below the number and is drawn only where there is
                     // more than 7 mm of room.
-                    if (clearance > 7) { var pp = P(centre.Coordinate); surface.DrawText(new(pp.X, pp.Y + 3 * k), $"{plot.Area:F2} m²", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 1.8 * k, TextAnchor.Center)); }
+                    if (clearance > 7) { var pp = P(centre.Coordinate); surface.DrawText(new(pp.X, pp.Y + 3 * k), $"{plot.Area:F2} m²", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 1.8 * k, TextAnchor.Centre)); }
                 }
             }
         }
         using (surface.BeginLayer("ESTATE-DIMENSIONS"))
         {
-            surface.DrawText(new(12 * k, 12 * k), $"ESTATE LAYOUT  —  1:{Denominator}", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 4 * k, bold: true));
+            surface.DrawText(new(12 * k, 12 * k), $"ESTATE LAYOUT  —  1:{Denominator}", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 4 * k, Bold: true));
             surface.DrawText(new(12 * k, 19 * k), layout.Crs, new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 2.5 * k));
             surface.DrawText(new(12 * k, 26 * k), $"Plots {plots.Count} | Boundary {layout.OriginalArea:F2} m² | Roads {layout.RoadArea:F2} m² | {layout.Options.ReservedCategory} {layout.ReservedArea:F2} m²", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 2.4 * k));
             surface.DrawText(new(12 * k, (Height - 10) * k), "PROPOSED LAYOUT — requires surveyor review and applicable planning approval. See plot schedule for coordinates/dimensions.", new TextStyle(DalveDex.Core.Styling.RgbaColor.Black, 2.2 * k));

@@ -31,7 +31,7 @@ public sealed class ParcelData
     public ParcelCrs Crs { get; }
     public IReadOnlyList<Coordinate> Ring { get; }
 
-    public static PrecisionRule Rule => DalveDex.Core.Precision.PrecisionPolicy.Default.For(PrecisionScope.Authoritative);
+    public static PrecisionRule Rule => DalveDex.Core.Precision.PrecisionPolicy.Default.For(PrecisionScope.Report);
 
     public static ParcelData Create(ParcelInfo info)
     {

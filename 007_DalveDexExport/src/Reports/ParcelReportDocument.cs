@@ -178,7 +178,7 @@ public sealed class ParcelReportDocument
                 Emit(sheet => sheet.Text(Margin, y, text, 4.4, Green, TextAnchor.Left, bold: true));
 
             double Width(string text, double size, bool bold = false) =>
-                measurer.MeasureText(text, new TextStyle(Ink, size, bold: bold));
+                measurer.MeasureText(text, new TextStyle(Ink, size, Bold: bold));
 
             // Greedy word wrap driven by measured widths. A single word wider than the limit still
             // gets a line of its own, and empty or all-space text gives no lines at all.
@@ -414,14 +414,14 @@ public sealed class ParcelReportDocument
                 // Labels are indexed by position against Content.Points, so the ring must not have
                 // more entries than there are points.
                 s.Text(lx, ly + 1.1, parcel.Content.Points[k].Id, 3.1, Ink,
-                    dx < -0.5 ? TextAnchor.Right : dx > 0.5 ? TextAnchor.Left : TextAnchor.Center, bold: true);
+                    dx < -0.5 ? TextAnchor.Right : dx > 0.5 ? TextAnchor.Left : TextAnchor.Centre, bold: true);
             }
 
             // North arrow and a scale bar: map elements that work at any size.
             double nx = x + w - 12, ny = y + 8;
             s.Line(nx, ny + 12, nx, ny, 0.5, Ink);
             s.Poly([(nx, ny - 1), (nx - 1.6, ny + 3), (nx + 1.6, ny + 3)], Ink, 0.2, Ink, true);
-            s.Text(nx, ny - 3, "N", 3.6, Ink, TextAnchor.Center, bold: true);
+            s.Text(nx, ny - 3, "N", 3.6, Ink, TextAnchor.Centre, bold: true);
 
             // This aims for a bar about one fifth of the box width in ground metres, then rounds
             // it down to 1, 2 or 5 times a power of ten. For example, 36 mm at a scale of 0.5
@@ -434,8 +434,8 @@ public sealed class ParcelReportDocument
             s.Line(bx, by, bx + bars, by, 0.5, Ink);
             s.Line(bx, by - 1.4, bx, by + 1.4, 0.4, Ink);
             s.Line(bx + bars, by - 1.4, bx + bars, by + 1.4, 0.4, Ink);
-            s.Text(bx, by - 2.4, "0", 2.8, Ink, TextAnchor.Center);
-            s.Text(bx + bars, by - 2.4, length.ToString("0.##", CultureInfo.InvariantCulture) + " m", 2.8, Ink, TextAnchor.Center);
+            s.Text(bx, by - 2.4, "0", 2.8, Ink, TextAnchor.Centre);
+            s.Text(bx + bars, by - 2.4, length.ToString("0.##", CultureInfo.InvariantCulture) + " m", 2.8, Ink, TextAnchor.Centre);
             s.Text(x + w - 6, y + h - 5, "Plan view, grid north up", 2.6, Muted, TextAnchor.Right);
         }
 
@@ -457,7 +457,7 @@ public sealed class ParcelReportDocument
             public IDisposable Layer(string name) => surface.BeginLayer(name);
 
             public void Text(double x, double y, string text, double size, RgbaColor colour,
-                TextAnchor anchor, bool bold = false) =>
+                TextAnchor anchor = TextAnchor.Left, bool bold = false) =>
                 surface.DrawText(new ScreenPoint(x * scale, y * scale), text,
                     new TextStyle(colour, size * scale, anchor, bold));
 
@@ -465,19 +465,19 @@ public sealed class ParcelReportDocument
                 surface.DrawLine(new ScreenPoint(x1 * scale, y1 * scale), new ScreenPoint(x2 * scale, y2 * scale),
                     new StrokeStyle(colour, width * scale));
 
-            public void Rect(double x, double y, double w, double h, RgbaColor? stroke, double width, RgbaColor? fill) =>
+            public void Rect(double x, double y, double w, double h, RgbaColor? stroke, double width, RgbaColor? fill = null) =>
                 surface.DrawRectangle(new ScreenPoint(x * scale, y * scale),
                     new ScreenSize(w * scale, h * scale),
                     stroke is null ? null : new StrokeStyle(stroke.Value, width * scale), fill);
 
             public void Poly(IReadOnlyList<(double X, double Y)> points, RgbaColor? stroke, double width,
-                RgbaColor? fill, bool close)
+                RgbaColor? fill = null, bool closed = true)
             {
                 ScreenPoint[] mapped = [.. points.Select(p => new ScreenPoint(p.X * scale, p.Y * scale))];
                 // The fill is drawn before the stroke so the outline stays visible on top of it.
                 if (fill is { } colour) surface.FillPolygon(mapped, colour);
                 if (stroke is { } line)
-                    surface.DrawPolyline(mapped, new StrokeStyle(line, width * scale), close);
+                    surface.DrawPolyline(mapped, new StrokeStyle(line, width * scale), closed);
             }
 
             public void Dot(double x, double y, double radius, RgbaColor colour) =>

@@ -222,16 +222,16 @@ public sealed class SpatialComposite
             // Touching parcels have zero distance. The 1e-9 tolerance absorbs floating-point
             // residue from the origin shift.
             relation = distance < 1e-9
-                ? ParcelRelation.Contiguous
+                ? ParcelRelation.Touching
                 : distance <= NearbyMetres
                     ? ParcelRelation.Nearby
-                    : ParcelRelation.Distant;
+                    : ParcelRelation.Disjoint;
         }
 
         // A bearing only makes sense between two distinct nearest points. When the parcels touch
         // or overlap it is left null.
         Bearing? bearing = distance > 1e-9
-            ? SurveyMath.Inverse(onA, onB).azimuth
+            ? SurveyMath.Inverse(onA, onB).Bearing
             : null;
 
         return new ParcelPair
@@ -378,7 +378,7 @@ public sealed class SpatialComposite
                             parcel.Data.Content.Points[p].Id, 2 * size, Ink,
                             anchor: dx < -0.5
                                 ? TextAnchor.Right
-                                : dx > 0.5 ? TextAnchor.Left : TextAnchor.Center);
+                                : dx > 0.5 ? TextAnchor.Left : TextAnchor.Centre);
                     }
                 }
 
