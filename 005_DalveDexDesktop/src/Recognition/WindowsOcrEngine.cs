@@ -174,7 +174,7 @@ public sealed class WindowsOcrEngine : IOcrEngine, IPlanImageDecoder
                     };
                     // The box itself stays in rotated coordinates; only OriginalRegion refers to
                     // the upright source. 0.6 is a fixed confidence for every word.
-                    found.Add(new RecognisedText(word.Text, left, top, width, height, 0.6, ValueSource.Recognised)
+                    found.Add(new RecognisedText(word.Text, left, top, width, height, 0.6, ValueSource.Ocr)
                     {
                         OriginalRegion = upright,
                     });

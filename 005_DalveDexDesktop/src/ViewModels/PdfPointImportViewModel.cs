@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DalveDex.Recognition;
 
@@ -15,14 +14,14 @@ public sealed class ImportItemRow : ObservableObject
     /// Name and elevation edits apply only to point rows and clear Verified, as a changed value
     /// needs checking again.
     /// </summary>
-    public string PointName   { get => Item.Kind == ImportItemKind.PointCoordinate ? Item.Key : string.Empty;   set { if (Item.Kind != ImportItemKind.PointCoordinate) return; Item.Key = value.Trim(); Item.Verified = false; OnPropertyChanged(nameof(PointName)); OnPropertyChanged(nameof(Verified)); Refresh(); } }
+    public string PointName   { get => Item.Kind == ImportItemKind.Point ? Item.Key : string.Empty;   set { if (Item.Kind != ImportItemKind.Point) return; Item.Key = value.Trim(); Item.Verified = false; OnPropertyChanged(nameof(PointName)); OnPropertyChanged(nameof(Verified)); Refresh(); } }
     /// <summary>
     /// Easting and Northing both live in Value as "easting,northing"; each setter rebuilds the pair
     /// from the other half's current text, so a value containing a comma shifts the split.
     /// </summary>
-    public string Easting     { get => Item.Kind == ImportItemKind.PointCoordinate ? (Value.Split(',').ElementAtOrDefault(0) ?? "") : ""; set { if (Item.Kind != ImportItemKind.PointCoordinate) return; Value = value + "," + Northing; OnPropertyChanged(nameof(Easting)); } }
-    public string Northing    { get => Item.Kind == ImportItemKind.PointCoordinate ? (Value.Split(',').ElementAtOrDefault(1) ?? "") : ""; set { if (Item.Kind != ImportItemKind.PointCoordinate) return; Value = Easting + "," + value; OnPropertyChanged(nameof(Northing)); } }
-    public double? Elevation  { get => Item.Elevation;  set { if (Item.Kind != ImportItemKind.PointCoordinate) return; Item.Elevation = value; Item.Verified = false; OnPropertyChanged(nameof(Elevation)); OnPropertyChanged(nameof(Verified)); Refresh(); } }
+    public string Easting     { get => Item.Kind == ImportItemKind.Point ? (Value.Split(',').ElementAtOrDefault(0) ?? "") : ""; set { if (Item.Kind != ImportItemKind.Point) return; Value = value + "," + Northing; OnPropertyChanged(nameof(Easting)); } }
+    public string Northing    { get => Item.Kind == ImportItemKind.Point ? (Value.Split(',').ElementAtOrDefault(1) ?? "") : ""; set { if (Item.Kind != ImportItemKind.Point) return; Value = Easting + "," + value; OnPropertyChanged(nameof(Northing)); } }
+    public double? Elevation  { get => Item.Elevation;  set { if (Item.Kind != ImportItemKind.Point) return; Item.Elevation = value; Item.Verified = false; OnPropertyChanged(nameof(Elevation)); OnPropertyChanged(nameof(Verified)); Refresh(); } }
     public string Evidence    => Item.Evidence;
     public bool Accept        { get => Item.Accept;     set { if (Item.Accept != value) { Item.Accept = value; OnPropertyChanged(nameof(Accept)); } } }
     /// <summary>
@@ -36,7 +35,7 @@ public sealed class ImportItemRow : ObservableObject
     public string Source      => Item.Source switch
     {
         ValueSource.PdfText     => "PDF text",
-        ValueSource.OcrCandidate => "OCR (unverified)",
+        ValueSource.Ocr         => "OCR (unverified)",
         ValueSource.Computed    => "Computed",
         ValueSource.Traced      => "Traced by you",
         _                       => "You",
@@ -57,6 +56,12 @@ public sealed class ImportItemRow : ObservableObject
     }
 }
 
+/// <summary>
+/// One known coordinate against the picture point the person clicked.
+///
+/// A row, because each calibration point must be reviewable and correctable
+/// before it is used: a mistyped easting quietly shifts the whole parcel.
+/// </summary>
 public sealed record CalibrationRow(PagePointD Page, double Easting, double Northing)
 {
     /// <summary>

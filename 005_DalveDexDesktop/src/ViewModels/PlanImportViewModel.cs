@@ -51,7 +51,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
     public void ClearReviewedParcels() { ReviewedParcels.Clear(); OnPropertyChanged(nameof(CanImport)); }
     public IReadOnlyList<CoordinateReferenceSystem> CrsChoices { get; } = CrsRegistry.Default.Systems
         .Where(c => c.Kind == CrsKind.Projected && c.Units == "metre").ToList();
-    public IEnumerable<ImportItemRow> CoordinateRows => Items.Where(i => i.Item.Kind == ImportItemKind.Coordinate);
+    public IEnumerable<ImportItemRow> CoordinateRows => Items.Where(i => i.Item.Kind == ImportItemKind.Point);
     /// <summary>
     /// Rows whose value does not parse are silently left out here; the exclusion rule in
     /// PlotProblem covers rows that are not accepted.
@@ -72,7 +72,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
     { get { var points = PreviewPoints; if (points.Count < 3) return PlotProblem; var b = new Survey.SurveyBoundary(points); return string.Create(CultureInfo.InvariantCulture, $"{points.Count} points; area {b.Area.SquareMetres:N3} m²; perimeter {b.Perimeter.Metres:N3} m. {PlotProblem}"); } }
     public void MoveCoordinate(int direction)
     {
-        if (SelectedItem is not { Item.Kind: ImportItemKind.Coordinate } row) return;
+        if (SelectedItem is not { Item.Kind: ImportItemKind.Point } row) return;
         var list = CoordinateRows.ToList(); int target = list.IndexOf(row) + direction;
         // Moving the first row up or the last row down does nothing.
         if (target < 0 || target >= list.Count) return;
@@ -85,7 +85,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
 
     public PlanImportViewModel(IOcrEngine ocr)
     {
-        LicenseGate.Demand(LicensedFeature.Import);
+        LicenseGate.Demand(LicensedFeature.OcrImport);
         this.ocr = ocr;
     }
 
@@ -129,7 +129,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
     /// coordinates need only meta values.
     /// </summary>
     public bool CanImportCurrent => !IsBusy && Items.Any(i => i.Accept && !i.Item.NeedsVerification && i.Problem.Length == 0
-        && i.Item.Kind is ImportItemKind.Meta or ImportItemKind.Coordinate)
+        && i.Item.Kind is ImportItemKind.Field or ImportItemKind.Point)
         && (!CoordinateRows.Any() || (CoordinateRows.Any(i => i.Accept) && CrsConfirmed && SelectedCrs is not null && BoundaryOrderConfirmed && PlotProblem.Length == 0));
     public bool HasReview => Review?.Analysis.Succeeded == true;
 
@@ -150,7 +150,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
     /// <summary>Analyses the chosen file. Image work runs off the UI thread.</summary>
     public async Task LoadAsync(string file)
     {
-        LicenseGate.Demand(LicensedFeature.Import);
+        LicenseGate.Demand(LicensedFeature.OcrImport);
 
         Cancel();
         Path = file;
@@ -325,9 +325,9 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         traced++;
         string name = "T" + traced.ToString(CultureInfo.InvariantCulture);
         var row = new ImportItemRow(new ImportItem(
-            ImportItemKind.Coordinate, name, "Traced corner " + name,
+            ImportItemKind.Point, name, "Traced corner " + name,
             string.Create(CultureInfo.InvariantCulture, $"{ground.Easting:F3},{ground.Northing:F3}"),
-            0.7, ValueSource.Derived,
+            0.7, ValueSource.Traced,
             string.Create(CultureInfo.InvariantCulture, $"Traced on the picture; one pixel is about {calibration.PixelAccuracyMetres():F3} m on the ground."))
         { Verified = true, Accept = true });
         row.PropertyChanged += OnRowChanged;
@@ -382,11 +382,11 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
                 // Rows with a problem and derived rows are never ticked in bulk; only source
                 // values are checked here, and the derived corners follow from the rebuild.
                 bool reviewedByRow = row.Problem.Length == 0 && !row.Item.Derived
-                    && (row.Item.Kind is ImportItemKind.Coordinate or ImportItemKind.Traverse or ImportItemKind.Meta
-                        || (row.Item.Kind == ImportItemKind.Dimension && row.Item.Key == "LEG"));
+                    && (row.Item.Kind is ImportItemKind.Point or ImportItemKind.Start or ImportItemKind.Field
+                        || (row.Item.Kind == ImportItemKind.Annotation && row.Item.Key == "LEG"));
                 if (!reviewedByRow) continue;
                 row.Verified = true;
-                if (row.Item.Kind is ImportItemKind.Meta or ImportItemKind.Coordinate)
+                if (row.Item.Kind is ImportItemKind.Field or ImportItemKind.Point)
                     row.Accept = true;
             }
         }
@@ -402,9 +402,9 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
     /// <summary>Rebuilds the traverse corners from whatever is currently checked.</summary>
     public void RebuildTraverse()
     {
-        if (Review is null || !Items.Any(r => r.Item.Kind == ImportItemKind.Traverse)) return;
+        if (Review is null || !Items.Any(r => r.Item.Kind == ImportItemKind.Start)) return;
 
-        double? area = Items.FirstOrDefault(r => r.Item.Kind == ImportItemKind.Meta && r.Item.Key == "Area") is { } a
+        double? area = Items.FirstOrDefault(r => r.Item.Kind == ImportItemKind.Field && r.Item.Key == "Area") is { } a
             ? ParcelReconstructor.ParseArea(a.Value) : null;
         var result = TraverseRebuilder.Rebuild(
             Items.Select(r => r.Item).ToList(),
@@ -437,13 +437,13 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         parcel = result.Parcel;
         ParcelSummary = result.Parcel is { } p
             ? string.Create(CultureInfo.InvariantCulture,
-                $"{p.Points.Count} corners, area {p.AreaSquareMetres:N3} sq m. " +
+                $"{p.Points.Count} corners, area {p.AreaSquareMetres:N3} sq m. ") +
                 (p.Closes == true
-                    ? $"The legs close (misclosure {p.ClosingErrorMetres:F3} m)."
-                    : $"The legs do NOT close: the last point is {p.ClosingErrorMetres:F3} m from the start.") +
+                    ? string.Create(CultureInfo.InvariantCulture, $"The legs close (misclosure {p.ClosingErrorMetres:F3} m).")
+                    : string.Create(CultureInfo.InvariantCulture, $"The legs do NOT close: the last point is {p.ClosingErrorMetres:F3} m from the start.")) +
                 (result.Corners.Any(c => c.Accept)
                     ? " Ready to import."
-                    : " Tick Checked on the values (or use Mark all as checked) to import it."))
+                    : " Tick Checked on the values (or use Mark all as checked) to import it.")
             : "No parcel could be built yet. See the notes below.";
         OnPropertyChanged(nameof(Parcel));
         OnPropertyChanged(nameof(CanImport));
@@ -463,8 +463,8 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
             e.PropertyName is not (nameof(ImportItemRow.Value) or nameof(ImportItemRow.Accept) or nameof(ImportItemRow.Verified)))
             return;
 
-        if (row.Item.Kind == ImportItemKind.Traverse ||
-            (row.Item.Kind == ImportItemKind.Dimension && row.Item.Key == "LEG"))
+        if (row.Item.Kind == ImportItemKind.Start ||
+            (row.Item.Kind == ImportItemKind.Annotation && row.Item.Key == "LEG"))
             RebuildTraverse();
     }
 
@@ -503,7 +503,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         }
 
         parcel = result.Parcel;
-        if (result.Items.Any(i => i.Kind == ImportItemKind.Traverse))
+        if (result.Items.Any(i => i.Kind == ImportItemKind.Start))
         {
             // Direct reconstruction already put the corners and the parcel
             // (with its computed area) in place; the rebuild then refreshes
@@ -517,7 +517,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
                 $"{p.Points.Count} corners listed on the plan, area {p.AreaSquareMetres:N3} sq m.");
 
         Summary = result.Analysis.Succeeded
-            ? $"{(result.Analysis.Kind == ImportSourceKind.VectorPdf ? "Vector PDF: text and linework read directly" : result.Analysis.Kind == ImportSourceKind.ScannedPdf ? "Scanned PDF: a picture; values come from OCR" : result.Analysis.Kind == ImportSourceKind.Image ? "Picture: values come from OCR" : "Unknown")}. {result.Items.Count} items found."
+            ? $"{(result.Analysis.Kind == ImportSourceKind.VectorPdf ? "Vector PDF: text and linework read directly" : result.Analysis.Kind == ImportSourceKind.ImagePdf ? "Scanned PDF: a picture; values come from OCR" : result.Analysis.Kind == ImportSourceKind.Image ? "Picture: values come from OCR" : "Unknown")}. {result.Items.Count} items found."
             : result.Analysis.Error ?? "The file could not be read.";
         OnPropertyChanged(nameof(HasReview));
         OnPropertyChanged(nameof(CanCalibrate));
@@ -552,12 +552,12 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
 
     AcceptedImport? AcceptCurrent()
     {
-        LicenseGate.Demand(LicensedFeature.Import);
+        LicenseGate.Demand(LicensedFeature.OcrImport);
 
         if (Review is null) return null;
 
         IReadOnlyList<ImportItem> accepted = Items.Select(r => r.Item).ToList();
-        bool checkedPlotPoints = Items.Any(i => i.Accept && i.Item.Kind == ImportItemKind.Coordinate);
+        bool checkedPlotPoints = Items.Any(i => i.Accept && i.Item.Kind == ImportItemKind.Point);
         // With selected coordinates, the same gate as the Import button applies here, so no code
         // path commits unconfirmed points.
         if (checkedPlotPoints && !CanImportCurrent) return null;
@@ -567,11 +567,3 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         return result.Accept() with { CoordinateSystem = SelectedCrs?.Name };
     }
 }
-
-/// <summary>
-/// One known coordinate against the picture point the person clicked.
-///
-/// A row, because each calibration point must be reviewable and correctable
-/// before it is used: a mistyped easting quietly shifts the whole parcel.
-/// </summary>
-public sealed record CalibrationRow(PagePointD Page, double Easting, double Northing);

@@ -88,6 +88,18 @@ public partial class CoordinateTextWindow : Window
         }
     }
 
+    /// <summary>A system picked from the list is taken through ChooseCrs.</summary>
+    private void OnCrsSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (CrsBox.SelectedItem is string name) viewModel.ChooseCrs(name);
+    }
+
+    /// <summary>A system typed into the box is taken when the box loses focus.</summary>
+    private void OnCrsTyped(object sender, RoutedEventArgs e)
+    {
+        if (!string.IsNullOrWhiteSpace(CrsBox.Text)) viewModel.ChooseCrs(CrsBox.Text.Trim());
+    }
+
     private void OnImportClicked(object sender, RoutedEventArgs e)
     {
         // an edited cell only commits when focus leaves it (or Enter, which

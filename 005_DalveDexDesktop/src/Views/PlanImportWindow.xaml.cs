@@ -27,7 +27,7 @@ public partial class PlanImportWindow : Window
     {
         // The licence check runs before any other work, so an unlicensed caller gets no window, no
         // layout and no handlers.
-        LicenseGate.Demand(LicensedFeature.RecognitionImport);
+        LicenseGate.Demand(LicensedFeature.OcrImport);
         ArgumentNullException.ThrowIfNull(viewModel);
         InitializeComponent();
         WindowPlacement.Attach(this);
@@ -117,12 +117,19 @@ public partial class PlanImportWindow : Window
 
     private void OnAddKnownClicked(object sender, RoutedEventArgs e) => viewModel.AddKnownPoint();
 
+    private void OnRemoveKnownClicked(object sender, RoutedEventArgs e)
+    {
+        if (CalibrationList.SelectedItem is CalibrationRow row) viewModel.RemoveKnownPoint(row);
+    }
+
     private void OnConfirmAllClicked(object sender, RoutedEventArgs e) => viewModel.ConfirmAllChecked();
 
     private void OnImportClicked(object sender, RoutedEventArgs e)
     {
         // Accept may still return null. The window stays open in that case, and Result then reads
-        // as cancelled.
+        // as cancelled. A cell still being edited is committed first, so its value is the one read.
+        ItemsGrid.CommitEdit();
+        ItemsGrid.CommitEdit();
         if (!viewModel.CanImport) return;
         Result = viewModel.Accept();
         if (Result is not null) Close();
