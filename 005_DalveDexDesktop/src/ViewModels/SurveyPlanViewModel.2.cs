@@ -193,7 +193,7 @@ public sealed partial class SurveyPlanViewModel
     [ObservableProperty] private string customTextHeight = "1.2";
     [ObservableProperty] private bool alignNorthArrow = true;
     [ObservableProperty] private string masterFont = string.Empty;
-    [ObservableProperty] private PlanTextCase textCase = PlanTextCase.Title;
+    [ObservableProperty] private PlanTextCase textCase = PlanTextCase.Uppercase;
     [ObservableProperty] private string outerBorder = string.Empty;
     [ObservableProperty] private string innerBorder = string.Empty;
     private Dictionary<PlanFontRole, PlanTextStyle> roleStyles = [];
@@ -228,10 +228,13 @@ public sealed partial class SurveyPlanViewModel
 
 public sealed partial class SurveyPlanViewModel : ObservableObject
 {
-    public static IReadOnlyList<string> PaperNames { get; }
-    public static IReadOnlyList<PageOrientation> Orientations { get; }
+    public static IReadOnlyList<string> PaperNames { get; } =
+        [.. PaperSize.Offered.Select(static p => p.Name), CustomPaperName];
+    public static IReadOnlyList<PageOrientation> Orientations { get; } =
+        [PageOrientation.Portrait, PageOrientation.Landscape, PageOrientation.Automatic];
 
-    public static IReadOnlyList<string> ScaleChoices { get; }
+    public static IReadOnlyList<string> ScaleChoices { get; } =
+        ["Automatic", .. PlanScale.StandardDenominators.Select(static d => "1:" + d.ToString(CultureInfo.InvariantCulture))];
 
     public SurveyPlanViewModel(IReadOnlyList<SurveyPoint> points, PrecisionPolicy precision, string coordinateSystem,
         ControlNetwork? control = null)
@@ -467,10 +470,10 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             return;
         }
 
-        // A key plan is passed only in control-plan-with-key-plan mode; otherwise the document is
+        // A key plan is passed only in control plan mode; otherwise the document is
         // built without one.
         Document = PlanDocument.Build(layout, survey, titleBlock, control,
-            PlanMode == SurveyPlanMode.ControlPlanWithKeyPlan ? EffectiveKeyPlan : null);
+            PlanMode == SurveyPlanMode.Control ? EffectiveKeyPlan : null);
         OnPropertyChanged(nameof(ControlPlanNote));
 
         // A rebuild can reduce the sheet count, so the index is clamped to keep the preview on a

@@ -50,15 +50,16 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         RebuildAll();
     }
 
-    public static IReadOnlyList<SurveyPlanMode> PlanModes { get; }
+    public static IReadOnlyList<SurveyPlanMode> PlanModes { get; } = [SurveyPlanMode.Normal, SurveyPlanMode.Control];
 
-    public static IReadOnlyList<ControlInsetPosition> InsetPositions { get; }
+    public static IReadOnlyList<ControlInsetPosition> InsetPositions { get; } = Enum.GetValues<ControlInsetPosition>();
 
-    public static IReadOnlyList<ControlInsetSize> InsetSizes { get; }
+    public static IReadOnlyList<ControlInsetSize> InsetSizes { get; } = Enum.GetValues<ControlInsetSize>();
 
-    public static IReadOnlyList<string> InsetScales { get; }
+    public static IReadOnlyList<string> InsetScales { get; } =
+        ["Automatic", .. KeyPlanContent.CandidateScales.Select(static d => "1:" + d.ToString(CultureInfo.InvariantCulture))];
 
-    public bool IsControlPlan => PlanMode == SurveyPlanMode.KeyPlan;
+    public bool IsControlPlan => PlanMode == SurveyPlanMode.Control;
 
     public bool IsCustomInsetSize => InsetSize == ControlInsetSize.Custom;
 
@@ -87,7 +88,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         }
     }
 
-    public static IReadOnlyList<KeyPlanFrameShape> FrameShapes { get; }
+    public static IReadOnlyList<KeyPlanFrameShape> FrameShapes { get; } = Enum.GetValues<KeyPlanFrameShape>();
 
     /// <summary>The stations of the control survey, for choosing the reference station.</summary>
     public IReadOnlyList<string> ReferenceControls =>
@@ -159,7 +160,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     {
         get
         {
-            if (PlanMode != SurveyPlanMode.KeyPlan)
+            if (PlanMode != SurveyPlanMode.Control)
                 return string.Empty;
             if (KeyPlanInset is null)
                 return "No control survey has been set up, so the control inset has nothing to show. Set one up under Survey, Control Survey.";
@@ -186,7 +187,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         // The control plan is switched on only when no earlier mode was restored, so a saved
         // choice is not overridden.
         if (show && keyPlan is not null && !planModeRestored)
-            PlanMode = SurveyPlanMode.KeyPlan;
+            PlanMode = SurveyPlanMode.Control;
         suspendRebuild = false;
         RebuildAll();
     }
@@ -194,12 +195,12 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     /// <summary>Falls back to the plain sheet when the control plan is not licensed, remembering the choice.</summary>
     public void EnforceLicence()
     {
-        if (PlanMode == SurveyPlanMode.KeyPlan && !LicenseGate.Allows(LicensedFeature.ControlSurvey))
+        if (PlanMode == SurveyPlanMode.Control && !LicenseGate.Allows(LicensedFeature.ControlSurvey))
         {
-            PlanMode = SurveyPlanMode.Sheet;
+            PlanMode = SurveyPlanMode.Normal;
             // The control plan choice is remembered so it can be brought back once the feature is
             // allowed.
-            preservedPlanMode = SurveyPlanMode.KeyPlan;
+            preservedPlanMode = SurveyPlanMode.Control;
         }
     }
 
@@ -238,9 +239,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
                 RoleStyles = new Dictionary<PlanFontRole, PlanTextStyle>(roleStyles),
                 OuterBorderMillimetres = ParseHeight(OuterBorder),
                 InnerBorderMillimetres = ParseHeight(InnerBorder),
-                PlanMode = PlanMode == SurveyPlanMode.KeyPlan && KeyPlanInset is not null
-                    ? SurveyPlanMode.KeyPlan
-                    : SurveyPlanMode.Sheet,
+                PlanMode = PlanMode == SurveyPlanMode.Control && KeyPlanInset is not null
+                    ? SurveyPlanMode.Control
+                    : SurveyPlanMode.Normal,
                 InsetPosition = InsetPosition,
                 SheetTemplate = SheetTemplate,
                 KeyPlanFrameShape = KeyPlanFrameShape,
@@ -367,7 +368,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
     public bool IsCustomTextHeight => !AutomaticTextHeight;
 
-    public static IReadOnlyList<CoordinateTieStyle> CoordinateTieStyles { get; }
+    public static IReadOnlyList<CoordinateTieStyle> CoordinateTieStyles { get; } = Enum.GetValues<CoordinateTieStyle>();
 
     /// <summary>The layout as it would be with the parcel centred, for working out alignment offsets.</summary>
     private PlanLayout? UndraftedLayout()
@@ -430,7 +431,13 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             ? value
             : null;
 
-    public static IReadOnlyList<LegDisplayChoice> LegDisplayChoices { get; }
+    public static IReadOnlyList<LegDisplayChoice> LegDisplayChoices { get; } =
+    [
+        new(PlanLegDisplay.Labels, "On the plan"),
+        new(PlanLegDisplay.Table, "In a table"),
+        new(PlanLegDisplay.Both, "On the plan and in a table"),
+        new(PlanLegDisplay.None, "Not shown"),
+    ];
 
     public double LegTableX { get; private set; }
 

@@ -261,7 +261,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         {
             // Suggestions apply only to parcel maps that have both a key-plan inset and survey
             // content; otherwise the list is empty.
-            if (PlanMode != SurveyPlanMode.ParcelMap || KeyPlanInset is not { } inset
+            if (PlanMode != SurveyPlanMode.Control || KeyPlanInset is not { } inset
                 || SurveyContent is not { } survey)
                 return [];
             var candidates = new List<(ControlMapSuggestion Suggestion, double Overhang)>();
@@ -465,7 +465,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             : $"{TemplateDoesNotFit} {problem} {TemplateFitOptions}";
     }
 
-    public static IReadOnlyList<string> CoordinateTiePresets { get; }
+    public static IReadOnlyList<string> CoordinateTiePresets { get; } = ["Horizontal", "Two-Axis", "Reference", CustomTiePreset];
 
     /// <summary>The coordinate tie preset: a named style when the north arrow is aligned and the
     /// leader gap is 3 mm, "Custom" otherwise. Choosing a named preset applies all three.</summary>

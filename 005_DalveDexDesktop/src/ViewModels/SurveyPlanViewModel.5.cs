@@ -1,13 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DalveDex.CRS;
-using DalveDex.Export.CAD;
-using DalveDex.Export.General;
 using DalveDex.Geometry;
 using DalveDex.Layout;
 using DalveDex.Layout.Rendering;
-using DalveDex.Parcels;
-using DalveDex.Survey.Units;
 
 namespace DalveDex.Desktop.ViewModels;
 

@@ -191,20 +191,20 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     partial void OnAutoQleaderCrowdedLabelsChanged(bool value) => RebuildAll();
 
     /// <summary>
-    /// An explicit mode choice drops any preserved mode; Boundary Control falls
-    /// back to Boundary when the licence doesn't allow it.
+    /// An explicit mode choice drops any preserved mode; Control falls
+    /// back to Normal when the licence doesn't allow it.
     /// </summary>
     partial void OnPlanModeChanged(SurveyPlanMode value)
     {
         // Any direct change to the mode clears the preserved mode, including the fallback
         // assignment below, which re-enters this handler.
         preservedPlanMode = null;
-        // The Boundary Control mode needs the licence. Setting PlanMode here re-enters this
-        // handler with Boundary, and that call does the notify and rebuild, so this pass returns
+        // The Control mode needs the licence. Setting PlanMode here re-enters this
+        // handler with Normal, and that call does the notify and rebuild, so this pass returns
         // without rebuilding.
-        if (value == SurveyPlanMode.BoundaryControl && !LicenseGate.Allows(LicensedFeature.BoundaryControl))
+        if (value == SurveyPlanMode.Control && !LicenseGate.Allows(LicensedFeature.ControlSurvey))
         {
-            PlanMode = SurveyPlanMode.Boundary;
+            PlanMode = SurveyPlanMode.Normal;
             return;
         }
 

@@ -23,15 +23,15 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     private readonly PlanControlContent control;
     private bool suspendRebuild;
 
-    /// <summary>The Blue/White pair, in display order.</summary>
+    /// <summary>The Blue/Normal pair, in display order.</summary>
     public static IReadOnlyList<PlanAppearance> Appearances => PlanAppearances.All;
 
     /// <summary>Whether the plan is drawn in the blue appearance rather than the white one.</summary>
     public bool IsBlueAppearance
     {
-        // Any appearance other than Blue reads as false, and setting false always picks White.
+        // Any appearance other than Blue reads as false, and setting false always picks Normal.
         get => Appearance == PlanAppearance.Blue;
-        set => Appearance = value ? PlanAppearance.Blue : PlanAppearance.White;
+        set => Appearance = value ? PlanAppearance.Blue : PlanAppearance.Normal;
     }
 
     [ObservableProperty]
@@ -119,16 +119,16 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
     /// <summary>
     /// The selected template as actually drawn: in the chosen appearance
-    /// (white in <see cref="SurveyPlanMode.ControlMapOnly"/>), with the
+    /// (normal in <see cref="SurveyPlanMode.Control"/>), with the
     /// toolbar's toggles and north arrow style applied.
     /// </summary>
     public SurveyPlanTemplate EffectiveTemplate
     {
         get
         {
-            // ControlMapOnly always draws white, whatever Appearance holds.
-            var appearance = PlanMode == SurveyPlanMode.ControlMapOnly
-                ? PlanAppearance.White : Appearance;
+            // A control plan always draws normal (black), whatever Appearance holds.
+            var appearance = PlanMode == SurveyPlanMode.Control
+                ? PlanAppearance.Normal : Appearance;
             // The toolbar's arrow style wins, then the sheet template's. Null from both means the
             // selected template's own style is used.
             var arrow = NorthArrowStyles.OverrideName(NorthArrowStyle)
@@ -140,22 +140,22 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             {
                 ShowPointLabels = ShowPointLabels,
                 AnnotateLegs = ShowDimensions,
+                // The tie shows only when both the toggle and the template allow it.
+                ShowCoordinateTie = ShowCoordinateTie && SelectedTemplate.ShowCoordinateTie,
+                ShowFeatures = ShowFeatures,
+                NorthArrow = ShowNorthArrow
+                    ? SelectedTemplate.NorthArrow
+                    : NorthArrowPlacement.None,
+                NorthArrowStyle = arrow ?? SelectedTemplate.NorthArrowStyle,
+                NorthArrowLeftLabel = charting ? SelectedTemplate.NorthArrowLeftLabel : string.Empty,
+                NorthArrowRightLabel = charting ? SelectedTemplate.NorthArrowRightLabel : string.Empty,
+                // With the area hidden, any header or footer line containing the {Area} placeholder is
+                // dropped whole rather than left partly blank.
+                HeaderFooterLines = ShowArea
+                    ? SelectedTemplate.HeaderFooterLines
+                    : [.. SelectedTemplate.HeaderFooterLines.Where(line =>
+                        !line.Contains("{Area}", StringComparison.Ordinal))],
             };
-            // The tie shows only when both the toggle and the template allow it.
-            styled.ShowCoordinateTie = ShowCoordinateTie && SelectedTemplate.ShowCoordinateTie;
-            styled.ShowFeatures = ShowFeatures;
-            styled.NorthArrow = ShowNorthArrow
-                ? SelectedTemplate.NorthArrow
-                : NorthArrowPlacement.Off;
-            styled.NorthArrowStyle = arrow ?? SelectedTemplate.NorthArrowStyle;
-            styled.NorthArrowLeftLabel = charting ? SelectedTemplate.NorthArrowLeftLabel : string.Empty;
-            styled.NorthArrowRightLabel = charting ? SelectedTemplate.NorthArrowRightLabel : string.Empty;
-            // With the area hidden, any header or footer line containing the {Area} placeholder is
-            // dropped whole rather than left partly blank.
-            styled.HeaderFooterLines = ShowArea
-                ? SelectedTemplate.HeaderFooterLines
-                : [.. SelectedTemplate.HeaderFooterLines.Where(line =>
-                    !line.Contains("{Area}", StringComparison.Ordinal))];
             return styled;
         }
     }
@@ -362,20 +362,20 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             PlanMode = mode;
             planModeRestored = true;
             // Setting PlanMode can leave it different from the saved mode. When a saved
-            // ControlMapOnly does not take, it is kept in preservedPlanMode so it is not lost.
-            if (mode == SurveyPlanMode.ControlMapOnly && PlanMode != mode)
+            // Control does not take, it is kept in preservedPlanMode so it is not lost.
+            if (mode == SurveyPlanMode.Control && PlanMode != mode)
             {
                 preservedPlanMode = mode;
             }
         }
-        // A saved TopLeft inset is never restored, and neither is TitleBlock paired with a Large
-        // inset size. Both fall back to BelowDrawing, as does text that does not parse.
+        // A saved TopLeft inset is never restored, and neither is Band paired with a Large
+        // inset size. Both fall back to Bottom, as does text that does not parse.
         InsetPosition = Enum.TryParse<ControlInsetPosition>(s.InsetPosition, out var inset)
             && inset != ControlInsetPosition.TopLeft
-            && (inset != ControlInsetPosition.TitleBlock || s.InsetSize != "Large")
-            ? inset : ControlInsetPosition.BelowDrawing;
+            && (inset != ControlInsetPosition.Band || s.InsetSize != "Large")
+            ? inset : ControlInsetPosition.Bottom;
         KeyPlanFrameShape = Enum.TryParse<KeyPlanFrameShape>(s.ControlMapFrame, out var shape)
-            ? shape : KeyPlanFrameShape.Automatic;
+            ? shape : KeyPlanFrameShape.Rectangle;
         Registration = s.Registration;
         Purpose = s.Purpose;
         DrawnBy = s.DrawnBy;
@@ -402,7 +402,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         ScaleBarSegmentCount = s.ScaleBarSegments <= 0
             ? 0 : ScaleBars.ClampSegments(s.ScaleBarSegments);
         LegDisplay = Enum.TryParse<PlanLegDisplay>(s.LegDisplay, out var display)
-            ? display : PlanLegDisplay.Normal;
+            ? display : PlanLegDisplay.Labels;
         ShowCoordinateCallouts = s.ShowCoordinateCallouts;
         LegTableX = double.IsFinite(s.LegTableXMillimetres) ? s.LegTableXMillimetres : 0;
         LegTableY = double.IsFinite(s.LegTableYMillimetres) ? s.LegTableYMillimetres : 0;
@@ -421,10 +421,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         ReferenceFollowsTable = s.ReferenceFollowsTable;
         NotifyLayoutEdited();
         ReferenceControl = s.ReferenceControl ?? string.Empty;
-        // Scaled is never restored from a saved plan. It falls back to Automatic, as does text
-        // that does not parse.
+        // Text that does not parse falls back to Fit.
         InsetSize = Enum.TryParse<ControlInsetSize>(s.InsetSize, out var sz)
-            && sz is not ControlInsetSize.Scaled ? sz : ControlInsetSize.Automatic;
+            ? sz : ControlInsetSize.Fit;
         InsetWidth = s.InsetWidthMillimetres.ToString(CultureInfo.InvariantCulture);
         InsetHeight = s.InsetHeightMillimetres.ToString(CultureInfo.InvariantCulture);
         InsetX = s.InsetXMillimetres.ToString(CultureInfo.InvariantCulture);
@@ -434,7 +433,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         UseMasterFont = s.UseMasterFont;
         MasterBold = s.MasterBold;
         MasterItalic = s.MasterItalic;
-        TextCase = Enum.TryParse<PlanTextCase>(s.TextCase, out var c) ? c : PlanTextCase.AsTyped;
+        TextCase = Enum.TryParse<PlanTextCase>(s.TextCase, out var c) ? c : PlanTextCase.Original;
         OuterBorder = s.OuterBorderMillimetres?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         InnerBorder = s.InnerBorderMillimetres?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         roleStyles = s.RoleStyles
@@ -461,9 +460,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
                 feature.WidthMetres)
             {
                 Status = Enum.TryParse<RoadStatus>(feature.Status, out var status)
-                    ? status : RoadStatus.Unsealed,
+                    ? status : RoadStatus.Existing,
                 Placement = Enum.TryParse<RoadPlacement>(feature.Placement, out var placement)
-                    ? placement : RoadPlacement.Centred,
+                    ? placement : RoadPlacement.Centreline,
                 Side = feature.Side >= 0 ? 1 : -1,
                 OffsetMetres = feature.OffsetMetres,
                 ExtendStartMetres = feature.ExtendStartMetres,
