@@ -36,13 +36,13 @@ public sealed class ImageDefinition
         ResolutionUnits = units;
     }
 
-    public string Name { get; }
+    internal string Name { get; }
     public string File { get; }
     /// <summary>Pixels across.</summary>
-    public int Width { get; }
+    internal int Width { get; }
     /// <summary>Pixels down.</summary>
-    public int Height { get; }
-    public double HorizontalResolution { get; }
-    public double VerticalResolution { get; }
-    public ImageResolutionUnits ResolutionUnits { get; }
+    internal int Height { get; }
+    internal double HorizontalResolution { get; }
+    internal double VerticalResolution { get; }
+    internal ImageResolutionUnits ResolutionUnits { get; }
 }

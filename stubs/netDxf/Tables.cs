@@ -48,7 +48,7 @@ public sealed class Linetype
 
     public string Name { get; }
     public IReadOnlyList<LinetypeSegment> Segments { get; }
-    public string Description { get; }
+    internal string Description { get; }
 
     internal static Linetype ByLayer => new("ByLayer");
     internal static Linetype ByBlock => new("ByBlock");

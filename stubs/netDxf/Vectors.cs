@@ -7,5 +7,5 @@ public readonly record struct Vector2(double X, double Y);
 /// <summary>A point or direction in space.</summary>
 public readonly record struct Vector3(double X, double Y, double Z)
 {
-    public Vector3(Vector2 xy) : this(xy.X, xy.Y, 0) { }
+    internal Vector3(Vector2 xy) : this(xy.X, xy.Y, 0) { }
 }

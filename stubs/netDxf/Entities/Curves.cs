@@ -122,7 +122,7 @@ public sealed class Polyline2D : EntityObject
 /// <summary>A polyline through points in space, written as a POLYLINE with 3D vertices.</summary>
 public sealed class Polyline3D : EntityObject
 {
-    public Polyline3D(IEnumerable<Vector3> vertexes, bool isClosed = false) : base("POLYLINE")
+    internal Polyline3D(IEnumerable<Vector3> vertexes, bool isClosed = false) : base("POLYLINE")
     {
         ArgumentNullException.ThrowIfNull(vertexes);
         Vertexes = [.. vertexes];
@@ -192,10 +192,10 @@ public sealed class Ellipse : EntityObject
 
     public Vector3 Center { get; set; }
     public double MajorAxis { get; set; }
-    public double MinorAxis { get; set; }
-    public double Rotation { get; set; }
-    public double StartAngle { get; set; }
-    public double EndAngle { get; set; }
+    internal double MinorAxis { get; set; }
+    internal double Rotation { get; set; }
+    internal double StartAngle { get; set; }
+    internal double EndAngle { get; set; }
 
     public bool IsFullEllipse => Math.Abs(Placement.Normalise(EndAngle - StartAngle)) < 1e-9;
 

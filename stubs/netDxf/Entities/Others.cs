@@ -64,7 +64,7 @@ public sealed class HatchPattern
 
     public static HatchPattern Solid => new("SOLID");
 
-    public string Name { get; }
+    internal string Name { get; }
     internal bool IsSolid => Name.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
 }
 
@@ -94,14 +94,14 @@ public sealed class HatchBoundaryPath
     public sealed class Line(Vector2 start, Vector2 end) : Edge
     {
         public Vector2 Start { get; } = start;
-        public Vector2 End { get; } = end;
+        internal Vector2 End { get; } = end;
     }
 
     public sealed class Polyline(IEnumerable<Vector3> vertexes, bool isClosed) : Edge
     {
         /// <summary>X and Y the vertex, Z its bulge.</summary>
         public Vector3[] Vertexes { get; } = [.. vertexes];
-        public bool IsClosed { get; } = isClosed;
+        internal bool IsClosed { get; } = isClosed;
     }
 }
 
@@ -116,7 +116,7 @@ public sealed class Hatch : EntityObject
         Associative = associative;
     }
 
-    public HatchPattern Pattern { get; }
+    internal HatchPattern Pattern { get; }
     public List<HatchBoundaryPath> BoundaryPaths { get; }
     internal bool Associative { get; }
 
