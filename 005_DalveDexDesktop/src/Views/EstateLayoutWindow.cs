@@ -13,13 +13,13 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
     private readonly System.Windows.Controls.TextBlock status = new() { TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new(6) }, boundaryInfo = new() { Text = "Choose the parent boundary to begin.", TextWrapping = System.Windows.TextWrapping.Wrap };
     private readonly System.Windows.Controls.TextBox width = Box("15.24"), depth = Box("30.48"), area = Box("0"), roadWidth = Box("9"), roadSetback = Box("0"), minimumArea = Box("150"), frontage = Box("5"), angle = Box("0"), reserveArea = Box("0"), roads = new() { AcceptsReturn = true, MinHeight = 100, TextWrapping = System.Windows.TextWrapping.NoWrap, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto }, category = Box("Open space");
     private readonly System.Windows.Controls.CheckBox strict = new() { Content = "Keep exact plot dimensions", IsChecked = true }, inaccessible = new() { Content = "Permit plots without road access" }, rotate = new() { Content = "Compare candidate orientations", IsChecked = true }, backToBack = new() { Content = "Allow back-to-back plots", IsChecked = true }, mustFaceRoad = new() { Content = "Every plot must face a road", IsChecked = true };
-    private readonly System.Windows.Controls.ComboBox units = new() { ItemsSource = new[] { "Metres", "Feet" }, SelectedIndex = 0 }, sizingMode = new() { ItemsSource = new[] { "Exact dimensions", "Target area + frontage width (derive depth)" }, SelectedIndex = 0 }, remainder = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.RemainderPolicy>(), SelectedItem = DalveDex.CAD.Estate.RemainderPolicy.CreateCommonArea }, roadMode = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.RoadLayoutMode>(), SelectedItem = DalveDex.CAD.Estate.RoadLayoutMode.Automatic }, roadKind = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.EstateRoadKind>(), SelectedItem = DalveDex.CAD.Estate.EstateRoadKind.ExistingExternal }, strategy = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.EstateStrategy>(), SelectedItem = DalveDex.CAD.Estate.EstateStrategy.Score }, alternatives = new() { DisplayMemberPath = nameof(Alternative.Label) },
+    private readonly System.Windows.Controls.ComboBox units = new() { ItemsSource = new[] { "Metres", "Feet" }, SelectedIndex = 0 }, sizingMode = new() { ItemsSource = new[] { "Exact dimensions", "Target area + frontage width (derive depth)" }, SelectedIndex = 0 }, remainder = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.RemainderPolicy>(), SelectedItem = DalveDex.CAD.Estate.RemainderPolicy.OpenSpace }, roadMode = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.RoadLayoutMode>(), SelectedItem = DalveDex.CAD.Estate.RoadLayoutMode.Automatic }, roadKind = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.EstateRoadKind>(), SelectedItem = DalveDex.CAD.Estate.EstateRoadKind.ExistingExternal }, strategy = new() { ItemsSource = System.Enum.GetValues<DalveDex.CAD.Estate.EstateStrategy>(), SelectedItem = DalveDex.CAD.Estate.EstateStrategy.Balanced }, alternatives = new() { DisplayMemberPath = nameof(Alternative.Label) },
         paper = new() { ItemsSource = DalveDex.Layout.PaperSize.Offered.Select(p => p.Name).ToList(), SelectedItem = "A3" }; private readonly System.Windows.Controls.CheckBox landscape = new()
     { Content = "Landscape", IsChecked = true };
     private NetTopologySuite.Geometries.Polygon? boundary; private string crs; private System.Threading.CancellationTokenSource? generation; private DalveDex.Export.Reports.EstatePlan? sheet; private bool drawingRoad, entranceFirst;
     public EstateLayoutWindow(CompositeContext context, DalveDex.CAD.Estate.EstateLayout? saved, System.Action<DalveDex.CAD.Estate.EstateLayout> accept)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator); this.context = context; this.accept = accept; this.workspace = new(saved); crs = context.ProjectCrs;
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout); this.context = context; this.accept = accept; this.workspace = new(saved); crs = context.ProjectCrs;
         Title = "Estate Layout Generator — proposal"; Width = 1280; Height = 850; MinWidth = 1000; MinHeight = 650; DalveDex.Desktop.Views.WindowPlacement.Attach(this);
         SetResourceReference(BackgroundProperty, "Brush.Surface"); SetResourceReference(ForegroundProperty, "Brush.Text");
         var root = new System.Windows.Controls.Grid(); root.ColumnDefinitions.Add(new() { Width = new(340) }); root.ColumnDefinitions.Add(new() { Width = new(1, System.Windows.GridUnitType.Star) });
@@ -45,7 +45,7 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
         Field("Paper size", paper); settings.Children.Add(landscape); paper.SelectionChanged += (_, _) => Refresh(); landscape.Click += (_, _) => Refresh();
         Add("Accept layout into project", () =>
         {
-            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator);
+            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
             // Paper size and orientation are stamped onto the accepted layout at accept time. They
             // can change after generation without regenerating the layout.
             if (workspace.Layout is { } value) { accept(value with { Options = value.Options with { Paper = (string)paper.SelectedItem, Landscape = landscape.IsChecked == true } }); status.Text = "Accepted into project. Save the project to keep it."; }
@@ -141,7 +141,7 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
     private void Guard(System.Action action) { try { action(); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.IO.IOException or UnauthorizedAccessException or NetTopologySuite.Geometries.TopologyException) { status.Text = ex.Message; } }
     private void Import(ParcelImportKind kind)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         var result = CompositeImporters.Run(this, kind, crs, context);
         // A null or empty result means the import dialog was cancelled, and the current boundary
         // is kept. More than one parcel is refused because the layout needs a single parent.
@@ -181,7 +181,7 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
         if (generation is not null) return;
         try
         {
-            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator);
+            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
             // The background task works on a copy. An Import during the run replaces the boundary
             // field and leaves the geometry being subdivided unchanged.
             var parent = (NetTopologySuite.Geometries.Polygon)(boundary?.Copy() ?? throw new InvalidOperationException("Choose a boundary first."));
@@ -237,7 +237,7 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
             token.ThrowIfCancellationRequested();
             // The licence may lapse while generation is running on the thread pool, so the
             // entitlement is revalidated before any candidate is shown.
-            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator);
+            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
             alternatives.ItemsSource = results.Select(c => new Alternative(c, $"{options.Strategy}: {c.OrientationDegrees:F1}° | {c.Plots.Count} plots ({c.Plots.Count(static p => !p.Irregular)} regular) | roads {c.RoadArea:F1} m² | reserve {c.ReservedArea:F1} m²")).ToList();
             // Selecting the first entry raises SelectionChanged, which proposes that layout to the
             // workspace and refreshes the schedule and sheet.
@@ -287,7 +287,7 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
     }
     private void Export(string kind)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayoutGenerator);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         if (sheet is not { } plan) throw new InvalidOperationException("Generate a proposal first.");
         // Cancelling the save dialog writes nothing.
         var dialog = new Microsoft.Win32.SaveFileDialog { Filter = $"{kind.ToUpperInvariant()} (*.{kind})|*.{kind}", FileName = $"estate-layout.{kind}", OverwritePrompt = true }; if (dialog.ShowDialog(this) != true) return;

@@ -1,8 +1,7 @@
 using System.IO;
 using System.Windows;
 using DalveDex.CAD;
-using DalveDex.Core.Coordinate;
-using DalveDex.Desktop.Services;
+using DalveDex.Survey;
 
 namespace DalveDex.Desktop.Views;
 
@@ -15,3 +14,6 @@ public enum ParcelImportKind { Text, File, Cad, Canvas, GeoProject }
 /// shape exposed by DalveDex's File > Open Parcel.</summary>
 public delegate IReadOnlyList<ImportedParcel> ParcelImporter(
     Window owner, ParcelImportKind kind, string? coordinateSystem);
+
+/// <summary>One parcel brought in by an import: where it came from, its CRS and its points.</summary>
+public sealed record ImportedParcel(string SourceName, string CoordinateSystem, IReadOnlyList<SurveyPoint> Points);
