@@ -491,7 +491,7 @@ public sealed class TemplatePreviewView : FrameworkElement
         surface.DrawRectangle(topLeft, pageSizeOnScreen, null, RgbaColor.Parse("#FFFFFF"));
 
         // Placeholder content only—real project values must never reach a saved template (sensitivity).
-        SheetTemplateRenderer.Draw(surface, transform, template, page, TemplateFields.Placeholders(), RgbaColor.Parse("#1414E6"), regionTint: showRegions);
+        SheetTemplateRenderer.Draw(surface, transform, template, page, TemplateFields.Placeholders(), RgbaColor.Parse("#1414E6"), placeholders: showRegions);
 
         if (!showRegions)
         {
@@ -501,9 +501,9 @@ public sealed class TemplatePreviewView : FrameworkElement
         foreach (var region in template.Regions)
         {
             var (position, regionSize) = transform.ToScreen(template.ToPage(region, page));
-            // Map regions are outlined in green and all other kinds in orange. Unnamed regions are
+            // Drawing areas are outlined in green and all other kinds in orange. Unnamed regions are
             // labelled by their kind.
-            var color = region.Kind == TemplateRegionKind.Map ? RgbaColor.Parse("#00A050") : RgbaColor.Parse("#E07000");
+            var color = region.Kind == TemplateRegionKind.DrawingArea ? RgbaColor.Parse("#00A050") : RgbaColor.Parse("#E07000");
             surface.DrawRectangle(position, regionSize, new StrokeStyle(color, 1.5), null);
             surface.DrawText(new ScreenPoint(position.X + 3, position.Y + 12), region.Name.Length > 0 ? region.Name : region.Kind.ToString(), new TextStyle(color, 11));
         }

@@ -125,7 +125,7 @@ namespace DalveDex.Desktop.Printing
 
                 // The renderer always draws at native size; the pushed transform is what resizes
                 // the result.
-                var surface = new WpfDrawingSurface(drawing, new Rendering.ScreenSize(native.Width, native.Height), dpiScale: 1.0);
+                var surface = new WpfDrawingSurface(drawing, new Rendering.ScreenSize(native.Width, native.Height), pixelsPerDip: 1.0);
                 PlanRenderer.RenderSheet(surface, this.document, sheet, PageTransform.AtResolution(96.0));
 
                 if (scale != 1.0)

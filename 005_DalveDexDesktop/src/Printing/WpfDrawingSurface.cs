@@ -83,8 +83,8 @@ public sealed class WpfDrawingSurface : IDrawingSurface
         var formatted = Format(text, style);
         var x = origin.X - style.Anchor switch
         {
-            TextAnchor.Middle => formatted.Width / 2,
-            TextAnchor.End => formatted.Width,
+            TextAnchor.Centre => formatted.Width / 2,
+            TextAnchor.Right => formatted.Width,
             _ => 0
         };
         // WPF places text by its top edge; subtracting the baseline puts the baseline on the
@@ -162,8 +162,8 @@ public sealed class WpfDrawingSurface : IDrawingSurface
         {
             dash = stroke.Style switch
             {
-                LineStyle.Dash => new DashStyle(new[] { 4.0, 3.0 }, 0),
-                LineStyle.Dot => new DashStyle(new[] { 1.0, 2.0 }, 0),
+                LineStyle.Dashed => new DashStyle(new[] { 4.0, 3.0 }, 0),
+                LineStyle.Dotted => new DashStyle(new[] { 1.0, 2.0 }, 0),
                 LineStyle.DashDot => new DashStyle(new[] { 6.0, 2.0, 1.0, 2.0 }, 0),
                 _ => null
             };

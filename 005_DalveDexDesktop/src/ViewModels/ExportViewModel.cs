@@ -97,7 +97,7 @@ public sealed partial class ExportViewModel : ObservableObject
     /// These are the unit choices the DXF options offer, in this order.
     /// </summary>
     public static IReadOnlyList<DxfSurveyUnits> SurveyUnits { get; } =
-        [DxfSurveyUnits.SurveyFoot, DxfSurveyUnits.International, DxfSurveyUnits.Millimetres, DxfSurveyUnits.Centimetres];
+        [DxfSurveyUnits.Metres, DxfSurveyUnits.Feet];
 
     /// <summary>The document that will be rendered.</summary>
     public PlanDocument Document => document;

@@ -15,7 +15,7 @@ public sealed record PlanLayoutState(
     double BarX, double BarY,
     double MapX, double MapY,        // the sheet's own map rectangle
     bool Link,
-    string BarStyle, int BarSegments,
+    string? BarStyle, int BarSegments,
     double TableX = 0, double TableY = 0,
     double RefX = 0, double RefY = 0,
     bool RefLink = true,

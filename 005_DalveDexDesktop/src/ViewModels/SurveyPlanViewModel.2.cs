@@ -396,6 +396,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         OnPropertyChanged(nameof(Warning));
         OnPropertyChanged(nameof(HasWarning));
         OnPropertyChanged(nameof(ControlMapOverlap));
+        OnPropertyChanged(nameof(HighlightRegions));
         // The combo is rebuilt from this list, so it is only announced when its
         // contents actually change.
         var shown = ReferenceControls;

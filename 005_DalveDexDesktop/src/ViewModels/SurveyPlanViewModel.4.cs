@@ -522,6 +522,8 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             OnPropertyChanged(nameof(IsMoveScaleBarMode));
             OnPropertyChanged(nameof(IsMoveLegTableMode));
             OnPropertyChanged(nameof(IsMoveReferenceMode));
+            OnPropertyChanged(nameof(EditModeText));
+            OnPropertyChanged(nameof(HighlightRegions));
         }
     }
 

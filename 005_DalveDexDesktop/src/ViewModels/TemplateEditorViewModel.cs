@@ -147,9 +147,9 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         List<TemplateRegionRow> fixedRegions = Regions.Where(r => r.Kind != TemplateRegionKind.DrawingArea).ToList();
         // Candidate edges are the paper sides and every non-drawing region's edges, clipped to the
         // paper and sorted. The largest clear rectangle must have all four sides on these lines.
-        double[] xs = [0, paperWidth, .. fixedRegions.SelectMany(r => new[] { r.X, r.X + r.Width })]
+        double[] xs = new double[] { 0, paperWidth }.Concat(fixedRegions.SelectMany(r => new[] { r.X, r.X + r.Width }))
             .Where(x => x >= 0 && x <= paperWidth).Distinct().Order().ToArray();
-        double[] ys = [0, paperHeight, .. fixedRegions.SelectMany(r => new[] { r.Y, r.Y + r.Height })]
+        double[] ys = new double[] { 0, paperHeight }.Concat(fixedRegions.SelectMany(r => new[] { r.Y, r.Y + r.Height }))
             .Where(y => y >= 0 && y <= paperHeight).Distinct().Order().ToArray();
         (double x, double y, double w, double h) best = default;
         foreach (double x in xs)
@@ -236,7 +236,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         if (SelectedRegion is null)
         {
             AddRegion(Regions.Any(r => r.Kind == TemplateRegionKind.DrawingArea)
-                ? TemplateRegionKind.Text : TemplateRegionKind.DrawingArea);
+                ? TemplateRegionKind.FixedText : TemplateRegionKind.DrawingArea);
         }
         TemplateRegionRow row = SelectedRegion!;
         row.X = Math.Round(x * paperWidth, 1);
@@ -488,7 +488,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
     public void PointerDown(double x, double y, bool additive)
     {
         Point start = new(x, y);
-        if (ActiveTool is not (TemplateTool.Select or TemplateTool.Move))
+        if (ActiveTool is not TemplateTool.Select)
         {
             gesture = new("create", -1, start, [.. Entities], [], Rect.Empty);
             return;
@@ -769,9 +769,8 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
     /// their combined bounds.</summary>
     public void Align(int? horizontal, int? vertical)
     {
-        // Background and locked entities are left out. Box(...).Value assumes every remaining
-        // entity has points.
-        List<int> indices = selection.Where(i => Entities[i].Kind != TemplateEntityKind.Background && !Entities[i].Locked).ToList();
+        // Locked entities are left out. Box(...).Value assumes every remaining entity has points.
+        List<int> indices = selection.Where(i => !Entities[i].Locked).ToList();
         if (indices.Count == 0) return;
         Checkpoint();
         // Two or more entities align to their own combined bounds. A single one aligns within the
@@ -794,7 +793,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
 
     public void Distribute(bool across)
     {
-        List<(List<int> members, Rect box)> groups = selection.Where(i => Entities[i].Kind != TemplateEntityKind.Background && !Entities[i].Locked)
+        List<(List<int> members, Rect box)> groups = selection.Where(i => !Entities[i].Locked)
             .GroupBy(i => Entities[i].Group ?? $"#{i}")
             .Select(g => (g.ToList(), Union(g.Select(i => Box(Entities[i]).Value))))
             .ToList();
@@ -908,7 +907,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
                 Kind = TemplateEntityKind.Text,
                 Points = [S(ctx.cx, y, ref ctx)], Text = text, TextHeightMillimetres = height,
                 Alignment = "Centre", Bold = bold, Group = ctx.group,
-                AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Centre, Layer = "TEMPLATE",
+                AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Middle, Layer = "TEMPLATE",
             };
         var ctx = (w, h, cx, group);
         Entities.Add(Text(baseline + 5, "SURVEYOR", 3.2, true, ref ctx));
@@ -916,7 +915,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         {
             Kind = TemplateEntityKind.Line, LineWeightMillimetres = .3, Group = group,
             Points = [S(cx - 30, baseline + 18, ref ctx), S(cx + 30, baseline + 18, ref ctx)],
-            AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Centre, Layer = "TEMPLATE",
+            AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Middle, Layer = "TEMPLATE",
         });
         Entities.Add(Text(baseline + 22, "SIGNATURE", 2.4, false, ref ctx));
         Entities.Add(Text(baseline + 29, "{SURVEYOR}", 3.6, true, ref ctx));
@@ -933,7 +932,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         Checkpoint();
         SheetTemplate d = TemplateLayout.NigerianDefault(
             Name, PaperSize.FromName(paperName)
-             ?? PaperSize.Custom(paperName, Math.Min(PaperWidth, PaperHeight), Math.Max(PaperWidth, PaperHeight), LengthUnit.Millimetres),
+             ?? PaperSize.Custom(paperName, Math.Min(PaperWidth, PaperHeight), Math.Max(PaperWidth, PaperHeight), LengthUnit.Millimetre),
             PaperWidth > PaperHeight);
         Replace(d.Entities.ToList());
         foreach (TemplateRegionRow region in Regions) region.PropertyChanged -= OnRowChanged;

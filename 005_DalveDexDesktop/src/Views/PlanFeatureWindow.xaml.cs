@@ -39,9 +39,9 @@ public partial class PlanFeatureWindow : Window
         KindBox.ItemsSource = Enum.GetValues<PlanFeatureKind>();
         StatusBox.ItemsSource = Enum.GetValues<RoadStatus>();
         KindBox.SelectedItem = existing?.Kind ?? PlanFeatureKind.Road;
-        StatusBox.SelectedItem = existing?.Status ?? RoadStatus.NewRoad;
+        StatusBox.SelectedItem = existing?.Status ?? RoadStatus.Proposed;
         PlacementBox.SelectedIndex =
-            existing is { Placement: RoadPlacement.Offset } ? 1 : 0;
+            existing is { Placement: RoadPlacement.OnEdge, OffsetMetres: not 0 } ? 1 : 0;
         string street = PlanFeature.RoadNameFromStreet(headerStreet);
         NameNote.Text = street.Length > 0
             ? $"Leave blank to use the street from the plan header: {street}."
@@ -107,7 +107,7 @@ public partial class PlanFeatureWindow : Window
 
     /// <summary>Only the linear kinds have a road to set back, draw through, or extend.</summary>
     private bool IsRoadKind => KindBox.SelectedItem is PlanFeatureKind.Road
-        or PlanFeatureKind.Track or PlanFeatureKind.Path;
+        or PlanFeatureKind.ExistingRoad or PlanFeatureKind.ProposedRoad;
 
     /// <summary>Shows only the boxes the chosen kind and options actually use.</summary>
     private void UpdateVisibility()
@@ -161,7 +161,7 @@ public partial class PlanFeatureWindow : Window
         // the shifted lines. The panel holding it is only visible for road kinds placed by offset.
         return new PlanFeature(PlanFeatureKind.Road, string.Empty, points, width)
         {
-            Placement = RoadPlacement.Offset,
+            Placement = RoadPlacement.OnEdge,
             Side = existing?.Side ?? 1,
             OffsetMetres = offset,
             ExtendStartMetres = extendStart,
@@ -228,7 +228,7 @@ public partial class PlanFeatureWindow : Window
             Line(parcel.Concat(new[] { parcel[0] }).ToArray(), Brushes.Gray, 1);
         Line(candidate.Points, Brushes.SeaGreen, 3);
         foreach (var trace in candidate.DrawnLines)
-            Line(trace, Brushes.SteelBlue, 2, candidate.Status == RoadStatus.NewRoad);
+            Line(trace, Brushes.SteelBlue, 2, candidate.Status == RoadStatus.Proposed);
     }
 
     private void OnKindChanged(object sender, SelectionChangedEventArgs e) => UpdateVisibility();
@@ -321,8 +321,9 @@ public partial class PlanFeatureWindow : Window
         var kind = (PlanFeatureKind)KindBox.SelectedItem!;
         var feature = new PlanFeature(kind, NameBox.Text.Trim(), points, width)
         {
-            Status = isRoad && StatusBox.SelectedItem is RoadStatus status ? status : RoadStatus.NewRoad,
-            Placement = isRoad && PlacementBox.SelectedIndex == 1 ? RoadPlacement.Offset : RoadPlacement.Road,
+            Status = isRoad && StatusBox.SelectedItem is RoadStatus status ? status : RoadStatus.Proposed,
+            // Both placements run along the land edge; the offset choice only sets OffsetMetres.
+            Placement = RoadPlacement.OnEdge,
             Side = existing?.Side ?? 1,
             OffsetMetres = isOffset ? offsetMetres : 0,
             EdgeFrom = existing?.EdgeFrom,

@@ -12,7 +12,7 @@ namespace DalveDex.Desktop.Views
     /// <summary>
     /// Window for composing and exporting the printable survey plan.
     /// </summary>
-    public partial class SurveyPlanWindow : Window
+    public partial class NormalSurveyPlanWindow : Window
     {
         private readonly SurveyPlanViewModel viewModel;
         private (double X, double Y)? dragOrigin;
@@ -22,13 +22,14 @@ namespace DalveDex.Desktop.Views
         private (double X, double Y)? legTableOrigin;
         private (double X, double Y)? referenceOrigin;
 
-        public SurveyPlanWindow(SurveyPlanViewModel viewModel)
+        public NormalSurveyPlanWindow(SurveyPlanViewModel viewModel)
         {
             ArgumentNullException.ThrowIfNull(viewModel);
             InitializeComponent();
             WindowPlacement.Attach(this, null);
             this.viewModel = viewModel;
             DataContext = viewModel;
+            StyleNormal.IsChecked = !viewModel.IsBlueAppearance;
             Preview.ParcelDragged += OnParcelDragged;
             Preview.PagePicked += OnPagePicked;
             Preview.ParcelDragCompleted += OnParcelDragCompleted;
@@ -47,8 +48,8 @@ namespace DalveDex.Desktop.Views
             Preview.ZoomChanged += (_, _) => ZoomText.Text = Preview.IsFitted
                 ? $"{Preview.ZoomPercent:0}% fit"
                 : $"{Preview.ZoomPercent:0}%";
-            // Keyboard undo and redo act on the parcel position history only, matching the parcel
-            // Undo and Redo buttons, not the title block history.
+            // Keyboard undo and redo act on the one layout edit history that the parcel and title
+            // block Undo and Redo buttons share.
             EditorUndoShortcuts.Attach(this, viewModel.UndoPosition, viewModel.RedoPosition,
                 () => viewModel.CanUndoPosition, () => viewModel.CanRedoPosition);
         }
@@ -166,7 +167,7 @@ namespace DalveDex.Desktop.Views
         private void OnAlignGroupClicked(object sender, RoutedEventArgs e)
         {
             // A missing or non-numeric tag falls back to mode 0, which is the same as "Align
-            // left".
+            // centre".
             int mode = (sender as FrameworkElement)?.Tag is string tag
                        && int.TryParse(tag, out int parsed) ? parsed : 0;
             viewModel.AlignTitleBlockGroup(mode);
@@ -304,7 +305,7 @@ namespace DalveDex.Desktop.Views
                 case "C": viewModel.AlignParcelHorizontally(PlanLayoutEngine.Horizontal.Centre); break;
                 case "R": viewModel.AlignParcelHorizontally(PlanLayoutEngine.Horizontal.Right); break;
                 case "T": viewModel.AlignParcelVertically(PlanLayoutEngine.Vertical.Top); break;
-                case "M": viewModel.AlignParcelVertically(PlanLayoutEngine.Vertical.Middle); break;
+                case "M": viewModel.AlignParcelVertically(PlanLayoutEngine.Vertical.Centre); break;
                 case "B": viewModel.AlignParcelVertically(PlanLayoutEngine.Vertical.Bottom); break;
             }
         }
@@ -340,7 +341,7 @@ namespace DalveDex.Desktop.Views
         }
 
         private static string ApplicationVersion =>
-            "BRIDADEX " + (typeof(SurveyPlanWindow).Assembly.GetName().Version?.ToString(3) ?? "0.1");
+            "BRIDADEX " + (typeof(NormalSurveyPlanWindow).Assembly.GetName().Version?.ToString(3) ?? "0.1");
 
         /// <summary>
         /// Prepares for a road to be placed by the next click on the page.

@@ -63,6 +63,10 @@ public partial class TemplateEditorWindow : Window
                 }
             }
         };
+        // The highlight of the selected region shows while a region is being drawn; otherwise
+        // pointer input goes to the design instruments.
+        this.DrawToggle.Checked += (_, _) => this.Preview.IsDesignMode = false;
+        this.DrawToggle.Unchecked += (_, _) => this.Preview.IsDesignMode = true;
         this.PreviewKeyDown += this.OnKey;
         this.Preview.AllowDrop = true;
         this.Preview.Drop += this.OnToolboxDrop;
@@ -320,7 +324,7 @@ public partial class TemplateEditorWindow : Window
         // assigned above but is unused on this path.
         if (label == "Parcel viewport")
         {
-            this.viewModel.AddRegion(TemplateRegionKind.ParcelViewport);
+            this.viewModel.AddRegion(TemplateRegionKind.DrawingArea);
             // Clamps the viewport to at most half the paper and to end at 0.98 in page units. For
             // example, a drop at X 0.7 gives a width of min(0.5, 0.28) = 0.28.
             this.viewModel.SetSelectedFromDrag(p.X, p.Y, System.Math.Min(0.5, 0.98 - p.X), System.Math.Min(0.5, 0.98 - p.Y));

@@ -155,7 +155,7 @@ public partial class TemplateManagerWindow : Window
     private void OnImportDxfClicked(object sender, RoutedEventArgs e)
     {
         // Without the licensed feature the import stops before any file dialog opens.
-        if (!Licensing.AppLicense.Require(DalveDex.Licensing.LicensedFeature.Templates, this)) return;
+        if (!Licensing.AppLicense.Require(DalveDex.Licensing.LicensedFeature.CadImport, this)) return;
 
         var dialog = new OpenFileDialog
         {
