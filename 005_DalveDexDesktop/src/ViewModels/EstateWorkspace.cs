@@ -15,16 +15,16 @@ public sealed class EstateWorkspace
     readonly Stack<EstateLayout> undo = new(), redo = new();
     public EstateLayout? Layout { get; private set; }
     public EstateWorkspace(EstateLayout? saved = null) => Layout = saved;
-    public void Clear() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate); Layout = null; undo.Clear(); redo.Clear(); }
+    public void Clear() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout); Layout = null; undo.Clear(); redo.Clear(); }
     /// <summary>
     /// Any proposal makes the redo history invalid. The first layout has nothing before it, so it
     /// pushes nothing onto the undo stack.
     /// </summary>
-    public void Propose(EstateLayout layout) { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate); if (Layout is { } old) undo.Push(old); redo.Clear(); Layout = layout; }
+    public void Propose(EstateLayout layout) { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout); if (Layout is { } old) undo.Push(old); redo.Clear(); Layout = layout; }
     public void Delete(IReadOnlyList<int> numbers) => Replace(Layout!.Plots.Where(p => !numbers.Contains(p.Number)).Select(p => p.Wkt));
     public void Merge(IReadOnlyList<int> numbers)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         if (Layout is null || numbers.Count < 2) throw new InvalidOperationException("Select two or more adjacent plots.");
         var reader = new NetTopologySuite.IO.WKTReader();
         var union = NetTopologySuite.Operation.Union.UnaryUnionOp.Union(Layout.Plots.Where(p => numbers.Contains(p.Number)).Select(p => reader.Read(p.Wkt)).ToList());
@@ -35,7 +35,7 @@ public sealed class EstateWorkspace
     }
     public void Split(IReadOnlyList<int> numbers, bool vertical)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         if (Layout is null || numbers.Count == 0) throw new InvalidOperationException("Select a plot to split.");
         var reader = new NetTopologySuite.IO.WKTReader(); var result = new List<string>();
         foreach (var p in Layout.Plots) if (!numbers.Contains(p.Number)) result.Add(p.Wkt); else
@@ -52,7 +52,7 @@ public sealed class EstateWorkspace
     }
     void Replace(IEnumerable<string> shapes)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         var current = Layout ?? throw new InvalidOperationException("Generate a layout first.");
         var reader = new NetTopologySuite.IO.WKTReader(); var boundary = reader.Read(current.BoundaryWkt); var roads = reader.Read(current.RoadsWkt);
         var values = shapes.Select(s => reader.Read(s)).Cast<Polygon>().ToList();
@@ -73,7 +73,7 @@ public sealed class EstateWorkspace
             var old = current.Plots.FirstOrDefault(old => old.Wkt == p.AsText());
             next.Add(old ?? new EstatePlot(n++, p.AsText(), p.Area, p.Length, frontage, true, access));
         }
-        var union = values.Count == 0 ? boundary.Factory.CreatePolygon() : NetTopologySuite.Operation.Union.UnaryUnionOp.Union(values.Cast<Geometry>().ToList());
+        var union = values.Count == 0 ? boundary.Factory.CreatePolygon() : NetTopologySuite.Operation.Union.UnaryUnionOp.Union(values.Cast<NetTopologySuite.Geometries.Geometry>().ToList());
         // If the summed plot areas exceed the area of their union by more than the tolerance, some
         // plots overlap. For example, two 100 m² plots whose union is 190 m² overlap by 10 m².
         if (values.Sum(p => p.Area) - union.Area > current.AreaTolerance) throw new InvalidOperationException("The edit creates overlapping plots.");
@@ -85,7 +85,7 @@ public sealed class EstateWorkspace
     }
     public void Regenerate(IReadOnlyList<int> numbers, EstateOptions options)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         var current = Layout ?? throw new InvalidOperationException("Generate a proposal first.");
         if (numbers.Count == 0) throw new InvalidOperationException("Select the plots to regenerate.");
         var reader = new NetTopologySuite.IO.WKTReader();
@@ -96,7 +96,7 @@ public sealed class EstateWorkspace
     /// Shifts the unambiguous shared line of exactly two selected plots along its unique normal.
     public void OffsetSharedBoundary(IReadOnlyList<int> numbers, double metres)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
         var current = Layout ?? throw new InvalidOperationException("Generate a proposal first.");
         if (numbers.Count != 2 || !double.IsFinite(metres)) throw new ArgumentException("Select exactly two adjacent plots and a finite offset.", nameof(numbers));
         var reader = new NetTopologySuite.IO.WKTReader();
@@ -131,6 +131,6 @@ public sealed class EstateWorkspace
     /// Undo and redo do nothing when there is no layout or the stack is empty. Clear is the only
     /// other way to empty the history.
     /// </summary>
-    public void Undo() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate); if (Layout is not null && undo.TryPop(out var old)) { redo.Push(Layout); Layout = old; } }
-    public void Redo() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.Estate); if (Layout is not null && redo.TryPop(out var next)) { undo.Push(Layout); Layout = next; } }
+    public void Undo() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout); if (Layout is not null && undo.TryPop(out var old)) { redo.Push(Layout); Layout = old; } }
+    public void Redo() { DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout); if (Layout is not null && redo.TryPop(out var next)) { undo.Push(Layout); Layout = next; } }
 }
