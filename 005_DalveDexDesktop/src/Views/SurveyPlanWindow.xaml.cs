@@ -433,6 +433,21 @@ namespace DalveDex.Desktop.Views
             // The sheet templates are refreshed however the manager closes, because edits may
             // already be saved in the library.
             viewModel.RefreshSheetTemplates();
+            // The re-read list holds new instances, so the box is pointed at the reselected one.
+            SheetTemplateBox.SetCurrentValue(System.Windows.Controls.Primitives.Selector.SelectedItemProperty,
+                viewModel.SelectedSheetTemplate);
+        }
+
+        /// <summary>
+        /// A template picked in the box becomes the plan's; the box losing its selection while its
+        /// list is re-read leaves the plan's template alone.
+        /// </summary>
+        private void OnSheetTemplateChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (SheetTemplateBox.SelectedItem is SheetTemplateChoice choice)
+            {
+                viewModel.SelectedSheetTemplate = choice;
+            }
         }
 
         /// <summary>
