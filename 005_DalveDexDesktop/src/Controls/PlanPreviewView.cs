@@ -46,7 +46,6 @@ public sealed class PlanPreviewView : FrameworkElement
     private readonly PreviewViewport viewport = new();
     private WriteableBitmap? renderBuffer;
     private PageTransform? shown;
-    private PageRect page;
     private Point? panStart;
     private Point? pressed;
     private PagePoint pressedPage;
@@ -104,7 +103,7 @@ public sealed class PlanPreviewView : FrameworkElement
     public bool IsFitted => viewport.IsFit;
 
     /// <summary>The zoom as a percent of real paper size.</summary>
-    public double ZoomPercent => viewport.Percent(page, View);
+    public double ZoomPercent => viewport.Percent(Page, View);
 
     private ScreenSize View => new(Math.Max(1, ActualWidth), Math.Max(1, ActualHeight));
 
@@ -112,13 +111,16 @@ public sealed class PlanPreviewView : FrameworkElement
         ? document.Sheets[Math.Clamp(SheetIndex, 0, document.Sheets.Count - 1)]
         : null;
 
-    public void ZoomIn() => Zoomed(() => viewport.ZoomIn(page, View));
+    /// <summary>The shown sheet's page, in millimetres.</summary>
+    private PageRect Page => Sheet?.Layout.Page ?? PageRect.Empty;
 
-    public void ZoomOut() => Zoomed(() => viewport.ZoomOut(page, View));
+    public void ZoomIn() => Zoomed(() => viewport.ZoomIn(Page, View));
+
+    public void ZoomOut() => Zoomed(() => viewport.ZoomOut(Page, View));
 
     public void FitPage() => Zoomed(viewport.Fit);
 
-    public void ActualSize() => Zoomed(() => viewport.ZoomTo(100, page, View));
+    public void ActualSize() => Zoomed(() => viewport.ZoomTo(100, Page, View));
 
     public void ZoomToRegion(PageRect region) => Zoomed(() => viewport.ZoomToRegion(region, View));
 
@@ -141,9 +143,8 @@ public sealed class PlanPreviewView : FrameworkElement
             return;
         }
 
-        page = sheet.Layout.Page;
         var size = new ScreenSize(width, height);
-        var transform = viewport.Transform(page, size);
+        var transform = viewport.Transform(Page, size);
         if (renderBuffer is null || renderBuffer.PixelWidth != width || renderBuffer.PixelHeight != height)
         {
             renderBuffer = new WriteableBitmap(width, height, 96, 96, PixelFormats.Pbgra32, null);
@@ -156,7 +157,7 @@ public sealed class PlanPreviewView : FrameworkElement
             {
                 skia.Canvas.Clear(new SKColor(42, 46, 53));
                 using var surface = new SkiaDrawingSurface(skia.Canvas, size);
-                var (topLeft, onScreen) = transform.ToScreen(page);
+                var (topLeft, onScreen) = transform.ToScreen(Page);
                 surface.DrawRectangle(topLeft, onScreen, null, RgbaColor.Parse(PlanAppearances.Paper));
                 PlanRenderer.RenderSheet(surface, document, sheet, transform);
                 skia.Canvas.Flush();
@@ -214,7 +215,7 @@ public sealed class PlanPreviewView : FrameworkElement
         var at = e.GetPosition(this);
         if (panStart is { } previous)
         {
-            viewport.Pan(at.X - previous.X, at.Y - previous.Y, page, View);
+            viewport.Pan(at.X - previous.X, at.Y - previous.Y, Page, View);
             panStart = at;
             Zoomed(() => { });
             return;
@@ -282,7 +283,7 @@ public sealed class PlanPreviewView : FrameworkElement
         ArgumentNullException.ThrowIfNull(e);
         base.OnMouseWheel(e);
         var at = e.GetPosition(this);
-        Zoomed(() => viewport.ZoomAt(new ScreenPoint(at.X, at.Y), Math.Pow(PreviewViewport.Step, e.Delta / 120.0), page, View));
+        Zoomed(() => viewport.ZoomAt(new ScreenPoint(at.X, at.Y), Math.Pow(PreviewViewport.Step, e.Delta / 120.0), Page, View));
         e.Handled = true;
     }
 
