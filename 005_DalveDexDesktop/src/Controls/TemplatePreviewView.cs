@@ -344,10 +344,10 @@ public sealed class TemplatePreviewView : FrameworkElement
         {
             designing = true;
             _ = CaptureMouse();
-            // Control at the moment of the press counts: the modifier set when the Move event fires can
+            // Shift at the moment of the press counts: the modifier set when the Move event fires can
             // only ever hold a key that was already down.
             DesignPointerChanged?.Invoke(this, new DesignPointer(
-                DesignPointerKind.Down, at, (Keyboard.Modifiers & ModifierKeys.Control) != 0));
+                DesignPointerKind.Down, at, (Keyboard.Modifiers & ModifierKeys.Shift) != 0));
             e.Handled = true;
             return;
         }
