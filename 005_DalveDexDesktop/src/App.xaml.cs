@@ -18,6 +18,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace DalveDex.Desktop;
 
@@ -127,7 +128,7 @@ public partial class App : System.Windows.Application
                 services.AddSingleton(userPaths);
                 services.AddSingleton(PrecisionPolicy.Default);
                 services.AddSingleton<RecentProjects>();
-                services.AddSingleton(new ThemeManager(Resources.MergedDictionaries, userPaths.Settings));
+                services.AddSingleton(_ => new ThemeManager(Resources.MergedDictionaries, userPaths.Settings));
                 services.AddSingleton<MainViewModel>();
                 services.AddSingleton<MainWindow>();
             })

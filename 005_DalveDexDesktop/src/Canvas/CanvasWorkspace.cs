@@ -1,5 +1,4 @@
 using System.Globalization;
-using DalveDex.Cloud.Import;
 using DalveDex.Desktop.Canvas.Basemap;
 using DalveDex.Core.Commands;
 using DalveDex.CAD;

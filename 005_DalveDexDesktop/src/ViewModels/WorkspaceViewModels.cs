@@ -1,12 +1,9 @@
 using System.Runtime.CompilerServices;
-using DalveDex.Core.Coordinate;
-using DalveDex.Core.Plans;
 using DalveDex.Core.Styling;
 using DalveDex.CRS;
 using DalveDex.Desktop.Canvas;
 using DalveDex.Desktop.Canvas.Basemap;
 using DalveDex.Desktop.Cloud;
-using DalveDex.Desktop.Services;
 using DalveDex.Desktop.Themes;
 using DalveDex.Export;
 using DalveDex.Geometry;

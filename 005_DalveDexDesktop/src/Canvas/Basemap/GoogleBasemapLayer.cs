@@ -93,11 +93,11 @@ public sealed class GoogleBasemapLayer : IDisposable
         SetStatus(MissingCredentialMessage());
         RedrawRequired?.Invoke(this, EventArgs.Empty);
     }
-    public bool IsActive => type != BasemapType.None && MissingCredentialMessage().Length == 0;
+    public bool IsActive => type != BasemapType.Off && MissingCredentialMessage().Length == 0;
     public void Draw(SKCanvas canvas, Rendering.Camera camera, string? projectCrs)
     {
         ArgumentNullException.ThrowIfNull(canvas); ArgumentNullException.ThrowIfNull(camera);
-        var vp = camera.Viewport; if (!vp.IsUsable || type == BasemapType.None) return;
+        var vp = camera.Viewport; if (!vp.IsUsable || type == BasemapType.Off) return;
         if (!IsActive) { SetStatus(MissingCredentialMessage()); return; }
         // "Not set" is treated the same as an empty coordinate system.
         if (string.IsNullOrWhiteSpace(projectCrs) || projectCrs.Trim().Equals("Not set", StringComparison.OrdinalIgnoreCase))
@@ -122,7 +122,7 @@ public sealed class GoogleBasemapLayer : IDisposable
             || status.StartsWith("Google Maps cannot place", StringComparison.Ordinal))
             SetStatus(string.Empty);
         var extent = camera.VisibleExtent(); if (extent.IsDegenerate) return;
-        var visible = TileCoordinates.GetVisibleTiles(extent, reproject, camera.PixelsPerMetre);
+        IReadOnlyList<(int X, int Y, int Zoom)> visible = TileCoordinates.GetVisibleTiles(extent, reproject, camera.PixelsPerMetre);
         if (type == BasemapType.Nasa)
         {
             List<(int X, int Y, int Zoom)> coarse = [];

@@ -28,6 +28,7 @@ public sealed class GoogleMapTilesService : IDisposable
     /// </summary>
     private const string BaseSessionUrl = "https://tile.googleapis.com/v1/createSession?key=";
     private const string BaseTileUrl = "https://tile.googleapis.com/v1/2dtiles";
+    private const string BaseViewportUrl = "https://tile.googleapis.com/tile/v1/viewport";
 
     private readonly HttpClient httpClient;
     private readonly string region;
@@ -180,7 +181,7 @@ public sealed class GoogleMapTilesService : IDisposable
     public async Task<SKBitmap?> FetchTileAsync(string apiKey, BasemapType type, int z, int x, int y, CancellationToken cancellationToken = default)
     {
         // NASA tiles need no key, so a blank key is refused only for Google layers.
-        if ((string.IsNullOrWhiteSpace(apiKey) && type != BasemapType.Nasa) || type == BasemapType.None) { return null; }
+        if ((string.IsNullOrWhiteSpace(apiKey) && type != BasemapType.Nasa) || type == BasemapType.Off) { return null; }
         // The key includes the API key and layer, so the same tile coordinates for different keys
         // or types never share a download.
         var key = $"{apiKey}_{type}_{z}_{x}_{y}";
@@ -332,7 +333,7 @@ public sealed class GoogleMapTilesService : IDisposable
     private async Task<string?> CreateSessionCoreAsync(string apiKey, BasemapType type, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(apiKey)) { return null; }
-        if (type == BasemapType.None) { return null; }
+        if (type == BasemapType.Off) { return null; }
 
         var now = DateTimeOffset.UtcNow;
         // A session within ten minutes of expiry counts as stale, so tile requests never start
@@ -402,6 +403,34 @@ public sealed class GoogleMapTilesService : IDisposable
         {
             Report("Google Maps cannot be reached. Check your connection, API configuration and billing.");
             return null;
+        }
+    }
+
+    /// <summary>
+    /// Asks Google what imagery covers the viewport and keeps the copyright line it returns in
+    /// <see cref="Attribution"/>, which must be shown with the tiles. A failed request keeps the
+    /// last attribution and reports why.
+    /// </summary>
+    public async Task UpdateViewportAsync(string apiKey, BasemapType type, Wgs84Bounds bounds, int zoom, CancellationToken cancellationToken = default)
+    {
+        var session = await GetOrCreateSessionTokenAsync(apiKey, type, cancellationToken).ConfigureAwait(false);
+        if (string.IsNullOrEmpty(session)) { return; }
+        var url = string.Create(CultureInfo.InvariantCulture,
+            $"{BaseViewportUrl}?session={Uri.EscapeDataString(session)}&key={Uri.EscapeDataString(apiKey)}&zoom={zoom}&north={bounds.NorthLat}&south={bounds.SouthLat}&east={bounds.EastLon}&west={bounds.WestLon}");
+        try
+        {
+            using var response = await httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                Report(await DescribeAsync(response, "viewport request", cancellationToken).ConfigureAwait(false));
+                return;
+            }
+            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+            Attribution = doc.RootElement.TryGetProperty("copyright", out var copyright) ? copyright.GetString() ?? string.Empty : string.Empty;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        {
+            Report("Google Maps cannot be reached. Check your connection, API configuration and billing.");
         }
     }
 
