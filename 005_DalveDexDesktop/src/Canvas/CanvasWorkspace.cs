@@ -165,7 +165,8 @@ public sealed partial class CanvasWorkspace
 	public SceneRenderOptions BuildRenderOptions(bool skipBackgroundClear = false)
 	{
 		var rubberBand = RubberBand(out var rubberBandLabel);
-		var options = new SceneRenderOptions
+		var closesArea = ActiveTool is SurveyTool.MeasureArea or SurveyTool.CreateBoundary;
+		return new SceneRenderOptions
 		{
 			ShowGrid = ShowGrid,
 			ShowCrosshair = ShowCrosshair && !isPanning,
@@ -178,15 +179,13 @@ public sealed partial class CanvasWorkspace
 			PendingGeometry = pending,
 			RubberBandTarget = rubberBand,
 			RubberBandLabel = rubberBandLabel,
+			PendingGeometryIsClosed = (closesArea && pending.Count >= 3)
+				|| (Plot is { IsClosed: true } && pending.Count >= 3),
+			SelectionRectangle = IsWindowSelecting()
+				? (dragOrigin!.Value, dragCurrent!.Value)
+				: null,
+			SkipBackgroundClear = skipBackgroundClear,
 		};
-		var closesArea = ActiveTool is SurveyTool.MeasureArea or SurveyTool.CreateBoundary;
-		options.PendingGeometryIsClosed = (closesArea && pending.Count >= 3)
-			|| (Plot is { IsClosed: true } && pending.Count >= 3);
-		options.SelectionRectangle = IsWindowSelecting()
-			? (dragOrigin!.Value, dragCurrent!.Value)
-			: null;
-		options.SkipBackgroundClear = skipBackgroundClear;
-		return options;
 	}
 
 	/// <summary>Applies a new viewport size, fitting the drawing if a fit was waiting for one.</summary>
@@ -629,9 +628,9 @@ public sealed partial class CanvasWorkspace
 				pending.AddRange(session.Points);
 				// The first accepted point is centred only if needed; later points zoom out to the
 				// whole plot when the newest point nears the edge.
-				if (response.Outcome == PlotOutcome.Accepted && session.Points.Count == 1)
+				if (response.Outcome == PlotOutcome.Continue && session.Points.Count == 1)
 					Camera.EnsureVisible(session.Points[0], 0.15, 30, 3000, 200);
-				else if (response.Outcome == PlotOutcome.Accepted && session.Points.Count > 1)
+				else if (response.Outcome == PlotOutcome.Continue && session.Points.Count > 1)
 					KeepPlotVisible(session);
 				RequestRedraw();
 				PlotChanged?.Invoke(this, EventArgs.Empty);

@@ -882,7 +882,7 @@ public sealed partial class ControlOverlay
 
 		// This is searched in reverse, so when annotations overlap, the one drawn last, on top, is
 		// picked.
-		foreach (var a in scene.Annotations.Reverse())
+		foreach (var a in Enumerable.Reverse(scene.Annotations))
 		{
 			bool hit = a.Texts.Any(t =>
 			{
@@ -1022,8 +1022,8 @@ public sealed partial class ControlOverlay
 		var highlight = RgbaColor.Parse("#FF6A00");
 		var paper = this.Paper;
 
-		var label = new TextStyle(ink, 11, TextAnchor.BottomStart) { Halo = paper };
-		var small = new TextStyle(Layout.ControlMapColours.Blue(this.DarkTheme), 10.5, TextAnchor.Middle) { Halo = paper };
+		var label = new TextStyle(ink, 11, TextAnchor.Left) { Halo = paper };
+		var small = new TextStyle(Layout.ControlMapColours.Blue(this.DarkTheme), 10.5, TextAnchor.Centre) { Halo = paper };
 
 		var placer = new Placer(surface);
 
@@ -1414,7 +1414,7 @@ public sealed partial class ControlOverlay
 			// Text under 3 px high is skipped as unreadable.
 			if (height >= 3)
 			{
-				var colour = text.Ink == SceneInk.Blue ? Layout.ControlMapColours.Blue(this.DarkTheme) : symbolInk;
+				var colour = text.Ink == SceneInk.Control ? Layout.ControlMapColours.Blue(this.DarkTheme) : symbolInk;
 				surface.DrawText(ToScreen(text.At), text.Text, new TextStyle(colour, height, text.Anchor) { RotationRadians = text.Rotation });
 			}
 		}
@@ -1455,7 +1455,7 @@ public sealed partial class ControlOverlay
 		double centreEasting = points.Average(p => p.Position.Easting);
 		double centreNorthing = points.Average(p => p.Position.Northing);
 		var centre = camera.ToScreen(new Coordinate(centreEasting, centreNorthing));
-		var style = new TextStyle(colour, 11, TextAnchor.Middle) { Bold = true };
+		var style = new TextStyle(colour, 11, TextAnchor.Centre) { Bold = true };
 
 		foreach (var point in points)
 		{
@@ -1592,7 +1592,7 @@ public sealed partial class ControlOverlay
 
 			// This is never null, because the loops always score at least one candidate.
 			var place = best!.Value.At;
-			surface.DrawText(place, text, style with { Anchor = TextAnchor.Middle, RotationRadians = angle });
+			surface.DrawText(place, text, style with { Anchor = TextAnchor.Centre, RotationRadians = angle });
 			this.used.Add((place.X - boxWidth / 2, place.Y - boxHeight / 2, boxWidth, boxHeight));
 		}
 

@@ -7,7 +7,7 @@ public readonly record struct OverlayHit(
     OverlayHitKind Kind, RouteLeg Half, int Index)
 {
     /// <summary>The peg a control hit points at, or <c>null</c> for others.</summary>
-    public PegRef? Peg => Kind is OverlayHitKind.Control
+    public PegRef? Peg => Kind is OverlayHitKind.Peg
         ? new PegRef(Half, Index)
         : null;
 

@@ -51,7 +51,7 @@ public sealed class PropertyReadout
 
         List<PropertyLine> lines =
         [
-            new("Selected", entities.Count.ToString(CultureInfo.CurrentCulture), Emphasised: true),
+            new("Selected", entities.Count.ToString(CultureInfo.CurrentCulture), IsEmphasised: true),
         ];
         // Ordinal order keeps the rows stable across cultures and selection order.
         foreach (var (type, count) in byType.OrderBy(pair => pair.Key, StringComparer.Ordinal))
@@ -68,7 +68,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             "DISTANCE",
             [
-                new PropertyLine("Distance", FormatDistance(distance), Emphasised: true),
+                new PropertyLine("Distance", FormatDistance(distance), IsEmphasised: true),
                 new PropertyLine("Bearing", FormatBearing(bearing)),
                 new PropertyLine("Reduced", BearingFormatter.ToQuadrantal(bearing, precision.For(PrecisionScope.Display).BearingSeconds, CultureInfo.CurrentCulture)),
                 new PropertyLine("ΔE", FormatDelta(to.Easting - from.Easting)),
@@ -92,7 +92,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             "AREA",
             [
-                new PropertyLine("Area", FormatArea(area), Emphasised: true),
+                new PropertyLine("Area", FormatArea(area), IsEmphasised: true),
                 new PropertyLine("Hectares", area.Hectares.ToString("F4", CultureInfo.CurrentCulture)),
                 new PropertyLine("Perimeter", FormatDistance(perimeter)),
                 new PropertyLine("Vertices", vertices.Count.ToString(CultureInfo.CurrentCulture)),
@@ -110,7 +110,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             "POINT",
             [
-                new PropertyLine("ID", point.PointId ?? "—", Emphasised: true),
+                new PropertyLine("ID", point.PointId ?? "—", IsEmphasised: true),
                 new PropertyLine("Easting", point.Position.Easting.ToString($"F{places}", CultureInfo.CurrentCulture)),
                 new PropertyLine("Northing", point.Position.Northing.ToString($"F{places}", CultureInfo.CurrentCulture)),
                 new PropertyLine("Elevation", point.Position.Elevation is double elevation ? elevation.ToString($"F{places}", CultureInfo.CurrentCulture) : "Not surveyed"),
@@ -129,7 +129,7 @@ public sealed class PropertyReadout
         var position = control?.Position ?? entity.Position;
         List<PropertyLine> lines =
         [
-            new PropertyLine("ID", entity.ControlId, Emphasised: true),
+            new PropertyLine("ID", entity.ControlId, IsEmphasised: true),
             new PropertyLine("Easting", position.Easting.ToString($"F{places}", CultureInfo.CurrentCulture)),
             new PropertyLine("Northing", position.Northing.ToString($"F{places}", CultureInfo.CurrentCulture)),
             new PropertyLine("Elevation", position.Elevation is double elevation ? elevation.ToString($"F{places}", CultureInfo.CurrentCulture) : "Not levelled"),
@@ -154,7 +154,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             connection.IsStationToStation ? "CONTROL LINK" : "CONTROL CONNECTION",
             [
-                new PropertyLine("Control", connection.FromId, Emphasised: true),
+                new PropertyLine("Control", connection.FromId, IsEmphasised: true),
                 new PropertyLine(connection.IsStationToStation ? "Control" : "Survey point", connection.ToId),
                 new PropertyLine("Distance", FormatDistance(distance)),
                 new PropertyLine("Bearing", FormatBearing(bearing)),
@@ -176,7 +176,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             "BOUNDARY",
             [
-                new PropertyLine("Area", FormatArea(polygon.Area), Emphasised: true),
+                new PropertyLine("Area", FormatArea(polygon.Area), IsEmphasised: true),
                 new PropertyLine("Hectares", polygon.Area.Hectares.ToString("F4", CultureInfo.CurrentCulture)),
                 new PropertyLine("Perimeter", FormatDistance(polygon.Perimeter)),
                 new PropertyLine("Vertices", polygon.Vertices.Count.ToString(CultureInfo.CurrentCulture)),
@@ -191,7 +191,7 @@ public sealed class PropertyReadout
         return new PropertyGroup(
             "POLYLINE",
             [
-                new PropertyLine("Length", FormatDistance(polyline.Length), Emphasised: true),
+                new PropertyLine("Length", FormatDistance(polyline.Length), IsEmphasised: true),
                 new PropertyLine("Vertices", polyline.Vertices.Count.ToString(CultureInfo.CurrentCulture)),
                 new PropertyLine("Layer", polyline.LayerName),
                 new PropertyLine("CRS", coordinateSystemName()),

@@ -137,7 +137,7 @@ internal static class AppCloud
     {
         try
         {
-            await Client.SignOutAsync().ConfigureAwait(true);
+            await Client.SignOutAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch (CloudException)
         {
@@ -196,7 +196,7 @@ internal static class AppCloud
             Set(CloudStatus.Synchronizing, "Synchronizing…");
             // Pending work for other projects is pushed before the open one is looked at, so it is
             // sent even when nothing is open or the open project is not linked.
-            await Sync.SyncPendingAsync(open).ConfigureAwait(true);
+            await Sync.SyncPendingAsync(open, CancellationToken.None).ConfigureAwait(true);
 
             // With nothing linked to sync, a cheap usage call still decides between Connected and
             // Offline, so the status word means something while idle.
@@ -208,7 +208,7 @@ internal static class AppCloud
                 return null;
             }
 
-            var result = await Sync.SyncAsync(open, true).ConfigureAwait(true);
+            var result = await Sync.SyncAsync(open, true, CancellationToken.None).ConfigureAwait(true);
             // A sync that finds no session shows as signed out; a licence refusal arrives as a
             // CloudException carrying LicenseRequired and shows NotLicensed below.
             CloudStatus status = result.Outcome switch
@@ -318,7 +318,7 @@ internal static class AppCloud
         {
             // Any CloudException other than the offline one is not caught here; it reaches the
             // handler in SyncOpenAsync.
-            await Client.UsageAsync().ConfigureAwait(true);
+            await Client.UsageAsync(CancellationToken.None).ConfigureAwait(true);
             return true;
         }
         catch (CloudOfflineException)

@@ -273,10 +273,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // When the licence refuses, the flag is reset. That re-enters this handler with false and
         // clears the details before the denial message is set.
-        if (value && !LicenseGate.Allows(LicensedFeature.ReferenceControlDatabase))
+        if (value && !LicenseGate.Allows(LicensedFeature.ControlDatabase))
         {
             ShowDatabaseControls = false;
-            StatusMessage = LicenseGate.Denial(LicensedFeature.ReferenceControlDatabase);
+            StatusMessage = LicenseGate.Denial(LicensedFeature.ControlDatabase);
             return;
         }
         Workspace.DatabaseLayer.IsVisible = value;
@@ -741,7 +741,7 @@ public sealed partial class MainViewModel : ObservableObject
         get => _metadata.EstateLayout;
         set
         {
-            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateSubdivision);
+            DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
             _metadata.EstateLayout = value;
             _hasUnsavedImport = true;
         }
@@ -1063,7 +1063,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Adds control stations to the project as one undoable step.</summary>
     public void AddControl(IReadOnlyList<ControlPoint> stations)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlPoints);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlTools);
         ArgumentNullException.ThrowIfNull(stations);
         if (stations.Count == 0) return;
         Workspace.History.Execute(new AddControlPointsCommand(_controlContext, stations));
@@ -1078,7 +1078,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Properties edits to a station can be undone with Ctrl+Z.</summary>
     public void UpdateControl(ControlPoint station)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlPoints);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlTools);
         ArgumentNullException.ThrowIfNull(station);
         Workspace.History.Execute(new EditControlPointCommand(_controlContext, station));
         StatusMessage = $"Control point {station.Id} updated.";
@@ -1093,7 +1093,7 @@ public sealed partial class MainViewModel : ObservableObject
     public void ApplyControlConnections(
         IReadOnlyList<ControlTie> toAdd, IReadOnlyList<ControlTie> toRemove)
     {
-        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlPoints);
+        DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.ControlTools);
         ArgumentNullException.ThrowIfNull(toAdd);
         ArgumentNullException.ThrowIfNull(toRemove);
         // Removals run before additions, so a tie that is withdrawn and re-created in one call
@@ -1838,10 +1838,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Without the licence the tool falls back to Select. That re-enters this handler and shows
         // the Select hint before the denial replaces it.
-        if (value == SurveyTool.CreateControl && !LicenseGate.Allows(LicensedFeature.ControlPoints))
+        if (value == SurveyTool.CreateControl && !LicenseGate.Allows(LicensedFeature.ControlTools))
         {
             ActiveTool = SurveyTool.Select;
-            StatusMessage = LicenseGate.Denial(LicensedFeature.ControlPoints);
+            StatusMessage = LicenseGate.Denial(LicensedFeature.ControlTools);
             return;
         }
         Workspace.ActiveTool = value;

@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                     return;
                 // The file is replaced on disk first and then opened again, so the workspace shows
                 // the cloud's version.
-                var updated = await AppCloud.Sync.UseCloudAsync(file);
+                var updated = await AppCloud.Sync.UseCloudAsync(file, CancellationToken.None);
                 OpenProject(file);
                 AppCloud.Set(CloudStatus.Synced, updated.Message);
                 return;
@@ -187,12 +187,12 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                     // Each choice first saves any unsaved work; if that save fails or is
                     // cancelled, nothing is sent or replaced.
                     if (viewModel.IsDirty && !SaveProject(false)) return;
-                    var kept = await AppCloud.Sync.KeepLocalAsync(file);
+                    var kept = await AppCloud.Sync.KeepLocalAsync(file, CancellationToken.None);
                     AppCloud.Set(CloudStatus.Synced, kept.Message);
                     break;
                 case ConflictChoice.UseCloud:
                     if (viewModel.IsDirty && !SaveProject(false)) return;
-                    var restored = await AppCloud.Sync.UseCloudAsync(file);
+                    var restored = await AppCloud.Sync.UseCloudAsync(file, CancellationToken.None);
                     OpenProject(file);
                     AppCloud.Set(CloudStatus.Synced, restored.Message);
                     MessageBox.Show(this, restored.Message, "BRIDADEX Cloud", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -201,8 +201,8 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                     if (viewModel.IsDirty && !SaveProject(false)) return;
                     // The cloud's version is copied out before the local file is pushed; in the
                     // other order that version would be overwritten first.
-                    var copy = await AppCloud.Sync.SaveCloudCopyAsync(file);
-                    var resolved = await AppCloud.Sync.KeepLocalAsync(file);
+                    var copy = await AppCloud.Sync.SaveCloudCopyAsync(file, CancellationToken.None);
+                    var resolved = await AppCloud.Sync.KeepLocalAsync(file, CancellationToken.None);
                     AppCloud.Set(CloudStatus.Synced, resolved.Message);
                     MessageBox.Show(this, "The cloud's version was saved as a separate project:\n" + copy
                         + "\n\nThis computer's project is now the cloud's newest version.",
@@ -359,8 +359,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                 Source = SourceOf(record),
                 // What this record is, kept beside the coordinate. Without it the project cannot say which
                 // dataset or version a station came from, and a revised record imports unnoticed.
-                Notes = FormattableString.Invariant($"Database id {record.Id}; family {family}; order {order}; " +
-                        $"imported {record.ImportedAt:yyyy-MM-dd}; source layer {record.SourceLayer}."),
+                Notes = FormattableString.Invariant($"Database id {record.Id}; family {family}; order {order}; imported {record.ImportedAt:yyyy-MM-dd}; source layer {record.SourceLayer}."),
             });
         }
         if (conflicts.Count > 0)
@@ -542,19 +541,19 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     {
         var onlyWith = workflow switch
         {
-            "normal" => LicensedFeature.NormalPlan,
-            "composite" => LicensedFeature.CompositePlan,
+            "normal" => LicensedFeature.SurveyPlan,
+            "composite" => LicensedFeature.CompositePlotter,
             "estate" => LicensedFeature.EstateLayout,
             "control-survey" => LicensedFeature.ControlSurvey,
             _ => throw new ArgumentOutOfRangeException(nameof(workflow)),
         };
-        if (!AppLicense.Require(LicensedFeature.ProjectHub, this)
+        if (!AppLicense.Require(LicensedFeature.NewProject, this)
             || !AppLicense.Require(onlyWith, this))
             return;
         var window = new NewProjectWindow(workflow) { Owner = this };
         // The licence is checked again after the dialog, because it can change while the dialog is
         // open.
-        if (window.ShowDialog() != true || !AppLicense.Allows(LicensedFeature.ProjectHub) || !AppLicense.Allows(onlyWith) || !ConfirmDiscardingChanges()) return;
+        if (window.ShowDialog() != true || !AppLicense.Allows(LicensedFeature.NewProject) || !AppLicense.Allows(onlyWith) || !ConfirmDiscardingChanges()) return;
 
         var plan = window.Plan;
         var project = new SurveyProject
@@ -827,9 +826,9 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
             && controlMappingWindow is { IsLoaded: true } mapping) mapping.Close();
         if (!AppLicense.Allows(LicensedFeature.ControlDatabase)
             && controlDatabaseWindow is { IsLoaded: true } database) database.Close();
-        if (!AppLicense.Allows(LicensedFeature.PlanImport)
+        if (!AppLicense.Allows(LicensedFeature.OcrImport)
             && planImportWindow is { IsLoaded: true } import) import.Close();
-        if (!AppLicense.Allows(LicensedFeature.CompositePlan)
+        if (!AppLicense.Allows(LicensedFeature.CompositePlotter)
             && compositeWindow is { IsLoaded: true } compositePlanner) compositePlanner.Close();
         normalPlanModel?.EnforceLicence();
         if (!AppLicense.Allows(LicensedFeature.EstateLayout) && estateWindow is not null) estateWindow.Close();
@@ -1034,7 +1033,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
 
     private void ImportCad()
     {
-        if (!AppLicense.Require(LicensedFeature.AutoCadParcelSelection, this)) return;
+        if (!AppLicense.Require(LicensedFeature.CadImport, this)) return;
         // The open drawing's outlines, polygons closed back to their first vertex.
         var outlines = new List<IReadOnlyList<Coordinate>>();
         foreach (var entity in viewModel.Workspace.Drawing.Entities)
@@ -1063,7 +1062,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     private void SelectParcelFromCad(IReadOnlyList<ParcelCandidate>? detected = null)
     {
         if (!CanReplaceSurvey()) return;
-        if (!AppLicense.Require(LicensedFeature.AutoCadParcelSelection, this)) return;
+        if (!AppLicense.Require(LicensedFeature.CadImport, this)) return;
         var candidates = detected ?? viewModel.DetectParcelCandidates();
         if (candidates.Count == 0)
         {
@@ -1377,7 +1376,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
 
     private void OnImportSurveyPlanClicked(object sender, RoutedEventArgs e)
     {
-        if (!AppLicense.Require(LicensedFeature.PlanImport, this)) return;
+        if (!AppLicense.Require(LicensedFeature.OcrImport, this)) return;
         if (planImportWindow is { IsLoaded: true } existing)
         {
             existing.Activate();
@@ -1575,7 +1574,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                     viewModel.ResetRouteToGenerated();
                 break;
             case "regenerate":
-                bool edited = viewModel.ControlOverlay.Route is { } route && route.State == RouteState.Edited;
+                bool edited = viewModel.ControlOverlay.Route is { } route && route.State == RouteState.ManuallyEdited;
                 if (!edited || MessageBox.Show(this, "The route has been edited by hand. Replace it with a newly generated route? (Undo can bring it back.)",
                         "Regenerate route", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
                     viewModel.RegenerateRoute();
@@ -1673,7 +1672,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     /// <summary>Open the normal survey plan for the working parcel, keeping its title settings in the project.</summary>
     private void GenerateSurveyPlan()
     {
-        if (!AppLicense.Require(LicensedFeature.NormalPlan, this)) return;
+        if (!AppLicense.Require(LicensedFeature.SurveyPlan, this)) return;
         if (!SelectWorkingParcel("Select Parcel for Normal Survey Plan")) return;
         if (viewModel.SurveyPoints.Count == 0)
         {
@@ -1822,10 +1821,10 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     private void ShowLicenseStatus(LicenseState state) =>
         Dispatcher.BeginInvoke(() => LicenseStatus.Text = state.Status switch
         {
-            DalveDex.Licensing.LicenseStatus.Active => AppLicense.Service.ExpiryWarning ?? "Licensed",
-            DalveDex.Licensing.LicenseStatus.NeedsVerification => "Licensed (verify online)",
-            DalveDex.Licensing.LicenseStatus.ExpiredGrace => "License expired (grace)",
-            DalveDex.Licensing.LicenseStatus.NotActivated => "Not activated",
+            DalveDex.Licensing.LicenseStatus.Valid => AppLicense.Service.ExpiryWarning ?? "Licensed",
+            DalveDex.Licensing.LicenseStatus.TimeTampered => "Licensed (verify online)",
+            DalveDex.Licensing.LicenseStatus.ExpiredGracePeriod => "License expired (grace)",
+            DalveDex.Licensing.LicenseStatus.Unlicensed => "Not activated",
             _ => "License: " + state.Status,
         });
 
@@ -1931,7 +1930,8 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                     wizard.CoordinateSystem, wizard.Points);
                 break;
             case "cad":
-                if (!AppLicense.Require(LicensedFeature.AutoCadParcelSelection, owner)) return;
+            {
+                if (!AppLicense.Require(LicensedFeature.CadImport, owner)) return;
                 // A parcel is one boundary picked out of the drawing and drawn on the
                 // survey plan on its own; the rest of the drawing stays behind as a base.
                 var candidates = new List<ParcelChoice>();
@@ -1946,6 +1946,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                 foreach (var selected in picker.Chosen)
                     viewModel.AddProjectParcel(selected.Name, selected.CoordinateSystem, selected.Points);
                 break;
+            }
             case "project":
             {
                 var open = new Microsoft.Win32.OpenFileDialog { Filter = "BRIDADEX projects (*.geoproj)|*.geoproj", CheckFileExists = true };
@@ -2058,7 +2059,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     /// <summary>Open the composite plan plotter for the parcels of this project.</summary>
     private void OnCompositePlotterClicked(object sender, RoutedEventArgs e)
     {
-        if (!AppLicense.Require(LicensedFeature.CompositePlan, this)) return;
+        if (!AppLicense.Require(LicensedFeature.CompositePlotter, this)) return;
         if (compositeWindow is { IsLoaded: true } existing)
         {
             existing.Activate();

@@ -201,7 +201,7 @@ loading = false;
             ? ThemePreference.Light
             : sender == DarkOption ? ThemePreference.Dark : ThemePreference.System;
         // The note is refreshed because it describes the current Windows theme.
-        themes.ApplyPreference(preference, applyToActiveWindow: true);
+        themes.ApplyPreference(preference, persist: true);
         DescribeSystem();
     }
 
@@ -310,7 +310,7 @@ loading = false;
     private void OnOpenCloudClicked(object sender, RoutedEventArgs e)
     {
         // If Require returns false, no Cloud window is opened.
-        if (!Licensing.AppLicense.Require(LicensedFeature.CloudPanel, this))
+        if (!Licensing.AppLicense.Require(LicensedFeature.Cloud, this))
         {
             return;
         }

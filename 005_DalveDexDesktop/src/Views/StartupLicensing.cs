@@ -27,7 +27,7 @@ internal static class StartupLicensing
         var state = AppLicense.Service.Check();
 
         // No usable licence: require activation before the application continues.
-        if (state.Status is not (LicenseStatus.Valid or LicenseStatus.ValidButMachineMismatch))
+        if (!state.IsUsable)
         {
             var window = new LicenseRequiredWindow(state);
             if (window.ShowDialog() != true)
@@ -37,11 +37,9 @@ internal static class StartupLicensing
         }
 
         // Inside the last 30 days: remind once for this launch, then continue regardless.
-        if (state.Status is LicenseStatus.Valid or LicenseStatus.ValidButMachineMismatch
-            && state.Claims is { } claims)
+        if (state.IsUsable && state.Claims is { } claims)
         {
-            // Both valid statuses get the reminder, so a licence flagged for a different machine
-            // still shows the time left.
+            // Any usable licence gets the reminder; past expiry there is no time left to show.
             var remaining = AppLicense.Service.TimeUntilExpiry(claims);
             // The reminder only informs: whatever happens in the dialog, Show still returns true
             // below.
