@@ -70,6 +70,9 @@ public sealed partial class CanvasWorkspace
 	/// <summary>Whether object snap is enabled (the Alt key suspends it).</summary>
 	public bool SnapEnabled { get; set; } = true;
 
+	/// <summary>The prefix new points are numbered under (the user's default point prefix).</summary>
+	public string PointPrefix { get; set; } = "P";
+
 	/// <summary>Raised when the canvas needs repainting.</summary>
 	public event EventHandler? RedrawRequired;
 
@@ -896,13 +899,13 @@ public sealed partial class CanvasWorkspace
 		var highest = 0;
 		foreach (var entity in Drawing.Entities)
 		{
-			// Only ids of the form P followed by an integer count; with P3 and P10 present the
+			// Only ids of the form prefix followed by an integer count; with P3 and P10 present the
 			// next id is P11, and other ids like "CP1" or "P2a" are ignored.
 			if (entity is not CadPoint { PointId: { } id })
 				continue;
-			if (id.StartsWith('P') && int.TryParse(id.AsSpan(1), out var number))
+			if (id.StartsWith(PointPrefix, StringComparison.Ordinal) && int.TryParse(id.AsSpan(PointPrefix.Length), out var number))
 				highest = Math.Max(highest, number);
 		}
-		return $"P{highest + 1}";
+		return $"{PointPrefix}{highest + 1}";
 	}
 }

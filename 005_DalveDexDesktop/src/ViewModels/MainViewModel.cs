@@ -345,6 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool RouteIsValid => ControlOverlay.Report?.IsValid ?? false;
     public string SelectedPegName => SelectedPeg()?.Name ?? string.Empty;
+    public bool IsPegSelected => SelectedPeg() is not null;
     public ObservableCollection<string> RouteSummary { get; } = [];
     public ObservableCollection<string> RouteLegs { get; } = [];
     public ObservableCollection<string> RouteChecks { get; } = [];
@@ -829,6 +830,7 @@ public sealed partial class MainViewModel : ObservableObject
         Workspace.MeasurementChanged += OnMeasurementChanged;
         Workspace.ActiveToolChanged += OnActiveToolChanged;
         Workspace.History.Changed += OnHistoryChanged;
+        Workspace.PlotChanged += (_, _) => RefreshCommandPrompt();
         // The control layers are styled after the defaults, so CONTROL ends up with the control
         // styling, including its width and text size.
         ApplyControlLayerStyles(drawing);
@@ -838,6 +840,8 @@ public sealed partial class MainViewModel : ObservableObject
             Layers.Add(new LayerViewModel(layer, Workspace.RequestRedraw));
 
         var settings = UserSettings.Load(AppPaths.CreateDefault().Settings);
+        ShowGrid = settings.ShowGridByDefault;
+        Workspace.PointPrefix = PointPrefixOf(settings);
         // An environment variable takes precedence over the saved key. The ESRI and Stadia keys
         // come only from the environment.
         var mapsKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
@@ -942,10 +946,11 @@ public sealed partial class MainViewModel : ObservableObject
             CurrentBasemap = type;
     }
 
-    /// <summary>Reads the basemap keys again after the settings have changed.</summary>
+    /// <summary>Reads the basemap keys and the point prefix again after the settings have changed.</summary>
     public void ReloadBasemapSettings()
     {
         var settings = UserSettings.Load(AppPaths.CreateDefault().Settings);
+        Workspace.PointPrefix = PointPrefixOf(settings);
         var mapsKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
         Workspace.BasemapLayer.ApiKey = mapsKey;
         Workspace.BasemapLayer.EsriToken = Environment.GetEnvironmentVariable("BRIDADEX_ESRI_TOKEN") ?? string.Empty;
@@ -956,6 +961,10 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsBasemapRoadmap));
         Workspace.RequestRedraw();
     }
+
+    /// <summary>The prefix new canvas points are numbered under; P when none is set.</summary>
+    private static string PointPrefixOf(UserSettings settings) =>
+        string.IsNullOrWhiteSpace(settings.DefaultPointPrefix) ? "P" : settings.DefaultPointPrefix.Trim();
 
     // ----- Theme and view commands -------------------------------------------------
 

@@ -1219,7 +1219,7 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     private bool ConfirmDiscardingChanges()
     {
         FlushPlanWindows();
-        if (!viewModel.IsDirty) return true;
+        if (!viewModel.IsDirty || !UserSettings.Load(paths.Settings).ConfirmDiscardChanges) return true;
         // Yes saves first and goes on only if that save succeeds; Cancel, or closing the box,
         // stops the caller.
         return MessageBox.Show(this, "This survey has changes that have not been saved.\n\nSave them before continuing?",
