@@ -509,7 +509,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     private DalveDex.Desktop.Canvas.ControlOverlay CreateControlOverlay()
     {
-        var overlay = new DalveDex.Desktop.Canvas.ControlOverlay(() => Control, () => SurveyPoints);
+        var overlay = new DalveDex.Desktop.Canvas.ControlOverlay(() => Control, () => SurveyPoints)
+            { DarkTheme = ReferenceEquals(CanvasTheme, RenderTheme.Dark), Paper = CanvasTheme.Background };
         // The overlay reports its edited settings back here, so the project metadata always holds
         // what the canvas shows.
         overlay.SettingsChanged += (_, value) => ControlSurvey = value;
@@ -977,6 +978,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         ThemeName = applied.ToString();
         CanvasTheme = applied == AppTheme.Dark ? RenderTheme.Dark : RenderTheme.Light;
+        // The route overlay's inks and halo follow the canvas, as they do in the control survey window.
+        if (_controlOverlay is { } overlay) { overlay.DarkTheme = applied == AppTheme.Dark; overlay.Paper = CanvasTheme.Background; }
         Workspace.RequestRedraw();
         LogThemeSwitched(_logger, applied);
     }
