@@ -178,8 +178,9 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                 AppCloud.Set(CloudStatus.Synced, updated.Message);
                 return;
             }
-            // CloudHead is taken as present for every outcome other than CloudNewer.
-            var window = new CloudConflictWindow(file, result.CloudHead!) { Owner = this };
+            // A conflict met while uploading carries no cloud head, so the head is read from the cloud.
+            var head = result.CloudHead ?? (await AppCloud.Client.ProjectAsync(result.Link.ProjectId, CancellationToken.None)).Head;
+            var window = new CloudConflictWindow(file, head!) { Owner = this };
             window.ShowDialog();
             switch (window.Result)
             {
