@@ -197,7 +197,8 @@ public sealed partial class SurveyPlanViewModel
     [ObservableProperty] private string outerBorder = string.Empty;
     [ObservableProperty] private string innerBorder = string.Empty;
     private Dictionary<PlanFontRole, PlanTextStyle> roleStyles = [];
-    [ObservableProperty] private bool autoQleaderCrowdedLabels = true;
+    // Settings, Survey: "Add leaders to crowded labels automatically".
+    [ObservableProperty] private bool autoQleaderCrowdedLabels = DalveDex.Infrastructure.UserSettings.Load(DalveDex.Infrastructure.AppPaths.CreateDefault().Settings).AutoQleaderCrowdedLabels;
     public string LabelConflicts { get; private set; } = string.Empty;
     [ObservableProperty] private string insetWidth = "150";
     [ObservableProperty] private string insetHeight = "110";

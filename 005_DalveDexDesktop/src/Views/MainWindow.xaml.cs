@@ -305,7 +305,10 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
         }
         var family = controls[0].Family;
         var order = controls[0].Order;
-        var project = viewModel.ControlSurvey ?? new Data.Project.ControlSurveySettings();
+        // A project's first control survey starts with the peg prefix chosen in Settings.
+        var pegPrefix = UserSettings.Load(paths.Settings).DefaultPegPrefix;
+        var project = viewModel.ControlSurvey ?? new Data.Project.ControlSurveySettings
+            { PegPrefix = string.IsNullOrWhiteSpace(pegPrefix) ? "NL" : pegPrefix.Trim() };
         // These are known stations of a different family. In survey mode they are replaced only
         // after the OK below; without survey mode they are left as they are.
         var others = project.KnownStations.Where(id =>
