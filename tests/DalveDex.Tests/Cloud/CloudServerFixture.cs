@@ -43,10 +43,10 @@ public sealed class CloudCollection : ICollectionFixture<CloudServerFixture>;
 /// <summary>One computer as AppCloud sets it up: a client on CloudClient.Server(), its state folder and the sync.</summary>
 internal sealed class Device
 {
-    public Device(string folder, string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "")
+    public Device(string folder, string name, HttpMessageHandler? handler = null, string? licence = "")
     {
         Folder = folder;
-        Client = new CloudClient(server ?? CloudClient.Server(), handler) { LicenseToken = () => licence == "" ? CloudServerFixture.Licence : licence };
+        Client = new CloudClient(CloudClient.Server(), handler) { LicenseToken = () => licence == "" ? CloudServerFixture.Licence : licence };
         State = new CloudState(Path.Combine(folder, "state"), new PlainProtector());
         Sync = new CloudSync(Client, State, name, path => new Dictionary<string, string> { ["name"] = Path.GetFileNameWithoutExtension(path) });
     }
@@ -76,8 +76,8 @@ public abstract class CloudTestBase : IDisposable
     private readonly string root = Directory.CreateTempSubdirectory("dalvedex-cloud-").FullName;
     protected static readonly CancellationToken Ct = CancellationToken.None;
 
-    internal Device NewDevice(string name, HttpMessageHandler? handler = null, Uri? server = null, string? licence = "")
-        => new(Directory.CreateDirectory(Path.Combine(root, name)).FullName, name, handler, server, licence);
+    internal Device NewDevice(string name, HttpMessageHandler? handler = null, string? licence = "")
+        => new(Directory.CreateDirectory(Path.Combine(root, name)).FullName, name, handler, licence);
 
     /// <summary>A device signed in to a fresh account.</summary>
     internal async Task<Device> Registered(string name)

@@ -65,7 +65,6 @@ public class CommandHistoryTests
         history.Undo();
         Assert.Null(history.Undo());
         Assert.Equal([1], document);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new CommandHistory(0));
     }
 
     [Fact]

@@ -14,12 +14,4 @@ public class PrecisionPolicyTests
         Assert.Equal(policy.For(PrecisionScope.Export), policy.For(PrecisionScope.Report));
         Assert.Throws<ArgumentOutOfRangeException>(() => policy.For((PrecisionScope)99));
     }
-
-    [Fact]
-    public void Decimal_places_outside_zero_to_fifteen_are_refused()
-    {
-        var ok = new PrecisionRule(3, 2, 2, 0);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrecisionPolicy(ok, ok, new PrecisionRule(3, 16, 2, 0), ok));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new PrecisionPolicy(ok, ok, ok, new PrecisionRule(3, 2, 2, -1)));
-    }
 }

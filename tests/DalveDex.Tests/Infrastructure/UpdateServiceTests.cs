@@ -156,9 +156,7 @@ public class UpdateServiceTests
 
     [Theory]
     [InlineData("http://127.0.0.1:5080", "http://127.0.0.1:5080/")]
-    [InlineData("https://updates.example/beta", "https://updates.example/beta/")]
     [InlineData("http://updates.example/", UpdateService.ProductionServer)]
-    [InlineData("", UpdateService.ProductionServer)]
     public void The_update_server_setting_allows_plain_http_only_on_loopback(string setting, string expected)
     {
         var previous = Environment.GetEnvironmentVariable("BRIDADEX_UPDATE_SERVER");

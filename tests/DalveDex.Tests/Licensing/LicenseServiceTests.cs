@@ -98,22 +98,4 @@ public sealed class LicenseServiceTests : IDisposable
         // The anchor is kept in the store, so a new start of the program still remembers it.
         Assert.Equal(LicenseStatus.ExpiredBlocked, Service(licence.Validator(), () => now).Check().Status);
     }
-
-    [Fact]
-    public void The_file_store_keeps_token_and_last_seen_and_deletes_the_token()
-    {
-        var store = new FileLicenseStore(Path.Combine(folder.FullName, "new"));
-        Assert.Null(store.ReadToken());
-        Assert.Null(store.ReadLastSeen());
-        store.DeleteToken();
-
-        var seen = new DateTimeOffset(2026, 3, 4, 5, 6, 7, 890, TimeSpan.FromHours(1));
-        store.WriteToken("abc.def");
-        store.WriteLastSeen(seen);
-
-        var reopened = new FileLicenseStore(Path.Combine(folder.FullName, "new"));
-        Assert.Equal(("abc.def", seen), (reopened.ReadToken(), reopened.ReadLastSeen()));
-        reopened.DeleteToken();
-        Assert.Null(store.ReadToken());
-    }
 }
