@@ -244,9 +244,9 @@ public static class ProjectStore
                 Parse<ControlTie>(control, "tie")));
         }
         catch (Exception exception) when (exception is JsonException or KeyNotFoundException or ArgumentException
-            or SqliteException { SqliteErrorCode: 1 or 26 })
+            or SqliteException { SqliteErrorCode: 1 or 11 or 26 })
         {
-            // SQLite error 26 is a file that is not a database; 1 is a database without the project's tables.
+            // SQLite error 26 is a file that is not a database, 11 a damaged one; 1 is a database without the project's tables.
             throw new ProjectFormatException("The file is not a project, or the project is damaged: " + exception.Message, exception);
         }
     }

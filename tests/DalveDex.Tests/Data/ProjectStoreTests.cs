@@ -72,8 +72,11 @@ public class ProjectStoreTests
         var other = Path.Combine(folder.Path, "other.geoproj");
         Sql(empty, "CREATE TABLE points(x REAL)");
         Sql(other, "CREATE TABLE meta(key TEXT PRIMARY KEY, value TEXT NOT NULL); INSERT INTO meta VALUES ('name', 'Controls')");
+        var damaged = Path.Combine(folder.Path, "damaged.geoproj");
+        ProjectStore.Save(SampleProject(), damaged);
+        File.WriteAllBytes(damaged, File.ReadAllBytes(damaged)[..8192]);
 
-        Assert.All(new[] { text, empty, other }, p => Assert.Throws<ProjectFormatException>(() => ProjectStore.Load(p)));
+        Assert.All(new[] { text, empty, other, damaged }, p => Assert.Throws<ProjectFormatException>(() => ProjectStore.Load(p)));
         Assert.Throws<ProjectFormatException>(() => ProjectStore.LoadReadOnly(text));
     }
 
