@@ -31,27 +31,17 @@ public enum DrawingUnits
 /// <summary>$LUNITS codes.</summary>
 public enum LinearUnitType
 {
-    Scientific = 1,
     Decimal = 2,
-    Engineering = 3,
-    Architectural = 4,
-    Fractional = 5,
 }
 
 /// <summary>$AUNITS codes.</summary>
 public enum AngleUnitType
 {
     DecimalDegrees = 0,
-    DegreesMinutesSeconds = 1,
-    Gradians = 2,
-    Radians = 3,
-    SurveyorUnits = 4,
 }
 
 /// <summary>IMAGEDEF resolution units (group code 281).</summary>
 public enum ImageResolutionUnits
 {
-    Unitless = 0,
-    Centimeters = 2,
     Inches = 5,
 }

@@ -21,8 +21,6 @@ public sealed class Line : EntityObject
 public enum PolylineSmoothType
 {
     NoSmooth = 0,
-    Quadratic = 5,
-    Cubic = 6,
 }
 
 public sealed class Polyline2DVertex

@@ -50,7 +50,6 @@ internal sealed class Placement(Vector3 basePoint, Vector3 position, double scal
     private readonly double cos = Math.Cos(rotationDegrees * Math.PI / 180.0);
     private readonly double sin = Math.Sin(rotationDegrees * Math.PI / 180.0);
 
-    public double RotationDegrees => rotationDegrees;
     public double Scale => Math.Abs(scaleX);
     public bool Mirrored => scaleX * scaleY < 0;
 

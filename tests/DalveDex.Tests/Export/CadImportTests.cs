@@ -16,7 +16,8 @@ public class CadImportTests
         using var temp = new TempFolder();
         var path = temp.File("site.dxf", DxfFiles.Text("AC1015", 6,
             DxfFiles.Rectangle("PARCELS", 0, 0, 40, 30)
-            + "0|TEXT|8|LABELS|10|5|20|5|40|2|1|Plot 7|50|90|0|INSERT|8|PEGS|2|PEG|10|100|20|200|0|SPLINE|8|PARCELS|",
+            + "0|TEXT|8|LABELS|10|5|20|5|40|2|1|Plot 7|50|90|0|INSERT|8|PEGS|2|PEG|10|100|20|200|"
+            + "0|ELLIPSE|8|PARCELS|10|200|20|100|11|10|21|0|40|0.5|41|0|42|6.283185307179586|0|SPLINE|8|PARCELS|",
             blocks: "0|BLOCK|2|PEG|10|0|20|0|0|CIRCLE|8|0|10|0|20|0|40|0.5|0|ENDBLK|"));
 
         var content = CadFileReader.Read(path);
@@ -25,7 +26,7 @@ public class CadImportTests
 
         Assert.Equal((CadFileFormat.Dxf, "AutoCad2000", "Metres"), (content.Format, content.Version, content.UnitName));
         Assert.Equal(1, content.Skipped["SPLINE"]);
-        Assert.Equal(3, summary.Entities);
+        Assert.Equal(4, summary.Entities);
         Assert.Equal(["CAD-PARCELS", "CAD-LABELS", "CAD-PEGS"], summary.LayersCreated);
         var parcel = Assert.IsType<CadPolygon>(summary.Added[0]);
         Assert.Equal(500040, parcel.Vertices[2].Easting);
@@ -34,6 +35,10 @@ public class CadImportTests
         // The block's circle lands at the insert, on the insert's layer.
         var peg = Assert.IsType<CadPolygon>(summary.Added[2]);
         Assert.Equal(500100, peg.Bounds.MinEasting + 0.5, 6);
+        // An ellipse's points lie around its centre.
+        var ellipse = Assert.IsType<CadPolygon>(summary.Added[3]);
+        Assert.Equal(500200, (ellipse.Bounds.MinEasting + ellipse.Bounds.MaxEasting) / 2, 1);
+        Assert.Equal(100, (ellipse.Bounds.MinNorthing + ellipse.Bounds.MaxNorthing) / 2, 1);
         Assert.Contains(summary.Added, e => drawing.Entities.Contains(e));
     }
 
