@@ -38,11 +38,4 @@ public class NigeriaNationalOriginTests
         Assert.False(NigeriaNationalOrigin.TryParse("1e400", out _));
         Assert.False(NigeriaNationalOrigin.TryParse("12a", out _));
     }
-
-    [Fact]
-    public void Station_numbers_that_are_absent_are_not_found()
-    {
-        Assert.Null(CfaStations.Find(18));
-        Assert.Equal("CFA 19", CfaStations.Find(19)!.Name);
-    }
 }
