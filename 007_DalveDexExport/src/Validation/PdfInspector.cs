@@ -13,7 +13,7 @@ namespace DalveDex.Export.Validation;
 public static class PdfInspector
 {
     /// <summary>How far, in points, a page may differ from its sheet's size.</summary>
-    public const double PageSizeTolerance = 1.0;
+    private const double PageSizeTolerance = 1.0;
 
     /// <summary>What the PDF holds, as read back by PdfPig.</summary>
     public static PdfFacts Read(byte[] pdf)

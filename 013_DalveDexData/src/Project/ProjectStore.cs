@@ -16,7 +16,7 @@ namespace DalveDex.Data.Project;
 /// </summary>
 public static class ProjectStore
 {
-    public const string Extension = ".geoproj";
+    private const string Extension = ".geoproj";
     private const string Format = "DalveDex project";
     private const int Version = 1;
     private static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
