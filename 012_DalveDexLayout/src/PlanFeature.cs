@@ -15,7 +15,7 @@ public sealed record PlanFeature(
     double WidthMetres = 0)
 {
     /// <summary>A road, existing or proposed.</summary>
-    public bool IsRoad => Kind is PlanFeatureKind.Road or PlanFeatureKind.ExistingRoad or PlanFeatureKind.ProposedRoad;
+    public bool IsRoad => Kind is PlanFeatureKind.Road or PlanFeatureKind.Street or PlanFeatureKind.AccessRoad;
 
     /// <summary>Existing or proposed.</summary>
     public RoadStatus Status { get; init; }

@@ -107,7 +107,7 @@ public partial class PlanFeatureWindow : Window
 
     /// <summary>Only the linear kinds have a road to set back, draw through, or extend.</summary>
     private bool IsRoadKind => KindBox.SelectedItem is PlanFeatureKind.Road
-        or PlanFeatureKind.ExistingRoad or PlanFeatureKind.ProposedRoad;
+        or PlanFeatureKind.Street or PlanFeatureKind.AccessRoad;
 
     /// <summary>Shows only the boxes the chosen kind and options actually use.</summary>
     private void UpdateVisibility()
