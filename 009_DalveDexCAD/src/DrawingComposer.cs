@@ -55,7 +55,7 @@ public sealed class DrawingComposer
 
     private CadText BuildLegLabel(BoundaryLeg leg)
     {
-        var rule = precision.For(PrecisionScope.Drawing);
+        var rule = precision.For(PrecisionScope.Display);
         var midpoint = new Coordinate(
             (leg.From.Position.Easting + leg.To.Position.Easting) / 2.0,
             (leg.From.Position.Northing + leg.To.Position.Northing) / 2.0);

@@ -63,7 +63,7 @@ public sealed record PlanControlContent
             return Empty;
         }
 
-        var rule = precision.For(PrecisionScope.Drawing);
+        var rule = precision.For(PrecisionScope.Display);
         // The cells are formatted in the current culture, so the decimal separator follows the
         // machine running the job.
         var culture = CultureInfo.CurrentCulture;

@@ -66,7 +66,7 @@ public sealed record PlanSurveyContent
         ArgumentNullException.ThrowIfNull(precision);
         if (points.Count == 0) throw new ArgumentException("A plan needs at least one surveyed point.", nameof(points));
 
-        var rule = precision.For(PrecisionScope.Drawing);
+        var rule = precision.For(PrecisionScope.Display);
         var culture = System.Globalization.CultureInfo.CurrentCulture;
 
         // Coordinates use the plan rule's decimals and the current culture, so the same points can
