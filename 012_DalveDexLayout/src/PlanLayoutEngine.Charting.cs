@@ -25,9 +25,6 @@ public static partial class PlanLayoutEngine
         PlanDrafting? drafting,
         SheetTemplate? sheet)
     {
-        ArgumentNullException.ThrowIfNull(template);
-        ArgumentNullException.ThrowIfNull(paper);
-
         PageRect page = paper.Bounds(orientation);
         double furnitureScale = SheetFurniture.Factor(template, page);
         template = SheetFurniture.Scaled(template, furnitureScale);

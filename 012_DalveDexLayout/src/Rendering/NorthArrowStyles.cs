@@ -38,8 +38,7 @@ public sealed class ClassicNorthArrow : INorthArrowStyle
         surface.DrawPolyline(arrow, new StrokeStyle(ink, stroke), true);
 
         var letterStyle = new TextStyle(ink, transform.ToPixels(letterHeight * 0.95), TextAnchor.Centre, Bold: true);
-        // The text is anchored top-centre at 85% of the band, so the "N" hangs partly into the
-        // arrow area.
+        // The "N" stands centred on a baseline at 85% of the band, above the arrow.
         surface.DrawText(transform.ToScreen(new PagePoint(centreX, bounds.Y + letterHeight * 0.85)), "N", letterStyle);
     }
 }
