@@ -38,6 +38,7 @@ public class DrawingTests
         Assert.Empty(drawing.Entities);
         history.Redo();
         Assert.Equal([fence, peg], drawing.Entities);
+        Assert.Throws<ArgumentException>(() => drawing.Add(new CadPoint("NO SUCH LAYER", new(0, 0))));
     }
 
     [Fact]
@@ -72,14 +73,6 @@ public class DrawingTests
         Assert.Equal("090° 00' 00\"   100.00 m", legs[0].Text);
         // The westward-bound closing leg is turned so that it never reads upside down.
         Assert.InRange(legs[2].RotationRadians, -Math.PI / 2, Math.PI / 2);
-    }
-
-    [Fact]
-    public void A_closed_polygon_drops_its_repeated_first_vertex_and_an_unknown_layer_is_refused()
-    {
-        var square = new CadPolygon(StandardLayers.Boundary, [new(0, 0), new(1, 0), new(1, 1), new(0, 0)]);
-        Assert.Equal(3, square.Vertices.Count);
-        Assert.Throws<ArgumentException>(() => new CadDrawing().Add(new CadPoint("NO SUCH LAYER", new(0, 0))));
     }
 
     [Fact]

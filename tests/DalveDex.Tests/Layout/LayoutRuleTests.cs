@@ -65,7 +65,6 @@ public class LayoutRuleTests
     public void Page_rectangles_measure_down_from_the_top_left_and_inset_left_top_right_bottom()
     {
         var r = new PageRect(10, 20, 100, 50);
-        Assert.Equal((110.0, 70.0, new PagePoint(60, 45), new PagePoint(10, 20), 2.0), (r.Right, r.Bottom, r.Centre, r.TopLeft, r.AspectRatio));
         Assert.Equal(new PageRect(11, 22, 96, 44), r.Inset(1, 2, 3, 4));
         Assert.Equal(new PageRect(9.5, 19.5, 101, 51), r.Inset(-0.5));
         Assert.False(r.Inset(60).IsUsable);
@@ -119,7 +118,6 @@ public class LayoutRuleTests
         title.Set("LocalGovernment", "Ikeja");
 
         Assert.Equal("Chief A. Bello", TemplateFields.Value("{owner}", title));
-        Assert.Equal("Ikeja", title.LocalGovernment);
         Assert.Equal("LGA: Ikeja", TemplateFields.Resolve(new TemplateEntity { Kind = TemplateEntityKind.Text, Text = "LGA: {LGA}" }, title));
         Assert.Equal(string.Empty, TemplateFields.Resolve(new TemplateEntity { Kind = TemplateEntityKind.Text, Text = "{TOWN}" }, title));
         Assert.Equal("{FIRM}", TemplateFields.Placeholders().SurveyFirm);

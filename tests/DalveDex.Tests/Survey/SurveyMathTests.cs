@@ -18,6 +18,7 @@ public class SurveyMathTests
         Assert.Equal(143.1301, bearing.Degrees, 3);
         Assert.Equal(to.Easting, back.Easting, 6);
         Assert.Equal(to.Northing, back.Northing, 6);
+        Assert.Throws<ArgumentException>(() => SurveyMath.Inverse(from, from));
     }
 
     [Fact]
@@ -30,12 +31,6 @@ public class SurveyMathTests
         Assert.True(SurveyMath.IsClockwise(ring));
         Assert.False(SurveyMath.IsClockwise([.. ring.Reverse()]));
         Assert.Throws<ArgumentException>(() => SurveyMath.PolygonArea([new(0, 0), new(1, 1), new(0, 0)]));
-    }
-
-    [Fact]
-    public void Coincident_points_have_no_bearing()
-    {
-        Assert.Throws<ArgumentException>(() => SurveyMath.Inverse(new Coordinate(5, 5), new Coordinate(5, 5)));
     }
 
     [Fact]

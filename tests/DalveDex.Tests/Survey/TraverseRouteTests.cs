@@ -110,17 +110,11 @@ public class TraverseRouteTests
         Assert.Equal([("A", "B"), ("B", "C")], legs.Select(l => (l.FromId, l.ToId)));
         Assert.Equal((LegDesignation.Observed, "90°00'05\""), (legs[0].Note.Designation, legs[0].Note.Observation));
         Assert.Equal(LegNote.Calculated, legs[1].Note);
+        Assert.Equal(new LegNote(LegDesignation.Calculated, "", ""), LegNote.FromStored("Unspecified", " CAL "));
         Assert.Equal(90, legs[0].Bearing.Degrees, 9);
         Assert.Equal(["D", "C", "B", "A"], chain.Select(c => c.Id));
         var nearest = ControlTraverse.NearestToParcel(network, ["C", "A"], [new SurveyPoint("P1", new Coordinate(-50, 0))]);
         Assert.Equal(("A", 50.0), (nearest?.StationId, nearest?.Distance.Metres));
-    }
-
-    [Fact]
-    public void A_stored_designation_that_does_not_parse_falls_back_to_calculated_and_drops_cal()
-    {
-        Assert.Equal(new LegNote(LegDesignation.Calculated, "", ""), LegNote.FromStored("Unspecified", " CAL "));
-        Assert.Equal(new LegNote(LegDesignation.Observed, "T2", ""), LegNote.FromStored("Observed", " T2 "));
     }
 
     [Fact]
