@@ -500,10 +500,13 @@ namespace DalveDex.Desktop.Views
 
         private string SuggestedPath()
         {
-            // The plan number is preferred, then the location. Null lets the store fall back to
-            // "survey-plan" when both are blank.
+            // With "Name exports after the project" set (Settings), the project's name comes first;
+            // then the plan number, then the location. Null lets the store fall back to
+            // "survey-plan" when all are blank.
+            bool byProject = DalveDex.Infrastructure.UserSettings.Load(DalveDex.Infrastructure.AppPaths.CreateDefault().Settings).DefaultExportToProjectName;
             string name = DalveDex.Data.Project.ProjectStore.GetDefaultExportFileName(
-                !string.IsNullOrWhiteSpace(viewModel.PlanNumber) ? viewModel.PlanNumber
+                byProject && !string.IsNullOrWhiteSpace(viewModel.ProjectName) ? viewModel.ProjectName
+                : !string.IsNullOrWhiteSpace(viewModel.PlanNumber) ? viewModel.PlanNumber
                     : !string.IsNullOrWhiteSpace(viewModel.Location) ? viewModel.Location : null,
                 ".pdf", "survey-plan");
             return Path.Combine(

@@ -10,11 +10,10 @@ namespace DalveDex.Desktop.Views;
 public partial class TypographyWindow : Window
 {
     private readonly List<RoleRow> rows;
-    private readonly Action? resetSymbologyToDefaults;
 
     /// <param name="fonts">The family chosen for each role; a role left out uses the template's font.</param>
     /// <param name="styles">The bold and italic of each role, or null when only fonts are chosen.</param>
-    /// <param name="resetSymbologyToDefaults">When given, offered as a button that puts the symbols back to their defaults.</param>
+    /// <param name="resetSymbologyToDefaults">Named by the control survey's call, which hands none; nothing is offered for it.</param>
     public TypographyWindow(
         IReadOnlyDictionary<PlanFontRole, string> fonts,
         IReadOnlyDictionary<PlanFontRole, PlanTextStyle>? styles = null,
@@ -23,7 +22,6 @@ public partial class TypographyWindow : Window
         ArgumentNullException.ThrowIfNull(fonts);
         InitializeComponent();
         WindowPlacement.Attach(this);
-        this.resetSymbologyToDefaults = resetSymbologyToDefaults;
         var families = SurveyPlanViewModel.InstalledFonts;
         rows = [.. Enum.GetValues<PlanFontRole>().Select(role => new RoleRow
         {
@@ -35,10 +33,6 @@ public partial class TypographyWindow : Window
             StyleVisibility = styles is null ? Visibility.Collapsed : Visibility.Visible,
         })];
         RoleList.ItemsSource = rows;
-        if (resetSymbologyToDefaults is not null)
-        {
-            ResetSymbologyButton.Visibility = Visibility.Visible;
-        }
     }
 
     /// <summary>The family for each role that has one, once OK is pressed.</summary>
@@ -56,8 +50,6 @@ public partial class TypographyWindow : Window
             .ToDictionary(static r => r.Role, static r => new PlanTextStyle(r.Bold ? true : null, r.Italic ? true : null));
         DialogResult = true;
     }
-
-    private void OnResetSymbologyClicked(object sender, RoutedEventArgs e) => resetSymbologyToDefaults?.Invoke();
 
     /// <summary>One kind of drawn text as the window edits it.</summary>
     private sealed class RoleRow
