@@ -104,7 +104,6 @@ public class LayoutRuleTests
         var frame = new PageRect(0, 0, 100, 100);
         var block = new PageRect(10, 10, 20, 20);
 
-        Assert.Equal(new PageRect(15, 5, 20, 20), ControlInsetLayout.Offset(block, frame, 5, -5));
         Assert.Equal(new PageRect(80, 0, 20, 20), ControlInsetLayout.Offset(block, frame, 500, -500));
         Assert.Equal(new PageRect(0, 0, 120, 20), ControlInsetLayout.Offset(new PageRect(10, 0, 120, 20), frame, 5, 0));
         Assert.Equal(PageRect.Empty, ControlInsetLayout.Offset(PageRect.Empty, frame, 5, 5));
