@@ -139,7 +139,8 @@ public sealed partial class ControlDatabaseViewModel : ObservableObject
     [ObservableProperty] string orderFilter = All;
     [ObservableProperty] string familyFilter = All;
     [ObservableProperty] string statusFilter = All;
-    [ObservableProperty] ControlOrder selectedOrder = ControlOrder.First;
+    // The order is the default family's own (YTT is second order), so the family box starts on it.
+    [ObservableProperty] ControlOrder selectedOrder = ControlOrder.Second;
     [ObservableProperty] string selectedFamily = "YTT";
 
     public ObservableCollection<ControlRow> Rows { get; } = new();
