@@ -165,6 +165,7 @@ public sealed class WpfDrawingSurface : IDrawingSurface
                 LineStyle.Dashed => new DashStyle(new[] { 4.0, 3.0 }, 0),
                 LineStyle.Dotted => new DashStyle(new[] { 1.0, 2.0 }, 0),
                 LineStyle.DashDot => new DashStyle(new[] { 6.0, 2.0, 1.0, 2.0 }, 0),
+                LineStyle.LongDashed => new DashStyle(new[] { 8.0, 3.0 }, 0),
                 _ => null
             };
         }

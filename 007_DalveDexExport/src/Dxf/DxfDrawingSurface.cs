@@ -559,7 +559,7 @@ public sealed class DxfDrawingSurface : IDrawingSurface, IDisposable
     {
         return style switch
         {
-            LineStyle.Dashed => Linetype.Dashed,
+            LineStyle.Dashed or LineStyle.LongDashed => Linetype.Dashed,
             LineStyle.Dotted => Linetype.Dot,
             LineStyle.DashDot => Linetype.DashDot,
             _ => Linetype.Continuous,

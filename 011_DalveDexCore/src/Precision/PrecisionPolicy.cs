@@ -6,7 +6,6 @@ public enum PrecisionScope
     Display,
     Export,
     Report,
-    Drawing,
 }
 
 /// <summary>Decimal places for each quantity, fixed per scope so a value never shows one precision here and another there.</summary>
@@ -21,18 +20,16 @@ public sealed class PrecisionPolicy
     /// </summary>
     private readonly Dictionary<PrecisionScope, PrecisionRule> rules;
 
-    public PrecisionPolicy(PrecisionRule display, PrecisionRule export, PrecisionRule report, PrecisionRule drawing)
+    public PrecisionPolicy(PrecisionRule display, PrecisionRule export, PrecisionRule report)
     {
         Validate(display, nameof(display));
         Validate(export, nameof(export));
         Validate(report, nameof(report));
-        Validate(drawing, nameof(drawing));
         rules = new Dictionary<PrecisionScope, PrecisionRule>
         {
             [PrecisionScope.Display] = display,
             [PrecisionScope.Export] = export,
             [PrecisionScope.Report] = report,
-            [PrecisionScope.Drawing] = drawing,
         };
     }
 
@@ -51,11 +48,9 @@ public sealed class PrecisionPolicy
     /// <summary>
     /// The screen shows millimetre coordinates, two places for distances and areas and whole bearing seconds.
     /// Export and Report agree with each other, so a report never has more precision than its documents.
-    /// The drawing's leg labels read as the screen does.
     /// </summary>
     public static PrecisionPolicy Default { get; } = new(
         display: new PrecisionRule(Coordinates: 3, Distances: 2, Areas: 2, BearingSeconds: 0),
         export: new PrecisionRule(Coordinates: 3, Distances: 3, Areas: 3, BearingSeconds: 1),
-        report: new PrecisionRule(Coordinates: 3, Distances: 3, Areas: 3, BearingSeconds: 1),
-        drawing: new PrecisionRule(Coordinates: 3, Distances: 2, Areas: 2, BearingSeconds: 0));
+        report: new PrecisionRule(Coordinates: 3, Distances: 3, Areas: 3, BearingSeconds: 1));
 }
