@@ -61,10 +61,10 @@ public sealed class EstateWorkspace
         var next = new List<EstatePlot>(); int n = current.Plots.Count == 0 ? 1 : current.Plots.Max(p => p.Number) + 1;
         for (var i = 0; i < values.Count; i++)
         {
-            // The 1e-7 road buffer lets an edge lying exactly on a road count as frontage even
-            // when rounding leaves the two a little apart. The 1e-6 slack on the next line does
-            // the same for the minimum frontage test.
-            var p = values[i]; double frontage = p.Boundary.Intersection(roads.Buffer(1e-7)).Length;
+            // The 1e-6 road buffer (the overlay's grid) lets an edge lying exactly on a road count
+            // as frontage even when rounding leaves the two a little apart. The 1e-6 slack on the
+            // next line does the same for the minimum frontage test.
+            var p = values[i]; double frontage = p.Boundary.Intersection(roads.Buffer(1e-6)).Length;
             bool access = frontage + 1e-6 >= current.Options.MinimumFrontage;
             if (!p.IsValid || p.Area < current.Options.MinimumArea || p.NumInteriorRings > 0 || p.Difference(boundary).Area > current.AreaTolerance || p.Intersection(roads).Area > current.AreaTolerance || (!access && !current.Options.AllowInaccessible))
                 throw new InvalidOperationException("The edit violates geometry, minimum area, road frontage, or parent-boundary constraints.");

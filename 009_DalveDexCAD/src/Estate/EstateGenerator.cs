@@ -234,10 +234,10 @@ public static class EstateGenerator
     /// </summary>
     private static double Compactness(Polygon p) => p.Area / p.EnvelopeInternal.Area;
     /// <summary>
-    /// The tiny buffer makes a plot edge that lies exactly on the road edge count as frontage
-    /// despite rounding.
+    /// The buffer covers the overlay's 1e-6 m grid, so a plot edge that lies exactly on the road
+    /// edge counts as frontage despite rounding.
     /// </summary>
-    private static double Frontage(Polygon p, Geometry roads) => p.Boundary.Intersection(roads.Buffer(1e-7)).Length;
+    private static double Frontage(Polygon p, Geometry roads) => p.Boundary.Intersection(roads.Buffer(1e-6)).Length;
 
     private static List<Polygon> RoadFrontageCells(Geometry road, double width, double depth, int phase)
     {

@@ -26,6 +26,12 @@ public class EstateGeneratorTests
         var region = EstateGenerator.Polygons(new WKTReader().Read(best.BoundaryWkt)).Single();
         var redone = EstateGenerator.Repartition(region, new WKTReader().Read(best.RoadsWkt), Crs, best.Options);
         Assert.Equal(best.Plots.Count, redone.Plots.Count);
+
+        // A road across the middle: the plots on both its sides face it.
+        var field = EstateGenerator.Boundary([new(540000, 720000), new(540200, 720000), new(540200, 720130), new(540000, 720130)]);
+        var across = EstateGenerator.Generate(field, "Minna / UTM zone 31N", new EstateOptions { Width = 15, Depth = 30 }, [[new(539990, 720065.3333333), new(540210, 720065.3333333)]])[0];
+        Assert.Equal(26, across.Plots.Count);
+        Assert.Equal(13, across.Plots.Count(p => new WKTReader().Read(p.Wkt).Centroid.Y > 720065.3333333));
     }
 
     [Fact]
