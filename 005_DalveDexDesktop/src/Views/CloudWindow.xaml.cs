@@ -26,6 +26,7 @@ public partial class CloudWindow : Window
         this.ensureSaved = ensureSaved;
         this.open = open;
         ShowAccount();
+        MessageText.Text = AppCloud.Message;
         Loaded += async (_, _) => await RefreshAsync();
     }
 
@@ -46,13 +47,17 @@ public partial class CloudWindow : Window
             : Path.GetFileName(path) + " is linked to \"" + link.ProjectName + "\" (version " + link.BaseVersion + ").";
         UploadButton.IsEnabled = link is null;
         SyncButton.IsEnabled = link is not null;
-        if (!string.IsNullOrEmpty(AppCloud.Message)) MessageText.Text = AppCloud.Message;
     }
 
-    /// <summary>Runs one cloud call with the window disabled, showing a refusal or an offline service as text.</summary>
+    /// <summary>
+    /// Runs one cloud call with the window disabled, showing the messages it writes, or a refusal or
+    /// an offline service, as text.
+    /// </summary>
     private async Task Run(Func<Task> call)
     {
         IsEnabled = false;
+        EventHandler written = (_, _) => MessageText.Text = AppCloud.Message;
+        AppCloud.Changed += written;
         try
         {
             await call();
@@ -67,6 +72,7 @@ public partial class CloudWindow : Window
         }
         finally
         {
+            AppCloud.Changed -= written;
             IsEnabled = true;
             ShowAccount();
         }
