@@ -63,6 +63,9 @@ public static partial class CoordinateTables
             {
                 var columns = page.Texts.Where(w => Station().IsMatch(w.Text)).Select(w => w.X)
                     .Distinct().Order().ToList();
+                // A station word within 80 units right of the one before it is a drift in the same
+                // set, not a set of its own.
+                for (int i = columns.Count - 1; i > 0; i--) if (columns[i] - columns[i - 1] <= 80) columns.RemoveAt(i);
                 // Only a page with a second station word at least 80 units further right on the
                 // same line is split, so a single table whose station words drift a few units
                 // never fans out into columns.
