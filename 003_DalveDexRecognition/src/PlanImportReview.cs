@@ -247,7 +247,7 @@ public sealed class PlanImportReview
             .ToArray();
 
         var image = Items.Any(i => i.Kind == ImportItemKind.ReferenceImage && i.Accept)
-            ? Analysis.Pages.FirstOrDefault(p => p.Image is not null)?.Image
+            ? Analysis.Pages.OrderByDescending(p => p.Texts.Count).FirstOrDefault()?.Image
             : null;
 
         // Closure figures are only reported for corners rebuilt from legs.
