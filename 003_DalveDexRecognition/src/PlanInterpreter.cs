@@ -184,7 +184,7 @@ public static partial class PlanInterpreter
         var state2 = fields.FirstOrDefault(f => f.Key == "State")?.Value;
         for (var i = 0; i < fields.Count; i++)
         {
-            if (fields[i].Key == "LocalGovernment" && state2 is not null && NigerianAdministrativeAreas.TryResolveLocalGovernmentArea(state2, fields[i].Value, out var canonical))
+            if (fields[i].Key == "LocalGovernment" && state2 is not null && TryResolveLgaSuffix(state2, fields[i].Value, out var canonical))
             {
                 fields[i] = fields[i] with { Value = canonical };
             }
@@ -268,6 +268,22 @@ public static partial class PlanInterpreter
         return new PlanInterpretation(lines, fields, records, legs);
     }
 
+    private static bool TryResolveLgaSuffix(string state, string value, out string canonical)
+    {
+        // The longest trailing run of words that resolves wins.
+        var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        for (var k = 0; k < words.Length; k++)
+        {
+            if (NigerianAdministrativeAreas.TryResolveLocalGovernmentArea(state, string.Join(" ", words[k..]), out var resolved))
+            {
+                canonical = resolved;
+                return true;
+            }
+        }
+        canonical = string.Empty;
+        return false;
+    }
+
     private static bool IsSurveyHeading(string text)
         => CoordinateTables.IsHeader(text) || text.Contains("EPSG", StringComparison.OrdinalIgnoreCase) || text.Contains("UTM", StringComparison.OrdinalIgnoreCase) || text.Contains("SCALE", StringComparison.OrdinalIgnoreCase);
 
@@ -334,9 +350,10 @@ public static partial class PlanInterpreter
     {
         // Quadrant bearings first, then whole-circle ones: "N 45 d 30' E, 12.3 m".
         var confidence = Confidence(line);
-        // Both patterns run over the whole text, so one piece of text that fits both can give two
-        // legs.
-        foreach (Match m in QuadrantLegRx().Matches(text))
+        // Both patterns run over the whole text; a whole-circle match that overlaps a quadrant
+        // match is skipped.
+        var quadrantMatches = QuadrantLegRx().Matches(text);
+        foreach (Match m in quadrantMatches)
         {
             if (!TryQuadrant(m, out var bearing) || !TryNumber(m.Groups["dist"].Value, out var dist))
             {
@@ -350,6 +367,10 @@ public static partial class PlanInterpreter
         }
         foreach (Match m in WholeCircleLegRx().Matches(text))
         {
+            if (quadrantMatches.Any(q => m.Index < q.Index + q.Length && q.Index < m.Index + m.Length))
+            {
+                continue;
+            }
             if (!BearingParser.TryParse(m.Groups["deg"].Value + "d" + (m.Groups["min"].Success ? m.Groups["min"].Value + "'" : string.Empty) + (m.Groups["sec"].Success ? m.Groups["sec"].Value + "\"" : string.Empty), out var bearing)
                 || !TryNumber(m.Groups["dist"].Value, out var dist))
             {
@@ -481,8 +502,8 @@ public static partial class PlanInterpreter
     private static partial Regex StreetRx();
 
     /// <summary>
-    /// The name is lazy and at most 31 characters, so only the words just before "local government"
-    /// or "LGA" are captured.
+    /// The name is lazy and at most 31 characters before "local government" or "LGA"; earlier
+    /// words may be captured too and are trimmed when the name is resolved against the State.
     /// </summary>
     [GeneratedRegex(@"(?<v>[A-Za-z][A-Za-z\-/' ]{1,30}?)\s+(?:local\s+gover[n]?ment(?:\s+area)?|l\.?\s?g\.?\s?a\.?)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex LgaRx();
