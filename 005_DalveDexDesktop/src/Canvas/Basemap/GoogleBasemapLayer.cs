@@ -89,6 +89,7 @@ public sealed class GoogleBasemapLayer : IDisposable
     private void ResetProvider()
     {
         memoryCache.Clear();
+        lock (pending) pending.Clear();
         CancelPendingFetch();
         SetStatus(MissingCredentialMessage());
         RedrawRequired?.Invoke(this, EventArgs.Empty);
