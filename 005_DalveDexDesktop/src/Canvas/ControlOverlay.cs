@@ -580,7 +580,7 @@ public sealed partial class ControlOverlay
 		if (this.IsDragging && this.route is not null)
 		{
 			// A dragged peg snaps to any nearby station, parcel point or other peg.
-			var fromPeg = this.route.Pegs(this.Selected!.Value.Leg)[this.Selected.Value.Index].Position;
+			var fromPeg = this.drag!.Value.Route.Pegs(this.drag.Value.Peg.Leg)[this.drag.Value.Peg.Index].Position;
 			var snapTo = this.SnapCandidates()
 				.Where(c => !ControlTraverse.SamePlace(c, fromPeg))
 				.Select(c => (Point: c, Distance: Distance(camera.ToScreen(c), camera.ToScreen(to))))
@@ -797,9 +797,11 @@ public sealed partial class ControlOverlay
 			yield return q.Position;
 		}
 
-		if (this.route is not null)
+		var pegRoute = this.drag?.Route ?? this.route;
+
+		if (pegRoute is not null)
 		{
-			foreach (var peg in this.route.Inbound.Concat(this.route.Outbound))
+			foreach (var peg in pegRoute.Inbound.Concat(pegRoute.Outbound))
 			{
 				yield return peg.Position;
 			}
