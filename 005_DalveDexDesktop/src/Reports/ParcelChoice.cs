@@ -44,8 +44,10 @@ internal static class ParcelChoices
                 .Where(parcel => parcel.Points.Count >= 3)
                 .Select(parcel =>
                 {
-                    SurveyBoundary boundary = new(parcel.Points);
-                    return new ParcelChoice(parcel.Name, "Project parcels", parcel.Points,
+                    // The ring is the parcel's boundary points, as on the survey path below.
+                    IReadOnlyList<SurveyPoint> points = ParcelInfoFactory.Create(source, parcel.Crs, parcel.Points, plan, meta).Points;
+                    SurveyBoundary boundary = new(points);
+                    return new ParcelChoice(parcel.Name, "Project parcels", points,
                         boundary.Area.SquareMetres, boundary.Perimeter.Metres, parcel.Crs, source);
                 }));
             return fromCatalog.AsReadOnly();
