@@ -835,9 +835,9 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
     private void DescribeRoute()
     {
         RouteText = string.Empty;
-        // The readout needs either a live inbound route or proposed legs in the key plan. A saved
-        // outbound-only route still qualifies through the key plan.
-        if (route.Count == 0 && KeyPlan?.Legs.Any(l => l.IsProposed) != true)
+        // The readout needs the key plan, and either a live inbound route or proposed legs in it.
+        // A saved outbound-only route still qualifies through the key plan.
+        if (KeyPlan is null || (route.Count == 0 && !KeyPlan.Legs.Any(l => l.IsProposed)))
         {
             return;
         }
