@@ -562,7 +562,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         // path commits unconfirmed points.
         if (checkedPlotPoints && !CanImportCurrent) return null;
         var result = new PlanImportReview(Review.Analysis, Review.Interpretation,
-            parcel ?? Review.Parcel, accepted, Review.Messages);
+            parcel, accepted, Review.Messages);
         // The CRS is recorded by name; combining parcels compares these names.
         return result.Accept() with { CoordinateSystem = SelectedCrs?.Name };
     }
