@@ -405,6 +405,8 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         Entities.Clear();
         Entities.AddRange(s.Entities);
         (paperName, paperWidth, paperHeight) = (s.Paper, s.Width, s.Height);
+        // The selected region is found again by its place, since the rows are made anew.
+        int regionIndex = SelectedRegion is null ? -1 : Regions.IndexOf(SelectedRegion);
         // Handlers are detached before the rows are cleared so the discarded rows stop calling
         // Changed.
         foreach (TemplateRegionRow region in Regions) region.PropertyChanged -= OnRowChanged;
@@ -416,6 +418,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
                 X = Math.Round(r.X * s.Width, 1), Y = Math.Round(r.Y * s.Height, 1),
                 Width = Math.Round(r.Width * s.Width, 1), Height = Math.Round(r.Height * s.Height, 1),
             });
+        SelectedRegion = regionIndex >= 0 && regionIndex < Regions.Count ? Regions[regionIndex] : null;
         // Restoring can shorten the entity list, so selection indices that would now be out of
         // range are dropped.
         selection.RemoveAll(i => i >= Entities.Count);
@@ -1325,6 +1328,8 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
             Locked = false,
             Points = d.Points.Select(p => new[] { p[0] + dx, p[1] + dy }).ToList(),
         });
+        selection.Clear();
+        selection.Add(Entities.Count - 1);
         SelectedEntity = Entities.Count - 1;
         EntitiesChanged();
     }
@@ -1423,6 +1428,8 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         // Selects the table's outer rectangle, which was added before the rows-1 and columns-1
         // dividing lines.
         SelectedEntity = Entities.Count - (rows - 1) - (columns - 1) - 1;
+        selection.Clear();
+        selection.Add(SelectedEntity);
         EntitiesChanged();
     }
 
