@@ -291,8 +291,16 @@ public partial class ControlDatabaseWindow : Window
         var dialog = new SaveFileDialog { Title = "Export control database", Filter = "CSV (*.csv)|*.csv", FileName = "control-database.csv" };
         if (dialog.ShowDialog(this) == true)
         {
-            source.ExportCsv(dialog.FileName);
-            ReportBox.Text = "Exported to " + dialog.FileName + ".";
+            try
+            {
+                source.ExportCsv(dialog.FileName);
+                ReportBox.Text = "Exported to " + dialog.FileName + ".";
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ReportBox.Text = "The export failed: " + ex.Message;
+                MessageBox.Show(this, ex.Message, "Export control database", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 
