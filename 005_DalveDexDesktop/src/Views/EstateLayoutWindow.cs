@@ -111,9 +111,9 @@ public sealed class EstateLayoutWindow : System.Windows.Window, System.IDisposab
             roadMode.SelectedItem = saved.Options.RoadMode; roadKind.SelectedItem = saved.Options.RoadKind; strategy.SelectedItem = saved.Options.Strategy;
             reserveArea.Text = saved.Options.RequiredReserveArea.ToString(culture);
             remainder.SelectedItem = saved.Options.Remainder; category.Text = saved.Options.ReservedCategory;
-            // A saved layout with AreaDriven unset or true opens in target-area mode. Only an
-            // explicit false selects exact dimensions.
-            sizingMode.SelectedIndex = saved.Options.AreaDriven == false ? 0 : 1;
+            // A saved layout opens in target-area mode only when AreaDriven is explicitly true.
+            // Unset or false selects exact dimensions.
+            sizingMode.SelectedIndex = saved.Options.AreaDriven == true ? 1 : 0;
             paper.SelectedItem = saved.Options.Paper; landscape.IsChecked = saved.Options.Landscape;
             // Multiple road centerlines are blank-line separated so several road corridors
             // can be entered in one estate.
