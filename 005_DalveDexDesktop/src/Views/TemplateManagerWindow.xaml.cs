@@ -272,8 +272,15 @@ public partial class TemplateManagerWindow : Window
         };
         if (dialog.ShowDialog(this) != true) return;
         // Export writes the given file name directly and does not add the template to the library.
-        SheetTemplateLibrary.Export(template, dialog.FileName);
-        StatusText.Text = "Exported to " + dialog.FileName;
+        try
+        {
+            SheetTemplateLibrary.Export(template, dialog.FileName);
+            StatusText.Text = "Exported to " + dialog.FileName;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, ex.Message, "Export template", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void OnImportTemplateClicked(object sender, RoutedEventArgs e)
