@@ -129,8 +129,10 @@ public static partial class WindowPlacement
         // scale of 1.5, a saved X of 2880 becomes 1920 DIPs.
         var remembered = saved is null ? (Rect?)null
             : new Rect(saved.X / screen.Scale, saved.Y / screen.Scale, saved.Width, saved.Height);
-        var preferred = new Size(double.IsNaN(window.Width) ? window.MinWidth : window.Width,
-            double.IsNaN(window.Height) ? window.MinHeight : window.Height);
+        var preferred = new Size(double.IsNaN(window.Width)
+                ? (window.MinWidth > 0 ? window.MinWidth : double.PositiveInfinity) : window.Width,
+            double.IsNaN(window.Height)
+                ? (window.MinHeight > 0 ? window.MinHeight : double.PositiveInfinity) : window.Height);
         var minimum = new Size(window.MinWidth, window.MinHeight);
         // The window is capped at the work area, a resizable one with its frame allowed
         // past it, and its minimum size is kept within the work area.
