@@ -326,7 +326,7 @@ public sealed class DxfDrawingSurface : IDrawingSurface, IDisposable
             // Each following line is shifted perpendicular to the text direction. At zero rotation
             // this is straight down the page by the line number × the leading.
             var lineOrigin = new ScreenPoint(
-                origin.X - (Math.Sin(style.RotationRadians) * offset),
+                origin.X + (Math.Sin(style.RotationRadians) * offset),
                 origin.Y + (Math.Cos(style.RotationRadians) * offset));
             // The underline code goes in front of the encoded text, so CadText cannot escape it.
             var dxfText = new Text((style.Underline ? "%%u" : string.Empty) + CadText(lines[line]), ToDxf(lineOrigin), height)
