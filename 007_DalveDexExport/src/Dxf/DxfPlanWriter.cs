@@ -312,11 +312,10 @@ public static class DxfPlanWriter
         PlanProjection projection = document.Sheets[0].Layout.Projection;
         Coordinate origin = options.LocalOrigin ?? new Coordinate(0, 0);
 
-        // One page millimetre, in the drawing: metres on the ground are metres on the drawing, so it comes out at
-        // the projection's own scale. In feet the same length is 1/0.3048 times as many units.
+        // One page millimetre, in the drawing: a ground unit on the survey is a unit on the drawing, so it comes
+        // out at the projection's own scale. The survey's coordinates are carried unchanged, in metres or feet
+        // alike; the units are only declared in the header.
         double scale = projection.Scale.Denominator / 1000.0;
-        if (options.SurveyUnits == DxfSurveyUnits.Feet)
-            scale /= 0.3048;
         Coordinate lowerLeft = projection.ToGround(new PagePoint(0, 0));
         // Subtracting the local origin moves coordinates near zero; with no origin given, true
         // coordinates are kept.
