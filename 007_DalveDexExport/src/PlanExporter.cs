@@ -175,11 +175,20 @@ public static class PlanExporter
 
         // The stream is disposed before the read-back below, so the inspector sees the complete,
         // flushed file.
-        using (var stream = File.Create(partial))
-            PdfPlanWriter.Write(document, stream, request.Metadata, progress, cancellationToken);
+        IReadOnlyList<ExportIssue> issues;
+        try
+        {
+            using (var stream = File.Create(partial))
+                PdfPlanWriter.Write(document, stream, request.Metadata, progress, cancellationToken);
 
-        progress?.Report(new ExportProgress("Checking the PDF", 0.9));
-        var issues = PdfInspector.Validate(File.ReadAllBytes(partial), document);
+            progress?.Report(new ExportProgress("Checking the PDF", 0.9));
+            issues = PdfInspector.Validate(File.ReadAllBytes(partial), document);
+        }
+        catch
+        {
+            TryDelete(partial);
+            throw;
+        }
 
         if (issues.Any(i => i.Severity == ExportSeverity.Error))
         {
@@ -223,13 +232,22 @@ public static class PlanExporter
                 (sheet.Number - 1) / (double)document.SheetCount));
 
             var partial = finalPath + PartialSuffix;
-            using (var stream = File.Create(partial))
-                PngPlanWriter.WriteSheet(document, sheet, request.DotsPerInch, stream);
+            try
+            {
+                using (var stream = File.Create(partial))
+                    PngPlanWriter.WriteSheet(document, sheet, request.DotsPerInch, stream);
 
-            // The expected pixel size comes from the page and DPI, so a sheet rendered at the
-            // wrong size is caught as a validation issue.
-            var (width, height) = PngPlanWriter.PixelSize(sheet.Layout.Page, request.DotsPerInch);
-            issues.AddRange(PngInspector.Validate(File.ReadAllBytes(partial), width, height));
+                // The expected pixel size comes from the page and DPI, so a sheet rendered at the
+                // wrong size is caught as a validation issue.
+                var (width, height) = PngPlanWriter.PixelSize(sheet.Layout.Page, request.DotsPerInch);
+                issues.AddRange(PngInspector.Validate(File.ReadAllBytes(partial), width, height));
+            }
+            catch
+            {
+                TryDelete(partial);
+                foreach (var path in written) TryDelete(path);
+                throw;
+            }
 
             if (issues.Any(i => i.Severity == ExportSeverity.Error))
             {
@@ -257,10 +275,19 @@ public static class PlanExporter
 
         // The DXF writer creates the partial file itself from the path it is given. The validator
         // then reads it back by path rather than from bytes.
-        DxfPlanWriter.Write(document, partial, request.Dxf, request.Metadata, progress, cancellationToken);
+        IReadOnlyList<ExportIssue> issues;
+        try
+        {
+            DxfPlanWriter.Write(document, partial, request.Dxf, request.Metadata, progress, cancellationToken);
 
-        progress?.Report(new ExportProgress("Reading the DXF back", 0.9));
-        var issues = DxfValidator.Validate(partial, document, request.Dxf);
+            progress?.Report(new ExportProgress("Reading the DXF back", 0.9));
+            issues = DxfValidator.Validate(partial, document, request.Dxf);
+        }
+        catch
+        {
+            TryDelete(partial);
+            throw;
+        }
 
         if (issues.Any(i => i.Severity == ExportSeverity.Error))
         {
@@ -295,12 +322,21 @@ public static class PlanExporter
         var finalPath = request.OutputPath;
         var partial = finalPath + PartialSuffix;
 
-        if (kmz) ParcelKml.WriteKmz(plan, partial);
-        else
-            ParcelKml.WriteKml(plan, partial);
+        IEnumerable<ExportIssue> readBack;
+        try
+        {
+            if (kmz) ParcelKml.WriteKmz(plan, partial);
+            else
+                ParcelKml.WriteKml(plan, partial);
 
-        progress?.Report(new ExportProgress(kmz ? "Reading the KMZ back" : "Reading the KML back", 0.9));
-        var readBack = ParcelKml.Validate(partial, plan);
+            progress?.Report(new ExportProgress(kmz ? "Reading the KMZ back" : "Reading the KML back", 0.9));
+            readBack = ParcelKml.Validate(partial, plan);
+        }
+        catch
+        {
+            TryDelete(partial);
+            throw;
+        }
 
         // Conversion issues from the plan are reported together with read-back issues, and an
         // error from either one discards the file.
