@@ -127,7 +127,7 @@ public sealed class RemoveControlPointsCommand : IUndoableCommand
     public void Undo()
     {
         // Every station goes back before any link or tie, because each of those ends on a station.
-        foreach (var (index, station) in removed.OrderBy(r => r.Index))
+        foreach (var (index, station) in Enumerable.Reverse(removed))
             context.Network.Insert(index, station);
 
         foreach (var link in orphanedLinks)
