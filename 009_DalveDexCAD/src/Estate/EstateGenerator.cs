@@ -202,8 +202,8 @@ public static class EstateGenerator
         // The tolerance scales with parcel size but never drops below 0.001 m². For example, a
         // 50,000 m² parcel gets max(0.001, 0.005) = 0.005 m².
         var tolerance = Math.Max(.001, boundary.Area * 1e-7);
-        // This exception is caught in Generate, so an unbalanced layout is dropped and the other
-        // phases and angles still run.
+        // This exception is caught in Generate and Repartition, so an unbalanced layout is dropped
+        // and the other phases and angles still run.
         if (Math.Abs(reserved) > tolerance || !oneRemainder.IsValid) throw new InvalidOperationException("Area accounting failed; the proposal was rejected.");
         return new EstateLayout(
             crs, boundary.AsText(), roads.Intersection(boundary).AsText(), oneRemainder.AsText(),
@@ -213,9 +213,15 @@ public static class EstateGenerator
 
     /// <summary>Repartitions only the selected region using the detected or adjusted road.</summary>
     public static EstateLayout Repartition(Polygon region, Geometry existingRoads, string crs, EstateOptions options) =>
-        Enumerable.Range(0, 4).Select(phase => Candidate(region, existingRoads, existingRoads, crs, options, options.OrientationDegrees, phase, default)).Where(c => c.Plots.Count > 0).ToList()
+        Enumerable.Range(0, 4).Select(phase => TryCandidate(region, existingRoads, crs, options, phase)).OfType<EstateLayout>().Where(c => c.Plots.Count > 0).ToList()
             .OrderByDescending(c => c.Plots.Sum(p => p.Area)).FirstOrDefault() ??
         throw new InvalidOperationException("No valid accessible subdivision fits the selected region.");
+
+    private static EstateLayout? TryCandidate(Polygon region, Geometry existingRoads, string crs, EstateOptions options, int phase)
+    {
+        try { return Candidate(region, existingRoads, existingRoads, crs, options, options.OrientationDegrees, phase, default); }
+        catch (InvalidOperationException) { return null; }
+    }
 
     /// <summary>Flattens polygonal overlay results for deterministic accounting.</summary>
     public static IEnumerable<Polygon> Polygons(Geometry? geometry)
