@@ -81,9 +81,9 @@ public readonly record struct RgbaColor(byte R, byte G, byte B, byte A = 255)
         // Fully transparent colours are returned unchanged because no pixels are drawn with them.
         if (A == 0 || ContrastRatio(this, background) >= minimumRatio) return this;
 
-        // Against a dark background the colour is lightened, otherwise darkened; 0.5 is luminance,
-        // not a mid-grey byte.
-        var target = background.RelativeLuminance() < 0.5 ? White : Black;
+        // Against a dark background the colour is lightened, otherwise darkened; dark means white
+        // contrasts more with it than black does.
+        var target = ContrastRatio(White, background) >= ContrastRatio(Black, background) ? White : Black;
         const int steps = 16;
         for (var i = 1; i <= steps; i++)
         {
