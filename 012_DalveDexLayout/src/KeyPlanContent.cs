@@ -103,7 +103,7 @@ public sealed record KeyPlanContent
 
         // Every control line along the route gets its display labels here,
         // so the map only prints the strings.
-        List<KeyPlanLeg> legs = ControlTraverse.Legs(displayNetwork, route, spec.Notes)
+        List<KeyPlanLeg> legs = ControlTraverse.Legs(network, route, spec.Notes)
             .Select(l => Format(l, false) with { IsChain = true })
             .ToList();
 
@@ -189,7 +189,7 @@ public sealed record KeyPlanContent
 
         if (spec.EntryStation is not null && parcelEntry is not null)
         {
-            ControlPoint? entry = displayNetwork.Find(spec.EntryStation);
+            ControlPoint? entry = network.Find(spec.EntryStation);
 
             if (entry is not null)
             {
@@ -232,7 +232,7 @@ public sealed record KeyPlanContent
                         legs.Add(Format(leg, i + 2 == chain.Count) with { IsProposed = true });
                     }
                 }
-                else if (ControlTraverse.Tie(displayNetwork, entry.Id, parcelEntry, spec.EntryNote) is { } tie)
+                else if (ControlTraverse.Tie(network, entry.Id, parcelEntry, spec.EntryNote) is { } tie)
                 {
                     legs.Add(Format(tie, true));
                 }
@@ -250,7 +250,7 @@ public sealed record KeyPlanContent
 
         if (spec.ExitStation is not null && exit is not null)
         {
-            ControlPoint? exitStation = displayNetwork.Find(spec.ExitStation);
+            ControlPoint? exitStation = network.Find(spec.ExitStation);
 
             if (exitStation is not null)
             {
