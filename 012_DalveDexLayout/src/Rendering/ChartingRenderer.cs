@@ -301,7 +301,7 @@ internal static class ChartingRenderer
             RgbaColor ink = isControlPlan ? featureInk : Colour(feature.Colour, base_);
             double width = feature.LineWidthMillimetres ?? t.RuleWidthMillimetres;
             bool proposed = feature.IsRoad && feature.Status == RoadStatus.Proposed;
-            StrokeStyle stroke = proposed
+            StrokeStyle stroke = !proposed
                 ? new StrokeStyle(ink, transform.ToPixels(width))
                 : new(
                     ink,
