@@ -68,10 +68,11 @@ public sealed class LabelPlacer
             // Keep the box on the side of the point it is offset towards, so a label never
             // straddles the point it names.
             double left = dx < 0 ? anchorX - width : anchorX;
-            // Page Y grows downward, so the box's top edge sits one text height above the anchor
-            // and the anchor is the lower-left corner. With offset 1.6 and direction (1, -1), a 10
+            // Page Y grows downward, so for upward and level directions the box's top edge sits one
+            // text height above the anchor, and for downward directions it sits at the anchor; the
+            // label's anchor is the box's lower-left corner. With offset 1.6 and direction (1, -1), a 10
             // by 3 label for point (50, 40) gets anchor (51.6, 38.4) and box (51.6, 35.4, 10, 3).
-            double baseline = anchorY - height;
+            double baseline = dy > 0 ? anchorY : anchorY - height;
             var candidate = new PageRect(left, baseline, width, height);
             // Only the first direction's box is kept for the fallback, so an unplaced label still
             // sits up and to the right of its point.
@@ -81,7 +82,7 @@ public sealed class LabelPlacer
 
             // Reserving the winner here is what keeps the next label off it.
             obstacles.Add(candidate);
-            return new PlacedLabel(text, new PagePoint(dx < 0 ? anchorX - width : anchorX, anchorY), candidate, true);
+            return new PlacedLabel(text, new PagePoint(dx < 0 ? anchorX - width : anchorX, candidate.Bottom), candidate, true);
         }
 
         // No clear spot: take the first position tried, and reserve it anyway so the next
