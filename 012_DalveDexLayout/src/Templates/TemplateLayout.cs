@@ -121,9 +121,9 @@ public static class TemplateLayout
             var ny = y == VerticalAnchor.Stretch ? AtY(py, VerticalAnchor.Middle, dh, h0) : AtY(py, y, dh, h0);
             double Fx(double v) => nx + (v - px) * f;
             double Fy(double v) => ny + (v - py) * f;
-            // Grown items whose kind is not in the scaling list only move. Their text height and
-            // radius are kept.
-            if (grows && !scalesText)
+            // Grown lines and rectangles, and grown items whose kind is not in the scaling list,
+            // follow the growing edges. Their text height and radius are kept.
+            if (grows && (!scalesText || entity.Kind is TemplateEntityKind.Line or TemplateEntityKind.Rectangle))
                 // The box follows the growing edge; the geometry keeps its size.
                 entities.Add(entity with
                 {
