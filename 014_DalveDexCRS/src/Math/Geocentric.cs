@@ -48,8 +48,8 @@ public static class Geocentric
         {
             double sinLat = System.Math.Sin(lat);
             double n = a / System.Math.Sqrt(1.0 - e2 * sinLat * sinLat);
-            // Dividing by cos(lat) grows large near the poles, where p approaches 0.
-            height = p / System.Math.Cos(lat) - n;
+            // Projecting onto the normal avoids dividing by cos(lat), which vanishes at the poles.
+            height = p * System.Math.Cos(lat) + z * sinLat - n * (1.0 - e2 * sinLat * sinLat);
             double latNew = System.Math.Atan2(z, p * (1.0 - e2 * n / (n + height)));
             if (System.Math.Abs(latNew - lat) < 1e-15) { lat = latNew; break; }
             lat = latNew;
