@@ -103,5 +103,14 @@ public class DrawingTests
         history.Undo();
         history.Undo();
         Assert.Empty(drawing.Entities);
+
+        // Deleting the first and last of three stations and undoing puts each back in its place.
+        history.Execute(new AddControlPointsCommand(context, [
+            new ControlPoint { Id = "SSM 1", Position = new(1000, 2000) },
+            new ControlPoint { Id = "SSM 2", Position = new(1000, 2100) },
+            new ControlPoint { Id = "SSM 3", Position = new(1000, 2200) }]));
+        history.Execute(new RemoveControlPointsCommand(context, ["SSM 1", "SSM 3"]));
+        history.Undo();
+        Assert.Equal(["SSM 1", "SSM 2", "SSM 3"], context.Network.Points.Select(p => p.Id));
     }
 }

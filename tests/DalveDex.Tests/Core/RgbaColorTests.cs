@@ -29,6 +29,9 @@ public class RgbaColorTests
         var navy = new RgbaColor(0, 0, 90);
         Assert.True(navy.WithMinimumContrast(RgbaColor.Black, 4.5).B > navy.B);
         Assert.Equal(RgbaColor.Transparent, RgbaColor.Transparent.WithMinimumContrast(RgbaColor.Black));
+        // A mid grey that white cannot clear is darkened instead.
+        var grey = new RgbaColor(150, 150, 150);
+        Assert.True(RgbaColor.ContrastRatio(new RgbaColor(120, 120, 120).WithMinimumContrast(grey), grey) >= 3.0);
     }
 
     [Fact]

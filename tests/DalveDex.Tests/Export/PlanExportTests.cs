@@ -90,6 +90,11 @@ public class PlanExportTests
         // Read against the unshifted survey, the same file is a drawing in the wrong place.
         var issues = DxfValidator.Validate(path, Plan(), new DxfExportOptions { IncludePaperSpace = false });
         Assert.Contains(issues, i => i.Severity == ExportSeverity.Error && i.Message.Contains("differs from the survey"));
+
+        // In feet the survey's coordinates are carried unchanged too; only the units are declared.
+        var feet = Path.Combine(temp.Path, "feet.dxf");
+        Assert.True(Export(Plan(), feet, ExportFormat.Dxf, new DxfExportOptions { SurveyUnits = DxfSurveyUnits.Feet }).Succeeded);
+        Assert.Contains(DxfDocument.Load(feet)!.Entities.Polylines2D, p => p.Layer.Name == "BOUNDARY" && p.Vertexes[2].Position == new Vector2(1040, 2030));
     }
 
     [Fact]

@@ -27,6 +27,11 @@ public class LayoutRuleTests
         Assert.Equal(sheet.Regions, back.Regions);
         Assert.True(back.Regions.Single(r => r.Kind == TemplateRegionKind.TitleBlock).IsFixed);
         Assert.Equal(PaperSize.A3, back.Paper);
+
+        // Converted from A4 portrait to A3 landscape, the stretch-anchored border follows the paper's edges.
+        var converted = TemplateLayout.ConvertTo(TemplateLayout.FromBuiltIn("Nigerian", PaperSize.A4, landscape: false), "A3", 420, 297);
+        var border = converted.Entities.First(e => e.Kind == TemplateEntityKind.Rectangle);
+        Assert.Equal((10, 410), (Math.Round(border.Points[0][0] * 420, 6), Math.Round(border.Points[1][0] * 420, 6)));
     }
 
     [Fact]

@@ -147,6 +147,12 @@ public class PlanSheetTests
 
         using var bitmap = Draw(document);
         Assert.True(Ink(bitmap, layout.KeyPlan) > 200);
+
+        // A display offset moves only the station's marker; the leg keeps its true 200 m.
+        var moved = KeyPlanContent.Create(network, Parcel,
+            new KeyPlanSpec { KnownIds = ["SC1", "SC2"], StationDisplayOffsets = new Dictionary<string, double[]> { ["SC2"] = [30, 40] } });
+        Assert.Equal(new Coordinate(1130, 1940), moved.Stations.Single(s => s.Id == "SC2").Position);
+        Assert.Equal("200.00m", moved.Legs.Single(l => l.IsChain).DistanceText);
     }
 
     [Fact]

@@ -33,6 +33,9 @@ public class RecognitionRuleTests
         Assert.Equal((150, 12.5), (Math.Round(quadrant.Bearing.Degrees, 9), quadrant.DistanceMetres));
         Assert.True(PlanInterpreter.TryParseLeg("P1 P2 45d30'00\" 20.5 m", out var whole));
         Assert.Equal((45.5, "P1", "P2"), (Math.Round(whole.Bearing.Degrees, 9), whole.FromStation, whole.ToStation));
+        // The seconds of a quadrant bearing are not read again as a whole-circle leg's distance.
+        Assert.True(PlanInterpreter.TryParseLeg("N 45d30'15\" E 12.3", out var seconds));
+        Assert.Equal(12.3, seconds.DistanceMetres);
         Assert.False(PlanInterpreter.TryParseLeg("N 91 E 10", out _));
         Assert.False(PlanInterpreter.TryParseLeg("45d30' 20.5 m then 90d00' 10 m", out _));
     }
@@ -78,16 +81,16 @@ public class RecognitionRuleTests
     {
         string[] header = ["Station", "Easting", "Northing"];
         var texts = new List<RecognisedText>();
-        void Table(double top, double offset)
+        void Table(double top, double offset, double left = 0)
         {
-            texts.AddRange(header.Select((h, c) => Pdf(h, c * 100, top)));
+            texts.AddRange(header.Select((h, c) => Pdf(h, left + c * 100, top)));
             string[] ids = ["A", "B", "C"];
             double[][] at = [[0, 0], [20, 0], [20, 20]];
             for (var r = 0; r < 3; r++)
             {
-                texts.Add(Pdf(ids[r], 0, top + 20 * (r + 1)));
-                texts.Add(Pdf((500000 + offset + at[r][0]).ToString("F3", System.Globalization.CultureInfo.InvariantCulture), 100, top + 20 * (r + 1)));
-                texts.Add(Pdf((700000 + at[r][1]).ToString("F3", System.Globalization.CultureInfo.InvariantCulture), 200, top + 20 * (r + 1)));
+                texts.Add(Pdf(ids[r], left, top + 20 * (r + 1)));
+                texts.Add(Pdf((500000 + offset + at[r][0]).ToString("F3", System.Globalization.CultureInfo.InvariantCulture), left + 100, top + 20 * (r + 1)));
+                texts.Add(Pdf((700000 + at[r][1]).ToString("F3", System.Globalization.CultureInfo.InvariantCulture), left + 200, top + 20 * (r + 1)));
             }
         }
         Table(0, 0);
@@ -100,6 +103,18 @@ public class RecognitionRuleTests
         Assert.Equal(2, candidates.Count);
         Assert.Equal([501000.0, 501020.0, 501020.0], candidates[1].Review(analysis).Parcel!.Points.Select(p => p.Position.Easting));
         Assert.Equal(500000.0, candidates[0].Review(analysis).Parcel!.Points[0].Position.Easting);
+
+        // Two sets side by side, each with a repeated header 20 units right of its first: each set
+        // splits by its headers only.
+        texts.Clear();
+        Table(0, 0);
+        Table(200, 1000, 20);
+        Table(0, 2000, 400);
+        Table(200, 3000, 420);
+        var sides = new PlanFileAnalysis("sides.pdf", ImportSourceKind.VectorPdf, [page with { Texts = texts }], []);
+        var split = CoordinateTables.Find(sides);
+        Assert.Equal(4, split.Count);
+        Assert.Equal(503000.0, split[3].Review(sides).Parcel!.Points[0].Position.Easting);
     }
 
     [Fact]
