@@ -1,10 +1,10 @@
-// Stand-in for the cloud sync service that 008_DalveDexCloud's CloudClient talks to and
+// Stand-in for the cloud sync service that DalveDex.Cloud's CloudClient talks to and
 // that can't be had here. It serves exactly the endpoints CloudClient calls, keeps accounts,
 // sessions, projects and every kept version in memory (gone when it stops), and answers refusals
 // with the body CloudClient reads: { "error", "licenseRequired" }. It listens on 127.0.0.1 only:
 //   dotnet run --project stubs/CloudServer -- --port 5080      (--port 0 takes a free port)
 // and the program is pointed at it with BRIDADEX_CLOUD_SERVER=http://127.0.0.1:5080/ .
-// Project calls need a session and a licence token in the CloudLicense.HeaderName header that 004's
+// Project calls need a session and a licence token in the CloudLicense.HeaderName header that DalveDex.Licensing's
 // LicenseValidator accepts against the program's public keys (LicensingConfiguration.PublicKeys(),
 // none in this build), so every token is refused unless a test hands Build keys of its own.
 using System.Net;

@@ -1,4 +1,4 @@
-// Stand-in for the licence server that 004_DalveDexLicensing's HttpLicenseActivator talks to and
+// Stand-in for the licence server that DalveDex.Licensing's HttpLicenseActivator talks to and
 // that can't be had here. It ALWAYS refuses: every activate, refresh and deactivate is answered
 // 403 with the body the activator reads, { "error" }. It issues no licence and holds no key.
 // It listens on 127.0.0.1 only:
