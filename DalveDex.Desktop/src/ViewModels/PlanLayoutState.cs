@@ -1,27 +1,26 @@
-namespace DalveDex.Desktop.ViewModels;
-
 using DalveDex.Layout;
 
-/// <summary>A leg-details display mode, chosen by the user from the Plan tab.</summary>
-public sealed record LegDisplayChoice(PlanLegDisplay Mode, string Title)
-{
-    /// <summary>The mode's label in the combo box.</summary>
-    public override string ToString() => Title;
-}
+namespace DalveDex.Desktop.ViewModels;
 
-/// <summary>A suggested position and scale for a control-sheet key map.</summary>
-public sealed record ControlMapSuggestion(ControlInsetPosition Position, double ScaleDenominator, string Description)
-{
-    /// <summary>The combo-box label.</summary>
-    public override string ToString() => Description;
-}
-
-/// <summary>A spreadsheet template choice: a built-in sheet, or a saved custom one.</summary>
-public sealed record SheetTemplateChoice(string Name, DalveDex.Layout.Templates.SheetTemplate? Template)
-{
-    /// <summary>The shipped sheet that is never itself "modified".</summary>
-    public static SheetTemplateChoice BuiltIn { get; } = new("BRIDADEX built-in sheet", null);
-
-    /// <summary>The combo-box label.</summary>
-    public override string ToString() => this.Name;
-}
+/// <summary>
+/// The Plan composition as the drop overlay draws it: the map-canvas offsets
+/// (<c>OffsetX</c>/<c>OffsetY</c>) plus the title block, bar scale and table on the sheet itself.
+/// </summary>
+/// <param name="LegDisplay">How the title block lists the sheets (see <see cref="PlanLegDisplay"/>).</param>
+/// <param name="Callouts"><b>false</b> hides every dimension and boundary-point callout on the map.</param>
+/// <param name="TableText"><c>null</c> = the mapped text.</param>
+public sealed record PlanLayoutState(
+    double OffsetX, double OffsetY,
+    double TitleX, double TitleY,
+    double BarX, double BarY,
+    double MapX, double MapY,        // the sheet's own map rectangle
+    bool Link,
+    string? BarStyle, int BarSegments,
+    double TableX = 0, double TableY = 0,
+    double RefX = 0, double RefY = 0,
+    bool RefLink = true,
+    PlanLegDisplay LegDisplay = default,
+    bool Callouts = true,
+    bool ShowRef = false,
+    string? RefPoint = null,
+    double? TableText = null);
