@@ -1,15 +1,15 @@
 namespace DalveDex.Infrastructure;
 
 /// <summary>
-/// Ordering of the Hub list (ADR 172 §12). The persisted value is the
+/// Ordering of the Hub list. The persisted value is the
 /// constant's name; a stored value that does not fit anything falls back to
 /// <see cref="LastOpened"/>, so a changed or removed order never breaks the
-/// app (ADR 110, C14: a .dalvedex bak-1 written by an earlier version loads).
+/// app (a .dalvedex bak-1 written by an earlier version loads).
 /// </summary>
 public enum HubSort {
     /// <summary>Recently opened first (default, the only order v18 had).</summary>
     LastOpened,
-    /// <summary>By project name asc, culture invariant (C3).</summary>
+    /// <summary>By project name asc, culture invariant.</summary>
     Name,
     /// <summary>By file modification date desc.</summary>
     Modified,

@@ -11,7 +11,7 @@ public static class KeyPlanFrame
     /// <summary>The line reserved above each plan for its own heading.</summary>
     public const double CaptionHeight = 12;
 
-    /// <summary>Breathing space left inside the conservative outline (£4.7.5).</summary>
+    /// <summary>Breathing space left inside the conservative outline.</summary>
     public const double BreathingSpace = 0.05;
 
     /// <summary>The usable drawing area, inset inside the caption and border.</summary>
@@ -56,7 +56,7 @@ public static class KeyPlanFrame
     }
 
     /// <summary>
-    /// The frame's page polygon (£4.7.5): the region's corners, the region
+    /// The frame's page polygon: the region's corners, the region
     /// with rounded corners, or the convex hull of the control marks and
     /// boxes clamped to the region.
     /// </summary>
@@ -203,7 +203,7 @@ public static class KeyPlanFrame
         return [.. hull];
     }
 
-    /// <summary>The drawing's scale statement — the plan's ratio, thousands separated (£4.7.4).</summary>
+    /// <summary>The drawing's scale statement — the plan's ratio, thousands separated.</summary>
     public static string ScaleText(PlanScale scale)
         => "1:" + scale.Denominator.ToString("#,0", System.Globalization.CultureInfo.InvariantCulture);
 }

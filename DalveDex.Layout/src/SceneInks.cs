@@ -4,7 +4,7 @@ using DalveDex.Rendering;
 namespace DalveDex.Layout;
 
 /// <summary>
-/// A straight ink run on the page. The owner is an opaque token (£16.2).
+/// A straight ink run on the page. The owner is an opaque token.
 /// </summary>
 public sealed record SceneLine(PagePoint A, PagePoint B, SceneInk Ink,
     double Weight, bool Dashed, string Layer, string Owner);

@@ -17,12 +17,12 @@ public static partial class PlanInterpreter
     /// <summary>Confidence ceiling for a value recognised by OCR.</summary>
     public const double OcrConfidence = 0.6;
 
-    /// <summary>A coordinate's magnitude below this is not a UTM figure (R-1 D1).</summary>
+    /// <summary>A coordinate's magnitude below this is not a UTM figure.</summary>
     public const double PlausibleMinimum = 1000;
 
     /// <summary>
     /// Words that share a baseline become one line. Words far apart on a line —
-    /// a table's columns — are joined with a wider gap so they stay columns.
+    /// a table's columns — are joined with a wider gap so they stay columns.
     /// </summary>
     public static IReadOnlyList<TextLine> BuildLines(IEnumerable<RecognisedText> words)
     {
@@ -71,7 +71,7 @@ public static partial class PlanInterpreter
                 left[0].X,
                 current.Average(w => w.CentreY),
                 current.Min(w => w.Confidence),
-                // A line is OCR's if any of its words is: it is OCR's source (G-3, R-2 C4).
+                // A line is OCR's if any of its words is: it is OCR's source.
                 current.Any(w => w.Source == ValueSource.Ocr) ? ValueSource.Ocr : current[0].Source));
             current = [];
         }
@@ -203,7 +203,7 @@ public static partial class PlanInterpreter
             // least PlausibleMinimum in size; 12.5 or 300 is dropped as prose.
             if (!hadCoordinateHeaders && (parsedRecord.X is not { } px || parsedRecord.Y is not { } py || Math.Abs(px) < PlausibleMinimum || Math.Abs(py) < PlausibleMinimum))
             {
-                // Prose near a coordinate is not a coordinate (R-1 D1).
+                // Prose near a coordinate is not a coordinate.
                 continue;
             }
             var record = parsedRecord with { RawLine = sourceLine.Original };

@@ -2,7 +2,7 @@ using DalveDex.Core.Styling;
 
 namespace DalveDex.Rendering;
 
-/// <summary>The selectable control-point symbol sets (ADR 0034).</summary>
+/// <summary>The selectable control-point symbol sets.</summary>
 public static class ControlSymbols
 {
     /// <summary>The default — the survey triangles.</summary>

@@ -4,7 +4,7 @@ using DalveDex.CAD;
 namespace DalveDex.Rendering;
 
 /// <summary>
-/// The seam between app-owned CAD meaning and renderer mechanics (ADR 0005). It speaks styles
+/// The seam between app-owned CAD meaning and renderer mechanics. It speaks styles
 /// and screen pixels, never CAD or survey: entities, layers and transforms are the caller's
 /// business. Implemented by a headless exporter as readily as by <c>SkiaCadCanvas</c>.
 /// </summary>
@@ -25,7 +25,7 @@ public interface IDrawingSurface
     /// <summary>Fills a polygon.</summary>
     void FillPolygon(ReadOnlySpan<ScreenPoint> points, RgbaColor fill);
 
-    /// <summary>Draws a circle — how a control point is presented (ADR 0015).</summary>
+    /// <summary>Draws a circle — how a control point is presented.</summary>
     void DrawCircle(ScreenPoint centre, double radius, StrokeStyle? stroke = null, RgbaColor? fill = null);
 
     /// <summary>Draws a rectangle from its top-left corner.</summary>
@@ -38,7 +38,7 @@ public interface IDrawingSurface
     double MeasureText(string text, TextStyle style);
 
     /// <summary>
-    /// Groups a run of drawing under a named layer (ADR 0039), for the PDF export to name its
+    /// Groups a run of drawing under a named layer, for the PDF export to name its
     /// layers and toggle their visibility — the lowering of a CAD layer: PDF optional-content
     /// groups reader controls far better than one unnamed flat page. Disposing the scope ends
     /// the layer. Backends that cannot express layers (the screen canvas, the exporters'
@@ -78,7 +78,7 @@ public interface IDrawingSurface
     }
 }
 
-/// <summary>The no-op layer scope an unsupporting surface returns (ADR 0039).</summary>
+/// <summary>The no-op layer scope an unsupporting surface returns.</summary>
 public sealed class NullLayerScope : IDisposable
 {
     /// <summary>

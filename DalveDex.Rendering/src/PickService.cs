@@ -4,14 +4,14 @@ using DalveDex.CAD;
 namespace DalveDex.Rendering;
 
 /// <summary>
-/// Hit-testing and snapping against a drawing (ADR 0025). Tolerance is screen pixels, like
+/// Hit-testing and snapping against a drawing. Tolerance is screen pixels, like
 /// <see cref="IntentResolver"/>'s; both sit in this library so the picking rule can be tested.
 /// </summary>
 public static class PickService
 {
     public const double DefaultTolerancePixels = 7d;
 
-    /// <summary>The nearest pickable entity within the tolerance (tie-break ADR 0086), or <see langword="null"/>.</summary>
+    /// <summary>The nearest pickable entity within the tolerance, or <see langword="null"/>.</summary>
     public static CadEntity? Pick(
         CadDrawing drawing, Camera camera, ScreenPoint cursor, double tolerancePixels = DefaultTolerancePixels)
     {
@@ -57,7 +57,7 @@ public static class PickService
     /// <summary>
     /// All pickable entities in a window — dragged left to right it takes only entities wholly
     /// inside; dragged right to left (crossing) it takes every entity the window touches. This
-    /// lives here, not in a shell, so the verb's rule can be tested (ADR 0038).
+    /// lives here, not in a shell, so the verb's rule can be tested.
     /// </summary>
     public static IReadOnlyList<CadEntity> PickWindow(CadDrawing drawing, Camera camera, ScreenPoint start, ScreenPoint end)
     {
@@ -142,9 +142,9 @@ public static class PickService
     /// </summary>
     private static int PickPriority(CadEntity entity) => entity switch
     {
-        CadControlPoint => 0,                    // survey control outranks everything (ADR 0093)
+        CadControlPoint => 0,                    // survey control outranks everything
         CadPoint => 1,
-        CadControlConnection => 2,               // a line outranks the parcel it cuts (ADR 0093)
+        CadControlConnection => 2,               // a line outranks the parcel it cuts
         _ when entity is CadPolyline => 3,       // sits over any polygon it crosses
         CadPolygon => 4,
         _ => 5,

@@ -3,7 +3,7 @@ using DalveDex.CAD;
 
 namespace DalveDex.Rendering;
 
-/// <summary>A line style on the drawing surface (ADR 0023).</summary>
+/// <summary>A line style on the drawing surface.</summary>
 /// <param name="DashPattern">Dash on, dash off lengths in device pixels.</param>
 public readonly record struct StrokeStyle(
     RgbaColor Colour,

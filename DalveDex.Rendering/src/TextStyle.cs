@@ -2,12 +2,12 @@ using DalveDex.Core.Styling;
 
 namespace DalveDex.Rendering;
 
-/// <summary>A text style on the drawing surface (ADR 0023).</summary>
+/// <summary>A text style on the drawing surface.</summary>
 /// <param name="Size">The em height, in device pixels.</param>
-/// <param name="RotationRadians">Counter-clockwise rotation (ADR 0033) — how a survey line's label sits along its line.</param>
+/// <param name="RotationRadians">Counter-clockwise rotation — how a survey line's label sits along its line.</param>
 /// <param name="Halo">A plain background colour behind the text, for legibility over the bare drawing.</param>
 /// <param name="FontFamily">
-/// A font by family name (ADR 0036) — resolved against what is installed, with the platform default
+/// A font by family name — resolved against what is installed, with the platform default
 /// as the fallback. <c>null</c> means the platform default.
 /// </param>
 public readonly record struct TextStyle(

@@ -4,8 +4,7 @@ namespace DalveDex.CAD.Commands;
 
 /// <summary>
 /// Records that a set of entities are already in a drawing; undoing removes them.
-/// Used for creating any object and for pasting (design document §8.5.5.4, §8.5.7.4,
-/// §8.5.8.4) — one Undo takes back a whole paste.
+/// Used for creating any object and for pasting — one Undo takes back a whole paste.
 /// </summary>
 public sealed class AddEntitiesCommand : IUndoableCommand
 {
@@ -58,7 +57,7 @@ public sealed class AddEntitiesCommand : IUndoableCommand
 /// <summary>
 /// Records that a set of entities will be removed from a drawing, at their current
 /// positions, so undo can put each back where it was. Cut and Delete are undoable
-/// through it (design document §8.5.5.5). Execute captures the positions when it runs,
+/// through it. Execute captures the positions when it runs,
 /// because it may be the second time, having been undone, and an entity can have moved
 /// since the command was built.
 /// </summary>
@@ -111,7 +110,7 @@ public sealed class RemoveEntitiesCommand : IUndoableCommand
 
 /// <summary>
 /// Translates a set of entities. A drag, a paste offsetting the copies, and a nudge by
-/// the cursor are all this (design document §8.5.5.5, §8.5.7.4, §8.5.8.4).
+/// the cursor are all this.
 /// </summary>
 public sealed class MoveEntitiesCommand : ICoalescableCommand
 {
@@ -147,8 +146,7 @@ public sealed class MoveEntitiesCommand : ICoalescableCommand
     public void Undo() => Apply(-deltaEasting, -deltaNorthing);
 
     /// <summary>Folds the next nudge of the same entities into this one — nudging the
-    /// same entities several times over is one Undo from where it began (design
-    /// document §8.5.7.4). The merged command carries the running offset, so undoing it
+    /// same entities several times over is one Undo from where it began. The merged command carries the running offset, so undoing it
     /// puts the entities back where repeated application of the Undo command would.</summary>
     public bool TryCoalesceWith(IUndoableCommand following)
     {

@@ -9,7 +9,7 @@ namespace DalveDex.CAD.Control;
 /// The surrounding state the control drawing depends on: the network itself, the
 /// drawing it is maintained into, and where the survey's own stations are — read on
 /// demand. Also carries the commands' only path from "the control network changed" to
-/// "the CAD plan is showing that" (design document §8.5.3.5), so each of them calls
+/// "the CAD plan is showing that", so each of them calls
 /// <see cref="Redraw"/> once and never needs to know whose job the entities are.
 /// </summary>
 public sealed record ControlContext(
@@ -185,8 +185,8 @@ public sealed class EditControlPointCommand : IUndoableCommand
 /// <summary>
 /// Moves a control station to where it stands now — the control plan's drag,
 /// captured against where it was when the drag began rather than recording the path it
-/// took, so it is one Undo and consecutive nudges of the same station compress into one
-/// (design document §8.5.7.4), exactly as moving drawing entities already does.
+/// took, so it is one Undo and consecutive nudges of the same station compress into one,
+/// exactly as moving drawing entities already does.
 ///
 /// Only the easting and northing move; the station keeps its elevation.
 /// </summary>
@@ -254,7 +254,7 @@ public sealed class MoveControlPointCommand : ICoalescableCommand
 /// <summary>
 /// Ties one or more control stations to survey points, so undo can remove the ties it
 /// added and redo can put them back. Supports multiple ties so a paste of control
-/// station pairs is one Undo (design document §8.5.3.5).
+/// station pairs is one Undo.
 /// </summary>
 public sealed class AddControlTieCommand : IUndoableCommand
 {
@@ -302,7 +302,7 @@ public sealed class AddControlTieCommand : IUndoableCommand
 /// <summary>
 /// Removes one or more ties from control stations to survey points. The ties that were
 /// actually removed are added back on undo. Supports multiple ties so a paste of
-/// control-station pairs is one undo (design document §8.5.3.5).
+/// control-station pairs is one undo.
 /// </summary>
 public sealed class RemoveControlTieCommand : IUndoableCommand
 {

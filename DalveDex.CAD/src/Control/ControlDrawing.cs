@@ -4,7 +4,7 @@ using DalveDex.Survey.Control;
 namespace DalveDex.CAD.Control;
 
 /// <summary>
-/// How a station is drawn on the control plan (design document §8.5.3.5). The options
+/// How a station is drawn on the control plan. The options
 /// vary what is shown, never the underlying network.
 /// </summary>
 public sealed record ControlDrawingOptions(
@@ -12,8 +12,7 @@ public sealed record ControlDrawingOptions(
     ControlLabelMode LabelMode = ControlLabelMode.IdOnly);
 
 /// <summary>
-/// Maintains the control network as entities on two layers in the plan (design
-/// document §8.5.3.5): the links and ties first, as infrastructure under the points,
+/// Maintains the control network as entities on two layers in the plan: the links and ties first, as infrastructure under the points,
 /// then the stations themselves.
 ///
 /// It is a <b>projection</b> of the network: rebuilt wholesale from it rather than
@@ -96,7 +95,7 @@ public static class ControlDrawing
     /// <summary>
     /// Ensures the layers the control network lives on exist, so its entities draw in
     /// their proper layer rather than landing on whatever happens to be current — the
-    /// links and ties under the control-point symbols (design document §8.5.3.5).
+    /// links and ties under the control-point symbols.
     /// </summary>
     public static void EnsureLayers(CadDrawing drawing)
     {

@@ -8,7 +8,7 @@ using DalveDex.Layout.Rendering;
 namespace DalveDex.Desktop.ViewModels;
 
 /// <summary>
-/// The survey **Plan** sheet (§12.9) — a layout-first document. The data
+/// The survey **Plan** sheet — a layout-first document. The data
 /// pane is reduced to the things someone editing a parcel plan actually edits:
 /// which parcel, which template (profile), which sample output. Everything
 /// else about making the sheet (paper, scale, rotation, edges, image, rules)
@@ -26,7 +26,7 @@ namespace DalveDex.Desktop.ViewModels;
 public sealed partial class SurveyPlanViewModel : ObservableObject
 {
     /// <summary>
-    /// On-screen map rectangles the outliner can highlight, per layer (milestone 6). Derived from
+    /// On-screen map rectangles the outliner can highlight, per layer. Derived from
     /// the shown sheet's <see cref="PlanLayout"/>.
     /// </summary>
     public IReadOnlyList<PageRect> HighlightRegions => Layout is { } l ? EditMode switch
@@ -45,7 +45,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         _ => Array.Empty<PageRect>(),
     } : Array.Empty<PageRect>();
 
-    // -------- On-sheet layout editing (milestone 5) ---------------------------------
+    // -------- On-sheet layout editing ---------------------------------
 
     /// <summary>
     /// The complete user-movable layout of the shown sheet — produced by the layout pass,
@@ -102,7 +102,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Apply a layout edit as one undoable step (milestone 6 slice 6 / §12.10). The edit is
+    /// Apply a layout edit as one undoable step. The edit is
     /// a pure function of the current state so the command can replay it on redo; the
     /// result is sanitised (clamped, finite) and a no-op collapses to nothing.
     /// </summary>
@@ -126,7 +126,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
     /// <summary>
     /// Commit a finished drag as one step: <paramref name="start"/> is the captured
     /// layout at drag start (preview moves bypass <see cref="EditLayout"/> so they do
-    /// not enter the undo history — milestone 6 fix, pre-drag capture).
+    /// not enter the undo history; the layout is captured before the drag).
     /// </summary>
     public void CommitLayoutDrag(PlanLayoutState start, string description)
     {
@@ -142,7 +142,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
     /// <summary>
     /// Move the title block (with the scale bar it carries when linked) to an absolute
-    /// position, in millimetres down from the page top (milestone 5 slice 5). Public
+    /// position, in millimetres down from the page top. Public
     /// so it is testable independently of the drag.
     /// </summary>
     public void MoveTitleBlockTo(double x, double y)
@@ -155,7 +155,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
     /// <summary>
     /// Live drag preview: lay the sheet out at this position WITHOUT touching the
-    /// undo history (§12.9; milestone 6 fix). The drag start is snapshotted once by
+    /// undo history. The drag start is snapshotted once by
     /// the window so release commits one undo step.
     /// </summary>
     public void PreviewTitleBlockAt(double x, double y)
@@ -167,7 +167,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         RestoreLayout(CaptureLayout() with { TitleX = Math.Round(x, 2), TitleY = Math.Round(y, 2) });
     }
 
-    /// <summary>Scale-bar drag preview without undo entries (milestone 6 fix).</summary>
+    /// <summary>Scale-bar drag preview without undo entries.</summary>
     public void PreviewScaleBarAt(double x, double y)
     {
         if (!double.IsFinite(x) || !double.IsFinite(y)) return;
@@ -189,7 +189,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         EditLayout("Move scale bar", s => s with { BarX = Math.Round(s.BarX + dx, 2), BarY = Math.Round(s.BarY + dy, 2) });
 
     /// <summary>
-    /// Adjust the scale-bar-to-title-block spacing (§12.8). The bar has its own
+    /// Adjust the scale-bar-to-title-block spacing. The bar has its own
     /// vertical offset; adjusting spacing lifts/lowers it so gaps between the
     /// callout and bar are visible (not only linked).
     /// </summary>
@@ -201,9 +201,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         EditLayout("Reset title block", s => s with { TitleX = 0, TitleY = 0, BarX = 0, BarY = 0 });
 
     /// <summary>
-    /// Link or unlink the scale bar from the title block (P14 mode switch). Linking
+    /// Link or unlink the scale bar from the title block. Linking
     /// keeps the scale bar with the title block group; unlinking lets it stay put when
-    /// the title block moves (§12.9).
+    /// the title block moves.
     /// </summary>
     public void SetScaleBarLinked(bool linked) =>
         EditLayout(linked ? "Link scale bar to title block" : "Unlink scale bar",
@@ -211,7 +211,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
     /// <summary>
     /// Align the title-block group horizontally: -1 left, 0 centre, 1 right, within
-    /// the inner band width (§12.9).
+    /// the inner band width.
     /// </summary>
     public void AlignTitleBlockGroup(int horizontal)
     {
@@ -314,9 +314,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         NotifyLegTableEdited();
     }
 
-    // -------- scale bar (§12.8) ------------------------------------------------------
+    // -------- scale bar ------------------------------------------------------
 
-    /// <summary>The standard scale-bar styles the scale bar designer offers (§12.8).</summary>
+    /// <summary>The standard scale-bar styles the scale bar designer offers.</summary>
     public static IReadOnlyList<ScaleBarStyleInfo> ScaleBarStyleChoices => ScaleBars.Styles;
 
     /// <summary>Segment counts the designer offers for stepped styles.</summary>

@@ -1,8 +1,8 @@
 namespace DalveDex.Infrastructure.Logging;
 
 /// <summary>
-/// Log channel (ADR 110 and ADR 315); each channel is one log file per day.
-/// Owned by this layer (ADR 200 forbids core -> logging): the channel is
+/// Log channel; each channel is one log file per day.
+/// Owned by this layer (core may not depend on logging): the channel is
 /// infrastructure, never business, and the core does not act as a sink either.
 /// </summary>
 public enum LogChannel {

@@ -5,7 +5,7 @@ using Serilog.Events;
 
 namespace DalveDex.Infrastructure.Logging;
 
-/// <summary>Serilog configuration for DalveDex (ADR 110 and ADR 315).</summary>
+/// <summary>Serilog configuration for DalveDex.</summary>
 public static class LoggingSetup {
     /// <summary>
     /// LogContext property that names the channel of an event. Events without

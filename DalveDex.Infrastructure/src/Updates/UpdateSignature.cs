@@ -5,7 +5,7 @@ using System.Text;
 namespace DalveDex.Infrastructure.Updates;
 
 /// <summary>
-/// Signature of the update manifest (ADR 310, C44, F8).
+/// Signature of the update manifest.
 /// 
 /// ES256 against the keys embedded in the binary: a compromised server serving
 /// a tampered manifest cannot forge the signature without the private key, which

@@ -1,6 +1,6 @@
 namespace DalveDex.Infrastructure.Updates;
 
-/// <summary>Result of the update check (ADR 310 §9.1.2 and C4.3).</summary>
+/// <summary>Result of the update check.</summary>
 public enum UpdateStatus {
     /// <summary>
     /// Offline and Error are kept apart so a missing network is not reported as a failed check.
