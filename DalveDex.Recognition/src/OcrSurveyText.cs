@@ -25,19 +25,19 @@ public static partial class OcrSurveyText
 
     private static string DegreeFix(Match m)
     {
-        string deg = m.Groups["d"].Value, g = m.Groups["g"].Value;
+        string deg = m.Groups["d"].Value, glyph = m.Groups["g"].Value;
         bool quadrant = m.Groups["q"].Success;
         string minutes = m.Groups["m"].Value, tick = m.Groups["k"].Value;
         string letter = m.Groups["q"].Value;
         // A real degree sign means the reading is already correct and stays unchanged.
-        if (g == "°") return m.Value;
+        if (glyph == "°") return m.Value;
         string digits;
         // A glyph other than "0" after digits stands for a misread degree sign, so only the digits
         // before it are kept.
-        if (g.Length > 0 && deg.Length > 0 && g != "0") digits = deg;
-        else if (g.Length == 0 || g == "0")
+        if (glyph.Length > 0 && deg.Length > 0 && glyph != "0") digits = deg;
+        else if (glyph.Length == 0 || glyph == "0")
         {
-            string joined = deg + g;
+            string joined = deg + glyph;
             int maximum = quadrant ? 90 : 360;
             // When the degree sign was read as "0", a value above 90 for quadrant bearings or 360
             // otherwise loses its trailing zero: "1450" becomes 145, while "450" after N stays 450

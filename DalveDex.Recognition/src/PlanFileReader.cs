@@ -99,7 +99,7 @@ public static partial class PlanFileReader
         catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or ArgumentException)
         { warnings.Add($"Page {number}: the linework could not be read ({ex.Message})."); }
 
-        byte[]? image = null; var iw = 0; var ih = 0; double best = 0;
+        byte[]? image = null; var imageWidth = 0; var imageHeight = 0; double largestArea = 0;
         try
         {
         foreach (var img in page.GetImages())
@@ -109,12 +109,12 @@ public static partial class PlanFileReader
             if (area > 80_000_000) { warnings.Add($"Page {number}: an image exceeds 80 megapixels and was skipped. Reduce its resolution before importing."); continue; }
             // Only the largest image by sample count is kept; equal or smaller ones are ignored,
             // so the first of two same-sized images stays.
-            if (area <= best) continue;
+            if (area <= largestArea) continue;
             // PNG conversion is tried first; if it fails, raw bytes are kept only when they start
             // with the JPEG marker, and any other image is dropped.
             var candidate = img.TryGetPng(out var png) && png is { Length: > 0 } ? (byte[]?)png
                 : LooksLikeJpeg(img.RawMemory.Length > 3 ? img.RawMemory.Span : ReadOnlySpan<byte>.Empty) ? img.RawMemory.ToArray() : null;
-            if (candidate is not null) { image = candidate; iw = img.WidthInSamples; ih = img.HeightInSamples; best = area; }
+            if (candidate is not null) { image = candidate; imageWidth = img.WidthInSamples; imageHeight = img.HeightInSamples; largestArea = area; }
         }
         }
         catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or ArgumentException)
@@ -142,7 +142,7 @@ public static partial class PlanFileReader
             {
                 // OCR boxes come back in image pixels and are scaled to page units; a
                 // 2480-pixel-wide scan on a 595-point page gives a factor of 0.24.
-                var scaleX = iw > 0 ? width / iw : 1; var scaleY = ih > 0 ? height / ih : 1;
+                var scaleX = imageWidth > 0 ? width / imageWidth : 1; var scaleY = imageHeight > 0 ? height / imageHeight : 1;
                 var recognised = await ocr.RecogniseAsync(image, ct).ConfigureAwait(false);
                 // The original region is scaled with the same factors so highlights line up with
                 // the page.
@@ -153,17 +153,17 @@ public static partial class PlanFileReader
         }
         else kind = ImportSourceKind.Unknown;
         if (kind == ImportSourceKind.Unknown) notes.Add("Nothing readable was found on this page.");
-        return new(number, width, height, kind, texts, paths, image, iw, ih, notes);
+        return new(number, width, height, kind, texts, paths, image, imageWidth, imageHeight, notes);
     }
 
     private static async Task<PlanFileAnalysis> ReadImageAsync(string name, byte[] bytes, IOcrEngine? ocr, IProgress<ImportProgress>? progress, List<string> warnings, CancellationToken ct)
     {
         progress?.Report(new("Reading the picture", 0.1));
         using var imageStream = new SKMemoryStream(bytes);
-        using var bitmap = SKCodec.Create(imageStream);
+        using var codec = SKCodec.Create(imageStream);
         // Pictures under 10 pixels on a side or over 80 megapixels are refused in the same way as
         // undecodable files.
-        if (bitmap is null || bitmap.Info.Width < 10 || bitmap.Info.Height < 10 || (long)bitmap.Info.Width * bitmap.Info.Height > 80_000_000)
+        if (codec is null || codec.Info.Width < 10 || codec.Info.Height < 10 || (long)codec.Info.Width * codec.Info.Height > 80_000_000)
             return Failed(name, "The picture could not be read. It may be damaged or not an image.");
         var texts = new List<RecognisedText>();
         var notes = new List<string> { "This is a picture. Values can only be recognised by OCR and are never exact; geometry needs calibration before anything is traced." };
@@ -177,7 +177,7 @@ public static partial class PlanFileReader
         }
         else notes.Add(ocr is null ? "No OCR is available, so no text was read from the picture." : "OCR is not available: " + ocr.UnavailableReason);
         progress?.Report(new("Plan read", 0.85));
-        var page = new ImportPage(1, bitmap.Info.Width, bitmap.Info.Height, ImportSourceKind.Image, texts, Array.Empty<RecognisedPath>(), bytes, bitmap.Info.Width, bitmap.Info.Height, notes);
+        var page = new ImportPage(1, codec.Info.Width, codec.Info.Height, ImportSourceKind.Image, texts, Array.Empty<RecognisedPath>(), bytes, codec.Info.Width, codec.Info.Height, notes);
         return new(name, ImportSourceKind.Image, [page], warnings);
     }
 

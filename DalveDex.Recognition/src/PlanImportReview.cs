@@ -74,7 +74,7 @@ public sealed class PlanImportReview
         var stated = interpretation.Fields.FirstOrDefault(f => f.Key == "Area");
         // The stated area is passed on only as a figure to compare against; it never decides the
         // shape.
-        var area = stated is null ? (double?)null : ParcelReconstructor.ParseArea(stated.Value);
+        var area = stated is null ? null : ParcelReconstructor.ParseArea(stated.Value);
 
         // Callouts are left out because they label positions on the drawing, not parcel corners.
         var parcel = ParcelReconstructor.FromCoordinates(
@@ -82,13 +82,13 @@ public sealed class PlanImportReview
                 .Where(c => c.Record.Id?.StartsWith("CALLOUT", StringComparison.Ordinal) != true)
                 .ToList(), area);
 
-        var mark = interpretation.Coordinates
+        var cornerRows = interpretation.Coordinates
             .Where(c => c.Record.Id?.StartsWith("CALLOUT", StringComparison.Ordinal) != true)
             .ToList();
         // Corners win when there are at least three, or when no legs were read at all. With one or
         // two corners plus legs, those corners are treated as a traverse start instead, so a
         // single start point never blocks the rebuild.
-        if (mark.Count > 0 && (mark.Count >= 3 || interpretation.Legs.Count == 0))
+        if (cornerRows.Count > 0 && (cornerRows.Count >= 3 || interpretation.Legs.Count == 0))
         {
             // Measured (or mixed) corners: trust them, and say what is missing.
             if (parcel is not null)
@@ -96,9 +96,9 @@ public sealed class PlanImportReview
                 messages.AddRange(parcel.Messages);
             }
 
-            for (var c = 0; c < mark.Count; c++)
+            for (var c = 0; c < cornerRows.Count; c++)
             {
-                var coordinate = mark[c];
+                var coordinate = cornerRows[c];
                 // The fallback name is 1-based, so the first unnamed row becomes P1.
                 var station = coordinate.Record.Id ?? $"P{c + 1}";
                 if (coordinate.Record.Id is null)
@@ -119,9 +119,9 @@ public sealed class PlanImportReview
                 // This applies only with more than three rows, so a triangle that ends on a repeat
                 // is still shown in full. Both the name and both coordinates must match the first
                 // row exactly.
-                if (c == mark.Count - 1 && mark.Count > 3 && station == mark[0].Record.Id &&
+                if (c == cornerRows.Count - 1 && cornerRows.Count > 3 && station == cornerRows[0].Record.Id &&
                     coordinate.Record.X is not null && coordinate.Record.Y is not null &&
-                    coordinate.Record.X == mark[0].Record.X && coordinate.Record.Y == mark[0].Record.Y)
+                    coordinate.Record.X == cornerRows[0].Record.X && coordinate.Record.Y == cornerRows[0].Record.Y)
                 {
                     // A closing repeat describes the perimeter, not another
                     // boundary point; keep it as an annotation.
@@ -175,8 +175,8 @@ public sealed class PlanImportReview
             }
 
             // The legs go in as review items, so this first rebuild follows the same path as a
-            // later rebuild after edits. The value 0.001 is the closing tolerance share.
-            var traverse = TraverseRebuilder.Rebuild(items, area, 0.001);
+            // later rebuild after edits.
+            var traverse = TraverseRebuilder.Rebuild(items, area, ParcelReconstructor.ClosingToleranceShare);
             parcel = traverse.Parcel;
             items.AddRange(traverse.Corners);
             messages.AddRange(traverse.Messages);

@@ -39,8 +39,8 @@ public static partial class PlanInterpreter
         var lines = new List<TextLine>();
         var current = new List<RecognisedText>();
 
-        var runCommonHeight = 0.0;
-        var medianHeight = 0.0;
+        var firstWordCentreY = 0.0;
+        var firstWordHeight = 0.0;
 
         void Flush()
         {
@@ -81,14 +81,14 @@ public static partial class PlanInterpreter
             // A new line starts when a word's centre is more than max(2, 0.6 × the first word's
             // height) away from the first word's centre. For a height of 10 that is 6 units, so
             // small baseline jitter stays on one line. The factor reuses OcrConfidence's value.
-            if (current.Count > 0 && Math.Abs(w.CentreY - runCommonHeight) > Math.Max(2, medianHeight * OcrConfidence))
+            if (current.Count > 0 && Math.Abs(w.CentreY - firstWordCentreY) > Math.Max(2, firstWordHeight * OcrConfidence))
             {
                 Flush();
             }
             if (current.Count == 0)
             {
-                runCommonHeight = w.CentreY;
-                medianHeight = w.Height;
+                firstWordCentreY = w.CentreY;
+                firstWordHeight = w.Height;
             }
             current.Add(w);
         }
@@ -181,10 +181,10 @@ public static partial class PlanInterpreter
 
         // The LGA is put into canonical form only against the first State found. Without a State,
         // the LGA text stays as read.
-        var state2 = fields.FirstOrDefault(f => f.Key == "State")?.Value;
+        var firstState = fields.FirstOrDefault(f => f.Key == "State")?.Value;
         for (var i = 0; i < fields.Count; i++)
         {
-            if (fields[i].Key == "LocalGovernment" && state2 is not null && TryResolveLgaSuffix(state2, fields[i].Value, out var canonical))
+            if (fields[i].Key == "LocalGovernment" && firstState is not null && TryResolveLgaSuffix(firstState, fields[i].Value, out var canonical))
             {
                 fields[i] = fields[i] with { Value = canonical };
             }
@@ -301,7 +301,7 @@ public static partial class PlanInterpreter
             }
             var inline = CalloutEastRx().Match(text);
             // The northing value goes into the record's Y slot and the easting into X.
-            if (inline.Success && TryNumber(north.Groups["v"].Value, out var intix) && TryNumber(inline.Groups["v"].Value, out var intiy))
+            if (inline.Success && TryNumber(north.Groups["v"].Value, out var inlineNorthing) && TryNumber(inline.Groups["v"].Value, out var inlineEasting))
             {
                 // The counter goes up before the id is built, so callout ids start at CALLOUT1 and
                 // are never repeated.
@@ -313,9 +313,9 @@ public static partial class PlanInterpreter
                 var id = station.Success ? station.Groups["id"].Value : "CALLOUT" + unlabelled.ToString(CultureInfo.InvariantCulture);
                 // Ready needs confidence of at least 0.8. OCR lines are capped at 0.6, so OCR
                 // callouts are always NeedsReview.
-                var incompleteCallout = new TextCoordinateRecord(i + 1, lines[i].Original, "CALLOUT" + unlabelled.ToString(CultureInfo.InvariantCulture), intiy, intix, null, confidence >= 0.8 ? TextRecordStatus.Ready : TextRecordStatus.NeedsReview,
+                var calloutRecord = new TextCoordinateRecord(i + 1, lines[i].Original, "CALLOUT" + unlabelled.ToString(CultureInfo.InvariantCulture), inlineEasting, inlineNorthing, null, confidence >= 0.8 ? TextRecordStatus.Ready : TextRecordStatus.NeedsReview,
                     "Northing and easting written on one line" + (id.StartsWith("CALLOUT", StringComparison.Ordinal) ? string.Empty : $" ({id})") + ".");
-                yield return new RecognisedCoordinate(incompleteCallout, confidence, lines[i].Source);
+                yield return new RecognisedCoordinate(calloutRecord, confidence, lines[i].Source);
                 continue;
             }
             // The search runs up to 3 lines either side, in page order, and the first easting
@@ -323,12 +323,12 @@ public static partial class PlanInterpreter
             for (var j = Math.Max(0, i - 3); j <= Math.Min(lines.Count - 1, i + 3); j++)
             {
                 var other = CalloutEastRx().Match(Squash(lines[j].Text));
-                if (j != i && other.Success && TryNumber(north.Groups["v"].Value, out var ix) && TryNumber(other.Groups["v"].Value, out var iy))
+                if (j != i && other.Success && TryNumber(north.Groups["v"].Value, out var nearbyNorthing) && TryNumber(other.Groups["v"].Value, out var nearbyEasting))
                 {
                     var confidence = Math.Min(Confidence(lines[i]), Confidence(lines[j]));
-                    var incompleteCallout = new TextCoordinateRecord(i + 1, lines[i].Text + " / " + lines[j].Text, "CALLOUT" + (++unlabelled).ToString(CultureInfo.InvariantCulture), iy, ix, null, confidence >= 0.8 ? TextRecordStatus.Ready : TextRecordStatus.NeedsReview,
+                    var calloutRecord = new TextCoordinateRecord(i + 1, lines[i].Text + " / " + lines[j].Text, "CALLOUT" + (++unlabelled).ToString(CultureInfo.InvariantCulture), nearbyEasting, nearbyNorthing, null, confidence >= 0.8 ? TextRecordStatus.Ready : TextRecordStatus.NeedsReview,
                         "Paired from a northing and an easting written near each other.");
-                    yield return new RecognisedCoordinate(incompleteCallout, confidence, lines[i].Source);
+                    yield return new RecognisedCoordinate(calloutRecord, confidence, lines[i].Source);
                     break;
                 }
             }

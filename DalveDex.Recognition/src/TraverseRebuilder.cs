@@ -41,11 +41,11 @@ public static class TraverseRebuilder
         }
 
         var legs = new List<BearingDistance>();
-        var carried = 0;
+        var legNumber = 0;
         var unreadable = 0;
         foreach (var item in all.Where(i => i.Kind == ImportItemKind.Annotation && i.Key == "LEG"))
         {
-            carried++;
+            legNumber++;
             if (!item.Accept)
             {
                 continue;
@@ -58,7 +58,7 @@ public static class TraverseRebuilder
             else
             {
                 unreadable++;
-                messages.Add($"Leg {carried} ('{item.Value}') is not a readable bearing and distance. Correct it, or untick it if it is not part of the parcel.");
+                messages.Add($"Leg {legNumber} ('{item.Value}') is not a readable bearing and distance. Correct it, or untick it if it is not part of the parcel.");
             }
         }
 

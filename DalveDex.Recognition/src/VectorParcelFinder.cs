@@ -18,19 +18,19 @@ public static class VectorParcelFinder
         ArgumentNullException.ThrowIfNull(page);
 
         var sheetArea = page.Width * page.Height;
-        var named = new List<(RecognisedPath Path, double Area)>();
+        var candidates = new List<(RecognisedPath Path, double Area)>();
 
         foreach (var path in page.Paths)
         {
-            var v = path.Vertices.ToList();
-            if (v.Count >= 2 && v[0] == v[^1])
+            var vertices = path.Vertices.ToList();
+            if (vertices.Count >= 2 && vertices[0] == vertices[^1])
             {
-                v.RemoveAt(v.Count - 1); // a repeated closing vertex is the closure, not an extra corner
+                vertices.RemoveAt(vertices.Count - 1); // a repeated closing vertex is the closure, not an extra corner
             }
 
             // Paths with over 200 vertices, counted after the repeated closure is dropped, are
             // skipped.
-            if (v.Count < 3 || v.Count > 200)
+            if (vertices.Count < 3 || vertices.Count > 200)
             {
                 continue;
             }
@@ -42,14 +42,14 @@ public static class VectorParcelFinder
                 continue; // only a shape that returns to where it began is a parcel
             }
 
-            var minX = v.Min(p => p.X);
-            var maxX = v.Max(p => p.X);
-            var minY = v.Min(p => p.Y);
-            var maxY = v.Max(p => p.Y);
+            var minX = vertices.Min(p => p.X);
+            var maxX = vertices.Max(p => p.X);
+            var minY = vertices.Min(p => p.Y);
+            var maxY = vertices.Max(p => p.Y);
             // The frame test uses the bounding box, so a frame drawn with a sloped edge still
             // falls out.
             var boundingArea = (maxX - minX) * (maxY - minY);
-            var area = ShoelaceArea(v);
+            var area = ShoelaceArea(vertices);
 
             // Areas under 0.2% of the sheet are too small to be a parcel; on a 600 × 800 sheet
             // that is 960 square units.
@@ -60,21 +60,21 @@ public static class VectorParcelFinder
 
             // The copy keeps the vertices without the repeated closing vertex and is marked
             // closed.
-            named.Add((new RecognisedPath(v, true, path.StrokeWidth), area));
+            candidates.Add((new RecognisedPath(vertices, true, path.StrokeWidth), area));
         }
 
         var result = new List<RecognisedPath>();
-        result.AddRange(named.OrderByDescending(n => n.Area).Select(n => n.Path));
+        result.AddRange(candidates.OrderByDescending(n => n.Area).Select(n => n.Path));
         return result;
     }
 
-    private static double ShoelaceArea(List<PagePointD> v)
+    private static double ShoelaceArea(List<PagePointD> vertices)
     {
         double sum = 0;
-        for (var i = 0; i < v.Count; i++)
+        for (var i = 0; i < vertices.Count; i++)
         {
-            var a = v[i];
-            var b = v[(i + 1) % v.Count];
+            var a = vertices[i];
+            var b = vertices[(i + 1) % vertices.Count];
             sum += a.X * b.Y - b.X * a.Y;
         }
 

@@ -207,10 +207,10 @@ public sealed class Camera
         var screen = ToScreen(point);
         // Margins are taken per axis: 0.15 of 1000×600 px gives 150 px horizontally and 90 px
         // vertically.
-        var edgeMargin = Viewport.Width * edgeMarginFraction;
+        var edgeMarginX = Viewport.Width * edgeMarginFraction;
         var edgeMarginY = Viewport.Height * edgeMarginFraction;
-        var wellInside = screen.X >= edgeMargin
-            && screen.X <= Viewport.Width - edgeMargin
+        var wellInside = screen.X >= edgeMarginX
+            && screen.X <= Viewport.Width - edgeMarginX
             && screen.Y >= edgeMarginY
             && screen.Y <= Viewport.Height - edgeMarginY;
 

@@ -186,10 +186,10 @@ public sealed class TertiaryControlSymbol : IControlSymbolStyle
         var spurFoot = new ScreenPoint(centre.X - (size * 0.75), centre.Y);
         var stemEnd = new ScreenPoint(spurFoot.X, spurFoot.Y - (size * 0.45));
 
-        var ink2 = new StrokeStyle(ink, strokeWidth);
+        var stroke = new StrokeStyle(ink, strokeWidth);
 
-        surface.DrawLine(spurFoot, ringPoint, ink2);
-        surface.DrawLine(spurFoot, stemEnd, ink2);
+        surface.DrawLine(spurFoot, ringPoint, stroke);
+        surface.DrawLine(spurFoot, stemEnd, stroke);
 
         // Arrowhead touching the ring, pointing at it.
         var arrowTop = new ScreenPoint(ringPoint.X - arrowSize, ringPoint.Y - (arrowSize * 0.45));

@@ -30,9 +30,9 @@ public static class GridRuler
 
         // The smallest round interval at least `target` — the target's decade and the two above it
         // times the 1/2/5 mantissas, so NiceInterval(target) >= target.
-        for (double two = decade; two <= decade + 2; two++)
+        for (double exponent = decade; exponent <= decade + 2; exponent++)
         {
-            double scale = Math.Pow(10d, two);
+            double scale = Math.Pow(10d, exponent);
             foreach (double mantissa in Mantissas)
             {
                 double interval = mantissa * scale;

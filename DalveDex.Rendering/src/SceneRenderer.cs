@@ -290,7 +290,7 @@ public sealed class SceneRenderer
         }
 
         var labelColour = layer.EffectiveColour().WithMinimumContrast(theme.Background, MinimumInkContrast);
-        var id = new TextStyle(
+        var idStyle = new TextStyle(
             labelColour,
             layer.TextSize,
             TextAnchor.Left,
@@ -300,23 +300,23 @@ public sealed class SceneRenderer
         // is +8.25 px in X and −3.85 px in Y.
         var origin = new ScreenPoint(center.X + ControlSymbolSize * 0.75d, center.Y - ControlSymbolSize * 0.35d);
 
-        surface.DrawText(origin, control.ControlId, id);
+        surface.DrawText(origin, control.ControlId, idStyle);
 
         if (control.LabelMode is ControlLabelMode.IdAndCoordinates or ControlLabelMode.IdCoordinatesAndElevation)
         {
             // Coordinate lines are regular weight at 88% of the ID size. They are spaced 1.05 text
             // sizes apart, below the ID line.
-            var line = id with { Bold = false, Size = layer.TextSize * 0.88d };
+            var coordinateStyle = idStyle with { Bold = false, Size = layer.TextSize * 0.88d };
             var step = layer.TextSize * 1.05d;
 
             surface.DrawText(
                 new ScreenPoint(origin.X, origin.Y + step),
                 control.Position.Easting.ToString("F3", CultureInfo.CurrentCulture),
-                line);
+                coordinateStyle);
             surface.DrawText(
                 new ScreenPoint(origin.X, origin.Y + step * 2),
                 control.Position.Northing.ToString("F3", CultureInfo.CurrentCulture),
-                line);
+                coordinateStyle);
 
             // The elevation line is drawn only when the position actually carries an elevation. A
             // missing value leaves just two coordinate lines.
@@ -325,7 +325,7 @@ public sealed class SceneRenderer
                 surface.DrawText(
                     new ScreenPoint(origin.X, origin.Y + step * 3),
                     rl.ToString("F3", CultureInfo.CurrentCulture),
-                    line);
+                    coordinateStyle);
             }
         }
     }

@@ -71,8 +71,8 @@ public static class Geocentric
         // A translation has no rotation or scale, so reversing it is just a negation.
         if (method == DatumTransformationMethod.GeocentricTranslation)
         {
-            double s0 = inverse ? -1.0 : 1.0;
-            return (point.X + s0 * h.Tx, point.Y + s0 * h.Ty, point.Z + s0 * h.Tz);
+            double translationSign = inverse ? -1.0 : 1.0;
+            return (point.X + translationSign * h.Tx, point.Y + translationSign * h.Ty, point.Z + translationSign * h.Tz);
         }
 
         // Coordinate-frame rotations are the position-vector ones with signs flipped, so both

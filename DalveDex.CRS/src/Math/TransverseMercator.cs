@@ -9,7 +9,7 @@ public sealed class TransverseMercator
     private readonly double e2;
     private readonly double k0A;
     private readonly double xi0;
-    private readonly TransverseMercatorParameters p;
+    private readonly TransverseMercatorParameters parameters;
     /// <summary>
     /// Index 0 is unused, so the arrays are indexed by series order 1 to 6 to match the formulas.
     /// </summary>
@@ -23,7 +23,7 @@ public sealed class TransverseMercator
     {
         ArgumentNullException.ThrowIfNull(ellipsoid);
         ArgumentNullException.ThrowIfNull(parameters);
-        this.p = parameters;
+        this.parameters = parameters;
 
         double f = ellipsoid.Flattening;
         this.e2 = ellipsoid.EccentricitySquared;
@@ -65,7 +65,7 @@ public sealed class TransverseMercator
     {
         // Longitude is taken relative to the central meridian; the series loses accuracy far from
         // it.
-        double lon = DegToRad(longitude - p.CentralMeridian);
+        double lon = DegToRad(longitude - parameters.CentralMeridian);
         double tau = ConformalTau(DegToRad(latitude));
         // xiPrime and etaPrime are the spherical Transverse Mercator coordinates of the conformal
         // sphere; the alpha series then maps them to the ellipsoid.
@@ -79,7 +79,7 @@ public sealed class TransverseMercator
             xi += alpha[j] * System.Math.Sin(2.0 * j * xiPrime) * System.Math.Cosh(2.0 * j * etaPrime);
             eta += alpha[j] * System.Math.Cos(2.0 * j * xiPrime) * System.Math.Sinh(2.0 * j * etaPrime);
         }
-        return (p.FalseEasting + k0A * eta, p.FalseNorthing + k0A * (xi - xi0));
+        return (parameters.FalseEasting + k0A * eta, parameters.FalseNorthing + k0A * (xi - xi0));
     }
 
     /// <summary>
@@ -89,8 +89,8 @@ public sealed class TransverseMercator
     {
         // This reverses the final step of Forward: it removes false origin and scale, then adds
         // back the origin offset xi0.
-        double xi = (northing - p.FalseNorthing) / k0A + xi0;
-        double eta = (easting - p.FalseEasting) / k0A;
+        double xi = (northing - parameters.FalseNorthing) / k0A + xi0;
+        double eta = (easting - parameters.FalseEasting) / k0A;
 
         double xiPrime = xi;
         double etaPrime = eta;
@@ -106,7 +106,7 @@ public sealed class TransverseMercator
         double lon = System.Math.Atan2(sinhEta, cosXi);
         // The conformal-to-geodetic step has no closed form, so it is solved iteratively.
         double tau = GeodeticTau(tauPrime);
-        return (p.CentralMeridian + RadToDeg(lon), RadToDeg(System.Math.Atan(tau)));
+        return (parameters.CentralMeridian + RadToDeg(lon), RadToDeg(System.Math.Atan(tau)));
     }
 
     private static double DegToRad(double d) => d * System.Math.PI / 180.0;

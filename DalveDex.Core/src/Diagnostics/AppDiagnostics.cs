@@ -28,8 +28,7 @@ public static class AppDiagnostics
             // breadcrumbs.
             lock (Gate)
             {
-                var copy = Recent.ToArray();
-                return copy;
+                return Recent.ToArray();
             }
         }
     }

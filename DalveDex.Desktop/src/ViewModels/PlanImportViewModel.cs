@@ -508,7 +508,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
             // Direct reconstruction already put the corners and the parcel
             // (with its computed area) in place; the rebuild then refreshes
             // it from whatever is actually checked.
-            foreach (string old in TraverseRebuilder.Rebuild(result.Items, null, 0.001).Messages)
+            foreach (string old in TraverseRebuilder.Rebuild(result.Items, null, ParcelReconstructor.ClosingToleranceShare).Messages)
                 Messages.Remove(old);
             RebuildTraverse();
         }
