@@ -57,8 +57,7 @@ public static class ParcelCandidateDetector
         {
             // candidates.Count + 1 is passed as the fallback sequence, so unnamed parcels are
             // numbered in detection order before deduplication.
-            var closedRings = FindClosedChains(group.Select(p => p.Vertices).ToList());
-            foreach (var ring in closedRings)
+            foreach (var ring in FindClosedChains(group.Select(p => p.Vertices).ToList()))
             {
                 if (TryCreateCandidate(ring, group.Key, textEntities, candidates.Count + 1, pointPrefix, clockwise, out var candidate))
                 {
@@ -240,12 +239,12 @@ public static class ParcelCandidateDetector
             while (changed)
             {
                 changed = false;
-                var start = current[^1];
-                var end = current[0];
+                var end = current[^1];
+                var start = current[0];
 
                 // Closes once the chain's ends meet within tolerance, dropping the duplicate
                 // endpoint. A chain that never closes is discarded.
-                if (current.Count >= 3 && end.IsCoincidentWith(start, Tolerance))
+                if (current.Count >= 3 && start.IsCoincidentWith(end, Tolerance))
                 {
                     current.RemoveAt(current.Count - 1);
                     closed.Add(current);
@@ -258,14 +257,14 @@ public static class ParcelCandidateDetector
                     // The new end is matched against either end of each remaining segment, and the
                     // segment is reversed when needed so its vertices continue the chain. The
                     // shared vertex is skipped to avoid duplicates.
-                    if (start.IsCoincidentWith(seg[0], Tolerance))
+                    if (end.IsCoincidentWith(seg[0], Tolerance))
                     {
                         current.AddRange(seg.Skip(1));
                         remaining.RemoveAt(i);
                         changed = true;
                         break;
                     }
-                    if (start.IsCoincidentWith(seg[^1], Tolerance))
+                    if (end.IsCoincidentWith(seg[^1], Tolerance))
                     {
                         seg.Reverse();
                         current.AddRange(seg.Skip(1));
@@ -275,14 +274,14 @@ public static class ParcelCandidateDetector
                     }
                     // The same matching happens at the chain's start, where the segment is
                     // prepended without its shared last vertex.
-                    if (end.IsCoincidentWith(seg[^1], Tolerance))
+                    if (start.IsCoincidentWith(seg[^1], Tolerance))
                     {
                         current.InsertRange(0, seg.Take(seg.Count - 1));
                         remaining.RemoveAt(i);
                         changed = true;
                         break;
                     }
-                    if (end.IsCoincidentWith(seg[0], Tolerance))
+                    if (start.IsCoincidentWith(seg[0], Tolerance))
                     {
                         seg.Reverse();
                         current.InsertRange(0, seg.Take(seg.Count - 1));

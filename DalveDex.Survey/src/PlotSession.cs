@@ -87,16 +87,16 @@ public sealed class PlotSession
             return false;
         }
 
-        // The check gt > 1 requires at least one character between '@' and '<', so "@<40" is
+        // The check lessThan > 1 requires at least one character between '@' and '<', so "@<40" is
         // refused before any parse.
-        int gt = trimmed.IndexOf('<', StringComparison.Ordinal);
+        int lessThan = trimmed.IndexOf('<', StringComparison.Ordinal);
         // Distance must be finite and strictly positive, so "@0<90" and "@-5<90" are refused; the
         // bearing text after '<' is left entirely to BearingParser.
-        return gt > 1
-            && double.TryParse(trimmed[1..gt].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out distance)
+        return lessThan > 1
+            && double.TryParse(trimmed[1..lessThan].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out distance)
             && double.IsFinite(distance)
             && distance > 0
-            && BearingParser.TryParse(trimmed[(gt + 1)..], out bearing);
+            && BearingParser.TryParse(trimmed[(lessThan + 1)..], out bearing);
     }
 
     /// <summary>

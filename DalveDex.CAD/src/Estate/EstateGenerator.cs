@@ -198,17 +198,17 @@ public static class EstateGenerator
         // Whatever is not road, plot or remainder ends up here and should be close to zero. Roads
         // are clipped to the boundary so that corridor parts outside the parcel are not
         // subtracted.
-        var reserved = boundary.Area - roadArea - plots.Sum(p => p.Area) - oneRemainder.Area;
+        var areaDifference = boundary.Area - roadArea - plots.Sum(p => p.Area) - oneRemainder.Area;
         // The tolerance scales with parcel size but never drops below 0.001 m². For example, a
         // 50,000 m² parcel gets max(0.001, 0.005) = 0.005 m².
         var tolerance = Math.Max(.001, boundary.Area * 1e-7);
         // This exception is caught in Generate and Repartition, so an unbalanced layout is dropped
         // and the other phases and angles still run.
-        if (Math.Abs(reserved) > tolerance || !oneRemainder.IsValid) throw new InvalidOperationException("Area accounting failed; the proposal was rejected.");
+        if (Math.Abs(areaDifference) > tolerance || !oneRemainder.IsValid) throw new InvalidOperationException("Area accounting failed; the proposal was rejected.");
         return new EstateLayout(
             crs, boundary.AsText(), roads.Intersection(boundary).AsText(), oneRemainder.AsText(),
             options,
-            plots, boundary.Area, roadArea, oneRemainder.Area, reserved, angle) { AccessRoadsWkt = accessRoads.AsText() };
+            plots, boundary.Area, roadArea, oneRemainder.Area, areaDifference, angle) { AccessRoadsWkt = accessRoads.AsText() };
     }
 
     /// <summary>Repartitions only the selected region using the detected or adjusted road.</summary>
@@ -332,10 +332,10 @@ public static class EstateGenerator
         // Preserve the selected/alignment origin and grow street-to-street lots across both
         // local axes. This gives an internal road enough frontage on both sides
         // rather than arranging the complete depth on only one side.
-        var supplies = sourceLines.SelectMany(l => l.Coordinates).OrderBy(c => boundary.Boundary.Distance(Factory.CreatePoint(c))).First();
+        var closestSupplied = sourceLines.SelectMany(l => l.Coordinates).OrderBy(c => boundary.Boundary.Distance(Factory.CreatePoint(c))).First();
         // The anchor is the supplied coordinate closest to the boundary, or its nearest boundary
         // point if it is off the line, expressed in the rotated frame.
-        var anchor = transform.Transform(Factory.CreatePoint(boundary.Boundary.Distance(Factory.CreatePoint(supplies)) <= 1e-6 ? supplies : DistanceOp.NearestPoints(boundary.Boundary, Factory.CreatePoint(supplies))[0])).Coordinate;
+        var anchor = transform.Transform(Factory.CreatePoint(boundary.Boundary.Distance(Factory.CreatePoint(closestSupplied)) <= 1e-6 ? closestSupplied : DistanceOp.NearestPoints(boundary.Boundary, Factory.CreatePoint(closestSupplied))[0])).Coordinate;
         var half = options.RoadWidth / 2 + options.RoadSetback;
         // One road band repeats every pitch. For example, back-to-back plots of depth 30 with an 8
         // m road and a 1 m setback give 60 + 8 + 2 = 70 m.

@@ -19,24 +19,24 @@ public static class ControlDuplicateReview
         var results = new List<ControlDuplicateGroup>();
         // Records without a CRS or with "Not set" are skipped; names the registry knows are
         // grouped by their canonical name so aliases fall into one group.
-        foreach (var crs in records.Where(r => !string.IsNullOrWhiteSpace(r.Crs) && !string.Equals(r.Crs.Trim(), "Not set", StringComparison.OrdinalIgnoreCase))
+        foreach (var byCrs in records.Where(r => !string.IsNullOrWhiteSpace(r.Crs) && !string.Equals(r.Crs.Trim(), "Not set", StringComparison.OrdinalIgnoreCase))
             .GroupBy(r => CrsRegistry.Default.Find(r.Crs)?.Name ?? r.Crs.Trim(), StringComparer.OrdinalIgnoreCase))
         {
             // Exact position duplicates.
-            foreach (var byPosition in crs.Where(r => r.Position.IsValid).GroupBy(r => (r.Easting, r.Northing)))
+            foreach (var byPosition in byCrs.Where(r => r.Position.IsValid).GroupBy(r => (r.Easting, r.Northing)))
             {
                 var exact = byPosition.ToArray();
-                if (exact.Length > 1) results.Add(new ControlDuplicateGroup("Same horizontal coordinates", crs.Key, exact));
+                if (exact.Length > 1) results.Add(new ControlDuplicateGroup("Same horizontal coordinates", byCrs.Key, exact));
             }
 
             // Same canonical name duplicated in the same CRS.
-            foreach (var byName in crs.GroupBy(r => ControlClassification.Normalize(r.Name), StringComparer.Ordinal))
+            foreach (var byName in byCrs.GroupBy(r => ControlClassification.Normalize(r.Name), StringComparer.Ordinal))
             {
                 var copies = byName.ToArray();
                 // A single record that the import marked as several copies is also reported, while
                 // empty normalized names are never grouped.
                 if (byName.Key.Length > 0 && (copies.Length > 1 || copies[0].Copies > 1))
-                    results.Add(new ControlDuplicateGroup("Repeated identifier", crs.Key, copies));
+                    results.Add(new ControlDuplicateGroup("Repeated identifier", byCrs.Key, copies));
             }
         }
         return results;

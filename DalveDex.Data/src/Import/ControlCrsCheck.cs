@@ -46,15 +46,15 @@ public sealed record ControlCrsReport(
             return string.Empty;
         }
 
-        // Lists every mismatched station id, comma separated, despite the name.
-        string count = string.Join(", ", Mismatched.Select(s => s.Id));
+        // Lists every mismatched station id, comma separated.
+        string ids = string.Join(", ", Mismatched.Select(s => s.Id));
         // Distinct ignores case, so "GDA94" and "gda94" are shown once.
         string found = string.Join(", ", Mismatched.Select(s => s.CoordinateSystem).Distinct(StringComparer.OrdinalIgnoreCase));
 
         string result = Mismatched.Count == 1
-            ? $"Control point {count} uses:\n\n{found}\n\nProject uses:\n\n{ProjectCoordinateSystem}"
+            ? $"Control point {ids} uses:\n\n{found}\n\nProject uses:\n\n{ProjectCoordinateSystem}"
             : $"{Mismatched.Count} control points use a different coordinate system " +
-              $"({found}) from this project ({ProjectCoordinateSystem}): {count}.";
+              $"({found}) from this project ({ProjectCoordinateSystem}): {ids}.";
 
         // Without groups only the mismatch itself is described, with no transformation detail.
         if (Groups.Count == 0)

@@ -126,8 +126,8 @@ public static class CoordinateImporter
 
         // IsComplete has been checked above, so easting and northing are assumed to be mapped and
         // the null-forgiving Value is taken.
-        var easting = mapping.IndexOf(ColumnRole.Easting)!.Value;
-        var northing = mapping.IndexOf(ColumnRole.Northing)!.Value;
+        var eastingColumn = mapping.IndexOf(ColumnRole.Easting)!.Value;
+        var northingColumn = mapping.IndexOf(ColumnRole.Northing)!.Value;
         var idColumn = mapping.IndexOf(ColumnRole.PointId);
         var zColumn = mapping.IndexOf(ColumnRole.Elevation);
         var descriptionColumn = mapping.IndexOf(ColumnRole.Description);
@@ -144,7 +144,7 @@ public static class CoordinateImporter
         {
             // A row too short for either coordinate column is reported once as a column-count
             // problem, before any number is parsed.
-            if (!TryField(row, easting, out var eastingText) || !TryField(row, northing, out var northingText))
+            if (!TryField(row, eastingColumn, out var eastingText) || !TryField(row, northingColumn, out var northingText))
             {
                 problems.Add(new ValidationIssue(
                     IssueSeverity.Error,

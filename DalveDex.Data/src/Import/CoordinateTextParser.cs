@@ -96,7 +96,7 @@ public static partial class CoordinateTextParser
                     northingFirstInHeader = northingFirst;
                     columnNote = northingFirst
                         ? "A heading lists northing before easting, so unlabelled rows were read as northing, easting."
-                        : (string?)null;
+                        : null;
                 }
                 ignored++;
                 continue;
@@ -114,8 +114,7 @@ public static partial class CoordinateTextParser
 
         // Outliers are judged only after every line is read, because the median needs the whole
         // survey.
-        IReadOnlyList<TextCoordinateRecord> flagged = FlagOutliers(records);
-        return new TextParseResult(flagged, ignored, columnNote);
+        return new TextParseResult(FlagOutliers(records), ignored, columnNote);
     }
 
     /// <summary>

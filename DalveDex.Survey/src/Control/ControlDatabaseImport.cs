@@ -147,14 +147,14 @@ public static class ControlDatabaseImport
         int? NearestPoint(Coordinate at)
         {
             var x = (long)Math.Floor(at.Easting / cell);
-            var z = (long)Math.Floor(at.Northing / cell);
+            var y = (long)Math.Floor(at.Northing / cell);
             int? best = null;
             var bestMetres = MatchTolerance;
             for (var dx = -1; dx <= 1; dx++)
             {
-                for (var dz = -1; dz <= 1; dz++)
+                for (var dy = -1; dy <= 1; dy++)
                 {
-                    foreach (var index in grid.GetValueOrDefault((x + dx, z + dz)) ?? [])
+                    foreach (var index in grid.GetValueOrDefault((x + dx, y + dy)) ?? [])
                     {
                         var metres = SurveyMath.HorizontalDistance(
                             at, points[index].Position).Metres;

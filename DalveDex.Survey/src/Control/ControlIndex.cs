@@ -77,10 +77,10 @@ public static class ControlClassification
             {
                 // The last character of the whole normalized name picks the order, so "MCS0009-P"
                 // gives First and the family "MCS-P".
-                var letter = n[^1] switch { 'P' => ControlOrder.First, 'S' => ControlOrder.Second, 'T' => ControlOrder.Third, _ => (ControlOrder?)null };
+                var order = n[^1] switch { 'P' => ControlOrder.First, 'S' => ControlOrder.Second, 'T' => ControlOrder.Third, _ => (ControlOrder?)null };
                 // An MCS or LCS name without a P, S or T at the end is not a control, and the LCS
                 // check is not tried.
-                if (letter is not { } co) return null;
+                if (order is not { } co) return null;
                 return new(co, prefix + "-" + n[^1], n);
             }
         }

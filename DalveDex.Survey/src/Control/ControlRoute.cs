@@ -150,7 +150,7 @@ public sealed record ControlRoute
     public ControlRoute InsertPeg(RouteLeg leg, int index, bool after)
     {
         var pegs = Pegs(leg).ToList();
-        var network = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
+        var path = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
 
         // Path indexes run one ahead of peg indexes when the leg starts at a station. With an
         // entry control present, peg 0 is path[1].
@@ -160,10 +160,10 @@ public sealed record ControlRoute
         // new peg goes at its midpoint.
         if (pegs.Count == 0)
         {
-            if (network.Count < 2)
+            if (path.Count < 2)
                 throw new InvalidOperationException("There is no leg to put a peg on.");
 
-            pegs.Add(new RoutePeg(NewName(), Midpoint(network[0].Position, network[^1].Position)));
+            pegs.Add(new RoutePeg(NewName(), Midpoint(path[0].Position, path[^1].Position)));
             // NewName gives a prefix-and-digits name, which Renumber treats as suggested and
             // renumbers into route order.
             return With(leg, pegs).Renumber();
@@ -172,13 +172,13 @@ public sealed record ControlRoute
         CheckIndex(pegs, index);
 
         // The new peg goes midway between this peg and its neighbour on the path.
-        var across = index + shift;
-        var neighbour = after ? across + 1 : across - 1;
-        var endA = network[across].Position;
+        var pathIndex = index + shift;
+        var neighbour = after ? pathIndex + 1 : pathIndex - 1;
+        var endA = path[pathIndex].Position;
         // Past either end of the path, the neighbour falls back to the peg itself, and the new peg
         // then sits on the same spot.
-        var endB = neighbour >= 0 && neighbour < network.Count
-            ? network[neighbour].Position
+        var endB = neighbour >= 0 && neighbour < path.Count
+            ? path[neighbour].Position
             : endA;
 
         // Inserting before takes the peg's own index and pushes it one along. Inserting after
@@ -274,9 +274,9 @@ public sealed record ControlRoute
     /// </summary>
     public ControlRoute SplitLeg(RouteLeg leg, int legIndex, Coordinate at)
     {
-        var network = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
+        var path = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
         // Leg i runs from path[i] to path[i + 1], so the last usable legIndex is Count - 2.
-        if (legIndex < 0 || legIndex + 1 >= network.Count)
+        if (legIndex < 0 || legIndex + 1 >= path.Count)
         {
             throw new ArgumentOutOfRangeException(nameof(legIndex), legIndex,
                 "There is no leg at that position.");
@@ -300,8 +300,8 @@ public sealed record ControlRoute
     /// </summary>
     public ControlRoute MoveLeg(RouteLeg leg, int legIndex, double dEasting, double dNorthing)
     {
-        var network = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
-        if (legIndex < 0 || legIndex + 1 >= network.Count)
+        var path = leg == RouteLeg.Inbound ? InboundPath : OutboundPath;
+        if (legIndex < 0 || legIndex + 1 >= path.Count)
         {
             throw new ArgumentOutOfRangeException(nameof(legIndex), legIndex,
                 "There is no leg at that position.");
@@ -315,7 +315,7 @@ public sealed record ControlRoute
         foreach (var end in new[] { legIndex, legIndex + 1 })
         {
             var at = end - shift;
-            if (!network[end].IsPeg || at < 0 || at >= Pegs(leg).Count)
+            if (!path[end].IsPeg || at < 0 || at >= Pegs(leg).Count)
                 continue;
 
             // Positions are read from this route, not from the updated copy. Each MovePeg call
@@ -469,7 +469,7 @@ public sealed record ControlRoute
     /// line, and reports unsound legs, legs crossing each other and pegs set on
     /// top of a station.
     /// </summary>
-    public RouteReport Validate(double limitMetres = 400)
+    public RouteReport Validate(double limitMetres = TraverseRouteGenerator.MaximumLegMetres)
     {
         var legs = new List<RouteLegCheck>();
         var sound = true;

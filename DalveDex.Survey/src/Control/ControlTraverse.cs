@@ -30,10 +30,10 @@ public sealed record LegNote(LegDesignation Designation, string Label, string Ob
     /// </remarks>
     public static LegNote FromStored(string designation, string label, string? observation = null)
     {
-        string dropped = label?.Trim() ?? string.Empty;
+        string trimmed = label?.Trim() ?? string.Empty;
         return new LegNote(
             Enum.TryParse(designation, out LegDesignation parsed) ? parsed : LegDesignation.Calculated,
-            string.Equals(dropped, "cal", StringComparison.OrdinalIgnoreCase) ? string.Empty : dropped,
+            string.Equals(trimmed, "cal", StringComparison.OrdinalIgnoreCase) ? string.Empty : trimmed,
             observation?.Trim() ?? string.Empty);
     }
 }

@@ -66,10 +66,10 @@ public sealed record TraverseArc(
         trimTo = double.IsFinite(trimTo) ? Math.Max(0.0, trimTo) : 0.0;
 
         // The unit normal to the chord, on the side the apex bulges to.
-        var centreEast = -ty / chord;
+        var outwardEast = -ty / chord;
         // This normal lies to the left of the direction from the first point to the second, so the
         // arc runs clockwise and its sweep is negative.
-        var centreNorth = tx / chord;
+        var outwardNorth = tx / chord;
 
         var apexOffset = chord * bulge;
         // The sagitta relation: half-chord squared plus offset squared, over twice the offset. For
@@ -82,8 +82,8 @@ public sealed record TraverseArc(
         // The centre sits on the side opposite the apex, radius minus offset from the midpoint.
         // That distance is never negative, because the bulge is at most 0.5.
         var centre = new Coordinate(
-            midpoint.Easting - (centreEast * (radius - apexOffset)),
-            midpoint.Northing - (centreNorth * (radius - apexOffset)));
+            midpoint.Easting - (outwardEast * (radius - apexOffset)),
+            midpoint.Northing - (outwardNorth * (radius - apexOffset)));
 
         // A trim is chord distance; turn it back into the angle it sweeps on the circle.
         static double Trim(double distance, double radius)
@@ -107,8 +107,8 @@ public sealed record TraverseArc(
                 centre.Northing + (radius * Math.Sin(angle)));
 
         var apex = new Coordinate(
-            midpoint.Easting + (centreEast * apexOffset),
-            midpoint.Northing + (centreNorth * apexOffset));
+            midpoint.Easting + (outwardEast * apexOffset),
+            midpoint.Northing + (outwardNorth * apexOffset));
         // Clamped because rounding can push the ratio just past 1 near a semicircle, where the
         // arcsine would give NaN.
         var halfSpan = Math.Asin(Math.Clamp(chord / (2.0 * radius), -1.0, 1.0));
@@ -142,8 +142,8 @@ public sealed record TraverseArc(
             At(startAngle),
             At(startAngle + sweep),
             apex,
-            centreEast,
-            centreNorth);
+            outwardEast,
+            outwardNorth);
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ public static class TraverseRouteGenerator
         IReadOnlyList<Coordinate> parcel, double maximumLeg = MaximumLegMetres) =>
         [
             .. Candidates(station, exitPoint, parcel, maximumLeg)
-                .Select(r => new ProposedRoute((IReadOnlyList<Coordinate>)[.. r.Stations.AsEnumerable().Reverse()], r.Description)),
+                .Select(r => new ProposedRoute([.. r.Stations.AsEnumerable().Reverse()], r.Description)),
         ];
 
     // Could a leg drawn between these two fixed points pass through the parcel?

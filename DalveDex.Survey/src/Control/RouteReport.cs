@@ -118,10 +118,10 @@ public static class BearingText
         // modulo 21600 (360 × 60). Rounding comes before the modulo, so a bearing that rounds up
         // to a full circle wraps to north. For example, 359.995° gives 21599.7, which rounds to
         // 21600 and wraps to 0, so it prints as 0° 00' rather than 360° 00'.
-        long seconds = (long)Math.Round(bearing.Degrees * 60d, MidpointRounding.AwayFromZero) % 21600L;
+        long totalMinutes = (long)Math.Round(bearing.Degrees * 60d, MidpointRounding.AwayFromZero) % 21600L;
         // Whole degrees come from integer division and the minutes from the remainder, so minutes
         // stay within 0–59 for a non-negative count. For example, 123.456° gives 7407.36, which
         // rounds to 7407 and splits into 123° and 27'.
-        return ((int)(seconds / 60L), (int)(seconds % 60L));
+        return ((int)(totalMinutes / 60L), (int)(totalMinutes % 60L));
     }
 }
