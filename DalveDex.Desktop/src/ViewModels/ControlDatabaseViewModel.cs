@@ -462,8 +462,8 @@ public sealed partial class ControlDatabaseViewModel : ObservableObject
         IReadOnlyList<ControlRecord> records = service.Records;
         // The official store may be absent, in which case only the user store's rejected labels
         // are reported.
-        IReadOnlyList<(string Reason, RejectedLabel Label)> soft = service.Official?.Rejected() ?? Array.Empty<(string, RejectedLabel)>();
-        IReadOnlyList<(string Reason, RejectedLabel Label)> rejected = [.. soft, .. service.Store.Rejected()];
+        IReadOnlyList<(string Reason, RejectedLabel Label)> officialRejected = service.Official?.Rejected() ?? Array.Empty<(string, RejectedLabel)>();
+        IReadOnlyList<(string Reason, RejectedLabel Label)> rejected = [.. officialRejected, .. service.Store.Rejected()];
         var report = new List<string>();
         // With no data, this returns before any counts are built.
         if (!service.HasData) return ["There is no control data to validate."];

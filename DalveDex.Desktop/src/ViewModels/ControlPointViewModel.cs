@@ -120,7 +120,7 @@ public sealed partial class ControlPointViewModel : ObservableObject
 
         // Empty or unparsable elevation text becomes null, so the built station has no height.
         double? elevation = TryParse(Elevation, out double height) ? height : null;
-        ControlPoint station = new()
+        return new ControlPoint
         {
             Id = ControlId.Trim(),
             Position = new Coordinate(Parse(Easting), Parse(Northing), elevation),
@@ -132,8 +132,6 @@ public sealed partial class ControlPointViewModel : ObservableObject
             Notes = Notes.Trim(),
             ObservationDate = ObservationDate is DateTime date ? new DateTimeOffset(date, TimeSpan.Zero) : null,
         };
-
-        return station;
     }
 
     /// <summary>Checks the dialog, and reports what is wrong for the dialog to show.</summary>

@@ -635,9 +635,9 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         exitRouteGeometry.Add(exitStation.Position);
         var polygon = new List<Coordinate>();
         polygon.AddRange(parcel.Select(static p => p.Position));
-        // 400 m is the leg limit used throughout this page. It must match the value given to the
-        // generators and to Validate, or a retrace could pass here and fail elsewhere.
-        if (!TraverseRouteGenerator.IsValid([.. exitRouteGeometry], polygon, 400d))
+        // The leg limit is the one used throughout this page, given to the generators and to
+        // Validate alike, so a retrace cannot pass here and fail elsewhere.
+        if (!TraverseRouteGenerator.IsValid([.. exitRouteGeometry], polygon, TraverseRouteGenerator.MaximumLegMetres))
         {
             return null;
         }
@@ -701,7 +701,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         var to = point.Position;
         var polygon = new List<Coordinate>();
         polygon.AddRange(parcel.Select(static p => p.Position));
-        return TraverseRouteGenerator.Candidates(from, to, [.. polygon], 400d);
+        return TraverseRouteGenerator.Candidates(from, to, [.. polygon], TraverseRouteGenerator.MaximumLegMetres);
     }
 
     /// <summary>Why no route could be generated, in words.</summary>
@@ -712,14 +712,13 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         {
             return string.Empty;
         }
-        var distance = SurveyMath.HorizontalDistance(anchor.Position, point.Position);
-        var apart = distance.Metres;
+        var apart = SurveyMath.HorizontalDistance(anchor.Position, point.Position).Metres;
         // Pegs are the legs minus one. With 8 km at 400 m per leg that is 20 legs, so 19 pegs,
         // which is within the limit of 100.
-        var needed = TraverseRouteGenerator.FewestLegs(apart, 400d) - 1;
-        return needed <= 100
+        var needed = TraverseRouteGenerator.FewestLegs(apart, TraverseRouteGenerator.MaximumLegMetres) - 1;
+        return needed <= TraverseRouteGenerator.MaximumPegs
             ? "Every route tried would cross the parcel or have an invalid leg."
-            : $"{anchor.Id} is {apart:N0} m from {point.Id}: legs under {400d:0} m would need at least {needed} pegs (the limit is 100). Choose a closer control, or check that the control and the parcel are on the same coordinate system.";
+            : $"{anchor.Id} is {apart:N0} m from {point.Id}: legs under {TraverseRouteGenerator.MaximumLegMetres:0} m would need at least {needed} pegs (the limit is 100). Choose a closer control, or check that the control and the parcel are on the same coordinate system.";
     }
 
     /// <summary>
@@ -737,7 +736,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         var to = anchor.Position;
         var polygon = new List<Coordinate>();
         polygon.AddRange(parcel.Select(static p => p.Position));
-        return TraverseRouteGenerator.OutboundCandidates(from, to, [.. polygon], 400d);
+        return TraverseRouteGenerator.OutboundCandidates(from, to, [.. polygon], TraverseRouteGenerator.MaximumLegMetres);
     }
 
     /// <summary>The inbound and outbound runs of one combination.</summary>
@@ -786,7 +785,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
             Outbound = [.. outbound.Select(static (c, i) => new RoutePeg("out" + i.ToString(), c))],
             ExitControl = new RouteStation(exitAnchor.Id, exitAnchor.Position)
         };
-        var report = route.Validate(400d);
+        var report = route.Validate(TraverseRouteGenerator.MaximumLegMetres);
         // Only self-intersection and anticlockwise direction reject a combination. Other failures
         // in the validation report do not.
         return report.SelfIntersects || route.Direction == TraverseDirection.Anticlockwise;
@@ -854,7 +853,7 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         var described = candidates.Count == 0 ? "Saved route"
             : $"Route {routeIndex + 1} of {Combinations} (in: {candidates[routeIndex % candidates.Count].Description}{outleg})";
         RouteText = described +
-            $": {route.Count + exitRoute.Count} proposed peg(s); legs {lengths} m, every one under {400d:0} m. " +
+            $": {route.Count + exitRoute.Count} proposed peg(s); legs {lengths} m, every one under {TraverseRouteGenerator.MaximumLegMetres:0} m. " +
             "PROPOSED: calculated geometry, not observed. Replace with observed stations when you have them.";
     }
 
@@ -979,9 +978,9 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         {
             // ControlTraverse.Key must join the ends with '→' for this split to recover them. A
             // key without one saves an empty To.
-            var (from, _) = kv;
-            var key = from.Split('→');
-            return new LegNoteRecord(key[0], key.Length > 1 ? key[1] : string.Empty, kv.Value.Designation.ToString(), kv.Value.Label, kv.Value.Observation);
+            var (legKey, _) = kv;
+            var ends = legKey.Split('→');
+            return new LegNoteRecord(ends[0], ends.Length > 1 ? ends[1] : string.Empty, kv.Value.Designation.ToString(), kv.Value.Label, kv.Value.Observation);
         }).ToList(),
         EntryStation = SelectedEntryStation,
         ParcelReference = SelectedParcelReference,
@@ -1235,13 +1234,13 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         SelectedEntryStation = s.EntryStation;
         // The saved reference, or the first parcel point, is the default.
         SelectedParcelReference = s.ParcelReference ?? (parcel.Count > 0 ? parcel[0].Id : null);
-        TieDesignation = Enum.TryParse(s.TieDesignation, out LegDesignation did) ? did : LegDesignation.Calculated;
+        TieDesignation = Enum.TryParse(s.TieDesignation, out LegDesignation tie) ? tie : LegDesignation.Calculated;
         // The label goes through LegNote.FromStored, the same reading that BuildKeyPlan uses. This
         // keeps the shown label and the drawn label in step.
         TieLabel = LegNote.FromStored(s.TieDesignation, s.TieLabel, null).Label;
         SelectedExitPoint = s.ExitParcelPoint ?? None;
         SelectedExitStation = s.ExitStation ?? None;
-        ExitDesignation = Enum.TryParse(s.ExitDesignation, out LegDesignation xid) ? xid : LegDesignation.Calculated;
+        ExitDesignation = Enum.TryParse(s.ExitDesignation, out LegDesignation exit) ? exit : LegDesignation.Calculated;
         ExitLabel = LegNote.FromStored(s.ExitDesignation, s.ExitLabel, null).Label;
         ObservationArcs = s.ObservationArcs;
         route = s.GeneratedRoute.Where(static p => p.Length >= 2).Select(static p => new Coordinate(p[0], p[1])).ToList();
@@ -1375,9 +1374,9 @@ public sealed partial class ControlSurveyViewModel : ObservableObject
         }
         // An entry tie longer than the leg limit needs a generated route.
         if (KeyPlan?.Legs.FirstOrDefault(static l => l.IsTie && !l.IsExit && !l.IsProposed) is { } entryTie
-            && entryTie.Leg.Distance.Metres > 400d)
+            && entryTie.Leg.Distance.Metres > TraverseRouteGenerator.MaximumLegMetres)
         {
-            reasons.Add($"The entry tie is {entryTie.Leg.Distance.Metres:F1} m, longer than {400d:0} m. " +
+            reasons.Add($"The entry tie is {entryTie.Leg.Distance.Metres:F1} m, longer than {TraverseRouteGenerator.MaximumLegMetres:0} m. " +
                 "Use Generate traverse to propose a route with shorter legs.");
         }
         // This must run after KeyPlan is set, because the readout lists the key plan's proposed

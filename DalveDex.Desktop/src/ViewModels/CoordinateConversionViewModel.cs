@@ -90,10 +90,10 @@ public sealed partial class CoordinateConversionViewModel : ObservableObject
 
     private string Describe(string name, bool geographic)
     {
-        var value = registry.Find(name);
-        return value is null
+        var crs = registry.Find(name);
+        return crs is null
             ? name
-            : $"{value.Name}\nDatum: {value.Datum.Name}\nUnits: {value.Units}\n{(geographic ? "Input order: Latitude, Longitude" : "Input order: Easting, Northing")}\n{value.AreaOfUse}";
+            : $"{crs.Name}\nDatum: {crs.Datum.Name}\nUnits: {crs.Units}\n{(geographic ? "Input order: Latitude, Longitude" : "Input order: Easting, Northing")}\n{crs.AreaOfUse}";
     }
 
     /// <summary>

@@ -328,8 +328,7 @@ public sealed partial class ExportViewModel : ObservableObject
         {
             // The file is reloaded on every change, so each toggle costs a read and a write of the
             // whole settings file.
-            UserSettings settings = UserSettings.Load(path) with { OpenDxfAfterExport = value };
-            settings.Save(path);
+            (UserSettings.Load(path) with { OpenDxfAfterExport = value }).Save(path);
         }
     }
 
@@ -339,8 +338,7 @@ public sealed partial class ExportViewModel : ObservableObject
         // path.
         if (settingsPath is { } path)
         {
-            UserSettings settings = UserSettings.Load(path) with { UseNominalDxfTextHeight = value };
-            settings.Save(path);
+            (UserSettings.Load(path) with { UseNominalDxfTextHeight = value }).Save(path);
         }
     }
 

@@ -45,7 +45,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly PrecisionPolicy _precision;
     private readonly PropertyReadout _readout;
     private readonly ControlContext _controlContext;
-    private bool _hasUnsavedImport;
+    private bool _hasUnsavedChanges;
     private LayersPanelViewModel? _layersPanel;
 
     [ObservableProperty]
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
             throw new InvalidOperationException("Use Parcel Manager to add CAD parcels to a multi-parcel project.");
         _surveyPoints.Clear();
         _surveyPoints.AddRange(parcel.Points);
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Properties.Clear();
         if (parcel.Points.Count >= 3)
         {
@@ -153,8 +153,7 @@ public sealed partial class MainViewModel : ObservableObject
         // advance it.
         if (Workspace.IsPlotting)
         {
-            var plotResult = Workspace.SubmitPlot(text);
-            CommandFeedback = plotResult.Message;
+            CommandFeedback = Workspace.SubmitPlot(text).Message;
             RefreshCommandPrompt();
             return;
         }
@@ -543,9 +542,9 @@ public sealed partial class MainViewModel : ObservableObject
         RouteLegs.Clear();
         RouteChecks.Clear();
         var route = ControlOverlay.Route;
-        // The route is checked against a 400 m leg limit; the report's LimitMetres is used when
+        // The route is checked against the leg limit; the report's LimitMetres is used when
         // each leg is described.
-        var report = route?.Validate(400);
+        var report = route?.Validate(TraverseRouteGenerator.MaximumLegMetres);
         if (route is not null && report is not null)
         {
             RouteSummary.Add("Entry: " + (route.EntryPoint?.Name ?? "—") + "    Exit: " + (route.ExitPoint?.Name ?? "—"));
@@ -627,7 +626,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var station in ControlOnProjectCrs().ToList())
             Control.Replace(station with { CoordinateSystem = canonical });
         CoordinateSystem = canonical;
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         StatusMessage = $"Project CRS set to {canonical}. Coordinates were kept exactly as they were.";
         Workspace.RequestRedraw();
     }
@@ -665,7 +664,7 @@ public sealed partial class MainViewModel : ObservableObject
         var hadBoundaryLegs = Workspace.Drawing.Entities.Any(e => e.LayerName == "DIMENSIONS");
         // The old leg annotations are listed before the remap, so that they can be removed and
         // composed again from the converted points.
-        var boundary = Workspace.Drawing.Entities.Where(e => e.LayerName == "DIMENSIONS").ToList();
+        var legAnnotations = Workspace.Drawing.Entities.Where(e => e.LayerName == "DIMENSIONS").ToList();
         // Control points and connections are left out of the remap. The control context redraws
         // them from the converted stations.
         foreach (var entity in Workspace.Drawing.Entities.Where(e =>
@@ -675,7 +674,7 @@ public sealed partial class MainViewModel : ObservableObject
         // stay.
         if (hadBoundaryLegs && points.Count >= 3)
         {
-            foreach (var old in boundary) Workspace.Drawing.Remove(old);
+            foreach (var old in legAnnotations) Workspace.Drawing.Remove(old);
             var rebuilt = new CadDrawing();
             new DrawingComposer(_precision).Compose(rebuilt, new SurveyBoundary(points), true);
             // Only the DIMENSIONS entities are taken from the scratch drawing. The boundary and
@@ -690,7 +689,7 @@ public sealed partial class MainViewModel : ObservableObject
             $"Project ({points.Count} points, {control.Count} control)", DateTimeOffset.Now);
         _metadata.CrsHistory.Add(record);
         CoordinateSystem = plan.TargetName;
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Workspace.ZoomExtent();
         UpdateScaleText();
         ShowSurveySummary();
@@ -733,7 +732,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
             // Every change that reaches here marks the project dirty, including setting the plan
             // to null.
-            _hasUnsavedImport = true;
+            _hasUnsavedChanges = true;
         }
     }
 
@@ -745,7 +744,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             DalveDex.Licensing.LicenseGate.Demand(DalveDex.Licensing.LicensedFeature.EstateLayout);
             _metadata.EstateLayout = value;
-            _hasUnsavedImport = true;
+            _hasUnsavedChanges = true;
         }
     }
 
@@ -755,7 +754,7 @@ public sealed partial class MainViewModel : ObservableObject
         set
         {
             _metadata.CompositeSession = value;
-            _hasUnsavedImport = true;
+            _hasUnsavedChanges = true;
         }
     }
 
@@ -769,7 +768,7 @@ public sealed partial class MainViewModel : ObservableObject
         set
         {
             _metadata.ControlSurvey = value;
-            _hasUnsavedImport = true;
+            _hasUnsavedChanges = true;
             // The overlay is only reloaded when the value differs from what it already holds. Its
             // SettingsChanged handler writes back into this property, and without this check that
             // write would reload the overlay from its own settings.
@@ -783,7 +782,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(record);
         _metadata.CrsHistory.Add(record);
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
     }
 
     /// <summary>The control points that carry their coordinates in the project CRS — the only ones a transform takes.</summary>
@@ -845,8 +844,7 @@ public sealed partial class MainViewModel : ObservableObject
         Workspace.PointPrefix = PointPrefixOf(settings);
         // An environment variable takes precedence over the saved key. The ESRI and Stadia keys
         // come only from the environment.
-        var mapsKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
-        Workspace.BasemapLayer.ApiKey = mapsKey;
+        Workspace.BasemapLayer.ApiKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
         Workspace.BasemapLayer.EsriToken = Environment.GetEnvironmentVariable("BRIDADEX_ESRI_TOKEN") ?? string.Empty;
         Workspace.BasemapLayer.OsmKey = Environment.GetEnvironmentVariable("BRIDADEX_STADIA_MAPS_KEY") ?? string.Empty;
         Workspace.BasemapLayer.Opacity = settings.BasemapOpacity;
@@ -952,8 +950,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var settings = UserSettings.Load(AppPaths.CreateDefault().Settings);
         Workspace.PointPrefix = PointPrefixOf(settings);
-        var mapsKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
-        Workspace.BasemapLayer.ApiKey = mapsKey;
+        Workspace.BasemapLayer.ApiKey = Environment.GetEnvironmentVariable("BRIDADEX_GOOGLE_MAPS_KEY") ?? settings.GoogleMapsApiKey;
         Workspace.BasemapLayer.EsriToken = Environment.GetEnvironmentVariable("BRIDADEX_ESRI_TOKEN") ?? string.Empty;
         Workspace.BasemapLayer.OsmKey = Environment.GetEnvironmentVariable("BRIDADEX_STADIA_MAPS_KEY") ?? string.Empty;
         OnPropertyChanged(nameof(CurrentBasemap));
@@ -1062,7 +1059,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string? ProjectPath { get; private set; }
 
-    public bool IsDirty => _hasUnsavedImport || Workspace.History.IsDirty;
+    public bool IsDirty => _hasUnsavedChanges || Workspace.History.IsDirty;
 
     public IReadOnlyList<SurveyPoint> SurveyPoints => _surveyPoints;
 
@@ -1152,7 +1149,7 @@ public sealed partial class MainViewModel : ObservableObject
         _metadata = new ProjectMetadata();
         Workspace.History.Clear();
         _controlOverlay?.Load(null);
-        _hasUnsavedImport = false;
+        _hasUnsavedChanges = false;
         Workspace.ClearSelection();
         Workspace.CancelPending();
         Workspace.Drawing.Clear();
@@ -1196,7 +1193,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var tie in project.Control.Ties) Control.AddTie(tie);
         _metadata = project.Metadata;
         Workspace.History.Clear();
-        _hasUnsavedImport = false;
+        _hasUnsavedChanges = false;
         Workspace.ClearSelection();
         Workspace.CancelPending();
         Workspace.Drawing.Clear();
@@ -1266,7 +1263,7 @@ public sealed partial class MainViewModel : ObservableObject
         ProjectPath = path;
         ProjectName = _metadata.Name;
         Workspace.History.MarkClean();
-        _hasUnsavedImport = false;
+        _hasUnsavedChanges = false;
         StatusMessage = "Saved to " + Path.GetFileName(path) + ".";
         LogProjectSaved(_logger, path);
         return null;
@@ -1304,7 +1301,7 @@ public sealed partial class MainViewModel : ObservableObject
         // An import replaces the survey outright, so any parcel catalogue from before is dropped
         // along with the control.
         _metadata.Parcels = null;
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Control.Clear();
         OnPropertyChanged(nameof(HasControl));
         CoordinateSystem = string.IsNullOrWhiteSpace(coordinateSystemName) ? "Not set" : coordinateSystemName;
@@ -1358,7 +1355,7 @@ public sealed partial class MainViewModel : ObservableObject
             new DrawingComposer(_precision).Compose(Workspace.Drawing, new SurveyBoundary(points), true);
         else
             DrawingComposer.ComposePoints(Workspace.Drawing, points, "POINTS");
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Workspace.ZoomExtent();
         Workspace.RequestRedraw();
     }
@@ -1617,7 +1614,7 @@ public sealed partial class MainViewModel : ObservableObject
     public void MarkRecovered()
     {
         ProjectPath = null;
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         StatusMessage = "Recovered work opened. Save it where you choose; the original project was not changed.";
     }
 
@@ -1730,7 +1727,7 @@ public sealed partial class MainViewModel : ObservableObject
             string.IsNullOrWhiteSpace(name) ? $"Parcel {catalog.Others.Count + 2}" : name.Trim(),
             projectCrs.Name, layer, [.. points], plan, null, null, null, null, null);
         _metadata.Parcels = catalog with { Others = [.. catalog.Others, parcel] };
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Workspace.ZoomExtent();
         Workspace.RequestRedraw();
     }
@@ -1786,7 +1783,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 Others = [.. catalog.Others.Select(parcel => parcel.Id == id ? parcel with { Name = name.Trim() } : parcel)],
             };
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
     }
 
     internal bool ProjectParcelVisible(ProjectParcel parcel) => ParcelLayers(parcel).Any(layer => layer.IsVisible);
@@ -1794,7 +1791,7 @@ public sealed partial class MainViewModel : ObservableObject
     internal void SetProjectParcelVisibility(ProjectParcel parcel, bool visible)
     {
         foreach (var layer in ParcelLayers(parcel)) layer.IsVisible = visible;
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Workspace.RequestRedraw();
     }
 
@@ -1819,7 +1816,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var entity in Workspace.Drawing.Entities.Where(e => e.LayerName == layer).ToArray())
             Workspace.Drawing.Remove(entity);
         _metadata.Parcels = catalog with { Others = [.. catalog.Others.Where(p => p.Id != id)] };
-        _hasUnsavedImport = true;
+        _hasUnsavedChanges = true;
         Workspace.RequestRedraw();
     }
 

@@ -69,7 +69,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         ? "Correct and check every selected coordinate against the document."
         : string.Join(" ", ImportGeometryValidation.Problems(PreviewPoints));
     public string CoordinateSummary
-    { get { var points = PreviewPoints; if (points.Count < 3) return PlotProblem; var b = new Survey.SurveyBoundary(points); return string.Create(CultureInfo.InvariantCulture, $"{points.Count} points; area {b.Area.SquareMetres:N3} m²; perimeter {b.Perimeter.Metres:N3} m. {PlotProblem}"); } }
+    { get { var points = PreviewPoints; if (points.Count < 3) return PlotProblem; var boundary = new Survey.SurveyBoundary(points); return string.Create(CultureInfo.InvariantCulture, $"{points.Count} points; area {boundary.Area.SquareMetres:N3} m²; perimeter {boundary.Perimeter.Metres:N3} m. {PlotProblem}"); } }
     public void MoveCoordinate(int direction)
     {
         if (SelectedItem is not { Item.Kind: ImportItemKind.Point } row) return;
@@ -544,8 +544,7 @@ public sealed partial class PlanImportViewModel : ObservableObject, IDisposable
         {
             // The first reviewed parcel carries the rest, so the caller receives one object
             // holding every parcel.
-            var first = ReviewedParcels[0] with { AdditionalParcels = ReviewedParcels.Skip(1).ToList() };
-            return first;
+            return ReviewedParcels[0] with { AdditionalParcels = ReviewedParcels.Skip(1).ToList() };
         }
         return AcceptCurrent();
     }

@@ -218,18 +218,18 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         PlanLayout? l = Layout;
         if (l is null)
             return;
-        PageRect b = GroupBounds(l);
-        if (!b.IsUsable)
+        PageRect bounds = GroupBounds(l);
+        if (!bounds.IsUsable)
             return;
         PageRect frame = l.FrameInner;
         // The target is the group's left edge. For example, with an inner frame X=10 and width 180
         // (Centre.X=100) and a group width of 60, centre gives 70 and right gives 130.
         double targetX = horizontal < 0 ? frame.X
-            : horizontal > 0 ? frame.Right - b.Width
-            : frame.Centre.X - b.Width / 2.0;
+            : horizontal > 0 ? frame.Right - bounds.Width
+            : frame.Centre.X - bounds.Width / 2.0;
         // The offset is measured from the whole group's bounds but applied to TitleX, so the group
         // keeps its shape. A linked scale bar is included in the bounds.
-        double dx = targetX - b.X;
+        double dx = targetX - bounds.X;
         EditLayout(
             horizontal < 0 ? "Align title block left" : horizontal > 0 ? "Align title block right" : "Align title block centre",
             s => s with { TitleX = Math.Round(s.TitleX + dx, 2) });

@@ -178,8 +178,8 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
             // Without a recognised State there is no list to check against, so an unresolved Local
             // Government shows no notice.
             if (!string.IsNullOrWhiteSpace(LocalGovernment) && LocalGovernmentSelection is null)
-                return StateSelection is { } of
-                    ? $"The saved Local Government \"{LocalGovernment}\" is not an LGA of {of}. Choose one from the list; until then it prints as saved."
+                return StateSelection is { } stateName
+                    ? $"The saved Local Government \"{LocalGovernment}\" is not an LGA of {stateName}. Choose one from the list; until then it prints as saved."
                     : string.Empty;
             return string.Empty;
         }
@@ -207,11 +207,11 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         loadingAreas = true;
         try
         {
-            State = NigerianAdministrativeAreas.TryResolveState(state, out string? of) ? of : state;
+            State = NigerianAdministrativeAreas.TryResolveState(state, out string? resolvedState) ? resolvedState : state;
             // Resolved against State as just assigned, i.e. against the list spelling when the
             // loaded State was recognised.
-            LocalGovernment = NigerianAdministrativeAreas.TryResolveLocalGovernmentArea(State, localGovernment, out string? inOf)
-                ? inOf : localGovernment;
+            LocalGovernment = NigerianAdministrativeAreas.TryResolveLocalGovernmentArea(State, localGovernment, out string? resolvedLocalGovernment)
+                ? resolvedLocalGovernment : localGovernment;
         }
         finally
         {
@@ -371,9 +371,9 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         // the control map must also fit the sheet template the layout was drafted with
         if (layout.Drafting?.SheetTemplate is { } template)
         {
-            var boxes2D = template.FitProblem(layout.Page, [("control map", patch)]);
+            var problem = template.FitProblem(layout.Page, [("control map", patch)]);
             // Only whether a problem exists matters here; its text is not used.
-            if (boxes2D.Length > 0) return "template";
+            if (problem.Length > 0) return "template";
         }
         return null;
     }

@@ -136,7 +136,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
 
             // Only the charting arrow keeps the template's side labels.
             var charting = arrow is null or "Charting";
-            var styled = PlanAppearances.Apply(SelectedTemplate, appearance) with
+            return PlanAppearances.Apply(SelectedTemplate, appearance) with
             {
                 ShowPointLabels = ShowPointLabels,
                 AnnotateLegs = ShowDimensions,
@@ -156,7 +156,6 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
                     : [.. SelectedTemplate.HeaderFooterLines.Where(line =>
                         !line.Contains("{Area}", StringComparison.Ordinal))],
             };
-            return styled;
         }
     }
 
@@ -422,8 +421,8 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         NotifyLayoutEdited();
         ReferenceControl = s.ReferenceControl ?? string.Empty;
         // Text that does not parse falls back to Fit.
-        InsetSize = Enum.TryParse<ControlInsetSize>(s.InsetSize, out var sz)
-            ? sz : ControlInsetSize.Fit;
+        InsetSize = Enum.TryParse<ControlInsetSize>(s.InsetSize, out var size)
+            ? size : ControlInsetSize.Fit;
         InsetWidth = s.InsetWidthMillimetres.ToString(CultureInfo.InvariantCulture);
         InsetHeight = s.InsetHeightMillimetres.ToString(CultureInfo.InvariantCulture);
         InsetX = s.InsetXMillimetres.ToString(CultureInfo.InvariantCulture);
@@ -433,7 +432,7 @@ public sealed partial class SurveyPlanViewModel : ObservableObject
         UseMasterFont = s.UseMasterFont;
         MasterBold = s.MasterBold;
         MasterItalic = s.MasterItalic;
-        TextCase = Enum.TryParse<PlanTextCase>(s.TextCase, out var c) ? c : PlanTextCase.Original;
+        TextCase = Enum.TryParse<PlanTextCase>(s.TextCase, out var textCase) ? textCase : PlanTextCase.Original;
         OuterBorder = s.OuterBorderMillimetres?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         InnerBorder = s.InnerBorderMillimetres?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         roleStyles = s.RoleStyles

@@ -499,7 +499,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         Rect? selected = SelectedEntity >= 0 ? Box(Entities[SelectedEntity]) : null;
         // Handles are tested only on the primary box. A handle hit on a locked object falls
         // through to ordinary hit-testing.
-        int handle = selected is { } box ? HandleAt(box, start) is int h ? h : -1 : -1;
+        int handle = selected is { } box ? HandleAt(box, start) : -1;
         if (handle >= 0 && !Entities[SelectedEntity].Locked)
         {
             gesture = new("resize", handle, start, [.. Entities], [SelectedEntity], selected!.Value);
@@ -885,8 +885,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
     public void SetSelectedImage(byte[] image)
     {
         ArgumentNullException.ThrowIfNull(image);
-        TemplateEntity? selected = Primary;
-        if (selected?.Kind == TemplateEntityKind.Logo)
+        if (Primary?.Kind == TemplateEntityKind.Logo)
             Edit(e => e with { Image = Convert.ToBase64String(image) });
     }
 
@@ -902,13 +901,13 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         // The block centre is 40 mm inside the right margin, and its top baseline is 48 mm above
         // the bottom margin. The texts below then occupy roughly the last 47 mm.
         double cx = w - Margin - 40, baseline = h - Margin - 48;
-        static double[] S(double x, double y, ref (double w, double h, double cx, string group) ctx) =>
+        static double[] ToRatio(double x, double y, ref (double w, double h, double cx, string group) ctx) =>
             new[] { x / ctx.w, y / ctx.h };
         static TemplateEntity Text(double y, string text, double height, bool bold,
             ref (double w, double h, double cx, string group) ctx) => new()
             {
                 Kind = TemplateEntityKind.Text,
-                Points = [S(ctx.cx, y, ref ctx)], Text = text, TextHeightMillimetres = height,
+                Points = [ToRatio(ctx.cx, y, ref ctx)], Text = text, TextHeightMillimetres = height,
                 Alignment = "Centre", Bold = bold, Group = ctx.group,
                 AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Middle, Layer = "TEMPLATE",
             };
@@ -917,7 +916,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         Entities.Add(new()
         {
             Kind = TemplateEntityKind.Line, LineWeightMillimetres = .3, Group = group,
-            Points = [S(cx - 30, baseline + 18, ref ctx), S(cx + 30, baseline + 18, ref ctx)],
+            Points = [ToRatio(cx - 30, baseline + 18, ref ctx), ToRatio(cx + 30, baseline + 18, ref ctx)],
             AnchorX = HorizontalAnchor.Centre, AnchorY = VerticalAnchor.Middle, Layer = "TEMPLATE",
         });
         Entities.Add(Text(baseline + 22, "SIGNATURE", 2.4, false, ref ctx));
@@ -933,14 +932,14 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
     public void ApplyDefaultLayout()
     {
         Checkpoint();
-        SheetTemplate d = TemplateLayout.NigerianDefault(
+        SheetTemplate defaultLayout = TemplateLayout.NigerianDefault(
             Name, PaperSize.FromName(paperName)
              ?? PaperSize.Custom(paperName, Math.Min(PaperWidth, PaperHeight), Math.Max(PaperWidth, PaperHeight), LengthUnit.Millimetre),
             PaperWidth > PaperHeight);
-        Replace(d.Entities.ToList());
+        Replace(defaultLayout.Entities.ToList());
         foreach (TemplateRegionRow region in Regions) region.PropertyChanged -= OnRowChanged;
         Regions.Clear();
-        foreach (TemplateRegion r in d.Regions)
+        foreach (TemplateRegion r in defaultLayout.Regions)
             Add(new TemplateRegionRow
             { Kind = r.Kind, Name = r.Name, Anchor = r.Anchor,
               X = Math.Round(r.X * PaperWidth, 1), Y = Math.Round(r.Y * PaperHeight, 1),
@@ -1061,8 +1060,7 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
         set
         {
             if (!double.IsFinite(value) || value < .5) return;
-            TemplateEntity? primary = Primary;
-            if (primary?.Kind == TemplateEntityKind.Text)
+            if (Primary?.Kind == TemplateEntityKind.Text)
                 Edit(e => e with { TextHeightMillimetres = value });
         }
     }
@@ -1291,8 +1289,8 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
             // <= test let a later entity win a tie.
             double dx = Math.Max(0, Math.Max(b.X - x, x - b.Right)) * PaperWidth;
             double dy = Math.Max(0, Math.Max(b.Y - y, y - b.Bottom)) * PaperHeight;
-            double d = double.Hypot(dx, dy);
-            if (d <= bestDistance) { bestDistance = d; best = i; }
+            double distance = double.Hypot(dx, dy);
+            if (distance <= bestDistance) { bestDistance = distance; best = i; }
         }
         Select(best);
     }
@@ -1321,12 +1319,12 @@ public sealed partial class TemplateEditorViewModel : ObservableObject
     public void DuplicateSelected()
     {
         if (SelectedEntity < 0) return;
-        TemplateEntity d = Entities[SelectedEntity];
+        TemplateEntity source = Entities[SelectedEntity];
         double dx = 5 / PaperWidth, dy = 5 / PaperHeight;
-        Entities.Add(d with
+        Entities.Add(source with
         {
             Locked = false,
-            Points = d.Points.Select(p => new[] { p[0] + dx, p[1] + dy }).ToList(),
+            Points = source.Points.Select(p => new[] { p[0] + dx, p[1] + dy }).ToList(),
         });
         selection.Clear();
         selection.Add(Entities.Count - 1);
