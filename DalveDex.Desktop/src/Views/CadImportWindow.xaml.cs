@@ -14,7 +14,7 @@ namespace DalveDex.Desktop.Views;
 public partial class CadImportWindow : Window
 {
     private readonly string crs;
-    private readonly BoundingBox? open;
+    private readonly BoundingBox? openExtent;
     private CadFileContent? content;
 
     public CadImportWindow(string crs, List<IReadOnlyList<Coordinate>> outlines)
@@ -24,7 +24,7 @@ public partial class CadImportWindow : Window
         WindowPlacement.Attach(this);
         this.crs = string.IsNullOrWhiteSpace(crs) ? "Not set" : crs;
         var corners = outlines.SelectMany(outline => outline).ToList();
-        open = corners.Count == 0 ? null : BoundingBox.FromCoordinates(corners);
+        openExtent = corners.Count == 0 ? null : BoundingBox.FromCoordinates(corners);
     }
 
     /// <summary>The drawing read from the file; null until Import is clicked.</summary>
@@ -84,7 +84,7 @@ public partial class CadImportWindow : Window
         var placed = BoundingBox.FromCorners(CadImporter.Map(new Coordinate(extent.MinEasting, extent.MinNorthing), options),
             CadImporter.Map(new Coordinate(extent.MaxEasting, extent.MaxNorthing), options));
         var text = "The drawing will cover " + placed + ".";
-        if (open is { } survey)
+        if (openExtent is { } survey)
         {
             bool overlaps = placed.MinEasting <= survey.MaxEasting && survey.MinEasting <= placed.MaxEasting
                 && placed.MinNorthing <= survey.MaxNorthing && survey.MinNorthing <= placed.MaxNorthing;

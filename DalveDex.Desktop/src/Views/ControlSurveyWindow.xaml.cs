@@ -400,9 +400,8 @@ public partial class ControlSurveyWindow : Window
         var route = overlay?.Route;
         if (route is null) { EditorStatus.Text = "Generate a traverse to edit it here."; return; }
 
-        // 400 is the leg length limit in metres, the same figure as the "EXCEEDS 400 m" text
-        // below.
-        var report = route.Validate(400);
+        // The leg length limit in metres, the same figure as the "EXCEEDS 400 m" text below.
+        var report = route.Validate(TraverseRouteGenerator.MaximumLegMetres);
         var state = new StringBuilder();
         state.AppendLine("CONTROL TRAVERSE");
         state.AppendLine($"Entry: {route.EntryPoint?.Name ?? "-"}   Exit: {route.ExitPoint?.Name ?? "-"}");
@@ -463,14 +462,14 @@ public partial class ControlSurveyWindow : Window
     private void Undo() { editor?.History.Undo(); UpdateEditorStatus(); }
     private void Redo() { editor?.History.Redo(); UpdateEditorStatus(); }
 
-    private void OnEditorFitClicked(object s, RoutedEventArgs e) => FitEditor();
-    private void OnEditorUndoClicked(object s, RoutedEventArgs e) => Undo();
-    private void OnEditorRedoClicked(object s, RoutedEventArgs e) => Redo();
+    private void OnEditorFitClicked(object sender, RoutedEventArgs e) => FitEditor();
+    private void OnEditorUndoClicked(object sender, RoutedEventArgs e) => Undo();
+    private void OnEditorRedoClicked(object sender, RoutedEventArgs e) => Redo();
 
-    private void OnLockPegsClicked(object s, RoutedEventArgs e)
+    private void OnLockPegsClicked(object sender, RoutedEventArgs e)
     { if (overlay is not null) overlay.IsLocked = LockPegs.IsChecked == true; }
 
-    private void OnSnapClicked(object s, RoutedEventArgs e)
+    private void OnSnapClicked(object sender, RoutedEventArgs e)
     { if (overlay is not null) overlay.SnapEnabled = SnapToggle.IsChecked == true; }
 
     private void OnResetAnnotationsClicked(object sender, RoutedEventArgs e) => ResetLayout();
@@ -710,17 +709,17 @@ public partial class ControlSurveyWindow : Window
     private void OnObservationRoleChosen(object sender, EventArgs e)
     {
         var bearing = InitialBearingPicker.SelectedItem as string;
-        var originId = PointOfOriginPicker.SelectedItem as string;
+        var origin = PointOfOriginPicker.SelectedItem as string;
         // Closing a drop-down without changing either pick sends nothing to the view model.
-        if (bearing == viewModel.InitialBearingLeg && originId == viewModel.PointOfOriginLeg) return;
+        if (bearing == viewModel.InitialBearingLeg && origin == viewModel.PointOfOriginLeg) return;
         // Two null picks are equal without a clash, so the check needs a non-null bearing.
-        if (bearing is not null && bearing == originId)
+        if (bearing is not null && bearing == origin)
         {
             // One station cannot be both; the one just picked keeps its place.
-            if (sender == InitialBearingPicker) originId = null;
+            if (sender == InitialBearingPicker) origin = null;
             else bearing = null;
         }
-        viewModel.SetObservationRoles(bearing, originId);
+        viewModel.SetObservationRoles(bearing, origin);
     }
     private void OnRegenerateClicked(object sender, RoutedEventArgs e) => Regenerate();
 

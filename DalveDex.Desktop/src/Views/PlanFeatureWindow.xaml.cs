@@ -201,18 +201,18 @@ public partial class PlanFeatureWindow : Window
         var box = BoundingBox.FromCoordinates(lines.SelectMany(l => l));
         // ActualWidth stays 0 until the first layout pass, so 500 stands in until
         // OnPreviewSizeChanged redraws at the real size.
-        double width0 = RoadPreview.ActualWidth > 0 ? RoadPreview.ActualWidth : 500;
-        double height = RoadPreview.Height;
+        double canvasWidth = RoadPreview.ActualWidth > 0 ? RoadPreview.ActualWidth : 500;
+        double canvasHeight = RoadPreview.Height;
         const double margin = 12;
         // The smaller of the two ratios fits the whole drawing into the canvas. The 0.000001 floor
         // keeps a purely north–south or east–west line from dividing by zero. For a 500 by 220
         // canvas and a 100 by 50 m box: min(476/100, 196/50) = 3.92 px per metre.
-        double scale = Math.Min((width0 - 2 * margin) / Math.Max(box.Width, 0.000001),
-                                (height - 2 * margin) / Math.Max(box.Height, 0.000001));
+        double scale = Math.Min((canvasWidth - 2 * margin) / Math.Max(box.Width, 0.000001),
+                                (canvasHeight - 2 * margin) / Math.Max(box.Height, 0.000001));
         // Centres the drawing. With the numbers above, ox = (500 − 392)/2 = 54 and oy = (220 −
         // 196)/2 = 12.
-        double ox = (width0 - box.Width * scale) / 2;
-        double oy = (height - box.Height * scale) / 2;
+        double ox = (canvasWidth - box.Width * scale) / 2;
+        double oy = (canvasHeight - box.Height * scale) / 2;
         // Screen y grows downward while northing grows upward, so y is measured down from the top
         // edge of the box.
         Point P(Coordinate c) => new(ox + (c.Easting - box.MinEasting) * scale,
@@ -332,8 +332,8 @@ public partial class PlanFeatureWindow : Window
             ExtendEndMetres = isRoad ? extendEnd : 0,
             LineWidthMillimetres = lineWidth,
             Colour = colour,
-            DashMillimetres = TryNumber(DashBox.Text, out double d) && d > 0 ? d : 3,
-            GapMillimetres = TryNumber(GapBox.Text, out double g) && g > 0 ? g : 2,
+            DashMillimetres = TryNumber(DashBox.Text, out double dash) && dash > 0 ? dash : 3,
+            GapMillimetres = TryNumber(GapBox.Text, out double gap) && gap > 0 ? gap : 2,
             LabelPosition = LabelSlider.Value,
         };
         // The with expression hands out a copy of the record rather than the instance built here.

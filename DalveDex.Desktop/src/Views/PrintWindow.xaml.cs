@@ -76,8 +76,8 @@ public partial class PrintWindow : Window
             ? string.Format(
                 CultureInfo.CurrentCulture,
                 "Printable area {0:F0} × {1:F0} mm",
-                PrintablePage.Width / 3.7795275590551185,
-                PrintablePage.Height / 3.7795275590551185)
+                PrintablePage.Width / PlanDocumentPaginator.UnitsPerMillimetre,
+                PrintablePage.Height / PlanDocumentPaginator.UnitsPerMillimetre)
             : "The printable area is not known until a printer is chosen.";
     }
 

@@ -303,8 +303,7 @@ loading = false;
     private void OnCheckUpdatesClicked(object sender, RoutedEventArgs e)
     {
         // The window is modal and owned by Settings, so it stays above this window until closed.
-        var updates = new UpdateWindow { Owner = this };
-        updates.ShowDialog();
+        new UpdateWindow { Owner = this }.ShowDialog();
     }
 
     private void OnOpenCloudClicked(object sender, RoutedEventArgs e)
@@ -332,9 +331,9 @@ loading = false;
             return;
         }
 
-        string reality = ThemeManager.WindowsUsesLightTheme() ? "light" : "dark";
+        string windowsMode = ThemeManager.WindowsUsesLightTheme() ? "light" : "dark";
         SystemNote.Text =
-            $"Windows is currently set to {reality} mode. BRIDADEX follows it, "
+            $"Windows is currently set to {windowsMode} mode. BRIDADEX follows it, "
             + "including while running, when this option is chosen.";
     }
 }

@@ -84,10 +84,10 @@ namespace DalveDex.Desktop.Views
             // Leading and trailing spaces are removed before committing, so " NSW " and "NSW"
             // store the same selection.
             string text = box.Text?.Trim() ?? string.Empty;
-            bool state = ReferenceEquals(box, StateBox);
+            bool isStateBox = ReferenceEquals(box, StateBox);
             if (text.Length > 0)
             {
-                if (state)
+                if (isStateBox)
                 {
                     viewModel.StateSelection = text;
                 }
@@ -97,7 +97,7 @@ namespace DalveDex.Desktop.Views
                 }
             }
 
-            string saved = state ? viewModel.StateSelection : viewModel.LocalGovernmentSelection;
+            string saved = isStateBox ? viewModel.StateSelection : viewModel.LocalGovernmentSelection;
             // After a commit, or after an empty entry, the box is rewritten to the saved value, so
             // blank or whitespace text snaps back to the previous selection. The ordinal check
             // skips the write when the text already matches, which avoids disturbing the caret and
@@ -213,11 +213,11 @@ namespace DalveDex.Desktop.Views
 
         private void OnTitleBlockDragCompleted(object? sender, EventArgs e)
         {
-            if (titleBlockOrigin is (var blockStart, var blockTop))
+            if (titleBlockOrigin is (var startX, var startY))
             {
                 // Only the start position is passed; the end position is whatever the previews
                 // last set, and the pair forms a single undo entry.
-                viewModel.CommitTitleBlockDrag(blockStart, blockTop);
+                viewModel.CommitTitleBlockDrag(startX, startY);
             }
             titleBlockOrigin = null;
         }
@@ -231,9 +231,9 @@ namespace DalveDex.Desktop.Views
 
         private void OnLegTableDragCompleted(object? sender, EventArgs e)
         {
-            if (legTableOrigin is (var tableStart, var tableTop))
+            if (legTableOrigin is (var startX, var startY))
             {
-                viewModel.CommitLegTableDrag(tableStart, tableTop);
+                viewModel.CommitLegTableDrag(startX, startY);
             }
             legTableOrigin = null;
         }
@@ -247,9 +247,9 @@ namespace DalveDex.Desktop.Views
 
         private void OnReferenceDragCompleted(object? sender, EventArgs e)
         {
-            if (referenceOrigin is (var start1, var start2))
+            if (referenceOrigin is (var startX, var startY))
             {
-                viewModel.CommitReferenceDrag(start1, start2);
+                viewModel.CommitReferenceDrag(startX, startY);
             }
             referenceOrigin = null;
         }
@@ -289,9 +289,9 @@ namespace DalveDex.Desktop.Views
 
         private void OnParcelDragCompleted(object? sender, EventArgs e)
         {
-            if (dragOrigin is (var start1, var start2))
+            if (dragOrigin is (var startX, var startY))
             {
-                viewModel.CommitDrag(start1, start2);
+                viewModel.CommitDrag(startX, startY);
             }
             dragOrigin = null;
         }
@@ -475,8 +475,7 @@ namespace DalveDex.Desktop.Views
             {
                 return;
             }
-            var window = new ExportWindow(new ExportViewModel(document, MetadataFor(document), SuggestedPath())) { Owner = this };
-            window.ShowDialog();
+            new ExportWindow(new ExportViewModel(document, MetadataFor(document), SuggestedPath())) { Owner = this }.ShowDialog();
         }
 
         private void OnPrintClicked(object sender, RoutedEventArgs e)

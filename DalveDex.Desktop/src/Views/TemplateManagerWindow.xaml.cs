@@ -199,8 +199,7 @@ public partial class TemplateManagerWindow : Window
     /// </summary>
     private void Edit(SheetTemplate template)
     {
-        var viewModel = new TemplateEditorViewModel(template);
-        var editor = new TemplateEditorWindow(viewModel) { Owner = this };
+        var editor = new TemplateEditorWindow(new TemplateEditorViewModel(template)) { Owner = this };
         if (editor.ShowDialog() is true && editor.Result is { } result)
         {
             // Saved before Reload, so the refreshed list already holds the edited version.

@@ -51,7 +51,7 @@ public static class TitleBarTheme
         {
             // Dead references are pruned, along with windows that are neither loaded nor have a
             // handle.
-            Tracked.RemoveAll(r => !r.TryGetTarget(out var window) || (!window.IsLoaded && !IsHandled(window)));
+            Tracked.RemoveAll(r => !r.TryGetTarget(out var window) || (!window.IsLoaded && !HasHandle(window)));
             foreach (var reference in Tracked)
                 if (reference.TryGetTarget(out var window)) Apply(window);
         }
@@ -92,5 +92,5 @@ public static class TitleBarTheme
         }
     }
 
-    private static bool IsHandled(Window window) => new WindowInteropHelper(window).Handle != nint.Zero;
+    private static bool HasHandle(Window window) => new WindowInteropHelper(window).Handle != nint.Zero;
 }

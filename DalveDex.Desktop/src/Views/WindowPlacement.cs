@@ -110,11 +110,11 @@ public static partial class WindowPlacement
         // below but is not fitted.
         var placed = window.WindowStartupLocation == WindowStartupLocation.Manual
             && !double.IsNaN(window.Left) && !double.IsNaN(window.Top);
-        var content = window.SizeToContent != SizeToContent.Manual;
+        var sizesToContent = window.SizeToContent != SizeToContent.Manual;
         // Only a resizable window that does not size to its content has its geometry
         // remembered.
         var remember = window.ResizeMode is ResizeMode.CanResize
-            or ResizeMode.CanResizeWithGrip && !content;
+            or ResizeMode.CanResizeWithGrip && !sizesToContent;
         var saved = remember ? Saved(key) : null;
         var screen = ScreenFor(window, saved);
         // An override replaces the screen's work area whole.
@@ -136,21 +136,21 @@ public static partial class WindowPlacement
         var minimum = new Size(window.MinWidth, window.MinHeight);
         // The window is capped at the work area, a resizable one with its frame allowed
         // past it, and its minimum size is kept within the work area.
-        var maximised = window.ResizeMode is ResizeMode.CanResize or ResizeMode.CanResizeWithGrip
+        var frameAllowance = window.ResizeMode is ResizeMode.CanResize or ResizeMode.CanResizeWithGrip
             ? MaximisedFrameAllowance : 0;
         // An explicit MaxWidth smaller than the work area is kept. An unset or larger one becomes
         // the work width plus the allowance, for example 1920 + 24 = 1944.
         window.MaxWidth = Math.Min(
-            double.IsInfinity(window.MaxWidth) ? work.Width + maximised : window.MaxWidth,
-            work.Width + maximised);
+            double.IsInfinity(window.MaxWidth) ? work.Width + frameAllowance : window.MaxWidth,
+            work.Width + frameAllowance);
         window.MaxHeight = Math.Min(
-            double.IsInfinity(window.MaxHeight) ? work.Height + maximised : window.MaxHeight,
-            work.Height + maximised);
+            double.IsInfinity(window.MaxHeight) ? work.Height + frameAllowance : window.MaxHeight,
+            work.Height + frameAllowance);
         // Cut to the work area so that a minimum size cannot force the window past the screen.
         window.MinWidth = Math.Min(window.MinWidth, work.Width);
         window.MinHeight = Math.Min(window.MinHeight, work.Height);
         if (placed) return;
-        if (content)
+        if (sizesToContent)
         {
             // The size is left to the content; only the position is fitted.
             window.WindowStartupLocation = WindowStartupLocation.Manual;
