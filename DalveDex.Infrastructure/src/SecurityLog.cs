@@ -42,6 +42,6 @@ public static class SecurityLog
     /// Line breaks become spaces so one event stays on one line, and the result is cut to 300
     /// characters; null becomes empty.
     /// </summary>
-    private static string Sanitise(string detail) => (detail ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ') is { Length: > 300 } cleaned
-        ? cleaned[..300] : (detail ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ');
+    private static string Sanitise(string text) => (text ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ') is { Length: > 300 } cleaned
+        ? cleaned[..300] : (text ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ');
 }

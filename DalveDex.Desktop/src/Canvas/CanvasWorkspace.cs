@@ -56,7 +56,7 @@ public sealed partial class CanvasWorkspace
 	public Camera Camera { get; } = new();
 
 	/// <summary>Undo/redo over canvas edits.</summary>
-	public CommandHistory History { get; } = new(100);
+	public CommandHistory History { get; } = new(CommandHistory.DefaultCapacity);
 
 	/// <summary>Whether to draw the grid.</summary>
 	public bool ShowGrid { get; set; } = true;
@@ -352,7 +352,7 @@ public sealed partial class CanvasWorkspace
 		isMovingSelection = ActiveTool == SurveyTool.Select
 			&& (modifiers & (CanvasModifiers.Shift | CanvasModifiers.Control)) == 0
 			&& selection.Count > 0
-			&& PickService.Pick(Drawing, Camera, position, 7.0) is { } picked
+			&& PickService.Pick(Drawing, Camera, position, PickService.DefaultTolerancePixels) is { } picked
 			&& selection.Contains(picked.Id);
 	}
 
@@ -584,8 +584,7 @@ public sealed partial class CanvasWorkspace
 		var readout = string.Empty;
 		if (PlotSession.TryParseLeg(partial, out var distance, out var bearing))
 		{
-			var next = PlotSession.Advance(points[^1], distance, bearing);
-			points.Add(next);
+			points.Add(PlotSession.Advance(points[^1], distance, bearing));
 			readout = string.Create(CultureInfo.InvariantCulture, $"{distance:F3} m at {bearing.Degrees:F4} deg");
 		}
 		else if (!partial.TrimStart().StartsWith('@')
@@ -653,13 +652,13 @@ public sealed partial class CanvasWorkspace
 		var last = Camera.ToScreen(session.Points[^1]);
 		var marginX = Camera.Viewport.Width * 0.08;
 		var marginY = Camera.Viewport.Height * 0.08;
-		const double shift = 0.15;
+		const double marginFraction = 0.15;
 		// The margin is 8% of each viewport dimension; on an 800 × 600 view the last point must
 		// stay within x 64–736 and y 48–552, or the whole plot is refitted.
 		if (last.X >= marginX && last.X <= Camera.Viewport.Width - marginX &&
 			last.Y >= marginY && last.Y <= Camera.Viewport.Height - marginY)
 			return;
-		Camera.ZoomTo(BoundingBox.FromCoordinates(session.Points), shift);
+		Camera.ZoomTo(BoundingBox.FromCoordinates(session.Points), marginFraction);
 	}
 
 	/// <summary>Uses a canvas click as a plot point; null when no plot with points is in progress.</summary>
@@ -797,7 +796,7 @@ public sealed partial class CanvasWorkspace
 
 	private void ApplyPick(ScreenPoint position, CanvasModifiers modifiers)
 	{
-		var entity = PickService.Pick(Drawing, Camera, position, 7.0);
+		var entity = PickService.Pick(Drawing, Camera, position, PickService.DefaultTolerancePixels);
 		if (entity is null)
 		{
 			if ((modifiers & (CanvasModifiers.Shift | CanvasModifiers.Control)) == 0)
@@ -886,7 +885,7 @@ public sealed partial class CanvasWorkspace
 	{
 		var previous = Hovered;
 		Hovered = ActiveTool is SurveyTool.Select or SurveyTool.Identify
-			? PickService.Pick(Drawing, Camera, position, 7.0)?.Id
+			? PickService.Pick(Drawing, Camera, position, PickService.DefaultTolerancePixels)?.Id
 			: null;
 		// Hover changes always repaint here; PointerMoved repaints too, but this also covers a
 		// hover change with no other update.

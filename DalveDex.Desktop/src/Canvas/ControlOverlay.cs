@@ -78,7 +78,7 @@ public sealed partial class ControlOverlay
 	/// The report is rebuilt on each read against a 400 m leg limit, the same figure used in the
 	/// hover and leg labels.
 	/// </summary>
-	public RouteReport? Report => this.route?.Validate(400.0);
+	public RouteReport? Report => this.route?.Validate(TraverseRouteGenerator.MaximumLegMetres);
 
 	public void Load(ControlSurveySettings? value)
 	{
@@ -486,13 +486,13 @@ public sealed partial class ControlOverlay
 
 			for (int i = 0; i + 1 < path.Count; i++)
 			{
-				double d = ToSegment(at, camera.ToScreen(path[i].Position), camera.ToScreen(path[i + 1].Position));
+				double distance = ToSegment(at, camera.ToScreen(path[i].Position), camera.ToScreen(path[i + 1].Position));
 
 				// The nearest leg within 6 px is chosen, using distance to the segment rather than
 				// to its endpoints.
-				if (d <= LegPickPixels && d < best)
+				if (distance <= LegPickPixels && distance < best)
 				{
-					best = d;
+					best = distance;
 					leg = new OverlayHit(OverlayHitKind.Leg, half, i);
 				}
 			}
@@ -609,7 +609,7 @@ public sealed partial class ControlOverlay
 			case OverlayHitKind.ControlStation:
 				{
 					// A display offset only; the traverse itself does not change.
-					if (g.Hit.StationId is { } sid)
+					if (g.Hit.StationId is { } stationId)
 					{
 						// The offset accumulates onto the station's offset at gesture start. A
 						// missing or short entry counts as 0,0.
@@ -618,7 +618,7 @@ public sealed partial class ControlOverlay
 						double curX = 0;
 						double curY = 0;
 
-						if (g.Settings.StationDisplayOffsets.TryGetValue(sid, out double[]? cur) && cur.Length >= 2)
+						if (g.Settings.StationDisplayOffsets.TryGetValue(stationId, out double[]? cur) && cur.Length >= 2)
 						{
 							curX = cur[0];
 							curY = cur[1];
@@ -628,7 +628,7 @@ public sealed partial class ControlOverlay
 						// "before" settings of the undo step keep their original offsets.
 						var offsets = new Dictionary<string, double[]>(g.Settings.StationDisplayOffsets)
 						{
-							[sid] = new[] { curX + dx, curY + dy }
+							[stationId] = new[] { curX + dx, curY + dy }
 						};
 						this.settings = g.Settings with { StationDisplayOffsets = offsets };
 						this.Rebuild();
@@ -986,7 +986,7 @@ public sealed partial class ControlOverlay
 				var (bearing, distance) = SurveyMath.Inverse(from.Position, to.Position);
 
 				text = string.Create(CultureInfo.InvariantCulture,
-					$"Leg {from.Name} → {to.Name}   {BearingText.Format(bearing)}   {distance.Metres:F2} m   {(distance.Metres < 400.0 ? "OK" : "EXCEEDS 400 m")}");
+					$"Leg {from.Name} → {to.Name}   {BearingText.Format(bearing)}   {distance.Metres:F2} m   {(distance.Metres < TraverseRouteGenerator.MaximumLegMetres ? "OK" : "EXCEEDS 400 m")}");
 			}
 			else if (hit is { Kind: OverlayHitKind.EntryPoint or OverlayHitKind.ExitPoint } end)
 			{
@@ -1064,7 +1064,7 @@ public sealed partial class ControlOverlay
 				1.0);
 		}
 
-		var report = this.route?.Validate(400.0);
+		var report = this.route?.Validate(TraverseRouteGenerator.MaximumLegMetres);
 		var named = new HashSet<string>(StringComparer.Ordinal);
 		// Report legs run inbound then outbound. With 4 points on the inbound path, legs 0–2 are
 		// inbound and leg 3 is outbound leg 0.
@@ -1076,11 +1076,11 @@ public sealed partial class ControlOverlay
 			var from = camera.ToScreen(check.From.Position);
 			var to = camera.ToScreen(check.To.Position);
 
-			bool underLimit = !check.UnderLimit || check.CrossesCal;
-			var half = n < firstReturnLeg ? (RouteLeg.Inbound, n) : (RouteLeg.Outbound, n - firstReturnLeg);
-			bool selected = this.SelectedLeg is { } s && (s.Half, s.Index) == half;
+			bool flagged = !check.UnderLimit || check.CrossesCal;
+			var legRef = n < firstReturnLeg ? (RouteLeg.Inbound, n) : (RouteLeg.Outbound, n - firstReturnLeg);
+			bool selected = this.SelectedLeg is { } s && (s.Half, s.Index) == legRef;
 
-			if (underLimit)
+			if (flagged)
 			{
 				// The end names of these legs are collected so their pegs are drawn in parcel ink
 				// below.
@@ -1097,7 +1097,7 @@ public sealed partial class ControlOverlay
 			surface.DrawLine(
 				from,
 				to,
-				new StrokeStyle(underLimit ? parcelInk : ink, underLimit ? 2.0 : 1.3, LineStyle.Dashed));
+				new StrokeStyle(flagged ? parcelInk : ink, flagged ? 2.0 : 1.3, LineStyle.Dashed));
 
 			placer.Line(from, to);
 
@@ -1108,7 +1108,7 @@ public sealed partial class ControlOverlay
 				from,
 				to,
 				record,
-				underLimit ? small with { Colour = parcelInk, Bold = true } : small,
+				flagged ? small with { Colour = parcelInk, Bold = true } : small,
 				40.0,
 				n < firstReturnLeg ? 1 : -1);
 		}
@@ -1280,11 +1280,11 @@ public sealed partial class ControlOverlay
 			return false;
 		}
 
-		double k = PixelsPerMillimetre(scene, camera);
+		double pixelsPerMillimetre = PixelsPerMillimetre(scene, camera);
 
 		// A non-finite or zero scale would give useless widths and sizes, so the live drawing is
 		// used.
-		if (!double.IsFinite(k) || k <= 0)
+		if (!double.IsFinite(pixelsPerMillimetre) || pixelsPerMillimetre <= 0)
 		{
 			return false;
 		}
@@ -1299,7 +1299,7 @@ public sealed partial class ControlOverlay
 		RgbaColor Colour(SceneInk i) => Layout.ControlMapColours.For(i, ink, parcelInk, this.DarkTheme);
 		// A weight of 1 is 0.25 mm on paper, scaled to pixels with a floor of 0.8 px. For example,
 		// at 4 px/mm it is 1 px.
-		double Width(double weight) => Math.Max(0.8, 0.25 * weight * k);
+		double Width(double weight) => Math.Max(0.8, 0.25 * weight * pixelsPerMillimetre);
 
 		// Traverse, chain and cal lines are drawn first; all other plan lines go over the highlights.
 		static bool IsNotRouteLine(SceneLine l)
@@ -1327,7 +1327,7 @@ public sealed partial class ControlOverlay
 
 				foreach (var arc in scene.Arcs.Where(a => a.Owner == owner))
 				{
-					surface.DrawArc(ToScreen(arc.Centre), arc.Radius * k, arc.StartAngle, arc.Sweep, new StrokeStyle(highlight, Width(1.2) + 5));
+					surface.DrawArc(ToScreen(arc.Centre), arc.Radius * pixelsPerMillimetre, arc.StartAngle, arc.Sweep, new StrokeStyle(highlight, Width(1.2) + 5));
 				}
 
 				surface.DrawLine(
@@ -1337,8 +1337,8 @@ public sealed partial class ControlOverlay
 			}
 		}
 
-		// Route lines go down right after the selected-leg highlight. Everything else follows at
-		// 1326, over the annotation highlights.
+		// Route lines go down right after the selected-leg highlight. Everything else follows
+		// further down, over the annotation highlights.
 		foreach (var line in scene.Lines.Where(l => !IsNotRouteLine(l)))
 		{
 			surface.DrawLine(ToScreen(line.A), ToScreen(line.B), new StrokeStyle(Colour(line.Ink), Width(line.Weight), line.Dashed ? LineStyle.Dashed : LineStyle.Solid));
@@ -1346,14 +1346,14 @@ public sealed partial class ControlOverlay
 
 		foreach (var arc in scene.Arcs)
 		{
-			surface.DrawArc(ToScreen(arc.Centre), arc.Radius * k, arc.StartAngle, arc.Sweep, new StrokeStyle(Layout.ControlMapColours.Blue(this.DarkTheme), Width(1.2)));
+			surface.DrawArc(ToScreen(arc.Centre), arc.Radius * pixelsPerMillimetre, arc.StartAngle, arc.Sweep, new StrokeStyle(Layout.ControlMapColours.Blue(this.DarkTheme), Width(1.2)));
 		}
 
 		foreach (var symbol in scene.Symbols)
 		{
 			if (symbol.Symbol == "beacon")
 			{
-				double size = symbol.Size * k;
+				double size = symbol.Size * pixelsPerMillimetre;
 				var at = ToScreen(symbol.At);
 
 				surface.DrawRectangle(new ScreenPoint(at.X - size / 2, at.Y - size / 2), new ScreenSize(size, size), new StrokeStyle(symbolInk, Width(1)), paper);
@@ -1361,7 +1361,7 @@ public sealed partial class ControlOverlay
 			}
 			else
 			{
-				ControlSymbols.Resolve(symbol.Symbol).Draw(surface, ToScreen(symbol.At), symbol.Size * k, symbolInk, paper, Width(1.1));
+				ControlSymbols.Resolve(symbol.Symbol).Draw(surface, ToScreen(symbol.At), symbol.Size * pixelsPerMillimetre, symbolInk, paper, Width(1.1));
 			}
 		}
 
@@ -1411,7 +1411,7 @@ public sealed partial class ControlOverlay
 
 		foreach (var text in scene.Texts)
 		{
-			double height = text.Height * k;
+			double height = text.Height * pixelsPerMillimetre;
 
 			// Text under 3 px high is skipped as unreadable.
 			if (height >= 3)

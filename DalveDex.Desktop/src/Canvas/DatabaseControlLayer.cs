@@ -50,20 +50,20 @@ public sealed class DatabaseControlLayer
         foreach (IndexedControl control in visible.Take(MostDrawn))
         {
             ScreenPoint at = camera.ToScreen(control.Position);
-            bool isTraversed = Highlighted.Contains(control.Id);
+            bool isHighlighted = Highlighted.Contains(control.Id);
             // A highlighted station is ringed first so its symbol draws over the ring, and it
             // keeps its name even when the view is crowded.
-            if (isTraversed)
+            if (isHighlighted)
             {
                 surface.DrawCircle(at, 14, stroke: new StrokeStyle(highlight, 2.5));
             }
 
             ControlSymbols.Resolve(control.Class.Symbol)
-                .Draw(surface, at, isTraversed ? 16 : 12, ink, paper, 1.3);
-            if (carryText || isTraversed)
+                .Draw(surface, at, isHighlighted ? 16 : 12, ink, paper, 1.3);
+            if (carryText || isHighlighted)
             {
                 surface.DrawText(new ScreenPoint(at.X + 10, at.Y - 8), control.Name,
-                    new TextStyle(ink, 10.5, TextAnchor.Left, isTraversed, 0, paper));
+                    new TextStyle(ink, 10.5, TextAnchor.Left, isHighlighted, 0, paper));
             }
         }
     }

@@ -105,8 +105,7 @@ public sealed class PropertyReadout
     /// </summary>
     private PropertyGroup DescribePoint(CadPoint point)
     {
-        var coordinateRule = precision.For(PrecisionScope.Display);
-        int places = coordinateRule.Coordinates;
+        int places = precision.For(PrecisionScope.Display).Coordinates;
         return new PropertyGroup(
             "POINT",
             [
@@ -121,8 +120,7 @@ public sealed class PropertyReadout
 
     private PropertyGroup DescribeControlPoint(CadControlPoint entity)
     {
-        var coordinateRule = precision.For(PrecisionScope.Display);
-        int places = coordinateRule.Coordinates;
+        int places = precision.For(PrecisionScope.Display).Coordinates;
         var control = controlLookup(entity.ControlId);
         // A stored control record takes precedence over the drawn position, so the readout shows
         // the registered coordinates even if the drawn symbol has been moved.
@@ -222,27 +220,23 @@ public sealed class PropertyReadout
 
     private string FormatDistance(Distance distance)
     {
-        var rule = precision.For(PrecisionScope.Display);
-        return distance.Metres.ToString($"F{rule.Distances}", CultureInfo.CurrentCulture) + " m";
+        return distance.Metres.ToString($"F{precision.For(PrecisionScope.Display).Distances}", CultureInfo.CurrentCulture) + " m";
     }
 
     private string FormatDelta(double metres)
     {
-        var rule = precision.For(PrecisionScope.Display);
-        return metres.ToString($"F{rule.Distances}", CultureInfo.CurrentCulture) + " m";
+        return metres.ToString($"F{precision.For(PrecisionScope.Display).Distances}", CultureInfo.CurrentCulture) + " m";
     }
 
     private string FormatArea(Area area)
     {
-        var rule = precision.For(PrecisionScope.Display);
         // N groups thousands whereas distances use F, so 12345.6 m² at two places reads "12,345.60
         // m²" in an English culture.
-        return area.SquareMetres.ToString($"N{rule.Areas}", CultureInfo.CurrentCulture) + " m²";
+        return area.SquareMetres.ToString($"N{precision.For(PrecisionScope.Display).Areas}", CultureInfo.CurrentCulture) + " m²";
     }
 
     private string FormatBearing(Bearing bearing)
     {
-        var rule = precision.For(PrecisionScope.Display);
-        return BearingFormatter.ToDms(bearing, rule.BearingSeconds, CultureInfo.CurrentCulture);
+        return BearingFormatter.ToDms(bearing, precision.For(PrecisionScope.Display).BearingSeconds, CultureInfo.CurrentCulture);
     }
 }

@@ -164,7 +164,7 @@ public sealed class TemplatePreviewView : FrameworkElement
         // One wheel notch reports a Delta of 120, giving a factor of 1.2 per notch. Two notches up
         // zoom by 1.44, and one notch down zooms by about 0.833. The zoom is anchored at the
         // cursor.
-        viewport.ZoomAt(new ScreenPoint(position.X, position.Y), Math.Pow(1.2, e.Delta / 120.0), page, new ScreenSize(ActualWidth, ActualHeight));
+        viewport.ZoomAt(new ScreenPoint(position.X, position.Y), Math.Pow(PreviewViewport.Step, e.Delta / 120.0), page, new ScreenSize(ActualWidth, ActualHeight));
         InvalidateVisual();
         e.Handled = true;
     }
@@ -235,10 +235,10 @@ public sealed class TemplatePreviewView : FrameworkElement
         var paper = currentTemplate.PlacedOn(page);
         // Maps a paper-normal position (0..1 across and down the placed paper) to screen
         // coordinates through the transform of this frame.
-        Point At(double db, double on)
+        Point At(double across, double down)
         {
-            var o = resolved.ToScreen(new PagePoint(paper.X + (db * paper.Width), paper.Y + (on * paper.Height)));
-            return new Point(o.X, o.Y);
+            var screen = resolved.ToScreen(new PagePoint(paper.X + (across * paper.Width), paper.Y + (down * paper.Height)));
+            return new Point(screen.X, screen.Y);
         }
 
         // Template cut guide 10 mm inside the page.

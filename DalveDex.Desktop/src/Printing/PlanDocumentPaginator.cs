@@ -19,7 +19,7 @@ namespace DalveDex.Desktop.Printing
         /// <summary>
         /// For example, A4 at 210 mm is about 793.7 units.
         /// </summary>
-        public const double UnitsPerMillimetre = 96.0 / 25.4;
+        public const double UnitsPerMillimetre = 96.0 / PageUnits.MillimetresPerInch;
 
         private readonly PlanDocument document;
         private readonly PrintScaling scaling;
@@ -83,8 +83,7 @@ namespace DalveDex.Desktop.Printing
                 return null;
             }
 
-            var culture = CultureInfo.CurrentCulture;
-            return string.Format(culture,
+            return string.Format(CultureInfo.CurrentCulture,
                 "The plan is {0:F0} × {1:F0} mm but this printer's page holds {2:F0} × {3:F0} mm. At the survey scale the sheet will be cut off at the edges; fitting it to the page will print it smaller than {4}, and distances scaled off it will be wrong.",
                 document.Layout.Page.Width, document.Layout.Page.Height,
                 printablePage.Width / UnitsPerMillimetre, printablePage.Height / UnitsPerMillimetre,

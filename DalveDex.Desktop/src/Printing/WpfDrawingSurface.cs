@@ -101,8 +101,7 @@ public sealed class WpfDrawingSurface : IDrawingSurface
         }
         if (style.Halo is { A: > 0 })
         {
-            var geometry = formatted.BuildGeometry(new Point(x, y));
-            context.DrawGeometry(null, new(Brush(style.Halo.Value), 3), geometry);
+            context.DrawGeometry(null, new(Brush(style.Halo.Value), 3), formatted.BuildGeometry(new Point(x, y)));
         }
         context.DrawText(formatted, new(x, y));
         if (style.Underline)

@@ -116,14 +116,14 @@ public sealed class WindowsOcrEngine : IOcrEngine, IPlanImageDecoder
         var decoder = await BitmapDecoder.CreateAsync(stream);
         var sourceWidth = decoder.PixelWidth;
         var sourceHeight = decoder.PixelHeight;
-        var lineScale = 1.0;
+        var scale = 1.0;
         // The engine refuses larger bitmaps, so the longer side is scaled down to its maximum and
         // the aspect ratio kept; for example a 20,000 × 10,000 scan against a 10,000 limit gives
         // 0.5, so 10,000 × 5,000.
         var engineMaximum = OcrEngine.MaxImageDimension;
         if (sourceWidth > engineMaximum || sourceHeight > engineMaximum)
         {
-            lineScale = (double)engineMaximum / Math.Max(sourceWidth, sourceHeight);
+            scale = (double)engineMaximum / Math.Max(sourceWidth, sourceHeight);
         }
 
         // A scan reaches the engine in whatever orientation it has, but its
@@ -144,8 +144,8 @@ public sealed class WindowsOcrEngine : IOcrEngine, IPlanImageDecoder
 
             var transform = new BitmapTransform
             {
-                ScaledWidth = (uint)Math.Max(1.0, sourceWidth * lineScale),
-                ScaledHeight = (uint)Math.Max(1.0, sourceHeight * lineScale),
+                ScaledWidth = (uint)Math.Max(1.0, sourceWidth * scale),
+                ScaledHeight = (uint)Math.Max(1.0, sourceHeight * scale),
                 Rotation = rotation,
             };
             using var bitmap = await decoder.GetSoftwareBitmapAsync(
@@ -161,10 +161,10 @@ public sealed class WindowsOcrEngine : IOcrEngine, IPlanImageDecoder
                 {
                     // The engine's boxes are in the rotated bitmap; the original
                     // region maps them back onto the upright source.
-                    var left = word.BoundingRect.X / lineScale;
-                    var top = word.BoundingRect.Y / lineScale;
-                    var width = word.BoundingRect.Width / lineScale;
-                    var height = word.BoundingRect.Height / lineScale;
+                    var left = word.BoundingRect.X / scale;
+                    var top = word.BoundingRect.Y / scale;
+                    var width = word.BoundingRect.Width / scale;
+                    var height = word.BoundingRect.Height / scale;
                     var upright = rotation switch
                     {
                         BitmapRotation.Clockwise90Degrees => new SourceRegion(top, sourceHeight - left - width, height, width),
@@ -173,8 +173,8 @@ public sealed class WindowsOcrEngine : IOcrEngine, IPlanImageDecoder
                         _ => new SourceRegion(left, top, width, height),
                     };
                     // The box itself stays in rotated coordinates; only OriginalRegion refers to
-                    // the upright source. 0.6 is a fixed confidence for every word.
-                    found.Add(new RecognisedText(word.Text, left, top, width, height, 0.6, ValueSource.Ocr)
+                    // the upright source. Every word gets the same fixed OCR confidence.
+                    found.Add(new RecognisedText(word.Text, left, top, width, height, PlanInterpreter.OcrConfidence, ValueSource.Ocr)
                     {
                         OriginalRegion = upright,
                     });

@@ -17,31 +17,31 @@ internal static class ParcelInfoFactory
         // Boundary points are used only when there are at least three. Otherwise every point is
         // kept so a document can still be produced.
         List<SurveyPoint> boundary = points.Where(p => p.Kind == SurveyPointKind.Boundary).ToList();
-        string name = Join(projectName, meta?.Name);
-        string location = Join(plan?.Location, meta?.Location);
+        string name = FirstNonBlank(projectName, meta?.Name);
+        string location = FirstNonBlank(plan?.Location, meta?.Location);
         // The location is dropped when it repeats the name, ignoring case.
         if (location.Equals(name, StringComparison.OrdinalIgnoreCase))
         {
             location = string.Empty;
         }
 
-        string street = Join(plan?.Street);
+        string street = FirstNonBlank(plan?.Street);
         // Blank parts are skipped and case-insensitive repeats keep their first spelling. For
         // example, street "", town "Ashby" and location "ashby" give "Ashby".
-        string address = string.Join(", ", new[] { street, Join(plan?.Town), location }
+        string address = string.Join(", ", new[] { street, FirstNonBlank(plan?.Town), location }
             .Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase));
 
         return new ParcelInfo
         {
             Name = name,
-            PlanNumber = Join(plan?.PlanNumber, meta?.PlanNumber),
-            Owner = Join(plan?.Owner, plan?.Client, meta?.Client),
-            State = Join(plan?.State),
-            LocalGovernment = Join(plan?.LocalGovernment),
+            PlanNumber = FirstNonBlank(plan?.PlanNumber, meta?.PlanNumber),
+            Owner = FirstNonBlank(plan?.Owner, plan?.Client, meta?.Client),
+            State = FirstNonBlank(plan?.State),
+            LocalGovernment = FirstNonBlank(plan?.LocalGovernment),
             Address = address,
-            Surveyor = Join(plan?.Surveyor, meta?.Surveyor),
-            SurveyFirm = Join(plan?.SurveyFirm),
-            CoordinateSystem = Join(coordinateSystem, meta?.CoordinateSystem),
+            Surveyor = FirstNonBlank(plan?.Surveyor, meta?.Surveyor),
+            SurveyFirm = FirstNonBlank(plan?.SurveyFirm),
+            CoordinateSystem = FirstNonBlank(coordinateSystem, meta?.CoordinateSystem),
             Points = boundary.Count >= 3 ? boundary : points
         };
     }
@@ -61,5 +61,5 @@ internal static class ParcelInfoFactory
     /// Returns the first non-blank value, trimmed, or empty when all values are blank. For example,
     /// (" ", " Lot 4 ") gives "Lot 4".
     /// </summary>
-    internal static string Join(params string?[] values) => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? string.Empty;
+    internal static string FirstNonBlank(params string?[] values) => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? string.Empty;
 }

@@ -23,10 +23,10 @@ public static class AuthenticodeVerifier {
         if (!File.Exists(path))
             throw new FileNotFoundException("The file to check does not exist.", path);
 
-        var text = Marshal.StringToHGlobalUni(path);
+        var pathPointer = Marshal.StringToHGlobalUni(path);
         var file = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfoData>());
         try {
-            Marshal.StructureToPtr(new FileInfoData { Size = (uint)Marshal.SizeOf<FileInfoData>(), FilePath = text }, file, false);
+            Marshal.StructureToPtr(new FileInfoData { Size = (uint)Marshal.SizeOf<FileInfoData>(), FilePath = pathPointer }, file, false);
             var data = new TrustData {
                 Size = (uint)Marshal.SizeOf<TrustData>(),
                 UiChoice = 2,       // WTD_UI_NONE
@@ -46,7 +46,7 @@ public static class AuthenticodeVerifier {
             });
         } finally {
             Marshal.FreeHGlobal(file);
-            Marshal.FreeHGlobal(text);
+            Marshal.FreeHGlobal(pathPointer);
         }
     }
 

@@ -71,12 +71,12 @@ public sealed class GoogleBasemapLayer : IDisposable
     /// queued. Cached tiles stay, as their keys include the type.
     /// </summary>
     public BasemapType Type { get => type; set { if (type == value) return; type = value; lock (pending) pending.Clear(); CancelPendingFetch(); SetStatus(MissingCredentialMessage()); RedrawRequired?.Invoke(this, EventArgs.Empty); } }
-    public double Opacity { get => opacity; set { var value2 = Math.Clamp(value, 0d, 1d); if (Math.Abs(opacity - value2) < .001) return; opacity = value2; RedrawRequired?.Invoke(this, EventArgs.Empty); } }
+    public double Opacity { get => opacity; set { var clamped = Math.Clamp(value, 0d, 1d); if (Math.Abs(opacity - clamped) < .001) return; opacity = clamped; RedrawRequired?.Invoke(this, EventArgs.Empty); } }
     /// <summary>
     /// A new Google key clears the memory cache and the service sessions, since the cached tiles
     /// and sessions were obtained with the old key.
     /// </summary>
-    public string ApiKey { get => apiKey; set { var value2 = value?.Trim() ?? string.Empty; if (apiKey == value2) return; apiKey = value2; memoryCache.Clear(); tileService.InvalidateSessions(); lock (pending) pending.Clear(); CancelPendingFetch(); SetStatus(MissingCredentialMessage()); RedrawRequired?.Invoke(this, EventArgs.Empty); } }
+    public string ApiKey { get => apiKey; set { var trimmed = value?.Trim() ?? string.Empty; if (apiKey == trimmed) return; apiKey = trimmed; memoryCache.Clear(); tileService.InvalidateSessions(); lock (pending) pending.Clear(); CancelPendingFetch(); SetStatus(MissingCredentialMessage()); RedrawRequired?.Invoke(this, EventArgs.Empty); } }
     public string EsriToken { set { esriToken = value?.Trim() ?? string.Empty; ResetProvider(); } }
     public string OsmKey { set { osmKey = value?.Trim() ?? string.Empty; ResetProvider(); } }
     private string MissingCredentialMessage() => type switch
@@ -98,7 +98,7 @@ public sealed class GoogleBasemapLayer : IDisposable
     public void Draw(SKCanvas canvas, Rendering.Camera camera, string? projectCrs)
     {
         ArgumentNullException.ThrowIfNull(canvas); ArgumentNullException.ThrowIfNull(camera);
-        var vp = camera.Viewport; if (!vp.IsUsable || type == BasemapType.Off) return;
+        if (!camera.Viewport.IsUsable || type == BasemapType.Off) return;
         if (!IsActive) { SetStatus(MissingCredentialMessage()); return; }
         // "Not set" is treated the same as an empty coordinate system.
         if (string.IsNullOrWhiteSpace(projectCrs) || projectCrs.Trim().Equals("Not set", StringComparison.OrdinalIgnoreCase))
@@ -108,22 +108,22 @@ public sealed class GoogleBasemapLayer : IDisposable
         }
         // Both directions are needed: project to WGS 84 to choose the visible tiles, and WGS 84 to
         // project to place each tile's corners.
-        var reproject = CrsRegistry.Default.Plan(projectCrs!, "WGS 84");
-        var forward = CrsRegistry.Default.Plan("WGS 84", projectCrs!);
-        if (!reproject.IsAvailable || !forward.IsAvailable)
+        var toWgs84 = CrsRegistry.Default.Plan(projectCrs!, "WGS 84");
+        var fromWgs84 = CrsRegistry.Default.Plan("WGS 84", projectCrs!);
+        if (!toWgs84.IsAvailable || !fromWgs84.IsAvailable)
         {
             SetStatus($"Google Maps cannot place imagery for the coordinate system \"{projectCrs}\" (no transformation to WGS 84).");
             return;
         }
         // The approximate-alignment warning starts at 1 m of stated accuracy. A precise plan
         // clears only the coordinate-system messages, never credential or fetch failures.
-        if (reproject.AccuracyMetres is { } accuracy && accuracy >= 1d)
-            SetStatus($"Basemap alignment is approximate: {reproject.Summary}. Survey coordinates remain unchanged.");
+        if (toWgs84.AccuracyMetres is { } accuracy && accuracy >= 1d)
+            SetStatus($"Basemap alignment is approximate: {toWgs84.Summary}. Survey coordinates remain unchanged.");
         else if (status.StartsWith("Google Maps needs", StringComparison.Ordinal)
             || status.StartsWith("Google Maps cannot place", StringComparison.Ordinal))
             SetStatus(string.Empty);
         var extent = camera.VisibleExtent(); if (extent.IsDegenerate) return;
-        IReadOnlyList<(int X, int Y, int Zoom)> visible = TileCoordinates.GetVisibleTiles(extent, reproject, camera.PixelsPerMetre);
+        IReadOnlyList<(int X, int Y, int Zoom)> visible = TileCoordinates.GetVisibleTiles(extent, toWgs84, camera.PixelsPerMetre);
         if (type == BasemapType.Nasa)
         {
             List<(int X, int Y, int Zoom)> coarse = [];
@@ -159,7 +159,7 @@ public sealed class GoogleBasemapLayer : IDisposable
         foreach (var (x, y, zoom) in visible)
         {
             var key = new TileKey(type, zoom, x, y);
-            if (!memoryCache.Use(key, bitmap => DrawSingleTile(canvas, camera, forward, x, y, zoom, bitmap))) misses.Add((x, y, zoom));
+            if (!memoryCache.Use(key, bitmap => DrawSingleTile(canvas, camera, fromWgs84, x, y, zoom, bitmap))) misses.Add((x, y, zoom));
         }
         // Attribution drawn into the live WPF visual: text stays sharp and it
         // remains visible regardless of the viewport raster cache.
@@ -168,17 +168,17 @@ public sealed class GoogleBasemapLayer : IDisposable
         // credential change can be recognised as stale.
         if (misses.Count > 0 && DateTimeOffset.UtcNow >= nextRetry) QueueBackgroundFetch(misses, type, Credential(type));
     }
-    private void DrawSingleTile(SKCanvas canvas, Rendering.Camera camera, TransformationPlan forward, int x, int y, int zoom, SKBitmap bitmap)
+    private void DrawSingleTile(SKCanvas canvas, Rendering.Camera camera, TransformationPlan fromWgs84, int x, int y, int zoom, SKBitmap bitmap)
     {
         // Snap the drawn tile exactly onto its own WGS84 boundary so adjacent tiles
         // meet gap-free in image space.
-        var b = TileCoordinates.TileToBoundingBox(x, y, zoom);
+        var bounds = TileCoordinates.TileToBoundingBox(x, y, zoom);
         try
         {
-            var c1 = forward.Transform(new CrsCoordinate(b.WestLon, b.NorthLat));
-            var c2 = forward.Transform(new CrsCoordinate(b.EastLon, b.NorthLat));
-            var c3 = forward.Transform(new CrsCoordinate(b.EastLon, b.SouthLat));
-            var c4 = forward.Transform(new CrsCoordinate(b.WestLon, b.SouthLat));
+            var c1 = fromWgs84.Transform(new CrsCoordinate(bounds.WestLon, bounds.NorthLat));
+            var c2 = fromWgs84.Transform(new CrsCoordinate(bounds.EastLon, bounds.NorthLat));
+            var c3 = fromWgs84.Transform(new CrsCoordinate(bounds.EastLon, bounds.SouthLat));
+            var c4 = fromWgs84.Transform(new CrsCoordinate(bounds.WestLon, bounds.SouthLat));
             var p1 = camera.ToScreen(new Coordinate(c1.X, c1.Y));
             var p2 = camera.ToScreen(new Coordinate(c2.X, c2.Y));
             var p3 = camera.ToScreen(new Coordinate(c3.X, c3.Y));
@@ -226,13 +226,12 @@ public sealed class GoogleBasemapLayer : IDisposable
         float left = (float)viewport.Width - width - margin, top = (float)viewport.Height - height - margin;
         // The badge is left out when the viewport is too small to hold it inside the margins.
         if (left < 0 || top < 0) return;
-        var badge = new SKRoundRect(new SKRect(left, top, left + width, top + height), 4, 4);
-        canvas.DrawRoundRect(badge, attributionBgPaint);
+        canvas.DrawRoundRect(new SKRoundRect(new SKRect(left, top, left + width, top + height), 4, 4), attributionBgPaint);
         canvas.DrawText(text, left + 9, top + 15.5f, SKTextAlign.Left, attributionFont, attributionTextPaint);
     }
     private string Credential(BasemapType provider) => provider switch { BasemapType.Esri => esriToken, BasemapType.OpenStreetMap => osmKey, _ => apiKey };
     private DateTimeOffset nextRetry;
-    private void QueueBackgroundFetch(List<(int X, int Y, int Zoom)> tiles, BasemapType fetchType, string key)
+    private void QueueBackgroundFetch(List<(int X, int Y, int Zoom)> tiles, BasemapType fetchType, string credential)
     {
         HashSet<TileKey> requested = new(tiles.Select(t => new TileKey(fetchType, t.Zoom, t.X, t.Y)));
         // If every requested tile is already pending, the running fetch covers this frame and
@@ -264,13 +263,13 @@ public sealed class GoogleBasemapLayer : IDisposable
                         // A tile filled in meanwhile by another fetch is not downloaded again.
                         if (memoryCache.TryGet(tileKey, out fetched)) return;
                         fetched = fetchType is BasemapType.Esri or BasemapType.OpenStreetMap
-                            ? await commercialTiles.FetchAsync(fetchType, key, tile.Zoom, tile.X, tile.Y, ct).ConfigureAwait(false)
-                            : await tileService.FetchTileAsync(key, fetchType, tile.Zoom, tile.X, tile.Y, ct).ConfigureAwait(false);
+                            ? await commercialTiles.FetchAsync(fetchType, credential, tile.Zoom, tile.X, tile.Y, ct).ConfigureAwait(false)
+                            : await tileService.FetchTileAsync(credential, fetchType, tile.Zoom, tile.X, tile.Y, ct).ConfigureAwait(false);
                         // A tile that arrives after the layer was disposed, the provider switched
                         // or the credential changed belongs to a stale request, so it is disposed
                         // instead of cached. Google tiles keep the service's cache deadline; Esri
                         // and OpenStreetMap tiles are stamped with the current time.
-                        if (fetched is not null) { if (disposed || type != fetchType || Credential(fetchType) != key) { fetched.Dispose(); return; } memoryCache.Add(tileKey, fetched, fetchType is BasemapType.Esri or BasemapType.OpenStreetMap ? DateTimeOffset.UtcNow : tileService.CacheDeadline(tileKey)); NotifyRedraw(); }
+                        if (fetched is not null) { if (disposed || type != fetchType || Credential(fetchType) != credential) { fetched.Dispose(); return; } memoryCache.Add(tileKey, fetched, fetchType is BasemapType.Esri or BasemapType.OpenStreetMap ? DateTimeOffset.UtcNow : tileService.CacheDeadline(tileKey)); NotifyRedraw(); }
                         else { nextRetry = DateTimeOffset.UtcNow.AddSeconds(15); if (fetchType is BasemapType.Esri or BasemapType.OpenStreetMap) SetStatus(commercialTiles.LastFailure ?? "Imagery could not be loaded."); }
                     }
                     finally { gate.Release(); }

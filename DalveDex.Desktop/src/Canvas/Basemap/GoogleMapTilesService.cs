@@ -196,7 +196,7 @@ public sealed class GoogleMapTilesService : IDisposable
         // without cancelling the shared in-flight download out from under
         // its other waiters.
         var entry = inFlight.GetOrAdd(key, _
-            => new Lazy<Task<byte[]?>>(() => DownloadAndDecodeTileAsync(apiKey, type, z, x, y, CancellationToken.None)));
+            => new Lazy<Task<byte[]?>>(() => DownloadTileAsync(apiKey, type, z, x, y, CancellationToken.None)));
         try
         {
             var bytes = await entry.Value.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -225,7 +225,7 @@ public sealed class GoogleMapTilesService : IDisposable
     /// <summary>
     /// Download the raw bytes of one tile; null when it could not be fetched.
     /// </summary>
-    private async Task<byte[]?> DownloadAndDecodeTileAsync(string apiKey, BasemapType type, int z, int x, int y, CancellationToken cancellationToken)
+    private async Task<byte[]?> DownloadTileAsync(string apiKey, BasemapType type, int z, int x, int y, CancellationToken cancellationToken)
     {
         if (type == BasemapType.Nasa)
         {
@@ -289,8 +289,7 @@ public sealed class GoogleMapTilesService : IDisposable
                     continue;
                 }
 
-                var failure = await DescribeAsync(response, "tile request", cancellationToken).ConfigureAwait(false);
-                Report(failure);
+                Report(await DescribeAsync(response, "tile request", cancellationToken).ConfigureAwait(false));
                 return null;
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
@@ -354,17 +353,14 @@ public sealed class GoogleMapTilesService : IDisposable
             imageFormat = type == BasemapType.Satellite ? "jpeg" : "png"
         };
 
-        var jsonContent = JsonSerializer.Serialize(bodyObj);
-        using var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+        using var content = new StringContent(JsonSerializer.Serialize(bodyObj), Encoding.UTF8, "application/json");
 
         try
         {
-            var posturl = BaseSessionUrl + Uri.EscapeDataString(apiKey);
-            using var response = await httpClient.PostAsync(posturl, content, cancellationToken).ConfigureAwait(false);
+            using var response = await httpClient.PostAsync(BaseSessionUrl + Uri.EscapeDataString(apiKey), content, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                var failure = await DescribeAsync(response, "session request", cancellationToken).ConfigureAwait(false);
-                Report(failure);
+                Report(await DescribeAsync(response, "session request", cancellationToken).ConfigureAwait(false));
                 return null;
             }
 
