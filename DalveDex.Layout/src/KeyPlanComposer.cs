@@ -69,7 +69,7 @@ public static class KeyPlanComposer
         foreach (var peg in content.ProposedStations)
             stations.Add(AddSymbol(scene, space, peg.Id, projection.ToPage(peg.Position), content.TraverseSymbolName, symbolSize));
         foreach (var point in content.ParcelPoints)
-            stations.Add(AddSymbol(scene, space, point.Id, projection.ToPage(point.Position), "beacon", 2.4));
+            stations.Add(AddSymbol(scene, space, point.Id, projection.ToPage(point.Position), "beacon", PlanAnnotationLayout.BeaconSideMillimetres));
 
         // The meridian: from the foot of the north arrow straight down to the reference station.
         if (arrowPoint is { } foot && stations.FirstOrDefault(s => s.Id == referenceId) is { Id: not null } reference
@@ -80,7 +80,7 @@ public static class KeyPlanComposer
             space.AddSegment(foot, end, ObstacleKind.Line, "north");
         }
 
-        var placed = new Placing(scene, space, content, textHeight);
+        var placer = new Placing(scene, space, content, textHeight);
 
         if (display.Bearings || display.Distances)
         {
@@ -91,7 +91,7 @@ public static class KeyPlanComposer
                     continue;
                 string key = leg.IsCal ? "cal" : "leg:" + leg.Leg.FromId + ">" + leg.Leg.ToId;
                 var ink = leg.IsCal ? SceneInk.Parcel : leg.IsProposed ? SceneInk.Control : SceneInk.Ink;
-                placed.LegFigures(key, a, b, display.Bearings ? leg.BearingText : null,
+                placer.LegFigures(key, a, b, display.Bearings ? leg.BearingText : null,
                     display.Distances ? leg.DistanceText : null, ink);
             }
         }
@@ -99,7 +99,7 @@ public static class KeyPlanComposer
         if (display.StationLabels)
         {
             foreach (var (id, at) in stations)
-                placed.Name("name:" + id, Case(id), at, symbolSize / 2, "station:" + id);
+                placer.Name("name:" + id, Case(id), at, symbolSize / 2, "station:" + id);
         }
 
         if (display.Coordinates)
@@ -111,7 +111,7 @@ public static class KeyPlanComposer
                     station.Position.Northing.ToString("F3", System.Globalization.CultureInfo.InvariantCulture) + "mN",
                     station.Position.Easting.ToString("F3", System.Globalization.CultureInfo.InvariantCulture) + "mE",
                 ];
-                placed.Callout("callout:" + station.Id, lines, projection.ToPage(station.Position), symbolSize / 2, "station:" + station.Id);
+                placer.Callout("callout:" + station.Id, lines, projection.ToPage(station.Position), symbolSize / 2, "station:" + station.Id);
             }
         }
 
@@ -137,7 +137,7 @@ public static class KeyPlanComposer
     /// <summary>The annotation placer for one scene: every label is scored against what is already recorded, then recorded itself.</summary>
     private sealed class Placing(KeyPlanScene scene, AnnotationSpace space, KeyPlanContent content, double height)
     {
-        private readonly double width0 = height * 0.62;
+        private readonly double characterWidth = height * 0.62;
 
         /// <summary>A leg's bearing on one side of it and its distance on the other, both reading along it.</summary>
         public void LegFigures(string key, PagePoint a, PagePoint b, string? bearing, string? distance, SceneInk ink)
@@ -191,7 +191,7 @@ public static class KeyPlanComposer
             Place(key, at, candidates, 0, SceneInk.Control, PlanFontRole.Coordinate, symbolOwner, centreOffset: false, leaderFrom: radius);
         }
 
-        private double Width(string text) => Math.Max(1, text.Length) * width0;
+        private double Width(string text) => Math.Max(1, text.Length) * characterWidth;
 
         /// <summary>
         /// Sets one annotation: at the user's offset when there is one, else at the cheapest candidate;

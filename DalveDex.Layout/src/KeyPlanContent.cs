@@ -316,11 +316,11 @@ public sealed record KeyPlanContent
         if (spec.ShowCal && parcelEntry is not null && exit is not null
             && !ControlTraverse.SamePlace(parcelEntry.Position, exit.Position))
         {
-            TraverseLeg tie = ControlTraverse.Leg(
+            TraverseLeg calLeg = ControlTraverse.Leg(
                 parcelEntry.Id, parcelEntry.Position,
                 exit.Id, exit.Position,
                 LegNote.Cal);
-            legs.Add(Format(tie, false) with { IsCal = true });
+            legs.Add(Format(calLeg, false) with { IsCal = true });
         }
 
         // Only the stations on the route, the known ones, and the entry and

@@ -187,13 +187,13 @@ public static class KeyPlanFrame
         // the hull.
         foreach (var sequence in new[] { sorted, sorted.AsEnumerable().Reverse() })
         {
-            var lower = hull.Count;
+            var chainStart = hull.Count;
             foreach (var point in sequence)
             {
                 // A turn that is not strictly counter-clockwise pops the last point, so collinear
-                // points are dropped and only corners remain; lower keeps the second chain from
+                // points are dropped and only corners remain; chainStart keeps the second chain from
                 // popping the first.
-                while (hull.Count >= lower + 2 && cross(hull[^2], hull[^1], point) <= 0)
+                while (hull.Count >= chainStart + 2 && cross(hull[^2], hull[^1], point) <= 0)
                     hull.RemoveAt(hull.Count - 1);
                 hull.Add(point);
             }

@@ -66,10 +66,10 @@ public static class LegTableLayout
         // produced even when the box wins.
         var templatedBox = template?.PlaceholderOn(TemplateEntityKind.BearingDistanceTable, layout.Page);
         // A template placeholder forces the table even when the leg display setting would hide it.
-        var legs = survey.Legs.Count > 0
+        var showTable = survey.Legs.Count > 0
             && (templatedBox.HasValue || drafting.LegDisplay is PlanLegDisplay.Table or PlanLegDisplay.Both);
-        var reference = drafting.ShowReferenceCoordinate && survey.Coordinates.Count > 0;
-        if (!legs && !reference)
+        var showReference = drafting.ShowReferenceCoordinate && survey.Coordinates.Count > 0;
+        if (!showTable && !showReference)
         {
             return null;
         }
@@ -89,7 +89,7 @@ public static class LegTableLayout
         var blockGap = textHeight * 1.5;
         var overlaps = string.Empty;
         string[][] rows = [];
-        if (legs)
+        if (showTable)
         {
             // Each row keeps the Headings order, so column c of a row matches Headings[c].
             rows = [.. survey.Legs.Select(l => new[] { l.From, l.To, l.Bearing, l.Distance })];
@@ -141,8 +141,8 @@ public static class LegTableLayout
             {
                 // A box the template gives places the table at its corner; a box too small for the table is reported.
                 defaultTable = new PageRect(declared.X, declared.Y, needed, neededHeight);
-                var fully = needed <= declared.Width && neededHeight <= declared.Height;
-                if (!fully)
+                var fits = needed <= declared.Width && neededHeight <= declared.Height;
+                if (!fits)
                 {
                     overlaps = "the template's bearing/distance table box";
                 }
@@ -155,7 +155,7 @@ public static class LegTableLayout
 
         var referenceBox = PageRect.Empty;
         var referenceText = string.Empty;
-        if (reference)
+        if (showReference)
         {
             // An out-of-range index is clamped to the first or last coordinate instead of
             // throwing.
@@ -164,7 +164,7 @@ public static class LegTableLayout
             referenceText = point.PointId + ": " + point.Northing + " mN, " + point.Easting + " mE";
             var referenceWidth = PlanAnnotationLayout.ApproximateWidth(referenceText, textHeight) + (2 * padding);
             var referenceHeight = textHeight * 1.8;
-            if (legs)
+            if (showTable)
             {
                 // Next to the table, either where it was finally placed or at its default spot.
                 var belowTable = drafting.ReferenceFollowsTable ? table : defaultTable;

@@ -217,11 +217,11 @@ public static partial class PlanAnnotationLayout
             // letting them overlap or shrinking the text.
             double bearingWidth = ApproximateWidth(leg.Bearing, height);
             double distanceWidth = ApproximateWidth(leg.Distance, height);
-            double trueSegment = Math.Max(bearingWidth, distanceWidth);
+            double widestText = Math.Max(bearingWidth, distanceWidth);
             // The leg counts as crowded when it is shorter than its longer text plus one and a
             // half text heights. For example, with height 2.5 and a widest text of 15.5, any leg
             // under 19.25 is stacked.
-            bool crowded = len < trueSegment + height * 1.5;
+            bool crowded = len < widestText + height * 1.5;
 
             // Row stacking is on by default; when it is turned off, a crowded leg falls through to
             // the normal placement.
@@ -233,7 +233,7 @@ public static partial class PlanAnnotationLayout
                 // The leader shelf runs rightward when the outward normal points right, or when
                 // the normal is near vertical and the leg heads right. Otherwise it runs leftward.
                 double side = nx > 0.05 || (Math.Abs(nx) <= 0.05 && ux >= 0) ? 1 : -1;
-                double baseWidth = trueSegment + height * 0.8;
+                double baseWidth = widestText + height * 0.8;
                 var elbow = new PagePoint(basePoint.X + side * baseWidth, basePoint.Y);
 
                 var bearingBox = new PageRect(
@@ -339,11 +339,11 @@ public static partial class PlanAnnotationLayout
             double bestCost = double.PositiveInfinity;
             bool bestInside = true;
 
-            for (int radius = 0; radius < 4; radius++)
+            for (int ringIndex = 0; ringIndex < 4; ringIndex++)
             {
                 // The gaps are 2, 3.6, 5.2 and 6.8 for rings 0 to 3. The literal 2 matches
                 // PointLabelGap, so changing that constant alone does not move the rings.
-                double gap = 2 * (1 + radius * 0.8); // PointLabelGap
+                double gap = 2 * (1 + ringIndex * 0.8); // PointLabelGap
                 for (int step = 0; step <= 12; step++)
                 {
                     // Steps 0,1,2,...,12 map to angles 0, -15°, +15°, -30°, +30° and so on up to
@@ -372,17 +372,17 @@ public static partial class PlanAnnotationLayout
                     // leaving the drawing, 10 for each placed box the padded candidate meets, 12
                     // for each line crossing it, and 1000 for touching the polygon. Any overlap
                     // therefore outweighs any angle or ring choice.
-                    double inclination = Math.Abs(angle) * 0.5
-                        + radius * 0.7
+                    double cost = Math.Abs(angle) * 0.5
+                        + ringIndex * 0.7
                         + placed.Count(r => Padded(box, 0.4).Intersects(r)) * 10
                         + lines.Count(e => PageClip.ClipLine(box, e.Item1, e.Item2).HasValue) * 12
                         + (layout.Drawing.Contains(box) ? 0 : 6)
                         + (inside ? 1000 : 0);
 
-                    if (inclination < bestCost)
+                    if (cost < bestCost)
                     {
                         best = box;
-                        bestCost = inclination;
+                        bestCost = cost;
                         bestInside = inside;
                     }
 
@@ -686,9 +686,9 @@ public static partial class PlanAnnotationLayout
     /// sides.
     /// </summary>
     private static CoordinateTieGeometry? TwoAxisTie(
-        PlanLayout layout, PlanSurveyContent survey, PagePoint o, PagePoint[] ring,
+        PlanLayout layout, PlanSurveyContent survey, PagePoint origin, PagePoint[] ring,
         bool polygon, List<(PagePoint, PagePoint)> edges,
-        IReadOnlyList<PageRect> avoid, double h, double w, double stand)
+        IReadOnlyList<PageRect> avoid, double height, double width, double stand)
     {
         var box = layout.Drawing;
         var keyPlan = layout.KeyPlan;
@@ -700,9 +700,9 @@ public static partial class PlanAnnotationLayout
 
         // Without an aligned north arrow, the rise's top sits at least 6 mm, or two text heights,
         // above the stand-off. Either way it is kept at least 1 mm above the stand-off.
-        double northRow = alignArrow ? arrow.Bottom + 1 : o.Y - stand - Math.Max(6, h * 2);
-        northRow = Math.Min(northRow, o.Y - stand - 1);
-        double margin = h * 0.6;
+        double northRow = alignArrow ? arrow.Bottom + 1 : origin.Y - stand - Math.Max(6, height * 2);
+        northRow = Math.Min(northRow, origin.Y - stand - 1);
+        double margin = height * 0.6;
 
         var boundary = polygon ? edges.Take(ring.Length).ToList() : new List<(PagePoint, PagePoint)>();
         var drawn = edges.Skip(polygon ? ring.Length : 0).ToList();
@@ -748,35 +748,35 @@ public static partial class PlanAnnotationLayout
             // Run 0 reaches the drawing edge less the margin. Other runs give fixed lengths that
             // grow with the run.
             double horizontalLength = run == 0
-                ? (east > 0 ? box.Right - o.X : o.X - box.X) - margin
-                : stand + w + h * 1.5 * run;
+                ? (east > 0 ? box.Right - origin.X : origin.X - box.X) - margin
+                : stand + width + height * 1.5 * run;
 
             // A leg shorter than the stand-off plus the text width plus one height cannot carry
             // its text, so that candidate is dropped.
-            if (horizontalLength < stand + w + h)
+            if (horizontalLength < stand + width + height)
                 continue;
 
-            var elbow = new PagePoint(o.X + east * horizontalLength, o.Y);
+            var elbow = new PagePoint(origin.X + east * horizontalLength, origin.Y);
             double upper = alignArrow ? northRow : north < 0 ? box.Y + margin : northRow;
-            var rise2 = (Start: new PagePoint(o.X, o.Y - stand), End: new PagePoint(o.X, upper));
+            var riseLeg = (Start: new PagePoint(origin.X, origin.Y - stand), End: new PagePoint(origin.X, upper));
 
-            bool riseClear = !Crosses(rise2.Start, rise2.End)
-                && (!keyPlan.IsUsable || !PageClip.ClipLine(keyPlan, rise2.Start, rise2.End).HasValue);
+            bool riseClear = !Crosses(riseLeg.Start, riseLeg.End)
+                && (!keyPlan.IsUsable || !PageClip.ClipLine(keyPlan, riseLeg.Start, riseLeg.End).HasValue);
 
             // A rise in the other direction that is not clear is dropped. The default direction
             // keeps going without its rise instead.
             if (north < 0 && !riseClear)
                 continue;
 
-            var risePoints = new List<(PagePoint, PagePoint)>
+            var segments = new List<(PagePoint, PagePoint)>
             {
-                (new PagePoint(o.X + east * stand, o.Y), elbow),
+                (new PagePoint(origin.X + east * stand, origin.Y), elbow),
             };
             if (riseClear)
-                risePoints.Insert(0, rise2);
+                segments.Insert(0, riseLeg);
 
-            double eastBase = spare > 0 ? o.X + h * 1.3 : o.X - h * 0.3;
-            double northCapX = spare > 0 ? o.X + h * 0.3 : o.X - h * 1.3;
+            double eastBase = spare > 0 ? origin.X + height * 1.3 : origin.X - height * 0.3;
+            double northCapX = spare > 0 ? origin.X + height * 0.3 : origin.X - height * 1.3;
 
             bool elevatedCap = false;
             PageRect? spread = null;
@@ -786,46 +786,46 @@ public static partial class PlanAnnotationLayout
             if (north > 0)
             {
                 double available = run == 0
-                    ? box.Bottom - o.Y - margin
-                    : stand + w + h * 1.2 * run;
+                    ? box.Bottom - origin.Y - margin
+                    : stand + width + height * 1.2 * run;
 
-                if (available < stand + w + h)
+                if (available < stand + width + height)
                 {
                     // A cramped leg is kept only at the drawing-edge reach, and only with room for
                     // the stand-off plus two and a half heights. Its text then lies level as an
                     // elevated cap, at a cost of 1.
-                    if (run != 0 || available < stand + h * 2.5)
+                    if (run != 0 || available < stand + height * 2.5)
                         continue;
 
                     elevatedCap = true;
                 }
 
-                var top = new PagePoint(o.X, o.Y + available);
-                risePoints.Add((new PagePoint(o.X, o.Y + stand), top));
+                var top = new PagePoint(origin.X, origin.Y + available);
+                segments.Add((new PagePoint(origin.X, origin.Y + stand), top));
 
                 cap = elevatedCap
-                    ? new PagePoint(spare > 0 ? o.X + h * 0.4 : o.X - h * 0.4 - w, top.Y - h * 0.3)
-                    : new PagePoint(eastBase, top.Y - h * 0.3);
+                    ? new PagePoint(spare > 0 ? origin.X + height * 0.4 : origin.X - height * 0.4 - width, top.Y - height * 0.3)
+                    : new PagePoint(eastBase, top.Y - height * 0.3);
 
                 if (elevatedCap)
-                    spread = new PageRect(cap.X, cap.Y - h, w, h * 1.3);
+                    spread = new PageRect(cap.X, cap.Y - height, width, height * 1.3);
             }
             else
             {
-                double available = o.Y - stand - upper;
+                double available = origin.Y - stand - upper;
 
-                if (available < w + h)
+                if (available < width + height)
                     continue;
 
-                cap = new PagePoint(eastBase, upper + h * 0.3 + w);
+                cap = new PagePoint(eastBase, upper + height * 0.3 + width);
             }
 
-            var northCap = spread ?? new PageRect(northCapX, cap.Y - w, h, w);
+            var northCap = spread ?? new PageRect(northCapX, cap.Y - width, height, width);
 
             var eastAnchor = east > 0
-                ? new PagePoint(elbow.X - w - h * 0.3, o.Y - h * 0.3)
-                : new PagePoint(elbow.X + h * 0.3, o.Y - h * 0.3);
-            var eastBox = new PageRect(eastAnchor.X, eastAnchor.Y - h, w, h * 1.3);
+                ? new PagePoint(elbow.X - width - height * 0.3, origin.Y - height * 0.3)
+                : new PagePoint(elbow.X + height * 0.3, origin.Y - height * 0.3);
+            var eastBox = new PageRect(eastAnchor.X, eastAnchor.Y - height, width, height * 1.3);
 
             // Preferences: east over west by 0.2, the primary direction over the other by 0.6,
             // primary spare side by 0.1. Hard conflicts add 1,000,000, so a tie with any conflict
@@ -836,18 +836,18 @@ public static partial class PlanAnnotationLayout
                 + (spare > 0 ? 0 : 0.1)
                 + (elevatedCap ? 1 : 0);
 
-            foreach (var box2 in new[] { eastBox, northCap })
+            foreach (var textBox in new[] { eastBox, northCap })
             {
-                cost += box.Contains(box2) ? 0 : 1_000_000;
-                cost += keyPlan.IsUsable && keyPlan.Intersects(box2) ? 1_000_000 : 0;
-                cost += ForeignCollision(box2)
+                cost += box.Contains(textBox) ? 0 : 1_000_000;
+                cost += keyPlan.IsUsable && keyPlan.Intersects(textBox) ? 1_000_000 : 0;
+                cost += ForeignCollision(textBox)
                     ? 1_000_000 : 0;
-                cost += arrow.IsUsable && arrow.Intersects(box2) ? 400 : 0;
-                cost += drawn.Count(e => PageClip.ClipLine(box2, e.Item1, e.Item2).HasValue) * 40.0;
-                cost += avoid.Count(r => r.Intersects(box2)) * 50.0;
+                cost += arrow.IsUsable && arrow.Intersects(textBox) ? 400 : 0;
+                cost += drawn.Count(e => PageClip.ClipLine(textBox, e.Item1, e.Item2).HasValue) * 40.0;
+                cost += avoid.Count(r => r.Intersects(textBox)) * 50.0;
             }
 
-            foreach (var (start, end) in risePoints)
+            foreach (var (start, end) in segments)
             {
                 cost += Crosses(start, end) ? 1_000_000 : 0;
                 cost += (keyPlan.IsUsable && PageClip.ClipLine(keyPlan, start, end).HasValue ? 1_000_000 : 0);
@@ -856,7 +856,7 @@ public static partial class PlanAnnotationLayout
             }
 
             if (best is null || cost < best.Value.cost)
-                best = (cost, new CoordinateTieGeometry(o, [.. risePoints], eastAnchor, 0, false)
+                best = (cost, new CoordinateTieGeometry(origin, [.. segments], eastAnchor, 0, false)
                 {
                     EastingAnchor = cap,
                     EastingBox = northCap,
@@ -866,8 +866,8 @@ public static partial class PlanAnnotationLayout
 
         // When every candidate was dropped, the tie has no rays and its anchor is the reference
         // point itself.
-        return best?.tie ?? new CoordinateTieGeometry(o,
-            Array.Empty<(PagePoint, PagePoint)>(), o, 0, false);
+        return best?.tie ?? new CoordinateTieGeometry(origin,
+            Array.Empty<(PagePoint, PagePoint)>(), origin, 0, false);
     }
 
     /// <summary>
@@ -879,10 +879,10 @@ public static partial class PlanAnnotationLayout
     {
         ArgumentNullException.ThrowIfNull(layout);
 
-        double clear = Math.Max(0, layout.Drafting?.CoordinateLeaderGapMillimetres ?? 3);
+        double gap = Math.Max(0, layout.Drafting?.CoordinateLeaderGapMillimetres ?? PlanDrafting.DefaultCoordinateLeaderGap);
         // With the 2.4 mm beacon and the default 3 mm gap, the stand-off is about 1.70 + 3 = 4.70
         // mm. A negative gap counts as 0.
-        return BeaconSideMillimetres * Math.Sqrt(2) / 2 + clear;
+        return BeaconSideMillimetres * Math.Sqrt(2) / 2 + gap;
     }
 
     /// <summary>

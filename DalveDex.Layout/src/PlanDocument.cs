@@ -110,7 +110,7 @@ public sealed record PlanDocument
         var sheets = new List<PlanSheet> { new(layout, PlanSheetKind.Plan, 1, 1, Schedule: null, FirstRow: 0, RowCount: 0) };
 
         PlanLayout? continuationLayout = null;
-        var legsContinuationCapacity = 0;
+        var continuationCapacity = 0;
 
         foreach (var schedule in schedules)
         {
@@ -125,24 +125,24 @@ public sealed record PlanDocument
             // The continuation layout is built only when the first schedule overflows and is then
             // shared by all continuation sheets.
             continuationLayout ??= PlanLayoutEngine.BuildContinuation(layout);
-            if (legsContinuationCapacity == 0)
+            if (continuationCapacity == 0)
             {
                 // Continuation capacity is read once from the continuation layout's coordinate
                 // table and reused for every over-long schedule, whatever its kind; the floor of 1
                 // keeps the paging loop below advancing even when that table holds no rows.
-                legsContinuationCapacity =
+                continuationCapacity =
                     Math.Max(1, PlanTableMetrics.RowCapacity(continuationLayout.CoordinateTable, rowHeight));
             }
 
             // Each continuation sheet takes the next slice of rows; e.g. 50 rows, 12 on the plan
             // and capacity 15 give sheets at offsets 12, 27 and 42 holding 15, 15 and 8 rows.
-            for (var offset = onPlan; offset < schedule.Rows.Count; offset += legsContinuationCapacity)
+            for (var offset = onPlan; offset < schedule.Rows.Count; offset += continuationCapacity)
             {
                 // SheetCount is provisional here; the true total is not known until every schedule
                 // has been paged.
                 sheets.Add(new PlanSheet(continuationLayout, PlanSheetKind.ScheduleContinuation,
                     sheets.Count + 1, SheetCount: 1, schedule, offset,
-                    Math.Min(legsContinuationCapacity, schedule.Rows.Count - offset)));
+                    Math.Min(continuationCapacity, schedule.Rows.Count - offset)));
             }
         }
 

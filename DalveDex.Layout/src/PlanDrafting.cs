@@ -36,16 +36,16 @@ public sealed record PlanDrafting
     /// The offset and reference fields start at 0, so a plan built without them sits at the page
     /// origin and uses point index 0.
     /// </summary>
-    private double x;
-    private double y;
-    private int reference;
+    private double offsetXMillimetres;
+    private double offsetYMillimetres;
+    private int referencePointIndex;
     private bool alignNorthArrowWithReference;
     /// <summary>
     /// The fields for AutoQleaderCrowdedLabels, TitleBlockLinksScaleBar, ShowCoordinateCallouts and
     /// CoordinateLeaderGapMillimetres get non-zero defaults here; changing any of them changes
     /// every plan built without setting the matching property.
     /// </summary>
-    private bool autoQleader = true;
+    private bool autoQleaderCrowdedLabels = true;
     /// <summary>
     /// The leader gap defaults to DefaultCoordinateLeaderGap, 3 mm, and not to zero.
     /// </summary>
@@ -105,20 +105,20 @@ public sealed record PlanDrafting
     /// </summary>
     private double insetWidthMillimetres = 150d;
     private double insetHeightMillimetres = 110d;
-    private double insetX;
-    private double insetY;
+    private double insetXMillimetres;
+    private double insetYMillimetres;
     private PlanLegDisplay legDisplay;
     private bool showCoordinateCallouts = true;
     private IReadOnlyDictionary<PlanFontRole, string> fonts =
         new Dictionary<PlanFontRole, string>();
 
     /// <summary>The plan's horizontal offset, in millimetres.</summary>
-    public double OffsetXMillimetres { get => x; init => x = value; }
+    public double OffsetXMillimetres { get => offsetXMillimetres; init => offsetXMillimetres = value; }
     /// <summary>The plan's vertical offset, in millimetres.</summary>
-    public double OffsetYMillimetres { get => y; init => y = value; }
+    public double OffsetYMillimetres { get => offsetYMillimetres; init => offsetYMillimetres = value; }
 
     /// <summary>The index of the reference point; 0 by default.</summary>
-    public int ReferencePointIndex { get => reference; init => reference = value; }
+    public int ReferencePointIndex { get => referencePointIndex; init => referencePointIndex = value; }
 
     /// <summary>The plan's text height in ground metres; null derives it from the scale.</summary>
     public double? TextHeightMetres { get; init; }
@@ -127,7 +127,7 @@ public sealed record PlanDrafting
     public bool AlignNorthArrowWithReference { get => alignNorthArrowWithReference; init => alignNorthArrowWithReference = value; }
 
     /// <summary>Whether crowded labels are automatically given leaders; true by default.</summary>
-    public bool AutoQleaderCrowdedLabels { get => autoQleader; init => autoQleader = value; }
+    public bool AutoQleaderCrowdedLabels { get => autoQleaderCrowdedLabels; init => autoQleaderCrowdedLabels = value; }
 
     /// <summary>
     /// The gap of a coordinate label's leader, in millimetres;
@@ -248,10 +248,10 @@ public sealed record PlanDrafting
     public double InsetHeightMillimetres { get => insetHeightMillimetres; init => insetHeightMillimetres = value; }
 
     /// <summary>The control inset's horizontal position, in millimetres.</summary>
-    public double InsetXMillimetres { get => insetX; init => insetX = value; }
+    public double InsetXMillimetres { get => insetXMillimetres; init => insetXMillimetres = value; }
 
     /// <summary>The control inset's vertical position, in millimetres.</summary>
-    public double InsetYMillimetres { get => insetY; init => insetY = value; }
+    public double InsetYMillimetres { get => insetYMillimetres; init => insetYMillimetres = value; }
 
     /// <summary>How each leg is labelled on the plan.</summary>
     public PlanLegDisplay LegDisplay { get => legDisplay; init => legDisplay = value; }
@@ -303,6 +303,6 @@ public sealed record PlanDrafting
 
         // A missing role and a role mapped to a blank or whitespace name both yield null, so
         // callers see one "no font" case and must supply their own fallback.
-        return Fonts.TryGetValue(role, out var path) && !string.IsNullOrWhiteSpace(path) ? path : null;
+        return Fonts.TryGetValue(role, out var font) && !string.IsNullOrWhiteSpace(font) ? font : null;
     }
 }

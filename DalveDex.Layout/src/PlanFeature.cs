@@ -192,7 +192,7 @@ public sealed record PlanFeature(
             : mid;
         // The probe sits left of a→b, the side Offset moves positive offsets to. If that is inside
         // the lot the road goes right (-1). Two points make no ring, so the road stays left.
-        int inward = parcel.Count >= 3 && InsideRing(parcel, probe) ? -1 : 1;
+        int side = parcel.Count >= 3 && InsideRing(parcel, probe) ? -1 : 1;
         // Points stay the bare edge; width and extension are clamped to zero or more and applied
         // only when the lines are read.
         return new(
@@ -203,7 +203,7 @@ public sealed record PlanFeature(
         {
             Status = status,
             Placement = RoadPlacement.OnEdge,
-            Side = inward,
+            Side = side,
             ExtendStartMetres = Math.Max(0, extendMetres),
             ExtendEndMetres = Math.Max(0, extendMetres),
             EdgeFrom = ids != null && i < ids.Count ? ids[i] : null,

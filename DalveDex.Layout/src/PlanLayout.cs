@@ -143,20 +143,20 @@ public sealed record PlanLayout
     {
         // With no firm drafting the incoming style is returned as it is, so callers get the same
         // result whether or not they call this method.
-        PlanDrafting? d = Drafting;
-        if (d is null)
+        PlanDrafting? drafting = Drafting;
+        if (drafting is null)
             return style;
         // A role with no entry leaves rule null, so the master toggles decide; the TryGetValue
         // result is not needed because a miss already yields null.
-        d.RoleStyles.TryGetValue(role, out PlanTextStyle? rule);
+        drafting.RoleStyles.TryGetValue(role, out PlanTextStyle? rule);
         // The family is always replaced, even by null when the firm names no font for this role,
         // so a styled text then falls back to the renderer default rather than keeping the
         // incoming family.
         return style with
         {
-            FontFamily = d.FontFor(role),
-            Bold = rule?.Bold ?? (d.MasterBold || style.Bold),
-            Italic = rule?.Italic ?? (d.MasterItalic || style.Italic),
+            FontFamily = drafting.FontFor(role),
+            Bold = rule?.Bold ?? (drafting.MasterBold || style.Bold),
+            Italic = rule?.Italic ?? (drafting.MasterItalic || style.Italic),
         };
     }
 

@@ -9,11 +9,11 @@ public static partial class PlanLayoutEngine
     private const double HeaderLinePitch = 1.9;
 
     /// <summary>
-    /// The cadastral charting sheet (WS-10): the north arrow at the top, the centred header lines,
+    /// The cadastral charting sheet: the north arrow at the top, the centred header lines,
     /// the scale bar and the footer lines (origin, area) stacked down from the top of the content,
     /// and the drawing below them. A sheet template supplies the border, the drawing area and the
     /// slots of the arrow and scale bar; its fixed regions and furniture are kept off the drawing.
-    /// A drafting that shows the key plan places the control inset (WS-40).
+    /// A drafting that shows the key plan places the control inset.
     /// </summary>
     private static PlanLayout BuildCharting(
         SurveyPlanTemplate template,

@@ -14,9 +14,9 @@ public static partial class PlanLayoutEngine
     /// <remarks>
     /// <para><see cref="PageOrientation.Automatic"/> chooses the orientation whose drawing
     /// region fits the survey at the larger round scale; when both fit equally it picks the one whose aspect ratio
-    /// is closer to the survey's, and falls back to portrait — the agreed assumption (WS-04).</para>
+    /// is closer to the survey's, and falls back to portrait — the agreed assumption.</para>
     /// <para><see cref="PlanComposition.ChartingHeader"/> ignores the title-block and table placements and lays out
-    /// the cadastral sheet instead (WS-10).</para>
+    /// the cadastral sheet instead.</para>
     /// </remarks>
     public static PlanLayout Build(
         SurveyPlanTemplate template,
@@ -30,7 +30,7 @@ public static partial class PlanLayoutEngine
         BoundingBox? contextExtent = null,
         PlanDrafting? drafting = null)
     {
-        // WS-31: the plan is built undrafted and then moved into place by ApplyDrafting.
+        // The plan is built undrafted and then moved into place by ApplyDrafting.
         var built =
             template.Composition == PlanComposition.KeyPlanSheet
                 ? BuildKeyPlanSheet(
@@ -39,7 +39,7 @@ public static partial class PlanLayoutEngine
                     ResolveOrientation(template, orientationOverride),
                     extent,
                     scaleOverride)
-                // The charting header takes the drafted overload too (WS-40), so a digital sheet can also carry a
+                // The charting header takes the drafted overload too, so a digital sheet can also carry a
                 // key-plan inset — but only when the draft turns one on, or the call is just Build by another name.
                 : template.Composition == PlanComposition.ChartingHeader && drafting is { ShowKeyPlan: true }
                     ? BuildCharting(
@@ -59,7 +59,7 @@ public static partial class PlanLayoutEngine
     }
 
     /// <summary>
-    /// Moves an <b>already-built</b> plan by <paramref name="drafting"/>'s offsets (WS-30/WS-31) — with
+    /// Moves an <b>already-built</b> plan by <paramref name="drafting"/>'s offsets — with
     /// <see cref="PlanDrafting.TitleBlockOffsetXMillimetres"/>/<see cref="PlanDrafting.TitleBlockOffsetYMillimetres"/>
     /// shifting the title block and header bands — and switches off the annotations the draft has turned off.
     /// </summary>
@@ -81,7 +81,7 @@ public static partial class PlanLayoutEngine
         // would leave it pointing at the pre-draft position.
         PageRect geometryExtent = projection.PageExtentOf(extent);
 
-        // WS-30: unless the draft shows legs on the lines, the in-survey leg notes are switched off,
+        // Unless the draft shows legs on the lines, the in-survey leg notes are switched off,
         // and coordinate ties go when the draft hides coordinate callouts.
         SurveyPlanTemplate template = layout.Template;
 
@@ -107,10 +107,10 @@ public static partial class PlanLayoutEngine
             Projection = projection,
             GeometryExtent = geometryExtent,
             Drafting = drafting,
-            // WS-31: the title block and both header bands move by the title-block offset.
+            // The title block and both header bands move by the title-block offset.
             TitleBlock = ControlInsetLayout.Offset(layout.TitleBlock, layout.FrameInner, drafting.TitleBlockOffsetXMillimetres, drafting.TitleBlockOffsetYMillimetres),
-            // WS-32: the scale bar follows the title block only when TitleBlockLinksScaleBar is on, and always adds
-            // its own offset, so the bar can move on its own (WS-33).
+            // The scale bar follows the title block only when TitleBlockLinksScaleBar is on, and always adds
+            // its own offset, so the bar can move on its own.
             ScaleBar = ControlInsetLayout.Offset(
                 layout.ScaleBar,
                 layout.FrameInner,
@@ -121,12 +121,12 @@ public static partial class PlanLayoutEngine
         };
     }
 
-    // WS-29: on the key-plan and charting paths Automatic reads as portrait - the print settings offer paper plus
+    // On the key-plan and charting paths Automatic reads as portrait - the print settings offer paper plus
     // portrait/landscape and nothing else.
     private static PageOrientation ResolveOrientation(SurveyPlanTemplate template, PageOrientation? chosen) =>
         (chosen ?? template.Orientation) == PageOrientation.Automatic ? PageOrientation.Portrait : (chosen ?? template.Orientation);
 
-    /// <summary>The standalone key-plan sheet (WS-05/WS-10): header and footer bands over the frame's own map area.</summary>
+    /// <summary>The standalone key-plan sheet: header and footer bands over the frame's own map area.</summary>
     private static PlanLayout BuildKeyPlanSheet(SurveyPlanTemplate template, PaperSize paper, PageOrientation orientation, BoundingBox extent, PlanScale? scaleOverride)
     {
         PageRect page = paper.Bounds(orientation);
@@ -137,18 +137,16 @@ public static partial class PlanLayoutEngine
         PageRect frameInner = frameOuter.Inset(Math.Max(0, template.FrameInsetMillimetres));
         PageRect content = frameInner.Inset(template.ContentPaddingMillimetres);
 
-        const double lineHeightFactor = 1.9;
-
         // For example, 3 header lines with 3.5 mm headings give a band of 3 × 3.5 × 1.9 = 19.95
         // mm.
-        double headerHeight = template.HeaderLines.Count * template.HeadingHeightMillimetres * lineHeightFactor;
+        double headerHeight = template.HeaderLines.Count * template.HeadingHeightMillimetres * HeaderLinePitch;
         (PageRect headerTop, PageRect afterTop) = content.SplitTop(headerHeight);
 
-        double footerHeight = template.HeaderFooterLines.Count * template.HeadingHeightMillimetres * lineHeightFactor;
+        double footerHeight = template.HeaderFooterLines.Count * template.HeadingHeightMillimetres * HeaderLinePitch;
         (PageRect headerBottom, PageRect afterFooter) = afterTop.SplitTop(footerHeight);
 
         // Half a line of breathing room under the bands, inside the map area.
-        PageRect drawn = afterFooter.Inset(0, template.HeadingHeightMillimetres * lineHeightFactor * 0.5, 0, 0);
+        PageRect drawn = afterFooter.Inset(0, template.HeadingHeightMillimetres * HeaderLinePitch * 0.5, 0, 0);
 
         (ScaleChoice choice, PlanProjection projection) = KeyPlanFrame.Compose(drawn, extent, scaleOverride);
 
@@ -180,7 +178,7 @@ public static partial class PlanLayoutEngine
         };
     }
 
-    /// <summary>WS-31: where the plan sits within its print area on one axis — nudge by a margin from an edge, or centre.</summary>
+    /// <summary>Where the plan sits within its print area on one axis — nudge by a margin from an edge, or centre.</summary>
     public enum Horizontal { Left, Centre, Right }
 
     /// <summary><inheritdoc cref="Horizontal"/></summary>
@@ -262,8 +260,8 @@ public static partial class PlanLayoutEngine
         // capped so it never runs past the column.
         if (template.TitleBlock == TitleBlockPlacement.RightColumn && plan.TitleBlock.IsUsable)
         {
-            (PageRect column, PageRect titleColumn) = drawing.SplitRight(plan.TitleBlock.Width);
-            drawing = column.Inset(0, 0, GutterMillimetres, 0);
+            (PageRect main, PageRect titleColumn) = drawing.SplitRight(plan.TitleBlock.Width);
+            drawing = main.Inset(0, 0, GutterMillimetres, 0);
             titleBlock = new PageRect(titleColumn.X, titleColumn.Y, titleColumn.Width, Math.Min(titleColumn.Height, TitleBlockHeight(template)));
         }
         else if (template.TitleBlock == TitleBlockPlacement.BottomStrip && plan.TitleBlock.IsUsable)
@@ -313,9 +311,9 @@ public static partial class PlanLayoutEngine
         }
 
         // …otherwise the orientation whose drawing region best matches the survey's own shape.
-        double parcel = AspectOf(extent.Width, extent.Height);
-        double mismatchPortrait = AspectMismatch(parcel, portrait.Drawing.AspectRatio);
-        double mismatchLandscape = AspectMismatch(parcel, landscape.Drawing.AspectRatio);
+        double surveyAspect = AspectOf(extent.Width, extent.Height);
+        double mismatchPortrait = AspectMismatch(surveyAspect, portrait.Drawing.AspectRatio);
+        double mismatchLandscape = AspectMismatch(surveyAspect, landscape.Drawing.AspectRatio);
 
         // A tie on mismatch goes to portrait.
         return mismatchLandscape < mismatchPortrait ? PageOrientation.Landscape : PageOrientation.Portrait;
@@ -329,21 +327,21 @@ public static partial class PlanLayoutEngine
         height > 0 ? width / height : double.PositiveInfinity;
 
     /// <summary>How far apart two aspect ratios are, as an absolute log-ratio (so 2:1 vs 1:1 counts the same as 1:2 vs 1:1).</summary>
-    private static double AspectMismatch(double parcel, double area)
+    private static double AspectMismatch(double surveyAspect, double regionAspect)
     {
-        // A zero-height survey has no finite ratio to compare. Returning −area ranks the widest
+        // A zero-height survey has no finite ratio to compare. Returning −regionAspect ranks the widest
         // drawing region as the best match.
-        if (!double.IsFinite(parcel) || parcel <= 0)
+        if (!double.IsFinite(surveyAspect) || surveyAspect <= 0)
         {
-            return -area; // longest survey: take the most elongated area available
+            return -regionAspect; // longest survey: take the most elongated area available
         }
 
-        // For example, a parcel at 2 against an area at 1 gives |ln 2| ≈ 0.69, the same as 1
-        // against 2. An unusable area always loses the comparison.
-        return !double.IsFinite(area) || area <= 0 ? double.PositiveInfinity : Math.Abs(Math.Log(parcel / area));
+        // For example, a survey aspect of 2 against a region aspect of 1 gives |ln 2| ≈ 0.69, the
+        // same as 1 against 2. An unusable region aspect always loses the comparison.
+        return !double.IsFinite(regionAspect) || regionAspect <= 0 ? double.PositiveInfinity : Math.Abs(Math.Log(surveyAspect / regionAspect));
     }
 
-    // The body of Build for a template that lays out its own drawing sheet (WS-14/WS-15) - a pure function of its inputs.
+    // The body of Build for a template that lays out its own drawing sheet - a pure function of its inputs.
     private static PlanLayout BuildFor(
         SurveyPlanTemplate template,
         PaperSize paper,
@@ -357,12 +355,12 @@ public static partial class PlanLayoutEngine
         // This branch hands charting off with no context, draft or sheet template.
         if (template.Composition == PlanComposition.ChartingHeader)
         {
-            // Reached only through Build's Automatic-orientation probe (WS-29) - every other path spells its own composition out.
+            // Reached only through Build's Automatic-orientation probe - every other path spells its own composition out.
             return BuildCharting(template, paper, orientation, extent, scaleOverride, null, null, null);
         }
 
         PageRect page = paper.Bounds(orientation);
-        // WS-25: the sheet furniture is scaled to the paper.
+        // The sheet furniture is scaled to the paper.
         double furnitureScale = SheetFurniture.Factor(template, page);
         // Every later size is read from the scaled template, so the furniture factor has to be
         // applied before the frame is measured.
@@ -386,14 +384,14 @@ public static partial class PlanLayoutEngine
             // The title column is capped at 45% of the content width. For example, a 150 mm
             // template width on 250 mm of content gives 112.5 mm.
             double width = Math.Min(template.TitleBlockWidthMillimetres, remaining.Width * 0.45);
-            (PageRect column, PageRect titleColumn) = remaining.SplitRight(width);
-            remaining = column.Inset(0, 0, GutterMillimetres, 0);
+            (PageRect main, PageRect titleColumn) = remaining.SplitRight(width);
+            remaining = main.Inset(0, 0, GutterMillimetres, 0);
 
             double titleHeight = TitleBlockHeight(template);
             double coordinateHeight = template.ShowCoordinateTable ? TableHeight(template, pointCount) : 0;
             double bearingHeight = template.ShowBearingDistanceTable ? TableHeight(template, legCount) : 0;
 
-            // WS-09: the control schedule stacks in the right-hand column under the
+            // The control schedule stacks in the right-hand column under the
             // title block, the coordinate table and the bearings.
             (titleBlock, coordinateTable, bearingTable, controlSchedule) =
                 StackColumn(titleColumn, titleHeight, coordinateHeight, bearingHeight, controlScheduleHeight);
@@ -442,7 +440,7 @@ public static partial class PlanLayoutEngine
             }
         }
 
-        // The control-point diagram (WS-08) sits at the bottom of the drawing area, below the scale bar's strip.
+        // The control-point diagram sits at the bottom of the drawing area, below the scale bar's strip.
         if (template.ShowControlDiagram && controlCount > 0 && remaining.Height > template.ControlDiagramHeightMillimetres * 2.4)
         {
             (PageRect mapArea, PageRect diagramStrip) = remaining.SplitBottom(template.ControlDiagramHeightMillimetres);
@@ -461,8 +459,8 @@ public static partial class PlanLayoutEngine
             scaleBar = strip;
         }
 
-        // The WS-07 rule: choose the round scale that fits the survey inside the drawing region, or describe a
-        // manual override. The survey is put at the middle of what's left over from the annotation blocks (WS-15),
+        // The rule: choose the round scale that fits the survey inside the drawing region, or describe a
+        // manual override. The survey is put at the middle of what's left over from the annotation blocks,
         // with the north arrow in the template's corner.
         PageRect drawing = remaining;
         // A manual scale is taken as given and only described. It is never rounded or replaced,
@@ -507,10 +505,10 @@ public static partial class PlanLayoutEngine
 
     private static DalveDex.Geometry.Coordinate ComposeCentre(PlanScale scale, PageRect fit, BoundingBox survey, BoundingBox? context)
     {
-        DalveDex.Geometry.Coordinate fallback = survey.Centre;
+        DalveDex.Geometry.Coordinate surveyCentre = survey.Centre;
         if (context is not { } wide || !fit.IsUsable)
         {
-            return fallback;
+            return surveyCentre;
         }
 
         // Ground a millimetre of the plan occupies at this scale; the geometry may only move off centre into
@@ -524,18 +522,18 @@ public static partial class PlanLayoutEngine
         DalveDex.Geometry.Coordinate groupCentre = survey.Union(wide).Centre;
         // The shift toward the group centre is clamped to that spare room, so the survey itself
         // never leaves the drawing region.
-        double offsetX = Math.Clamp((fallback.Easting - groupCentre.Easting) / groundPerPage, -deadSpaceX, deadSpaceX);
+        double offsetX = Math.Clamp((surveyCentre.Easting - groupCentre.Easting) / groundPerPage, -deadSpaceX, deadSpaceX);
         // The northing offset is negated here and subtracted back below. Both axes therefore end
         // up moving toward the group centre.
-        double offsetY = Math.Clamp(-(fallback.Northing - groupCentre.Northing) / groundPerPage, -deadSpaceY, deadSpaceY);
+        double offsetY = Math.Clamp(-(surveyCentre.Northing - groupCentre.Northing) / groundPerPage, -deadSpaceY, deadSpaceY);
 
         // PlanProjection maps Eastings to horizontal page position and Northings to vertical page position.
-        return new DalveDex.Geometry.Coordinate(fallback.Easting - (offsetX * groundPerPage), fallback.Northing + (offsetY * groundPerPage));
+        return new DalveDex.Geometry.Coordinate(surveyCentre.Easting - (offsetX * groundPerPage), surveyCentre.Northing + (offsetY * groundPerPage));
     }
 
     /// <summary>
     /// Stacks the right-hand column down from the top: title block first, then the coordinate table, bearings and
-    /// the control schedule, in that order (WS-09). The title block takes at most
+    /// the control schedule, in that order. The title block takes at most
     /// <see cref="TitleBlockShareOfColumn"/> of the room; the other blocks shrink in proportion to share the rest.
     /// Empty blocks are skipped and the rest are separated by a 4mm gap.
     /// </summary>
@@ -624,7 +622,7 @@ public static partial class PlanLayoutEngine
     {
         // This is the larger of the two page-to-region ratios, so a value above 1 means the survey
         // overflows on at least one axis. An unusable region reports 0.
-        double required = drawing.IsUsable
+        double fill = drawing.IsUsable
             ? Math.Max(scale.GroundToPage(extent.Width) / drawing.Width, scale.GroundToPage(extent.Height) / drawing.Height)
             : 0;
         bool fits = ScaleEngine.Fits(scale, extent, drawing, 0);
@@ -632,7 +630,7 @@ public static partial class PlanLayoutEngine
         return new ScaleChoice(
             scale,
             PlanScale.StandardDenominators.Contains((int)scale.Denominator),
-            required,
+            fill,
             fits ? $"{scale} was set manually." : $"{scale} was set manually, but the survey does not fit the drawing area at that scale.");
     }
 }

@@ -142,7 +142,6 @@ public sealed class AnnotationSpace
     /// <param name="limit">A cost at which counting stops early.</param>
     public double TextCost(OrientedBox box, string? exemptSymbol = null, double limit = double.MaxValue)
     {
-        const double collision = 1000;
         double cost = 0;
         // A box running off the page costs 1e6, far above any one collision. The rest is still
         // counted unless the limit is already reached.
@@ -165,7 +164,7 @@ public sealed class AnnotationSpace
             // The cheap check on the bounding rectangles is made first, and the exact rotated box
             // test only runs when it passes.
             if (Overlaps(envelope, obstacle.Bounds) && zone.Intersects(obstacle))
-                if ((cost += collision) >= limit)
+                if ((cost += Collision) >= limit)
                     return cost;
         }
         foreach (int i in segmentGrid.Query(envelope))
@@ -174,7 +173,7 @@ public sealed class AnnotationSpace
                 continue;
             var (a, b, _, _) = segments[i];
             if (Overlaps(envelope, Span(a, b, 0)) && zone.Intersects(a, b))
-                if ((cost += collision) >= limit)
+                if ((cost += Collision) >= limit)
                     return cost;
         }
         foreach (int i in circleGrid.Query(envelope))
@@ -185,7 +184,7 @@ public sealed class AnnotationSpace
             // A label may sit within its own symbol's clearance, but not on the symbol.
             if (owner == exemptSymbol && !box.Intersects(centre, radius))
                 continue;
-            if ((cost += collision) >= limit) return cost;
+            if ((cost += Collision) >= limit) return cost;
         }
         return cost;
     }
@@ -214,11 +213,11 @@ public sealed class AnnotationSpace
             // The end that meets the target is pulled back by half the length or 2.5 times the
             // clearance, whichever is less. With a length of 20 and a clearance of 2, 5 units are
             // skipped, so the leader may approach its target.
-            double len = Distance(a, b), d = Math.Min(len * 0.5, Clearance * 2.5);
+            double len = Distance(a, b), pullBack = Math.Min(len * 0.5, Clearance * 2.5);
             if (Same(a, t) && len > 1e-9)
-                from = new(a.X + (b.X - a.X) * d / len, a.Y + (b.Y - a.Y) * d / len);
+                from = new(a.X + (b.X - a.X) * pullBack / len, a.Y + (b.Y - a.Y) * pullBack / len);
             else if (Same(b, t) && len > 1e-9)
-                b = new(b.X + (a.X - b.X) * d / len, b.Y + (a.Y - b.Y) * d / len);
+                b = new(b.X + (a.X - b.X) * pullBack / len, b.Y + (a.Y - b.Y) * pullBack / len);
         }
         // The query envelope is padded by twice the clearance, which covers the grown label boxes
         // and the distance margins tested below.
@@ -228,9 +227,9 @@ public sealed class AnnotationSpace
         {
             if (textRemoved[i])
                 continue;
-            var (box, text) = texts[i];
-            if (text != owner && Overlaps(envelope, box.Bounds) && box.Grow(Clearance).Intersects(from, b))
-                if ((cost += 1000) >= limit)
+            var (box, textOwner) = texts[i];
+            if (textOwner != owner && Overlaps(envelope, box.Bounds) && box.Grow(Clearance).Intersects(from, b))
+                if ((cost += Collision) >= limit)
                     return cost;
         }
         // Grid lines are only priced against label boxes. Segments and symbols are ignored.
@@ -240,26 +239,26 @@ public sealed class AnnotationSpace
         {
             if (segmentRemoved[i])
                 continue;
-            var (p, q, kind, owner2) = segments[i];
-            if (owner2 == owner || !Overlaps(envelope, Span(p, q, 0)))
+            var (p, q, kind, segmentOwner) = segments[i];
+            if (segmentOwner == owner || !Overlaps(envelope, Span(p, q, 0)))
                 continue;
-            bool tipSegment = owner2 == tipOwner;
+            bool tipSegment = segmentOwner == tipOwner;
             // An actual crossing always costs. Otherwise a near miss costs only within the
             // clearance for another leader, or within 0.6 of it for other kinds. Segments owned by
             // the tip's owner are exempt from the near-miss test.
             if (!Crosses(from, b, p, q) && (tipSegment || SegmentDistance(from, b, p, q) >= Clearance * (kind == ObstacleKind.Leader ? 1.0 : 0.6)))
                 continue;
-            if ((cost += 1000) >= limit)
+            if ((cost += Collision) >= limit)
                 return cost;
         }
         foreach (int i in circleGrid.Query(envelope))
         {
-            var (centre, radius, targetOwner) = circles[i];
+            var (centre, radius, symbolOwner) = circles[i];
             // The tip owner's symbols never count. Any other symbol costs when the leader comes
             // within its radius plus half the clearance.
-            if (targetOwner == tipOwner || PointSegmentDistance(centre, from, b) >= radius + Clearance * 0.5)
+            if (symbolOwner == tipOwner || PointSegmentDistance(centre, from, b) >= radius + Clearance * 0.5)
                 continue;
-            if ((cost += 1000) >= limit)
+            if ((cost += Collision) >= limit)
                 return cost;
         }
         return cost;
@@ -295,8 +294,8 @@ public sealed class AnnotationSpace
         // here.
         if (tip is { } t && Same(a, t) && Distance(a, b) > 1e-9)
         {
-            double len = Distance(a, b), d = Math.Min(len * 0.5, Clearance * 2.5);
-            from = new(a.X + (b.X - a.X) * d / len, a.Y + (b.Y - a.Y) * d / len);
+            double len = Distance(a, b), pullBack = Math.Min(len * 0.5, Clearance * 2.5);
+            from = new(a.X + (b.X - a.X) * pullBack / len, a.Y + (b.Y - a.Y) * pullBack / len);
         }
         var envelope = Span(from, b, Clearance * 2);
         found.AddRange(
@@ -363,10 +362,10 @@ public sealed class AnnotationSpace
 
     public static double PointSegmentDistance(PagePoint p, PagePoint a, PagePoint b)
     {
-        double dx = b.X - a.X, dy = b.Y - a.Y, t = dx * dx + dy * dy;
+        double dx = b.X - a.X, dy = b.Y - a.Y, lengthSquared = dx * dx + dy * dy;
         // The projection is clamped to the segment ends. When the segment has zero length, a is
         // used.
-        double u = t <= 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / t, 0, 1);
+        double u = lengthSquared <= 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / lengthSquared, 0, 1);
         double ex = a.X + u * dx - p.X, ey = a.Y + u * dy - p.Y;
         return Math.Sqrt(ex * ex + ey * ey);
     }

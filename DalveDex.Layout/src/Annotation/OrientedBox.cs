@@ -140,10 +140,10 @@ public readonly record struct OrientedBox(PagePoint Centre, double HalfWidth, do
     {
         // Find the axes of both boxes, and the gap between their centres
         // on each axis.
-        var (au, av) = AxisU;
-        var (avu, avbv) = AxisV;
-        var (bu, bv) = other.AxisU;
-        var (bvu, bvbv) = other.AxisV;
+        var (aux, auy) = AxisU;
+        var (avx, avy) = AxisV;
+        var (bux, buy) = other.AxisU;
+        var (bvx, bvy) = other.AxisV;
         double Dx = other.Centre.X - Centre.X, Dy = other.Centre.Y - Centre.Y;
         double Aw = HalfWidth, Ah = HalfHeight, Bw = other.HalfWidth, Bh = other.HalfHeight;
 
@@ -153,14 +153,14 @@ public readonly record struct OrientedBox(PagePoint Centre, double HalfWidth, do
             // The box is projected onto the axis as a half length of half width times the absolute
             // dot of U, plus half height times the absolute dot of V. The boxes are separated on
             // the axis when the centre gap exceeds both half lengths together.
-            double ra = Aw * Math.Abs(au * lx + av * ly) + Ah * Math.Abs(avu * lx + avbv * ly);
-            double rb = Bw * Math.Abs(bu * lx + bv * ly) + Bh * Math.Abs(bvu * lx + bvbv * ly);
+            double ra = Aw * Math.Abs(aux * lx + auy * ly) + Ah * Math.Abs(avx * lx + avy * ly);
+            double rb = Bw * Math.Abs(bux * lx + buy * ly) + Bh * Math.Abs(bvx * lx + bvy * ly);
             return Math.Abs(Dx * lx + Dy * ly) > ra + rb;
         }
 
         // This is a separating axis test. Two rectangles need only their four edge normals, and
         // the boxes overlap only when none of the four axes separates them.
-        return !Separated(au, av) && !Separated(avu, avbv) && !Separated(bu, bv) && !Separated(bvu, bvbv);
+        return !Separated(aux, auy) && !Separated(avx, avy) && !Separated(bux, buy) && !Separated(bvx, bvy);
     }
 
     private (double U, double V) Local(PagePoint p)

@@ -99,10 +99,10 @@ internal static class ChartingRenderer
                 TextStyle style = layout.Styled(role, new TextStyle(
                     ink, transform.ToPixels(height), TextAnchor.Centre,
                     owner)) with { Underline = t.UnderlineHeader };
-                PagePoint origin2 = new(
+                PagePoint baseline = new(
                     region.Centre.X,
                     y + (lineHeight * 0.72));
-                surface.DrawText(transform.ToScreen(origin2), body, style);
+                surface.DrawText(transform.ToScreen(baseline), body, style);
                 y += lineHeight;
             }
         }
@@ -144,9 +144,7 @@ internal static class ChartingRenderer
         double midpoint = left + segmentSpace;
         double barH = t.TextHeightMillimetres * 0.6923076923076923;
         double top = box.Y + (box.Height * 0.45);
-        double outlineMm = t.RuleWidthMillimetres * 0.8;
-        double outlineWidth = transform.ToPixels(outlineMm);
-        StrokeStyle outline = new(ink, outlineWidth);
+        StrokeStyle outline = new(ink, transform.ToPixels(t.RuleWidthMillimetres * 0.8));
 
         // Each cell fills half the bar height, either the upper or the lower half, so filled and
         // empty halves form the chequer.
@@ -255,7 +253,7 @@ internal static class ChartingRenderer
         PagePoint at,
         RgbaColor ink,
         double ruleMm,
-        double side = 2.4,
+        double side = PlanAnnotationLayout.BeaconSideMillimetres,
         RgbaColor? fill = null)
     {
         (ScreenPoint o, ScreenSize s) = transform.ToScreen(new PageRect(
@@ -286,7 +284,7 @@ internal static class ChartingRenderer
         RgbaColor featureInk = isControlPlan
             ? RgbaColor.Parse("#111111")
             : Colour(t.FeatureColour, RgbaColor.Parse("#111111"));
-        RgbaColor base_ = isControlPlan
+        RgbaColor baseInk = isControlPlan
             ? RgbaColor.Parse("#111111")
             : Colour(t.FeatureColour, featureInk);
         PageRect area = layout.Drawing;
@@ -298,7 +296,7 @@ internal static class ChartingRenderer
                 continue;
             }
 
-            RgbaColor ink = isControlPlan ? featureInk : Colour(feature.Colour, base_);
+            RgbaColor ink = isControlPlan ? featureInk : Colour(feature.Colour, baseInk);
             double width = feature.LineWidthMillimetres ?? t.RuleWidthMillimetres;
             bool proposed = feature.IsRoad && feature.Status == RoadStatus.Proposed;
             StrokeStyle stroke = !proposed
@@ -343,7 +341,7 @@ internal static class ChartingRenderer
             {
                 PagePoint a = layout.Projection.ToPage(drawn[i]);
                 PagePoint b = layout.Projection.ToPage(drawn[(i + 1) % drawn.Count]);
-                (PagePoint left, PagePoint right)? clipped = PageClip.ClipLine(area, a, b);
+                (PagePoint From, PagePoint To)? clipped = PageClip.ClipLine(area, a, b);
                 // A segment entirely outside the drawing area ends the current run, so the line is
                 // not joined across the gap.
                 if (!clipped.HasValue)
@@ -352,7 +350,7 @@ internal static class ChartingRenderer
                     continue;
                 }
 
-                ScreenPoint start = transform.ToScreen(clipped.Value.left);
+                ScreenPoint start = transform.ToScreen(clipped.Value.From);
                 // A clipped start that differs from the previous end means the line re-entered the
                 // area, so the earlier run is drawn first.
                 if (run.Count == 0 || run[^1] != start)
@@ -360,7 +358,7 @@ internal static class ChartingRenderer
                     Flush(run);
                     run.Add(start);
                 }
-                run.Add(transform.ToScreen(clipped.Value.right));
+                run.Add(transform.ToScreen(clipped.Value.To));
             }
             Flush(run);
             }
@@ -369,7 +367,7 @@ internal static class ChartingRenderer
         // Road names run along their line.
         TextStyle roadStyle = layout.Styled(PlanFontRole.Road,
             new TextStyle(
-                base_,
+                baseInk,
                 transform.ToPixels(layout.AnnotationTextHeight),
                 TextAnchor.Centre));
         foreach ((PlanFeature feature, RoadLabel label)
@@ -388,7 +386,7 @@ internal static class ChartingRenderer
                 label.Text,
                 roadStyle with
                 {
-                    Colour = isControlPlan ? base_ : Colour(feature.Colour, base_),
+                    Colour = isControlPlan ? baseInk : Colour(feature.Colour, baseInk),
                     RotationRadians = label.RotationRadians
                 });
         }

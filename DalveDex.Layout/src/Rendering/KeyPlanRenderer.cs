@@ -204,10 +204,10 @@ public static class KeyPlanRenderer
             // The note is built from the non-digit prefix of the first proposed station's id. For
             // example, "P12" gives "P". An id that starts with a digit gives an empty prefix and
             // falls back to "NL".
-            string letter = new(content.ProposedStations[0].Id.TakeWhile(c => !char.IsDigit(c)).ToArray());
+            string prefix = new(content.ProposedStations[0].Id.TakeWhile(c => !char.IsDigit(c)).ToArray());
             using (surface.BeginLayer("CONTROL-LABELS"))
                 surface.DrawText(transform.ToScreen(setup.NoteAt),
-                    layout.Cased((letter.Length > 0 ? letter : "NL") + " stations are proposed (calculated)"), noteStyle);
+                    layout.Cased((prefix.Length > 0 ? prefix : "NL") + " stations are proposed (calculated)"), noteStyle);
         }
     }
 
@@ -278,13 +278,13 @@ public static class KeyPlanRenderer
         foreach (var arrow in scene.Arrows)
         {
             using var _ = surface.BeginLayer(arrow.Layer);
-            // Back is the sine and cosine of the direction from the tip toward the tail. The barbs
+            // Back is the unit vector (X, Y) from the tip toward the tail. The barbs
             // sit one arrow size back, each offset by 0.31 of the size either side. A size of 4
             // gives a head 4 long and 2.48 wide.
-            var (sin, cos) = arrow.Back;
+            var (backX, backY) = arrow.Back;
             double width = arrow.Size * 0.31;
-            var left = new PagePoint(arrow.Tip.X + sin * arrow.Size - cos * width, arrow.Tip.Y + cos * arrow.Size + sin * width);
-            var right = new PagePoint(arrow.Tip.X + sin * arrow.Size + cos * width, arrow.Tip.Y + cos * arrow.Size - sin * width);
+            var left = new PagePoint(arrow.Tip.X + backX * arrow.Size - backY * width, arrow.Tip.Y + backY * arrow.Size + backX * width);
+            var right = new PagePoint(arrow.Tip.X + backX * arrow.Size + backY * width, arrow.Tip.Y + backY * arrow.Size - backX * width);
 
             var points = new[] { transform.ToScreen(arrow.Tip), transform.ToScreen(left), transform.ToScreen(right) };
             // The head is filled first and then outlined in the same ink, so its edge stays crisp

@@ -72,8 +72,8 @@ public sealed class LabelPlacer
             // text height above the anchor, and for downward directions it sits at the anchor; the
             // label's anchor is the box's lower-left corner. With offset 1.6 and direction (1, -1), a 10
             // by 3 label for point (50, 40) gets anchor (51.6, 38.4) and box (51.6, 35.4, 10, 3).
-            double baseline = dy > 0 ? anchorY : anchorY - height;
-            var candidate = new PageRect(left, baseline, width, height);
+            double top = dy > 0 ? anchorY : anchorY - height;
+            var candidate = new PageRect(left, top, width, height);
             // Only the first direction's box is kept for the fallback, so an unplaced label still
             // sits up and to the right of its point.
             tried ??= candidate;

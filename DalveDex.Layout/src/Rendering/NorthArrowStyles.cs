@@ -29,13 +29,13 @@ public sealed class ClassicNorthArrow : INorthArrowStyle
         var notchRight = new PagePoint(centreX + halfWidth, arrowBounds.Bottom - arrowBounds.Height * 0.28);
         double stroke = transform.ToPixels(ruleWidthMillimetres);
 
-        var arrowheadTriangle = new[] { transform.ToScreen(top), transform.ToScreen(notchRight), transform.ToScreen(bottom) };
-        var arrow = new[] { transform.ToScreen(top), transform.ToScreen(notchLeft), transform.ToScreen(bottom) };
+        var rightHalf = new[] { transform.ToScreen(top), transform.ToScreen(notchRight), transform.ToScreen(bottom) };
+        var leftHalf = new[] { transform.ToScreen(top), transform.ToScreen(notchLeft), transform.ToScreen(bottom) };
         // Only the right half is filled; both halves are then outlined so the hollow left half
         // keeps a visible edge.
-        surface.FillPolygon(arrowheadTriangle, ink);
-        surface.DrawPolyline(arrowheadTriangle, new StrokeStyle(ink, stroke), true);
-        surface.DrawPolyline(arrow, new StrokeStyle(ink, stroke), true);
+        surface.FillPolygon(rightHalf, ink);
+        surface.DrawPolyline(rightHalf, new StrokeStyle(ink, stroke), true);
+        surface.DrawPolyline(leftHalf, new StrokeStyle(ink, stroke), true);
 
         var letterStyle = new TextStyle(ink, transform.ToPixels(letterHeight * 0.95), TextAnchor.Centre, Bold: true);
         // The "N" stands centred on a baseline at 85% of the band, above the arrow.
@@ -57,7 +57,7 @@ public sealed class ChartingNorthArrow : INorthArrowStyle
         double centreX = bounds.Centre.X;
         // The head and barb sizes scale with the height only, so a wide box does not widen the
         // head.
-        double arrowHeight = bounds.Height * 0.32;
+        double headHeight = bounds.Height * 0.32;
         var stroke = new StrokeStyle(ink, transform.ToPixels(ruleWidthMillimetres));
 
         // The meridian line, then the solid head at the top; the tail is a short barb
@@ -68,8 +68,8 @@ public sealed class ChartingNorthArrow : INorthArrowStyle
         var head = new[]
         {
             transform.ToScreen(new PagePoint(centreX, bounds.Y)),
-            transform.ToScreen(new PagePoint(centreX + arrowHeight * 0.42, bounds.Y + arrowHeight)),
-            transform.ToScreen(new PagePoint(centreX, bounds.Y + arrowHeight * 0.8)),
+            transform.ToScreen(new PagePoint(centreX + headHeight * 0.42, bounds.Y + headHeight)),
+            transform.ToScreen(new PagePoint(centreX, bounds.Y + headHeight * 0.8)),
         };
         // The head sits only on the right of the meridian; its third point at 80% of the head
         // height forms the notch.
@@ -77,8 +77,8 @@ public sealed class ChartingNorthArrow : INorthArrowStyle
 
         var tail = new[]
         {
-            transform.ToScreen(new PagePoint(centreX - arrowHeight * 0.30, bounds.Y + bounds.Height * 0.62)),
-            transform.ToScreen(new PagePoint(centreX + arrowHeight * 0.30, bounds.Y + bounds.Height * 0.48)),
+            transform.ToScreen(new PagePoint(centreX - headHeight * 0.30, bounds.Y + bounds.Height * 0.62)),
+            transform.ToScreen(new PagePoint(centreX + headHeight * 0.30, bounds.Y + bounds.Height * 0.48)),
         };
         surface.DrawLine(tail[0], tail[1], stroke);
     }

@@ -267,7 +267,7 @@ public static class PlanRenderer
             {
                 var page = projection.ToPage(coordinate);
                 // A small open square about the corner for the SquareDot symbol; otherwise the filled dot.
-                if (squareBeacons) ChartingRenderer.DrawSquareBeacon(surface, transform, page, textInk, template.RuleWidthMillimetres, 2.4);
+                if (squareBeacons) ChartingRenderer.DrawSquareBeacon(surface, transform, page, textInk, template.RuleWidthMillimetres, PlanAnnotationLayout.BeaconSideMillimetres);
                 else
                 {
                     var dot = transform.ToScreen(page);
@@ -341,17 +341,17 @@ public static class PlanRenderer
         if (survey.Legs.Count is 0) return;
         var projection = layout.Projection;
         var textPixels = transform.ToPixels(layout.AnnotationTextHeight * 0.85);
-        var neatLine = survey.Points;
+        var points = survey.Points;
         // A closed boundary of n points has n sides; an open line of n points has n − 1. Legs past
         // that count, or sides past the leg count, are skipped by the loop bound.
-        var sides = survey.HasBoundary ? neatLine.Count : neatLine.Count - 1;
+        var sides = survey.HasBoundary ? points.Count : points.Count - 1;
         for (var i = 0; i < sides && i < survey.Legs.Count; i++)
         {
-            var a = neatLine[i].Position;
+            var a = points[i].Position;
             // The modulo takes the last side of a closed boundary from the final point back to the
             // first. On an open traverse that side is never reached, because `sides` stops one
             // short.
-            var b = neatLine[(i + 1) % neatLine.Count].Position;
+            var b = points[(i + 1) % points.Count].Position;
             var pageA = projection.ToPage(a);
             var pageB = projection.ToPage(b);
             var mid = new PagePoint((pageA.X + pageB.X) / 2, (pageA.Y + pageB.Y) / 2);
@@ -410,8 +410,7 @@ public static class PlanRenderer
     /// <summary>A line drawn only where it is, clipped to the drawing area, never where it isn't.</summary>
     private static void DrawClipped(IDrawingSurface surface, PageRect region, PageTransform transform, PagePoint from, PagePoint to, StrokeStyle stroke)
     {
-        var clipped = PageClip.ClipLine(region, from, to);
-        if (clipped is not var (a, b)) return;
+        if (PageClip.ClipLine(region, from, to) is not var (a, b)) return;
         surface.DrawLine(transform.ToScreen(a), transform.ToScreen(b), stroke);
     }
 
@@ -506,12 +505,12 @@ public static class PlanRenderer
             surface.DrawLine(transform.ToScreen(To(link.From)), transform.ToScreen(To(link.To)), new StrokeStyle(Ink, transform.ToPixels(ruleMillimetres), LineStyle.Dashed));
         foreach (var tie in control.Ties)
             surface.DrawLine(transform.ToScreen(To(tie.From)), transform.ToScreen(To(tie.To)), new StrokeStyle(FaintRule, transform.ToPixels(ruleMillimetres), LineStyle.LongDashed));
-        var triangleRadius = transform.ToPixels(layout.Template.TextHeightMillimetres * 1.4);
+        var symbolSize = transform.ToPixels(layout.Template.TextHeightMillimetres * 1.4);
         var symbolStyle = ControlSymbols.Resolve(layout.Template.ControlSymbolStyle);
         foreach (var point in control.Stations)
         {
             var page = To(point.Position);
-            symbolStyle.Draw(surface, transform.ToScreen(page), triangleRadius, ControlSymbols.Ink, Paper, transform.ToPixels(ruleMillimetres * 1.4));
+            symbolStyle.Draw(surface, transform.ToScreen(page), symbolSize, ControlSymbols.Ink, Paper, transform.ToPixels(ruleMillimetres * 1.4));
             surface.DrawText(transform.ToScreen(page.Offset(layout.Template.TextHeightMillimetres * 0.9, -layout.Template.TextHeightMillimetres * 0.5)),
                 point.Id,
                 new TextStyle(ControlSymbols.Ink, textPixels * 0.9, Bold: true));
@@ -535,7 +534,7 @@ public static class PlanRenderer
         if (barLength <= 0 || barLength > rect.Width) return;
 
         var ruleMillimetres = layout.Template.RuleWidthMillimetres;
-        var barWidth = transform.ToPixels(ruleMillimetres * 1.6);
+        var strokeWidth = transform.ToPixels(ruleMillimetres * 1.6);
         var y = rect.Y + rect.Height * 0.55;
         var left = rect.X;
 
@@ -543,9 +542,9 @@ public static class PlanRenderer
         var ink = layout.Drafting?.PlanMode == SurveyPlanMode.Control || layout.Template.Composition == PlanComposition.KeyPlanSheet
             ? RgbaColor.Parse("#111111")
             : ChartingRenderer.Colour(layout.Template.TextColour, Ink);
-        surface.DrawLine(transform.ToScreen(new PagePoint(left, y)), transform.ToScreen(new PagePoint(left + barLength, y)), new StrokeStyle(ink, barWidth));
+        surface.DrawLine(transform.ToScreen(new PagePoint(left, y)), transform.ToScreen(new PagePoint(left + barLength, y)), new StrokeStyle(ink, strokeWidth));
         foreach (var tickX in new[] { left, left + barLength / 2, left + barLength })
-            surface.DrawLine(transform.ToScreen(new PagePoint(tickX, y - 1.4)), transform.ToScreen(new PagePoint(tickX, y + 1.4)), new StrokeStyle(ink, barWidth));
+            surface.DrawLine(transform.ToScreen(new PagePoint(tickX, y - 1.4)), transform.ToScreen(new PagePoint(tickX, y + 1.4)), new StrokeStyle(ink, strokeWidth));
 
         // The bar is labelled 0 at its start and the rounded ground length at its end,
         // with the plan's scale written beside it.
@@ -626,9 +625,9 @@ public static class PlanRenderer
         }
 
         // When rows remain after this page, note where the schedule continues.
-        var joint = firstRow + capacity < schedule.Rows.Count ? ContinuationNote(document, schedule, firstRow + capacity) : null;
-        if (joint is not null)
-            surface.DrawText(transform.ToScreen(new PagePoint(bounds.Right - 2, baseline)), joint, new TextStyle(FaintRule, textPixels * 0.75, TextAnchor.Right));
+        var note = firstRow + capacity < schedule.Rows.Count ? ContinuationNote(document, schedule, firstRow + capacity) : null;
+        if (note is not null)
+            surface.DrawText(transform.ToScreen(new PagePoint(bounds.Right - 2, baseline)), note, new TextStyle(FaintRule, textPixels * 0.75, TextAnchor.Right));
     }
 
     /// <summary>The leg table — its blocks of rows side by side, and the reference line beneath.</summary>

@@ -19,7 +19,7 @@ public sealed class PreviewViewport
 
     /// <summary>Screen pixels per real paper millimetre at "100%": 96 screen pixels per inch /
     /// 25.4 mm per inch.</summary>
-    private const double ScreenPixelsPerMillimetre = 96.0 / 25.4;
+    private const double ScreenPixelsPerMillimetre = 96.0 / PageUnits.MillimetresPerInch;
 
     /// <summary>True until the user zooms or pans, so resizing keeps the sheet fitted.</summary>
     public bool IsFit { get; private set; } = true;
@@ -72,9 +72,9 @@ public sealed class PreviewViewport
     {
         // The step is a ratio to the current scale, so ZoomAt can keep the view's centre fixed; at
         // 100% the target is 96 / 25.4, about 3.78 pixels per millimetre.
-        var ratio = Transform(page, view).PixelsPerMillimetre;
+        var current = Transform(page, view).PixelsPerMillimetre;
         var target = Clamp(percent / 100d * ScreenPixelsPerMillimetre);
-        ZoomAt(Centre(view), target / ratio, page, view);
+        ZoomAt(Centre(view), target / current, page, view);
     }
 
     /// <summary>Zoom so <paramref name="region"/> (page millimetres) fills the view, taking the

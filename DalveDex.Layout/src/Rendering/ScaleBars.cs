@@ -87,7 +87,7 @@ public static class ScaleBars
                     template.Composition == PlanComposition.KeyPlanSheet;
         var drawn = print ? RgbaColor.Parse("#111111") : ChartingRenderer.Colour(template.TextColour, RgbaColor.Parse("#111111"));
         // The light fill for every second block of the "Alternating" style.
-        var carried = RgbaColor.Parse("#FFFFFF");
+        var lightFill = RgbaColor.Parse("#FFFFFF");
 
         var bar = layout.ScaleBar;
         var scale = layout.Scale.Scale;
@@ -143,7 +143,7 @@ public static class ScaleBars
             var segment = new PageRect(originX + i * segmentWidth, top, segmentWidth, barH);
             var (point, size) = transform.ToScreen(segment);
             surface.DrawRectangle(point, size, outline,
-                alternating ? (i % 2 == 0 ? drawn : carried) : null);
+                alternating ? (i % 2 == 0 ? drawn : lightFill) : null);
         }
 
         // A label at each segment end; the unit only on the last one.

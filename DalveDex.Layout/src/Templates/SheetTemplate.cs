@@ -143,16 +143,16 @@ public sealed record SheetTemplate
     {
         // Both a malformed file and a literal "null" document end up as the same FormatException,
         // so callers need to catch one exception type only.
-        SheetTemplate? t;
-        try { t = JsonSerializer.Deserialize<SheetTemplate>(json, Json); }
+        SheetTemplate? template;
+        try { template = JsonSerializer.Deserialize<SheetTemplate>(json, Json); }
         catch (JsonException ex) { throw new FormatException("This is not a GEO3NEX template file.", ex); }
 
-        if (t is null) throw new FormatException("This is not a GEO3NEX template file.");
+        if (template is null) throw new FormatException("This is not a GEO3NEX template file.");
         // Only a newer version is refused; an older or zero version is returned as read, with
         // unset members keeping their initializer defaults.
-        if (t.Version > CurrentVersion)
-            throw new FormatException($"This template was made by a newer GEO3NEX (format {t.Version}); this version reads format {CurrentVersion}.");
-        return t;
+        if (template.Version > CurrentVersion)
+            throw new FormatException($"This template was made by a newer GEO3NEX (format {template.Version}); this version reads format {CurrentVersion}.");
+        return template;
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public sealed record SheetTemplate
     /// </summary>
     public PageRect BorderOn(PageRect page)
     {
-        var margin = PlacedOn(page);
+        var placed = PlacedOn(page);
         PageRect? best = null;
         foreach (var e in Entities.Where(e => e.Kind == TemplateEntityKind.Rectangle && !e.Hidden && e.Points.Count >= 2))
         {
@@ -225,12 +225,12 @@ public sealed record SheetTemplate
                 , System.Math.Abs(b.X - a.X), System.Math.Abs(b.Y - a.Y));
             // Both sides must exceed 60% of the placed sheet; one long, thin rule box fails and is
             // skipped.
-            if (r.Width <= margin.Width * 0.6 || r.Height <= margin.Height * 0.6) continue; // a subframe, not the frame
+            if (r.Width <= placed.Width * 0.6 || r.Height <= placed.Height * 0.6) continue; // a subframe, not the frame
             // Ties in area keep the earlier entity, so entity order decides between equal frames.
             if (best is null || r.Width * r.Height > best.Value.Width * best.Value.Height) best = r;
         }
         // With no qualifying rectangle, the whole placed sheet serves as the border.
-        return best ?? margin;
+        return best ?? placed;
     }
 
     private PageRect? Placeholder(TemplateEntityKind kind, PageRect page)
@@ -267,11 +267,11 @@ public sealed record SheetTemplate
             if ((MaskFixedRegions || DrawBehindFixedRegions) && name.Equals("survey", System.StringComparison.OrdinalIgnoreCase)) continue;
             // Each fixed region is mapped through the same placement as the drawing area, so both
             // checks use page coordinates.
-            var sealed_ = Regions
+            var overlapped = Regions
                 .Where(r => r.IsFixed)
                 .FirstOrDefault(r => ToPage(r, page).Intersects(box));
-            if (sealed_ is not null)
-                return $"The {name} overlaps the template's {(sealed_.Name.Length > 0 ? sealed_.Name : sealed_.Kind.ToString())}.";
+            if (overlapped is not null)
+                return $"The {name} overlaps the template's {(overlapped.Name.Length > 0 ? overlapped.Name : overlapped.Kind.ToString())}.";
         }
         // An empty string means everything fits, including when there are no dynamic elements at
         // all.

@@ -54,12 +54,12 @@ public static class TemplateFields
     /// <summary>Every placeholder, written as the template carries it, to its own blank.</summary>
     public static TitleBlockContent Placeholders()
     {
-        var p = new TitleBlockContent();
+        var content = new TitleBlockContent();
         // Each member is set to its own braced placeholder, so a template preview shows where each
         // field would land.
         foreach (var (field, id) in TitleFields)
-            p.Set(id, "{" + field + "}");
-        return p;
+            content.Set(id, "{" + field + "}");
+        return content;
     }
 
     /// <summary>The value a placeholder names, or null when the placeholder is unknown or its blank is empty.</summary>
@@ -88,10 +88,10 @@ public static class TemplateFields
         var text = entity.Text;
         foreach (var field in All)
         {
-            var place = "{" + field + "}";
+            var placeholder = "{" + field + "}";
             // Matching ignores case, so "{owner}" inside text expands the same way as "{OWNER}".
-            if (text.Contains(place, StringComparison.OrdinalIgnoreCase))
-                text = text.Replace(place
+            if (text.Contains(placeholder, StringComparison.OrdinalIgnoreCase))
+                text = text.Replace(placeholder
                     , Value(field, title) ?? string.Empty
                     , StringComparison.OrdinalIgnoreCase);
         }

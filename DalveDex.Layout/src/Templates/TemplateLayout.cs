@@ -94,7 +94,7 @@ public static class TemplateLayout
             var scope = entity.Group is { } g && groupBox.TryGetValue(g, out var region) ? region : box;
             var (x, y) = Effective(scope, entity.AnchorX, entity.AnchorY, w0, h0);
             var grows = x == HorizontalAnchor.Stretch || y == VerticalAnchor.Stretch;
-            var scalesText = entity.Kind is TemplateEntityKind.Line or TemplateEntityKind.Rectangle or TemplateEntityKind.Arc
+            var inScalingList = entity.Kind is TemplateEntityKind.Line or TemplateEntityKind.Rectangle or TemplateEntityKind.Arc
                 or TemplateEntityKind.Logo or TemplateEntityKind.NorthArrow or TemplateEntityKind.ScaleBar;
 
             // The pivot is the anchored edge of the scope: right edge, centre or left edge.
@@ -123,7 +123,7 @@ public static class TemplateLayout
             double Fy(double v) => ny + (v - py) * f;
             // Grown lines and rectangles, and grown items whose kind is not in the scaling list,
             // follow the growing edges. Their text height and radius are kept.
-            if (grows && (!scalesText || entity.Kind is TemplateEntityKind.Line or TemplateEntityKind.Rectangle))
+            if (grows && (!inScalingList || entity.Kind is TemplateEntityKind.Line or TemplateEntityKind.Rectangle))
                 // The box follows the growing edge; the geometry keeps its size.
                 entities.Add(entity with
                 {
@@ -181,17 +181,17 @@ public static class TemplateLayout
         {
             if (r.Kind != TemplateRegionKind.DrawingArea) { regions.Add(r with { X = n.X / width, Y = n.Y / height, Width = n.Width / width, Height = n.Height / height }); continue; }
             var (left, top, right, bottom) = (n.X, n.Y, n.Right, n.Bottom);
-            foreach (var (a, an) in obstacles)
+            foreach (var (oldBox, newBox) in obstacles)
             {
-                var sideways = a.X < o.Right && a.Right > o.X;
-                var stacked = a.Y < o.Bottom && a.Bottom > o.Y;
+                var sideways = oldBox.X < o.Right && oldBox.Right > o.X;
+                var stacked = oldBox.Y < o.Bottom && oldBox.Bottom > o.Y;
                 // An obstacle above the old area pushes the top down to the obstacle's new bottom,
                 // plus the gap it had before. The other three branches do the same for the other
                 // sides. An obstacle overlapping the area itself matches no branch and is ignored.
-                if (sideways && a.Bottom <= o.Y) top = Math.Max(top, an.Bottom + (o.Y - a.Bottom));
-                else if (sideways && a.Y >= o.Bottom) bottom = Math.Min(bottom, an.Y - (a.Y - o.Bottom));
-                else if (stacked && a.Right <= o.X) left = Math.Max(left, an.Right + (o.X - a.Right));
-                else if (stacked && a.X >= o.Right) right = Math.Min(right, an.X - (a.X - o.Right));
+                if (sideways && oldBox.Bottom <= o.Y) top = Math.Max(top, newBox.Bottom + (o.Y - oldBox.Bottom));
+                else if (sideways && oldBox.Y >= o.Bottom) bottom = Math.Min(bottom, newBox.Y - (oldBox.Y - o.Bottom));
+                else if (stacked && oldBox.Right <= o.X) left = Math.Max(left, newBox.Right + (o.X - oldBox.Right));
+                else if (stacked && oldBox.X >= o.Right) right = Math.Min(right, newBox.X - (oldBox.X - o.Right));
             }
             // The recut area is also held to at least 1 mm in each direction.
             regions.Add(r with { X = left / width, Y = top / height, Width = Math.Max(1, right - left) / width, Height = Math.Max(1, bottom - top) / height });
@@ -358,16 +358,16 @@ public static class TemplateLayout
         }
 
         // Horizontal centre of the surveyor half, between the divider and the right margin.
-        var by = (firmX + w - 10) / 2;
-        var ay = divider + 7;
-        entities.Add(Text(by, ay, "SURVEYOR", 3.2, "Centre", true, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        var surveyorX = (firmX + w - 10) / 2;
+        var surveyorY = divider + 7;
+        entities.Add(Text(surveyorX, surveyorY, "SURVEYOR", 3.2, "Centre", true, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
         // The signature rule is inset 10 mm from the divider and 10 mm from the right margin.
-        entities.Add(Line(firmX + 10, ay + 14, w - 10 - 10, ay + 14, 0.3, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
-        entities.Add(Text(by, ay + 18, "SIGNATURE", 2.4, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
-        entities.Add(Text(by, ay + 25, "{SURVEYOR}", 3.6, "Centre", true, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
-        entities.Add(Text(by, ay + 31, "REG. NO.: {REGISTRATION}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
-        entities.Add(Text(by, ay + 37, "{FIRM}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
-        entities.Add(Text(by, ay + 43, "DATE: {DATE}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Line(firmX + 10, surveyorY + 14, w - 10 - 10, surveyorY + 14, 0.3, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Text(surveyorX, surveyorY + 18, "SIGNATURE", 2.4, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Text(surveyorX, surveyorY + 25, "{SURVEYOR}", 3.6, "Centre", true, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Text(surveyorX, surveyorY + 31, "REG. NO.: {REGISTRATION}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Text(surveyorX, surveyorY + 37, "{FIRM}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
+        entities.Add(Text(surveyorX, surveyorY + 43, "DATE: {DATE}", 2.8, "Centre", false, "titleblock", HorizontalAnchor.Right, VerticalAnchor.Bottom));
 
         return new SheetTemplate
         {

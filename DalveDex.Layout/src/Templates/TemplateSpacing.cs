@@ -27,9 +27,9 @@ public sealed record TemplateSpacing(double LineGap, double SectionGap,
         ArgumentNullException.ThrowIfNull(template);
         // A spacing kept on the template wins over measuring, so a template that has been through
         // Apply reports the spacing it was given, not one measured from its items.
-        if (template.Spacing is { } measured)
+        if (template.Spacing is { } kept)
         {
-            return measured;
+            return kept;
         }
 
         var sections = new List<double>();
@@ -83,11 +83,11 @@ public sealed record TemplateSpacing(double LineGap, double SectionGap,
         {
             for (var position = 0; position < order.Count; position++)
             {
-                var id = order[position];
+                var index = order[position];
                 var dx = 0.0;
                 // A horizontal move happens only when a left edge is given. The heading passes
                 // none, so heading items keep their x.
-                if (left is { } indent && TemplateLayout.Box(entities[id], w, h) is { } box)
+                if (left is { } indent && TemplateLayout.Box(entities[index], w, h) is { } box)
                 {
                     dx = indent - box.X;
                 }
@@ -95,21 +95,21 @@ public sealed record TemplateSpacing(double LineGap, double SectionGap,
                 var dy = 0.0;
                 if (position > 0
                     && TemplateLayout.Box(entities[order[position - 1]], w, h) is { } above
-                    && TemplateLayout.Box(entities[id], w, h) is { } here)
+                    && TemplateLayout.Box(entities[index], w, h) is { } here)
                 {
                     // This reads the box of the item above from entities, which was already moved
                     // earlier in this loop, so each shift carries down the column. A negative gap
                     // is raised to 0 so an item never overlaps the one above. For example,
                     // above.Bottom 20, gap 3 and here.Y 25 give dy = -2.
-                    dy = above.Bottom + System.Math.Max(0, gapFor(order[position - 1], id)) - here.Y;
+                    dy = above.Bottom + System.Math.Max(0, gapFor(order[position - 1], index)) - here.Y;
                 }
 
                 // Points are stored as fractions of the paper, so the millimetre shifts are
                 // divided by the paper size. For example, dx 2 mm on a 420 mm wide sheet adds
                 // about 0.0048.
-                entities[id] = entities[id] with
+                entities[index] = entities[index] with
                 {
-                    Points = new PointList(entities[id].Points
+                    Points = new PointList(entities[index].Points
                         .Select(p => new[] { p[0] + dx / w, p[1] + dy / h }).ToList()),
                 };
             }
@@ -135,8 +135,8 @@ public sealed record TemplateSpacing(double LineGap, double SectionGap,
         var order = Heading(template).ToList();
         // An item that is not in the heading gets -1 here and is named alone, the same as the top
         // item.
-        var upper = order.IndexOf(lower);
-        return upper <= 0 ? Name(template, lower) : Name(template, order[upper - 1]) + " → " + Name(template, lower);
+        var position = order.IndexOf(lower);
+        return position <= 0 ? Name(template, lower) : Name(template, order[position - 1]) + " → " + Name(template, lower);
     }
 
     /// <summary>The blank gap between two consecutive items' measured faces.</summary>
