@@ -21,7 +21,7 @@ public abstract class Entity
 
     private protected static XYZ P(netDxf.Vector3 v) => new(v.X, v.Y, v.Z);
 
-    private protected const double Radians = Math.PI / 180.0;
+    private protected const double RadiansPerDegree = Math.PI / 180.0;
 
     internal static Entity From(Dxf.EntityObject source, Func<netDxf.Tables.Layer, Layer> layerOf) => source switch
     {
@@ -102,8 +102,8 @@ public sealed class Arc : Entity
     {
         Center = P(source.Center);
         Radius = source.Radius;
-        StartAngle = source.StartAngle * Radians;
-        EndAngle = source.EndAngle * Radians;
+        StartAngle = source.StartAngle * RadiansPerDegree;
+        EndAngle = source.EndAngle * RadiansPerDegree;
     }
 
     public XYZ Center { get; }
@@ -130,7 +130,7 @@ public sealed class Ellipse : Entity
         this.source = source;
         Center = P(source.Center);
         double half = source.MajorAxis / 2;
-        MajorAxisEndPoint = new XYZ(half * Math.Cos(source.Rotation * Radians), half * Math.Sin(source.Rotation * Radians), 0);
+        MajorAxisEndPoint = new XYZ(half * Math.Cos(source.Rotation * RadiansPerDegree), half * Math.Sin(source.Rotation * RadiansPerDegree), 0);
     }
 
     public XYZ Center { get; }
@@ -158,7 +158,7 @@ public sealed class Point : Entity
 public sealed class TextEntity : Entity
 {
     internal TextEntity(Dxf.Text source, Func<netDxf.Tables.Layer, Layer> layerOf) : base(source, layerOf)
-        => (Value, InsertPoint, Rotation) = (source.Value, P(source.Position), source.Rotation * Radians);
+        => (Value, InsertPoint, Rotation) = (source.Value, P(source.Position), source.Rotation * RadiansPerDegree);
 
     public string Value { get; }
     public XYZ InsertPoint { get; }
@@ -168,7 +168,7 @@ public sealed class TextEntity : Entity
 public sealed class MText : Entity
 {
     internal MText(Dxf.MText source, Func<netDxf.Tables.Layer, Layer> layerOf) : base(source, layerOf)
-        => (Value, InsertPoint, Rotation) = (source.Value, P(source.Position), source.Rotation * Radians);
+        => (Value, InsertPoint, Rotation) = (source.Value, P(source.Position), source.Rotation * RadiansPerDegree);
 
     public string Value { get; }
     public XYZ InsertPoint { get; }

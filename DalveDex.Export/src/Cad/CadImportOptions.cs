@@ -4,7 +4,7 @@ using DalveDex.Layout;
 
 namespace DalveDex.Export.Cad;
 
-/// <summary>Options for <see cref="CadImportService.Import"/>.</summary>
+/// <summary>Options for <see cref="CadImporter.Apply"/>.</summary>
 /// <param name="Layers">The layers (CAD layer names) to import. Empty imports none.</param>
 /// <param name="MetresPerUnit">Metres per drawing unit, applied when the file declares none.</param>
 /// <param name="LayerPrefix">Prefix added to each new BRIDADEX layer's name. Can be empty.</param>
@@ -20,7 +20,7 @@ public sealed record CadImportOptions(
     double OffsetNorthing = 0,
     Func<Coordinate, Coordinate>? Transform = null);
 
-/// <summary>The outcome of <see cref="CadImportService.Import"/>.</summary>
+/// <summary>The outcome of <see cref="CadImporter.Apply"/>.</summary>
 public sealed record CadImportSummary(
     int Entities,
     IReadOnlyList<string> LayersCreated,

@@ -105,9 +105,8 @@ internal static class DxfSource
                 int segs = Math.Clamp(CadFileReader.Segments(el.MajorAxis / 2, 2.0 * Math.PI, tol), 16, 4096);
                 // The points come relative to the centre, so the centre is added back.
                 var ring = el.PolygonalVertexes(segs).Select(v => C(new Vector2(v.X + el.Center.X, v.Y + el.Center.Y))).ToList();
-                bool closed = el.IsFullEllipse;
                 into.Add(new ImportedCadEntity(layer,
-                    closed ? ImportedCadKind.Polygon : ImportedCadKind.Polyline, ring, null, 0, "ELLIPSE"));
+                    el.IsFullEllipse ? ImportedCadKind.Polygon : ImportedCadKind.Polyline, ring, null, 0, "ELLIPSE"));
                 break;
             }
 

@@ -222,7 +222,7 @@ public sealed class DxfDrawingSurface : IDrawingSurface, IDisposable
     {
         // Wraps any angle in degrees into the range 0 to 360, including negative ones; for example
         // -90 becomes 270 and 450 becomes 90.
-        static double Normalise(double i) => ((i % 360) + 360) % 360;
+        static double Normalise(double degrees) => ((degrees % 360) + 360) % 360;
 
         // A zero sweep would give an arc with no extent, so nothing is recorded.
         if (radius <= 0 || sweepRadians is 0)

@@ -203,9 +203,9 @@ public static class DxfPlanWriter
             PageRect page = sheet.Layout.Page;
             // The surface maps page millimetres to ground units through the scale and origin, so the drawing comes
             // out at the projection's own scale.
-            ScreenSize surface = new(page.Width, page.Height);
+            ScreenSize pageSize = new(page.Width, page.Height);
 
-            using DxfDrawingSurface frame = new(surface, layers, scale, new Vector2(originEasting, originNorthing), options.UseNominalTextHeight);
+            using DxfDrawingSurface frame = new(pageSize, layers, scale, new Vector2(originEasting, originNorthing), options.UseNominalTextHeight);
             // The transform is the identity within the frame — the scaling to ground happens in the surface.
             PlanRenderer.RenderSheet(frame, document, sheet, new PageTransform(1, 0, 0), drawPageEdge: false);
 
@@ -305,7 +305,7 @@ public static class DxfPlanWriter
         }
     }
 
-    /// <summary>The model-space scale, and the easting/northing the first sheet's lower-left corner lands on.</summary>
+    /// <summary>The model-space scale, and the easting/northing the first sheet's top-left corner lands on.</summary>
     private static (double Scale, double Easting, double Northing) ModelPlacement(PlanDocument document, DxfExportOptions options)
     {
         // Every sheet is placed with the first sheet's projection, so Sheets must not be empty.
@@ -316,9 +316,9 @@ public static class DxfPlanWriter
         // out at the projection's own scale. The survey's coordinates are carried unchanged, in metres or feet
         // alike; the units are only declared in the header.
         double scale = projection.Scale.Denominator / 1000.0;
-        Coordinate lowerLeft = projection.ToGround(new PagePoint(0, 0));
+        Coordinate topLeft = projection.ToGround(new PagePoint(0, 0));
         // Subtracting the local origin moves coordinates near zero; with no origin given, true
         // coordinates are kept.
-        return (scale, lowerLeft.Easting - origin.Easting, lowerLeft.Northing - origin.Northing);
+        return (scale, topLeft.Easting - origin.Easting, topLeft.Northing - origin.Northing);
     }
 }

@@ -6,7 +6,7 @@ using SkiaSharp;
 namespace DalveDex.Export.Images;
 
 /// <summary>
-/// Modelden üretilen bir plan sayfasını PNG olarak yazar.
+/// Writes one plan sheet, drawn from the model, as a PNG.
 /// </summary>
 public static class PngPlanWriter
 {

@@ -129,7 +129,7 @@ public static partial class ParcelKml
     {
         ArgumentNullException.ThrowIfNull(plan);
 
-        var writer = new StringBuilder();
+        var builder = new StringBuilder();
         var settings = new XmlWriterSettings
         {
             Indent = true,
@@ -139,7 +139,7 @@ public static partial class ParcelKml
 
         // The wrapper makes the XML declaration say UTF-8; a plain StringWriter would make it
         // declare UTF-16.
-        using (var stringWriter = new StringWriterWithEncoding(writer, settings.Encoding))
+        using (var stringWriter = new StringWriterWithEncoding(builder, settings.Encoding))
         using (var xml = XmlWriter.Create(stringWriter, settings))
         {
             xml.WriteStartDocument();
@@ -201,7 +201,7 @@ public static partial class ParcelKml
             xml.WriteEndDocument();
         }
 
-        return writer.ToString();
+        return builder.ToString();
     }
 
     /// <summary>Writes the document as a plain KML file.</summary>

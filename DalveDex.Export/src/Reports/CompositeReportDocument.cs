@@ -26,9 +26,9 @@ public sealed class CompositeReportDocument
         public readonly RgbaColor lime = lime;
         public double y;
         public double figY;
-        public SpatialComposite c = null!;
-        public int dd;
-        public int cd;
+        public SpatialComposite composite = null!;
+        public int distanceDecimals;
+        public int coordinateDecimals;
 
         public double Width(string text, double size)
             => measurer.MeasureText(text, new TextStyle(Ink, size));
@@ -258,7 +258,7 @@ public sealed class CompositeReportDocument
             ?? throw new InvalidOperationException("Skia declined to open a PDF document.");
         // PDF units are points, 72 per inch, so one millimetre is 72 / 25.4 ≈ 2.835 units, and an
         // A4 page is about 595 × 842 units.
-        var unitsPerMillimetre = 72.0 / 25.4;
+        var unitsPerMillimetre = DalveDex.Layout.PageUnits.PointsPerInch / DalveDex.Layout.PageUnits.MillimetresPerInch;
         for (var p = 0; p < PageCount; p++)
         {
             var canvas = document.BeginPage((float)(210 * unitsPerMillimetre), (float)(297 * unitsPerMillimetre));
@@ -284,7 +284,7 @@ public sealed class CompositeReportDocument
     {
         ArgumentNullException.ThrowIfNull(stream);
         // At 96 dpi this gives 3.78 pixels per mm, so the page is 794 × 1123 pixels.
-        var pixelsPerMillimetre = dotsPerInch / 25.4;
+        var pixelsPerMillimetre = dotsPerInch / DalveDex.Layout.PageUnits.MillimetresPerInch;
         var width = (int)Math.Round(210 * pixelsPerMillimetre);
         var height = (int)Math.Round(297 * pixelsPerMillimetre);
         using var surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul))
@@ -312,13 +312,13 @@ public sealed class CompositeReportDocument
     {
         var b = new Builder(measurer, this, ParcelReportDocument.Green, ParcelReportDocument.Lime)
         {
-            c = composite,
-            cd = ParcelData.Rule.Coordinates,
-            dd = Math.Max(2, ParcelData.Rule.Distances),
+            composite = composite,
+            coordinateDecimals = ParcelData.Rule.Coordinates,
+            distanceDecimals = Math.Max(2, ParcelData.Rule.Distances),
         };
 
         // Analysis runs once; its pair list feeds both the summary count and the later tables.
-        var analysis = b.c.Analyse();
+        var analysis = b.composite.Analyse();
         // The title page's heading is drawn at fixed positions, and content starts at 56 below it.
         b.y = 36;
         b.NewPage();
@@ -330,10 +330,10 @@ public sealed class CompositeReportDocument
         });
 
         b.y = 56;
-        var crs = ParcelCrs.From(b.c.CoordinateSystem);
-        var extent = b.c.Extent;
-        var area = b.c.TotalAreaSquareMetres;
-        var covered = b.c.CoveredAreaSquareMetres;
+        var crs = ParcelCrs.From(b.composite.CoordinateSystem);
+        var extent = b.composite.Extent;
+        var area = b.composite.TotalAreaSquareMetres;
+        var covered = b.composite.CoveredAreaSquareMetres;
         var overlaps = analysis.Count(p => p.HasOverlap);
         b.Heading("Summary");
         b.Rows(
@@ -342,24 +342,24 @@ public sealed class CompositeReportDocument
             ("Client", Or(details.Client)),
             ("Surveyor", Or(details.Surveyor)),
             ("Date", details.When.ToString("d MMMM yyyy", CultureInfo.InvariantCulture)),
-            ("Total parcels", b.c.Parcels.Count.ToString(CultureInfo.InvariantCulture)),
-            ("Coordinate reference system", b.c.CoordinateSystem.Length == 0 ? "Not stated" : b.c.CoordinateSystem + (crs.Code.Length > 0 ? "  (" + crs.Code + ")" : string.Empty)),
-            ("Total of the parcel areas", $"{N(area, 2)} m²  ·  {N(area / 0.09290304, 2)} ft²  ·  {N(area / 4046.8564224, 4)} acres  ·  {N(area / 10000, 4)} hectares"),
+            ("Total parcels", b.composite.Parcels.Count.ToString(CultureInfo.InvariantCulture)),
+            ("Coordinate reference system", b.composite.CoordinateSystem.Length == 0 ? "Not stated" : b.composite.CoordinateSystem + (crs.Code.Length > 0 ? "  (" + crs.Code + ")" : string.Empty)),
+            ("Total of the parcel areas", $"{N(area, 2)} m²  ·  {N(area / ParcelData.SquareMetresPerSquareFoot, 2)} ft²  ·  {N(area / 4046.8564224, 4)} acres  ·  {N(area / 10000, 4)} hectares"),
             ("Ground covered (overlaps counted once)", $"{N(covered, 2)} m²  ·  {N(covered / 10000, 4)} hectares"),
-            ("Composite extent", $"Easting {N(extent.MinEasting, b.cd)} to {N(extent.MaxEasting, b.cd)};  Northing {N(extent.MinNorthing, b.cd)} to {N(extent.MaxNorthing, b.cd)}  ({N(extent.Width, 2)} m × {N(extent.Height, 2)} m)"),
+            ("Composite extent", $"Easting {N(extent.MinEasting, b.coordinateDecimals)} to {N(extent.MaxEasting, b.coordinateDecimals)};  Northing {N(extent.MinNorthing, b.coordinateDecimals)} to {N(extent.MaxNorthing, b.coordinateDecimals)}  ({N(extent.Width, 2)} m × {N(extent.Height, 2)} m)"),
             ("Parcel pairs with an overlap", overlaps.ToString(CultureInfo.InvariantCulture)),
         ]);
 
         b.Heading("The composite, each parcel at its real position");
         b.Reserve(FigureHeight);
         b.figY = b.y;
-        // This command reads b.figY and b.c when it is replayed, not when it is recorded. It
+        // This command reads b.figY and b.composite when it is replayed, not when it is recorded. It
         // relies on nothing assigning figY after this point; a second figure would make both draw
         // at the later position.
         b.Ops(s =>
         {
             s.Rect(15, b.figY, 180, FigureHeight, Rule, 0.3);
-            b.c.DrawDrawing(s, 15, b.figY, 180, FigureHeight, 0, 0.8, -1);
+            b.composite.DrawDrawing(s, 15, b.figY, 180, FigureHeight, 0, 0.8, -1);
         });
 
         b.y += FigureHeight + 8;
@@ -370,7 +370,7 @@ public sealed class CompositeReportDocument
                 p.Name,
                 p.Data.Content.Points.Count.ToString(CultureInfo.InvariantCulture),
                 N(p.Data.Content.Area.SquareMetres, Math.Max(2, ParcelData.Rule.Areas)),
-                N(p.Data.Content.Perimeter.Metres, b.dd),
+                N(p.Data.Content.Perimeter.Metres, b.distanceDecimals),
             })]));
 
         // The elevation column is either in every parcel's table or in none, so the tables line up
@@ -379,11 +379,11 @@ public sealed class CompositeReportDocument
         for (var i = 0; i < composite.Parcels.Count; i++)
         {
             var parcel = composite.Parcels[i];
-            var d = parcel.Data;
-            var content = d.Content;
-            var (areaM2, areaFt2, areaAcres, areaHectares) = d.AreaTexts();
+            var data = parcel.Data;
+            var content = data.Content;
+            var (areaM2, areaFt2, areaAcres, areaHectares) = data.AreaTexts();
             var extentOfParcel = content.Extent;
-            var (cx, cy) = Centroid(d.Ring);
+            var (cx, cy) = Centroid(data.Ring);
 
             // Reserving 90 mm moves the heading and summary to a new page together when little
             // room is left.
@@ -393,21 +393,21 @@ public sealed class CompositeReportDocument
             b.Heading(parcel.Name == $"Parcel {i + 1}" ? parcel.Name : $"Parcel {i + 1}  ·  {parcel.Name}");
             var summary = new List<(string Label, string Value)>(9)
             {
-                ("Points", d.Content.Points.Count.ToString(CultureInfo.InvariantCulture)),
+                ("Points", data.Content.Points.Count.ToString(CultureInfo.InvariantCulture)),
                 ("Area", areaM2 + "  ·  " + areaFt2 + "  ·  " + areaAcres + "  ·  " + areaHectares),
-                ("Perimeter", N(content.Perimeter.Metres, b.dd) + " m  (" + N(content.Perimeter.Metres / 0.3048, 2) + " ft)"),
-                ("Coordinate reference system", b.c.CoordinateSystem.Length == 0 ? "Not stated" : b.c.CoordinateSystem),
+                ("Perimeter", N(content.Perimeter.Metres, b.distanceDecimals) + " m  (" + N(content.Perimeter.Metres / 0.3048, 2) + " ft)"),
+                ("Coordinate reference system", b.composite.CoordinateSystem.Length == 0 ? "Not stated" : b.composite.CoordinateSystem),
                 ("Closure", content.Legs.Count > 0
                     ? $"Closed boundary: {content.Legs[^1].From} joins {content.Legs[^1].To} by a leg of {content.Legs[^1].Distance} ({content.Legs.Count} legs)"
                     : "Not a closed boundary"),
-                ("Centroid", "E " + N(cx, b.cd) + "   N " + N(cy, b.cd)),
-                ("Easting range", N(extentOfParcel.MinEasting, b.cd) + " to " + N(extentOfParcel.MaxEasting, b.cd)),
-                ("Northing range", N(extentOfParcel.MinNorthing, b.cd) + " to " + N(extentOfParcel.MaxNorthing, b.cd)),
+                ("Centroid", "E " + N(cx, b.coordinateDecimals) + "   N " + N(cy, b.coordinateDecimals)),
+                ("Easting range", N(extentOfParcel.MinEasting, b.coordinateDecimals) + " to " + N(extentOfParcel.MaxEasting, b.coordinateDecimals)),
+                ("Northing range", N(extentOfParcel.MinNorthing, b.coordinateDecimals) + " to " + N(extentOfParcel.MaxNorthing, b.coordinateDecimals)),
                 ("Bounding box", N(extentOfParcel.Width, 2) + " m × " + N(extentOfParcel.Height, 2) + " m"),
             };
             if (showElevations)
             {
-                var elevations = d.Content.Points.Where(q => q.Position.Elevation is not null).Select(q => q.Position.Elevation!.Value).ToList();
+                var elevations = data.Content.Points.Where(q => q.Position.Elevation is not null).Select(q => q.Position.Elevation!.Value).ToList();
                 if (elevations is { Count: > 0 })
                 {
                     summary.Add(("Elevation range", N(elevations.Min(), 3) + " to " + N(elevations.Max(), 3) + " m"));
@@ -417,14 +417,14 @@ public sealed class CompositeReportDocument
             b.Rows(summary);
 
             var rows = new List<string[]>();
-            for (var value = 0; value < content.Points.Count; value++)
+            for (var pointIndex = 0; pointIndex < content.Points.Count; pointIndex++)
             {
-                var point = content.Points[value];
+                var point = content.Points[pointIndex];
                 // Points past the last leg get dashes, so a point with no following leg still has
                 // a full row.
-                string[] leg = value < content.Legs.Count ? [content.Legs[value].Bearing, content.Legs[value].Distance] : ["—", "—"];
+                string[] leg = pointIndex < content.Legs.Count ? [content.Legs[pointIndex].Bearing, content.Legs[pointIndex].Distance] : ["—", "—"];
                 string[] elevation = showElevations ? [point.Position.Elevation is { } e ? N(e, 3) : "—"] : [];
-                rows.Add([point.Id, N(point.Position.Easting, b.cd), N(point.Position.Northing, b.cd), .. elevation, .. leg]);
+                rows.Add([point.Id, N(point.Position.Easting, b.coordinateDecimals), N(point.Position.Northing, b.coordinateDecimals), .. elevation, .. leg]);
             }
 
             b.Table(showElevations
@@ -448,7 +448,7 @@ public sealed class CompositeReportDocument
                 [20, 20, 25, 23, 31, 31, 30], [false, false, false, true, true, true, true],
                 [.. analysis.Select(p => new[]
                 {
-                    p.A.Name, p.B.Name, p.Relation.ToString().ToUpperInvariant(), N(p.DistanceMetres, b.dd) + " m", Brg(p.Bearing),
+                    p.A.Name, p.B.Name, p.Relation.ToString().ToUpperInvariant(), N(p.DistanceMetres, b.distanceDecimals) + " m", Brg(p.Bearing),
                     p.HasOverlap ? N(p.OverlapSquareMetres, 2) + " m²" : "0.00 m²",
                     p.HasOverlap ? $"{p.PercentOfA:0.00}% / {p.PercentOfB:0.00}%" : "None",
                 })]));
@@ -458,10 +458,10 @@ public sealed class CompositeReportDocument
                 [.. analysis.Select(p => new[]
                 {
                     p.A.Name, p.B.Name,
-                    $"{p.NearestCornerA};  {N(p.NearestOnA.Easting, b.cd)}, {N(p.NearestOnA.Northing, b.cd)}",
-                    $"{p.NearestCornerB};  {N(p.NearestOnB.Easting, b.cd)}, {N(p.NearestOnB.Northing, b.cd)}",
+                    $"{p.NearestCornerA};  {N(p.NearestOnA.Easting, b.coordinateDecimals)}, {N(p.NearestOnA.Northing, b.coordinateDecimals)}",
+                    $"{p.NearestCornerB};  {N(p.NearestOnB.Easting, b.coordinateDecimals)}, {N(p.NearestOnB.Northing, b.coordinateDecimals)}",
                 })]));
-            b.Paragraph("Distance and bearing are measured from the nearest point on one boundary to the nearest point on the other; that point can lie along a side, so the nearest corner is named too. Where boundaries touch or overlap the distance is 0.00 m and there is no bearing. A pair is “nearby” when the boundaries are within " + 50.0.ToString("0", CultureInfo.InvariantCulture) + " m.", 3.0, Muted);
+            b.Paragraph("Distance and bearing are measured from the nearest point on one boundary to the nearest point on the other; that point can lie along a side, so the nearest corner is named too. Where boundaries touch or overlap the distance is 0.00 m and there is no bearing. A pair is “nearby” when the boundaries are within " + SpatialComposite.NearbyMetres.ToString("0", CultureInfo.InvariantCulture) + " m.", 3.0, Muted);
         }
 
         // This heading does not reserve extra space, so Heading's 14 mm is the only guard against

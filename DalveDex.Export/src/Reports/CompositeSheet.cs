@@ -374,7 +374,7 @@ public sealed class CompositeSheet
         ArgumentNullException.ThrowIfNull(stream);
 
         // Millimetres to PDF points (1/72 inch), the unit a printer actually uses.
-        const double scale = 72.0 / 25.4;
+        const double scale = PageUnits.PointsPerInch / PageUnits.MillimetresPerInch;
 
         var metadata = new SKDocumentPdfMetadata
         {
@@ -412,13 +412,13 @@ public sealed class CompositeSheet
     {
         ArgumentNullException.ThrowIfNull(stream);
 
-        var pixelsPerMillimetre = dotsPerInch / 25.4;
+        var pixelsPerMillimetre = dotsPerInch / PageUnits.MillimetresPerInch;
         var width = (int)Math.Round(Width * pixelsPerMillimetre);
         var height = (int)Math.Round(Height * pixelsPerMillimetre);
 
         // Caps each side at 20000 pixels; an 841 mm side at 600 dpi is about 19866 pixels and
         // still passes.
-        if (width > 20000 || height > 20000)
+        if (width > Images.PngPlanWriter.MaximumPixelsPerSide || height > Images.PngPlanWriter.MaximumPixelsPerSide)
             throw new InvalidOperationException(
                 $"{width} × {height} pixels is larger than BRIDADEX will produce. Choose a lower resolution.");
 

@@ -118,7 +118,7 @@ public sealed class EstatePlan
     public void WritePdf(Stream output)
     {
         // PDF units are points, 72 per inch, so this converts millimetres to points.
-        double k = 72 / 25.4;
+        double k = DalveDex.Layout.PageUnits.PointsPerInch / DalveDex.Layout.PageUnits.MillimetresPerInch;
         using var document = SKDocument.CreatePdf(output);
         using (var surface = new SkiaDrawingSurface(document.BeginPage((float)(Width * k), (float)(Height * k)), new(Width * k, Height * k))) Render(surface, k);
         document.EndPage(); document.Close();
@@ -129,7 +129,7 @@ public sealed class EstatePlan
     {
         // Pixels per millimetre at the chosen resolution; an A3 page at 150 dpi is about 2481 ×
         // 1754 pixels.
-        double k = dpi / 25.4; int w = checked((int)Math.Ceiling(Width * k)), h = checked((int)Math.Ceiling(Height * k));
+        double k = dpi / DalveDex.Layout.PageUnits.MillimetresPerInch; int w = checked((int)Math.Ceiling(Width * k)), h = checked((int)Math.Ceiling(Height * k));
         // Caps the bitmap at 100 million pixels so a high resolution cannot exhaust memory.
         if ((long)w * h > 100_000_000) throw new ArgumentException("Choose a lower resolution.", nameof(dpi));
         using var bitmap = SKSurface.Create(new SKImageInfo(w, h));
@@ -171,7 +171,7 @@ public sealed class EstatePlan
                 double bearing = (Math.Atan2(dx, dy) * 180 / Math.PI + 360) % 360;
                 // 0.09290304 is the square metres in a square foot and 4046.8564224 those in an
                 // acre. Width and depth are left empty for irregular plots.
-                output.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{plot.Number},{(plot.Irregular ? "Irregular" : "Regular")},{plot.Area:R},{plot.Area / .09290304:R},{plot.Area / 4046.8564224:R},{plot.Perimeter:R},{plot.Frontage:R},{plot.HasRoadAccess},{(plot.Irregular ? string.Empty : layout.Options.Width.ToString("R", CultureInfo.InvariantCulture))},{(plot.Irregular ? string.Empty : layout.Options.Depth.ToString("R", CultureInfo.InvariantCulture))},{i + 1},{c[i].X:R},{c[i].Y:R},{bearing:R},{double.Hypot(dx, dy):R}"));
+                output.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{plot.Number},{(plot.Irregular ? "Irregular" : "Regular")},{plot.Area:R},{plot.Area / ParcelData.SquareMetresPerSquareFoot:R},{plot.Area / 4046.8564224:R},{plot.Perimeter:R},{plot.Frontage:R},{plot.HasRoadAccess},{(plot.Irregular ? string.Empty : layout.Options.Width.ToString("R", CultureInfo.InvariantCulture))},{(plot.Irregular ? string.Empty : layout.Options.Depth.ToString("R", CultureInfo.InvariantCulture))},{i + 1},{c[i].X:R},{c[i].Y:R},{bearing:R},{double.Hypot(dx, dy):R}"));
             }
         }
     }

@@ -51,7 +51,7 @@ public sealed record ParcelPair
     public required string NearestCornerB { get; init; }
 
     /// <summary>
-    /// Overlap area (square metres) for the <see cref="ParcelRelation.Overlap"/> case; <c>0.0</c>
+    /// Overlap area (square metres) for the <see cref="ParcelRelation.Overlapping"/> case; <c>0.0</c>
     /// for all other relations.
     /// </summary>
     public required double OverlapSquareMetres { get; init; }
@@ -63,7 +63,7 @@ public sealed record ParcelPair
     public required double PercentOfB { get; init; }
 
     /// <summary>Convenience: overlap area in square feet (international foot — 0.3048 m).</summary>
-    public double OverlapSquareFeet => OverlapSquareMetres / 0.09290304;
+    public double OverlapSquareFeet => OverlapSquareMetres / ParcelData.SquareMetresPerSquareFoot;
 
     /// <summary>Convenience: overlap area in hectares (1 ha = 10000 m²).</summary>
     public double OverlapHectares => OverlapSquareMetres / 10_000.0;

@@ -104,7 +104,7 @@ public sealed class ParcelReportDocument
                 ?? throw new InvalidOperationException("Skia declined to open a PDF document.");
             // PDF pages are measured in points, 72 per inch, so 25.4 mm maps to 72 points and A4
             // becomes about 595 by 842 points.
-            const double PointsPerMillimetre = 72.0 / 25.4;
+            const double PointsPerMillimetre = DalveDex.Layout.PageUnits.PointsPerInch / DalveDex.Layout.PageUnits.MillimetresPerInch;
             for (int page = 0; page < PageCount; page++)
             {
                 SKCanvas canvas = document.BeginPage(
@@ -134,7 +134,7 @@ public sealed class ParcelReportDocument
             ArgumentNullException.ThrowIfNull(stream);
             // Converts dots per inch to pixels per millimetre; at 300 dpi that gives 11.81, which
             // makes a 2480 by 3508 pixel page.
-            double pixelsPerMillimetre = dotsPerInch / 25.4;
+            double pixelsPerMillimetre = dotsPerInch / DalveDex.Layout.PageUnits.MillimetresPerInch;
             int width = (int)Math.Round(PageWidth * pixelsPerMillimetre);
             int height = (int)Math.Round(PageHeight * pixelsPerMillimetre);
             using SKSurface surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul))
@@ -280,8 +280,7 @@ public sealed class ParcelReportDocument
                     NewPage();
                     top = 36;
                 }
-                double headingY = top;
-                Heading(headingY, table.Title);
+                Heading(top, table.Title);
                 top += 9;
                 double headerY = top;
                 Emit(sheet => DrawRow(sheet, headerY, table.Widths, table.Header, table.RightAligned,

@@ -42,5 +42,5 @@ public sealed class ParcelReportModel
     public required string Note { get; init; }
 
     /// null or white-space is one state, and it is "Not provided".
-    internal static string ft(string? v) => string.IsNullOrWhiteSpace(v) ? "Not provided" : v.Trim();
+    internal static string OrNotProvided(string? v) => string.IsNullOrWhiteSpace(v) ? "Not provided" : v.Trim();
 }

@@ -292,12 +292,12 @@ public sealed class SpatialComposite
         var ox = x + (w - Extent.Width * scale) / 2;
         var oy = y + (h - Extent.Height * scale) / 2;
 
-        double P(DalveDex.Geometry.Coordinate c) =>
+        double SheetX(DalveDex.Geometry.Coordinate c) =>
             ox + (c.Easting - Extent.MinEasting) * scale;
         // Sheet y grows downward, so it is measured from the top northing; this keeps north up.
-        double Q(DalveDex.Geometry.Coordinate c) =>
+        double SheetY(DalveDex.Geometry.Coordinate c) =>
             oy + (Extent.MaxNorthing - c.Northing) * scale;
-        (double x, double y) At(DalveDex.Geometry.Coordinate c) => (P(c), Q(c));
+        (double x, double y) At(DalveDex.Geometry.Coordinate c) => (SheetX(c), SheetY(c));
 
         // Text and line weights are never scaled below 0.45 of their normal size.
         var size = Math.Max(0.45, textScale);
@@ -407,8 +407,8 @@ public sealed class SpatialComposite
         {
             // A round number of metres: a fifth of the drawing width.
             var wanted = w * 0.2 / scale;
-            // Pad is 10 here, so magnitude is the power of ten at or below the wanted length.
-            var magnitude = Math.Pow(Pad, Math.Floor(Math.Log10(Math.Max(wanted, 1e-6))));
+            // Magnitude is the power of ten at or below the wanted length.
+            var magnitude = Math.Pow(10, Math.Floor(Math.Log10(Math.Max(wanted, 1e-6))));
             var step = wanted / magnitude;
             // The bar is snapped to 1, 2 or 5 times that power. For example, wanted 37 m gives
             // magnitude 10 and step 3.7, so the bar is 20 m.
@@ -531,7 +531,7 @@ public sealed class SpatialComposite
 
         (var x, var y, var w, var h) = DrawingArea(sheet);
         // DrawDrawing reports the denominator it used, and the strip prints it.
-        var scale = DrawDrawing(s, x, y, w, h, sheet.Denominator, 1.0);
+        var denominator = DrawDrawing(s, x, y, w, h, sheet.Denominator, 1.0);
 
         using (s.Layer("TITLE_BLOCK"))
         {
@@ -581,7 +581,7 @@ public sealed class SpatialComposite
                 s.Text(col2, strip + 7 + i * 6.5, right[i], 2.9, Ink, anchor: TextAnchor.Left);
             }
 
-            s.Text(col3, strip + 7, $"Scale 1 : {scale}", 3.6, Ink, anchor: TextAnchor.Left, bold: true);
+            s.Text(col3, strip + 7, $"Scale 1 : {denominator}", 3.6, Ink, anchor: TextAnchor.Left, bold: true);
             s.Text(col3, strip + 7 + 6.5, "One scale for every parcel,", 2.6, Muted, anchor: TextAnchor.Left);
             s.Text(col3, strip + 7 + 11, "each at its real position", 2.6, Muted, anchor: TextAnchor.Left);
 
@@ -600,7 +600,7 @@ public sealed class SpatialComposite
         ArgumentNullException.ThrowIfNull(sheet);
         // 72 points to the inch over 25.4 mm, so the PDF page is measured in points and prints at
         // the sheet's true size.
-        const double pixelsPerMillimetre = 72 / 25.4;
+        const double pixelsPerMillimetre = PageUnits.PointsPerInch / PageUnits.MillimetresPerInch;
         var metadata = new SkiaSharp.SKDocumentPdfMetadata
         {
             Title = sheet.Title,
@@ -635,12 +635,12 @@ public sealed class SpatialComposite
     {
         ArgumentNullException.ThrowIfNull(stream);
         ArgumentNullException.ThrowIfNull(sheet);
-        var pixelsPerMillimetre = dotsPerInch / 25.4;
+        var pixelsPerMillimetre = dotsPerInch / PageUnits.MillimetresPerInch;
         var pixelWidth = (int)Math.Round(sheet.Width * pixelsPerMillimetre);
         var pixelHeight = (int)Math.Round(sheet.Height * pixelsPerMillimetre);
         // Each side is capped at 20,000 pixels. An A1 sheet, 841 mm wide, at 600 dpi is about
         // 19,866 pixels and still passes.
-        if (pixelWidth > 20_000 || pixelHeight > 20_000)
+        if (pixelWidth > Images.PngPlanWriter.MaximumPixelsPerSide || pixelHeight > Images.PngPlanWriter.MaximumPixelsPerSide)
         {
             throw new InvalidOperationException(
                 $"{pixelWidth} × {pixelHeight} pixels is larger than BRIDADEX will produce. " +

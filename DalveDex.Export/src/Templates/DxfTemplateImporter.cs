@@ -275,7 +275,7 @@ public static class DxfTemplateImporter
         DrawingUnits.Millimeters => (1, "Millimetres"),
         DrawingUnits.Centimeters => (10, "Centimetres"),
         DrawingUnits.Meters => (1000, "Metres"),
-        DrawingUnits.Inches => (25.4, "Inches"),
+        DrawingUnits.Inches => (PageUnits.MillimetresPerInch, "Inches"),
         DrawingUnits.Feet => (304.8, "Feet"),
         _ => (1, "Unitless (read as millimetres)"),
     };

@@ -70,9 +70,9 @@ public sealed class SheetTemplateLibrary
         // Writing to a side file and then moving it over the target means a crash mid-write leaves
         // the previous .geotemplate intact; the ".saving" name does not match the "*.geotemplate"
         // filter, so List never reads a half-written file.
-        string tmp = target + ".saving";
-        File.WriteAllText(tmp, template.ToJson());
-        File.Move(tmp, target, overwrite: true);
+        string partial = target + ".saving";
+        File.WriteAllText(partial, template.ToJson());
+        File.Move(partial, target, overwrite: true);
         return target;
     }
 

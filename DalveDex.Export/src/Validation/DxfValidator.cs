@@ -93,7 +93,7 @@ public static class DxfValidator
     {
         // The entity collections below read from the active layout, so model space is selected
         // before any geometry is counted.
-        drawing.Entities.ActiveLayout = "Model";
+        drawing.Entities.ActiveLayout = netDxf.Objects.Layout.ModelSpaceName;
 
         var expected = new List<Coordinate>(document.Survey.Points.Select(p => p.Position));
         // With no local origin the survey is compared as it stands; with one, each point is
@@ -216,13 +216,13 @@ public static class DxfValidator
         var expected = document.SheetCount;
         // Only paper-space layouts whose names start with "PLAN", matched case-sensitively, count
         // as sheets, and more layouts than sheets is not flagged.
-        var plan = layouts.Count(name => name.StartsWith("PLAN", StringComparison.Ordinal));
+        var planLayouts = layouts.Count(name => name.StartsWith("PLAN", StringComparison.Ordinal));
 
-        if (plan < expected)
+        if (planLayouts < expected)
         {
             issues.Add(new ExportIssue(
                 ExportSeverity.Error,
-                string.Create(CultureInfo.CurrentCulture, $"The plan has {expected} sheets but the DXF has {plan} plan layouts.")));
+                string.Create(CultureInfo.CurrentCulture, $"The plan has {expected} sheets but the DXF has {planLayouts} plan layouts.")));
         }
     }
 
