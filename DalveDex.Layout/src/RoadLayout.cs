@@ -209,8 +209,9 @@ public static class RoadLayout
                 // counter-clockwise from east.
                 var rotation=Readable(Math.Atan2(-(end.Y-start.Y),end.X-start.X));
                 var point=new PagePoint(start.X+(end.X-start.X)*t,start.Y+(end.Y-start.Y)*t);
-                // The anchor is lifted 0.4 text heights off the line so the text does not sit on
-                // the road; the box stays centred on the line point.
+                // The baseline is set 0.4 text heights below the centreline, on the text's own down
+                // side, so the name is centred on the road rather than sitting on its line; the box
+                // stays centred on the line point.
                 var anchor=new PagePoint(point.X+Math.Sin(rotation)*height*lift,point.Y+Math.Cos(rotation)*height*lift);
                 return new(text,anchor,rotation,RotatedBox(point,width,height,rotation),fraction);
             }
