@@ -23,13 +23,14 @@ public sealed record ControlContext(
 }
 
 /// <summary>
-/// Records a set of control stations that are already in the network; undoing removes
-/// them again. Supports multiple stations so a paste of control points is one Undo.
+/// Adds a set of control stations to the network; undoing removes the ones it added.
+/// Supports multiple stations so a paste of control points is one Undo.
 /// </summary>
 public sealed class AddControlPointsCommand : IUndoableCommand
 {
     private readonly ControlContext context;
     private readonly List<ControlPoint> stations;
+    private readonly List<string> added = new();
 
     public AddControlPointsCommand(ControlContext context, IEnumerable<ControlPoint> stations)
     {
@@ -48,13 +49,17 @@ public sealed class AddControlPointsCommand : IUndoableCommand
 
     public void Execute()
     {
+        added.Clear();
         foreach (var station in stations)
         {
             // A station the network already holds is not added again, so a redo, or a paste of
-            // stations that are already there, never duplicates one. Undo still removes every
-            // listed station.
+            // stations that are already there, never duplicates one. Undo removes only the
+            // stations this run added.
             if (!context.Network.Contains(station.Id))
+            {
                 context.Network.Add(station);
+                added.Add(station.Id);
+            }
         }
         // The drawing is redrawn once after the whole batch rather than once per station.
         context.Redraw();
@@ -62,8 +67,8 @@ public sealed class AddControlPointsCommand : IUndoableCommand
 
     public void Undo()
     {
-        foreach (var station in stations)
-            context.Network.Remove(station.Id);
+        foreach (var id in added)
+            context.Network.Remove(id);
         context.Redraw();
     }
 }

@@ -112,5 +112,12 @@ public class DrawingTests
         history.Execute(new RemoveControlPointsCommand(context, ["SSM 1", "SSM 3"]));
         history.Undo();
         Assert.Equal(["SSM 1", "SSM 2", "SSM 3"], context.Network.Points.Select(p => p.Id));
+
+        // Undoing a paste of a station the network already holds leaves that station in place.
+        history.Execute(new AddControlPointsCommand(context, [
+            new ControlPoint { Id = "SSM 2", Position = new(1000, 2100) },
+            new ControlPoint { Id = "SSM 4", Position = new(1000, 2300) }]));
+        history.Undo();
+        Assert.Equal(["SSM 1", "SSM 2", "SSM 3"], context.Network.Points.Select(p => p.Id));
     }
 }
