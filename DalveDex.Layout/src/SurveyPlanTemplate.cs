@@ -323,6 +323,7 @@ public sealed record SurveyPlanTemplate
         Description = "A boundary plan with a right-hand title block and coordinate schedule. Field labels follow common Nigerian practice and are template-editable; they are not a reproduction of any authority's prescribed form.",
         PaperSizeName = "A3",
         Orientation = PageOrientation.Automatic,
+        TitleBlock = TitleBlockPlacement.RightColumn,
         ShowCoordinateTable = true,
         ShowBearingDistanceTable = true,
     };

@@ -66,6 +66,9 @@ public class PlanSheetTests
         foreach (var block in new[] { layout.TitleBlock, layout.CoordinateTable, layout.BearingTable, layout.ScaleBar })
             Assert.False(layout.Drawing.Intersects(block));
         Assert.True(layout.FitsWithoutClipping);
+        // The title block stands in the right-hand column, beside the drawing.
+        Assert.Equal(layout.Content.Right, layout.TitleBlock.Right, 6);
+        Assert.True(layout.TitleBlock.X >= layout.Drawing.Right);
         Assert.Equal(2, document.Schedules.Count);
         Assert.Single(document.Sheets);
 
