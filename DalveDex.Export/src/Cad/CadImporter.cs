@@ -7,16 +7,15 @@ namespace DalveDex.Export.Cad;
 public static class CadImporter
 {
     /// <summary>
-    /// Scale to metres first, then shift by the offsets, then apply the optional transform; for
+    /// Scale to metres first, then apply the optional transform, then shift by the offsets; for
     /// example with 0.3048 m per unit and offset 1000, an easting of 100 becomes 1030.48.
     /// </summary>
     public static Coordinate Map(Coordinate c, CadImportOptions o)
     {
         ArgumentNullException.ThrowIfNull(o);
-        var metres = new Coordinate(
-            c.Easting * o.MetresPerUnit + o.OffsetEasting,
-            c.Northing * o.MetresPerUnit + o.OffsetNorthing);
-        return o.Transform is null ? metres : o.Transform.Invoke(metres);
+        var metres = new Coordinate(c.Easting * o.MetresPerUnit, c.Northing * o.MetresPerUnit);
+        var grid = o.Transform is null ? metres : o.Transform.Invoke(metres);
+        return new Coordinate(grid.Easting + o.OffsetEasting, grid.Northing + o.OffsetNorthing);
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using DalveDex.CAD;
 using DalveDex.Export;
 using DalveDex.Export.Cad;
 using DalveDex.Export.Dwg;
+using DalveDex.Geometry;
 using DalveDex.Layout;
 using DalveDex.Tests.Infrastructure;
 using DalveDex.Tests.Layout;
@@ -40,6 +41,9 @@ public class CadImportTests
         Assert.Equal(500200, (ellipse.Bounds.MinEasting + ellipse.Bounds.MaxEasting) / 2, 1);
         Assert.Equal(100, (ellipse.Bounds.MinNorthing + ellipse.Bounds.MaxNorthing) / 2, 1);
         Assert.Contains(summary.Added, e => drawing.Entities.Contains(e));
+        // The offsets shift the transformed coordinates.
+        Assert.Equal(new Coordinate(500200, 2000), CadImporter.Map(new Coordinate(100, 1000), new CadImportOptions(
+            new HashSet<string>(), OffsetEasting: 500000, Transform: c => new Coordinate(c.Easting * 2, c.Northing * 2))));
     }
 
     [Fact]
