@@ -156,6 +156,8 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
                              StringComparison.OrdinalIgnoreCase))
             return;
         resolvingCloud = true;
+        // The plan windows' edits are copied in first, so the unsaved-work checks below see them.
+        FlushPlanWindows();
         try
         {
             if (result.Outcome == SyncOutcome.CloudNewer)
@@ -265,7 +267,10 @@ public sealed partial class MainWindow : Window, IControlDatabaseHost
     /// <inheritdoc />
     public void UseNearest(IReadOnlyList<ControlRecord> controls)
     {
+        var before = viewModel.ControlSurvey;
         UseControls(controls, survey: true, replace: true);
+        // A cancelled or empty selection leaves the open session and its edits alone.
+        if (ReferenceEquals(before, viewModel.ControlSurvey)) return;
         OpenControlMapping();
     }
 
